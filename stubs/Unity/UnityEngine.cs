@@ -1,0 +1,110 @@
+// Stand-in for the Unity engine: objects, components and the application state the mods touch. Nothing is rendered.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace UnityEngine
+{
+    public class Object
+    {
+        public string name;
+        internal bool destroyed;
+
+        public static void Destroy(Object obj)
+        {
+            if (obj == null) return;
+            obj.destroyed = true;
+            if (obj is GameObject gameObject) GameObject.live.Remove(gameObject);
+            else if (obj is Component component) component.gameObject?.components.Remove(component);
+        }
+
+        public static implicit operator bool(Object obj) => obj is not null && !obj.destroyed;
+    }
+
+    public class GameObject : Object
+    {
+        internal static readonly List<GameObject> live = new List<GameObject>();
+        internal readonly List<Component> components = new List<Component>();
+        public bool activeSelf = true;
+
+        public GameObject(string name = "New Game Object")
+        {
+            this.name = name;
+            AddComponent<Transform>();
+            live.Add(this);
+        }
+
+        public Transform transform => (Transform)components[0];
+        public void SetActive(bool value) => activeSelf = value;
+
+        public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
+
+        public Component AddComponent(Type type)
+        {
+            Component component = (Component)Activator.CreateInstance(type, true);
+            component.gameObject = this;
+            component.name = name;
+            components.Add(component);
+            // Like Unity, a new behaviour's Awake runs as it is added.
+            type.GetMethod("Awake", BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.Invoke(component, null);
+            return component;
+        }
+
+        public T GetComponent<T>() => components.OfType<T>().FirstOrDefault();
+        public T[] GetComponents<T>() => components.OfType<T>().ToArray();
+        public T GetComponentInChildren<T>() => GetComponentsInChildren<T>().FirstOrDefault();
+
+        public T[] GetComponentsInChildren<T>() =>
+            GetComponents<T>().Concat(transform.children.SelectMany(c => c.gameObject.GetComponentsInChildren<T>())).ToArray();
+
+        public static GameObject Find(string name) => live.FirstOrDefault(g => g.name == name || g.transform.Path == name);
+    }
+
+    public class Component : Object
+    {
+        public GameObject gameObject;
+        public Transform transform => gameObject.transform;
+        public T GetComponent<T>() => gameObject.GetComponent<T>();
+        public T[] GetComponents<T>() => gameObject.GetComponents<T>();
+        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
+        public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
+    }
+
+    public class Behaviour : Component
+    {
+        public bool enabled = true;
+    }
+
+    public class MonoBehaviour : Behaviour { }
+
+    public class Transform : Component
+    {
+        internal readonly List<Transform> children = new List<Transform>();
+        public Transform parent { get; private set; }
+        public int childCount => children.Count;
+        internal string Path => parent == null ? gameObject.name : parent.Path + "/" + gameObject.name;
+
+        public void SetParent(Transform newParent)
+        {
+            parent?.children.Remove(this);
+            parent = newParent;
+            newParent?.children.Add(this);
+        }
+
+        public Transform GetChild(int index) => children[index];
+        public Transform Find(string path) => path.Split('/').Aggregate(this, (t, n) => t?.children.FirstOrDefault(c => c.gameObject.name == n));
+    }
+
+    public static class Application
+    {
+        public static string dataPath = ".";
+    }
+
+    public static class Debug
+    {
+        public static void Log(object message) => Console.WriteLine(message);
+        public static void LogWarning(object message) => Console.WriteLine(message);
+        public static void LogError(object message) => Console.WriteLine(message);
+    }
+}
