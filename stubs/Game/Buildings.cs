@@ -3,9 +3,16 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class WalkerBehavior : MonoBehaviour { }
+public class Building : MonoBehaviour { }
 
-public class UpgradableBuilding : MonoBehaviour
+public class InteractiveBuilding : Building { }
+
+public class House : InteractiveBuilding
+{
+    public int SpaceLeft;
+}
+
+public class UpgradableBuilding : InteractiveBuilding
 {
     public bool Blooded;
     internal readonly HashSet<WalkerBehavior> _spawnedWalkers = new HashSet<WalkerBehavior>();

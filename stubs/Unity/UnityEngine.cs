@@ -76,11 +76,23 @@ namespace UnityEngine
         public bool enabled = true;
     }
 
-    public class MonoBehaviour : Behaviour { }
+    public class Coroutine { }
+
+    public class MonoBehaviour : Behaviour
+    {
+        internal readonly List<string> startedCoroutines = new List<string>();
+
+        public Coroutine StartCoroutine(string methodName)
+        {
+            startedCoroutines.Add(methodName);
+            return new Coroutine();
+        }
+    }
 
     public class Transform : Component
     {
         internal readonly List<Transform> children = new List<Transform>();
+        public Vector3 localPosition;
         public Transform parent { get; private set; }
         public int childCount => children.Count;
         internal string Path => parent == null ? gameObject.name : parent.Path + "/" + gameObject.name;

@@ -1,5 +1,6 @@
 extern alias LibHarmony;
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -33,15 +34,38 @@ namespace PANEMods.Tests
         // Starts the plugin as the host does: the BepInEx loader adds it to a new GameObject, which runs its Awake.
         protected static T Start<T>() where T : BaseUnityPlugin => Chainloader.LoadPlugins(typeof(T).Assembly).OfType<T>().Single();
 
-        protected static T Get<T>(object target, string field) =>
-            (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).GetValue(target);
+        // Reads or writes a field of the object (or static field of the type) by name, walking up to the base classes.
+        protected static T Get<T>(object target, string field) => (T)FieldOf(target, field).GetValue(target as Type == null ? target : null);
 
-        protected static void Set(object target, string field, object value) =>
-            target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).SetValue(target, value);
+        protected static void Set(object target, string field, object value) => FieldOf(target, field).SetValue(target as Type == null ? target : null, value);
+
+        private static FieldInfo FieldOf(object target, string field)
+        {
+            for (Type type = target as Type ?? target.GetType(); type != null; type = type.BaseType)
+            {
+                FieldInfo info = type.GetField(field, BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly);
+                if (info != null) return info;
+            }
+            throw new MissingFieldException(field);
+        }
+
+        // Builds a chain of GameObjects for a scene path and returns the last one.
+        protected static GameObject ScenePath(string path)
+        {
+            GameObject current = null;
+            foreach (string name in path.Split('/'))
+            {
+                GameObject next = new GameObject(name);
+                next.transform.SetParent(current?.transform);
+                current = next;
+            }
+            return current;
+        }
 
         public void Dispose()
         {
             new LibHarmony::HarmonyLib.Harmony("PANEMods.Tests").UnpatchAll();
+            Get<List<GameObject>>(typeof(GameObject), "live").Clear();
             Console.SetOut(console);
             Directory.Delete(GameFolder, true);
         }

@@ -1,0 +1,39 @@
+// Stand-in for the game's UI classes: labels carry the text the game or a mod gives them.
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using TMPro;
+using UnityEngine;
+
+public class UIManager : MonoBehaviour
+{
+    public readonly List<(float quality, FloodYear year)> DisplayedFloods = new List<(float, FloodYear)>();
+
+    public void DisplayFlood(float quality, FloodYear year) => DisplayedFloods.Add((quality, year));
+}
+
+public class TopBar : MonoBehaviour
+{
+    private bool _inited;
+    private TextMeshProUGUI _populationLabel;
+    private TextMeshProUGUI _moneyLabel;
+    private TextMeshProUGUI _dateLabel;
+    private WorkforceManager _workforceManager;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DisplayPopulation(int population)
+    {
+        if (_inited) _populationLabel.text = population.ToString();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DisplayMoney(float money)
+    {
+        if (_inited) _moneyLabel.text = money.ToString("0");
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DisplayDate(string dateText)
+    {
+        if (_inited) _dateLabel.text = dateText;
+    }
+}

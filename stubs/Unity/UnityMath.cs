@@ -1,0 +1,41 @@
+// Stand-in for Unity's math and screen types: real arithmetic, state that the host or a test sets.
+using System;
+
+namespace UnityEngine
+{
+    public struct Vector3
+    {
+        public float x, y, z;
+        public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
+    }
+
+    public struct Rect
+    {
+        public float x, y, width, height;
+        public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
+    }
+
+    public struct Resolution
+    {
+        public int width, height, refreshRate;
+    }
+
+    public static class Mathf
+    {
+        public static int Min(int a, int b) => Math.Min(a, b);
+        public static float Min(float a, float b) => Math.Min(a, b);
+        public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
+    }
+
+    public static class Screen
+    {
+        public static int width = 1920;
+        public static int height = 1080;
+        public static Resolution[] resolutions = new Resolution[0];
+    }
+
+    public class Camera : Behaviour
+    {
+        public Rect rect = new Rect(0f, 0f, 1f, 1f);
+    }
+}
