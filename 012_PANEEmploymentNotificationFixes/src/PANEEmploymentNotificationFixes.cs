@@ -50,7 +50,7 @@ namespace PANEEmploymentNotificationFixes
 					NotificationLocale = "Events/#Notif_HighUnemployement_Content",
 					Type = NotificationType.PopupOptional,
 					SourceType = SourceType.PopulationHighUnemployment,
-					OverseerLink = Overseer.Nettie
+					OverseerLink = Overseer.Overseer_Work
 				});
 			}
 			else if (__instance.UnenmploymentOrNeededWorkforce < -20)
@@ -61,7 +61,7 @@ namespace PANEEmploymentNotificationFixes
 					NotificationLocale = "Events/#Notif_InsufficientWorkforce_Content",
 					Type = NotificationType.PopupOptional,
 					SourceType = SourceType.PopulationLowWorkforce,
-					OverseerLink = Overseer.Nettie
+					OverseerLink = Overseer.Overseer_Work
 				});
 			}
 

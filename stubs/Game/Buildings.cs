@@ -3,19 +3,53 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Building : MonoBehaviour { }
+public enum OverlayProblems { ResourceMissing, NeedWorker }
 
-public class InteractiveBuilding : Building { }
+public class Building : MonoBehaviour
+{
+    public static HashSet<BuildingType> s_resourcesForSpawnIndicatorBuildings = new HashSet<BuildingType>();
+    public BuildingType Type;
+    private Dictionary<OverlayProblems, bool> _problemRiskMap = new Dictionary<OverlayProblems, bool>();
+}
+
+public class InteractiveBuilding : Building
+{
+    public int CurrentStaffing;
+    public int MaxStaff;
+    public bool HasWorkforceAccess;
+    public bool DesactivationByPlayer;
+    public bool IsPaused;
+    internal readonly HashSet<WalkerBehavior> _spawnedWalkers = new HashSet<WalkerBehavior>();
+    private bool _shouldBeActive = true;
+    private Good _lastMissingGoodForSpawn;
+    private int _minFunctionalStaff;
+    private bool _haveGoodsToSpawnWalker = true;
+
+    protected bool HaveGoodsToSpawnWalker() => _haveGoodsToSpawnWalker;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SpawnCitizen() => _spawnedWalkers.Add(new GameObject("Citizen").AddComponent<WalkerBehavior>());
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void CheckWalkerSpawning() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DailyUpdate() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void CheckSurroundingWorkforceAccess() { }
+}
 
 public class House : InteractiveBuilding
 {
     public int SpaceLeft;
+    public int Occupancy;
+    public HouseLevel CurrentHouseLevel;
 }
 
 public class UpgradableBuilding : InteractiveBuilding
 {
     public bool Blooded;
-    internal readonly HashSet<WalkerBehavior> _spawnedWalkers = new HashSet<WalkerBehavior>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CheckUpgradedWalkerSpawning() => _spawnedWalkers.Add(new GameObject("Walker").AddComponent<WalkerBehavior>());

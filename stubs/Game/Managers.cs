@@ -1,6 +1,8 @@
 // Stand-in for the game's managers and global state: singletons are settable statics, fields hold state.
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -13,6 +15,14 @@ public static class GlobalAccessor
 
 public class PlayerOptions
 {
+    public class GameplaySection
+    {
+        public bool FixedWorkerRatio;
+        public bool AutoSaveEnabled;
+    }
+
+    public GameplaySection Gameplay = new GameplaySection();
+
     public class GraphicsSection
     {
         public int Width;
@@ -28,20 +38,84 @@ public class MapGameplay : MonoBehaviour
     public LevelMap Level;
 }
 
+public class WorkforceSettings
+{
+    public float WorkersFixedRatio;
+}
+
 public class WorkforceManager : MonoBehaviour
 {
+    public static WorkforceManager Instance;
+    public WorkforceSettings Settings = new WorkforceSettings();
+    public List<WalkerBehavior> AllWalkers = new List<WalkerBehavior>();
     public float UnemploymentRatio;
     public int UnenmploymentOrNeededWorkforce;
+    public bool NoUnemployment;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void MonthlyUpdate() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DailyUpdate() { }
+}
+
+public class PopulationManager : MonoBehaviour
+{
+    public static PopulationManager Instance;
+    public int TotalPopulation;
+    private int _workforce;
+
+    public int Workforce
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        get => _workforce;
+    }
 }
 
 public class TimeManager : MonoBehaviour
 {
     public static TimeManager Instance;
+    public static int s_MonthDuration = 30;
     public int CurrentMonth;
-    public int CurrentDay;
+    public int YearsElapsed;
+    public bool IsPaused;
+    private int _currentDay;
+
+    public int CurrentDay
+    {
+        get => _currentDay;
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        set => _currentDay = value;
+    }
+
+    public void PauseGame(bool pause) => IsPaused = pause;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void IncrementMonth() => CurrentMonth = (CurrentMonth + 1) % 12;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void IncrementYear()
+    {
+        YearsElapsed++;
+        if (GlobalAccessor.PlayerOptions.Gameplay.AutoSaveEnabled)
+            GlobalAccessor.Level.SaveMap(Path.Combine(SerializationSettings.CurrentFamilySavePath, "AutoSave." + SerializationSettings.SaveExtension));
+    }
+}
+
+public static class SerializationSettings
+{
+    public static string SaveExtension = "sav";
+    public static string CurrentFamilySavePath = ".";
+}
+
+public static class FileManager
+{
+    public static bool IsFamilyValidOrTryToFix() => Directory.Exists(SerializationSettings.CurrentFamilySavePath);
+}
+
+public static class TextInfosHelper
+{
+    public static string ConvertMonthToShortName(int month) => CultureInfo.InvariantCulture.DateTimeFormat.AbbreviatedMonthNames[month];
 }
 
 public enum FloodYear { FIRST, SECOND }

@@ -1,5 +1,6 @@
 // Stand-in for the game's map data: the loaded level and its building availability.
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 
@@ -13,6 +14,14 @@ public class LevelMap
 
     public List<Building> StoredBuildings = new List<Building>();
     public float FloodBaseQuality;
+    public int CurrentMonth;
+    public int CurrentYear;
+    public string CityName;
+
+    public List<House> GetHouseListFromLevel(HouseLevel level) => GetStoredBuildings<House>(true).Where(h => h.CurrentHouseLevel == level).ToList();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SaveMap(string savePath) => File.WriteAllText(savePath, CityName);
 
     public List<T> GetStoredBuildings<T>(bool includeUnfinished) => StoredBuildings.OfType<T>().ToList();
 

@@ -4,8 +4,39 @@ using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
 
+public class NotificationContext
+{
+    public string Title;
+    public string NotificationLocale;
+    public NotificationType Type;
+    public SourceType SourceType;
+    public Overseer OverseerLink;
+}
+
+public class NotificationsUI : MonoBehaviour
+{
+    public readonly List<NotificationContext> Shown = new List<NotificationContext>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ShowAndRegisterNotification(NotificationContext context) => Shown.Add(context);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DailyUpdate() { }
+}
+
 public class UIManager : MonoBehaviour
 {
+    public static UIManager Instance;
+    public readonly List<NotificationContext> Notifications = new List<NotificationContext>();
+    internal int obscurationStates;
+
+    public void DisplayNotification(NotificationContext context) => Notifications.Add(context);
+    public void StackObscurationState() => obscurationStates++;
+    public void ApplyLastObscurationState() => obscurationStates--;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnMapReadyCallback() { }
+
     public readonly List<(float quality, FloodYear year)> DisplayedFloods = new List<(float, FloodYear)>();
 
     public void DisplayFlood(float quality, FloodYear year) => DisplayedFloods.Add((quality, year));

@@ -2,7 +2,21 @@
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class WalkerBehavior : MonoBehaviour { }
+public class WalkerBehavior : MonoBehaviour
+{
+    public Building DestinationBuilding;
+}
+
+public class GoodDelivery
+{
+    public Good Type;
+    public int Quantity;
+}
+
+public class CarrierBehavior : WalkerBehavior
+{
+    public GoodDelivery Delivery;
+}
 
 public class PredatorBehavior : WalkerBehavior
 {

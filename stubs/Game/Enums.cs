@@ -1,0 +1,10 @@
+// Stand-in for the game's enums; a member stands here when a mod names it.
+public enum Good { Wood }
+
+public enum HouseLevel { ManorEstateLevel3, ManorEstateLevel4, ManorEstateLevel5, ManorEstateLevel6, ManorEstateLevel7, ManorEstateLevel8 }
+
+public enum Overseer { None, Overseer_Work }
+
+public enum NotificationType { PopupOptional }
+
+public enum SourceType { PopulationHighUnemployment, PopulationLowWorkforce }

@@ -1,0 +1,57 @@
+using System.IO;
+using I2.Loc;
+using UnityEngine;
+using Xunit;
+
+namespace PANEMods.Tests
+{
+    public class PANEInfiniteAutoSavesTests : PluginTest
+    {
+        private readonly TimeManager time = new GameObject("Time").AddComponent<TimeManager>();
+
+        public PANEInfiniteAutoSavesTests()
+        {
+            SerializationSettings.CurrentFamilySavePath = GameFolder;
+            GlobalAccessor.PlayerOptions.Gameplay.AutoSaveEnabled = true;
+            GlobalAccessor.Level = new LevelMap { CityName = "Cities/#Thebes", CurrentMonth = 0, CurrentYear = -50 };
+            LocalizationManager.Sources[0].Terms["Cities/#Thebes"] = new() { ["English"] = "Thebes" };
+            UIManager.Instance = new GameObject("UI").AddComponent<UIManager>();
+        }
+
+        private string[] Saves => Directory.GetFiles(GameFolder, "*.sav");
+
+        [Fact]
+        public void FirstDayOfTheYearWritesANewNamedSave()
+        {
+            Start<PANEInfiniteAutoSaves.PANEInfiniteAutoSaves>();
+            time.IncrementYear();
+            Assert.Empty(Saves);
+            Assert.True(GlobalAccessor.PlayerOptions.Gameplay.AutoSaveEnabled);
+
+            time.CurrentDay = 1;
+
+            Assert.StartsWith("Thebes-Jan-50-BC-", Path.GetFileName(Assert.Single(Saves)));
+            Assert.False(time.IsPaused);
+        }
+
+        [Fact]
+        public void NoSaveWhenTheGamesAutosaveIsOff()
+        {
+            Start<PANEInfiniteAutoSaves.PANEInfiniteAutoSaves>();
+            GlobalAccessor.PlayerOptions.Gameplay.AutoSaveEnabled = false;
+            time.IncrementYear();
+            time.CurrentDay = 1;
+            Assert.Empty(Saves);
+        }
+
+        [Fact]
+        public void SwitchOffKeepsTheRollingAutosave()
+        {
+            WriteModConfigs("{\"EnableInfiniteAutoSaves\": false}");
+            Start<PANEInfiniteAutoSaves.PANEInfiniteAutoSaves>();
+            time.IncrementYear();
+            time.CurrentDay = 1;
+            Assert.Equal("AutoSave.sav", Path.GetFileName(Assert.Single(Saves)));
+        }
+    }
+}
