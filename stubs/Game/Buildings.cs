@@ -1,5 +1,6 @@
 // Stand-in for the game's building classes that the mods patch or read.
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -9,6 +10,7 @@ public class Building : MonoBehaviour
 {
     public static HashSet<BuildingType> s_resourcesForSpawnIndicatorBuildings = new HashSet<BuildingType>();
     public BuildingType Type;
+    public string TypeName;
     private Dictionary<OverlayProblems, bool> _problemRiskMap = new Dictionary<OverlayProblems, bool>();
 }
 
@@ -19,6 +21,10 @@ public class InteractiveBuilding : Building
     public bool HasWorkforceAccess;
     public bool DesactivationByPlayer;
     public bool IsPaused;
+    public List<Merchandise> Stocks = new List<Merchandise>();
+    public int StorageCapacity;
+    public CarrierBehavior DeliveryWalker;
+    public CellCoord SpawnPoint;
     internal readonly HashSet<WalkerBehavior> _spawnedWalkers = new HashSet<WalkerBehavior>();
     private bool _shouldBeActive = true;
     private Good _lastMissingGoodForSpawn;
@@ -32,6 +38,12 @@ public class InteractiveBuilding : Building
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CheckWalkerSpawning() { }
+
+    public bool HasGoodRequirements() => Stocks.Count > 0;
+    public int GetStorageFreeSpace(Good good) => StorageCapacity - (int)Stocks.Where(m => m.Type == good).Sum(m => m.Quantity);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void CheckSupplying() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DailyUpdate() { }
@@ -67,4 +79,47 @@ public class AboveWaterConstraintSettings
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool CheckBridgeValidDirection() => true;
+}
+
+public class ProductionBuilding : InteractiveBuilding
+{
+    private Good _lastMissingGoodForProd;
+    private bool _walkerSpawning;
+    private bool _productionAchieved;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool HasEnoughGoods() => Stocks.All(m => m.Quantity > 0f);
+
+    public bool ProductionAchieved
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        get => _productionAchieved;
+    }
+}
+
+public class Fort : Building
+{
+    public GameObject WalkerPrefab;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Initialize() { }
+}
+
+public class Monument : Building { }
+
+public class NileFarmBuilding : InteractiveBuilding
+{
+    public Building MetaFarmReference;
+}
+
+public class MeadowFarmBuilding : InteractiveBuilding
+{
+    public Building MetaFarmReference;
+}
+
+public class DockBuilding : InteractiveBuilding
+{
+    public TradeBoatBehavior DockedBoat;
+
+    public TradeBoatBehavior GetDockedBoat() => DockedBoat;
 }

@@ -1,5 +1,5 @@
 // Stand-in for the game's enums; a member stands here when a mod names it.
-public enum Good { Wood }
+public enum Good { Wood, Wheat, Clay, Iron, Marble, Limestone, Plainstone, Sandstone, Granite, GoldBar, Meat, Beer, Planks, Spear, Copper }
 
 public enum HouseLevel { ManorEstateLevel3, ManorEstateLevel4, ManorEstateLevel5, ManorEstateLevel6, ManorEstateLevel7, ManorEstateLevel8 }
 

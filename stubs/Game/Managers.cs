@@ -9,6 +9,8 @@ using UnityEngine;
 
 public static class GlobalAccessor
 {
+    public static int s_LeftClick = 0;
+    public static GameplaySettings GameplaySettings = new GameplaySettings();
     public static LevelMap Level;
     public static PlayerOptions PlayerOptions = new PlayerOptions();
 }
@@ -32,10 +34,43 @@ public class PlayerOptions
     public GraphicsSection Graphics = new GraphicsSection();
 }
 
+public class GameplaySettings
+{
+    public Dictionary<WalkerType, GameObject> WalkerPrefabs = new Dictionary<WalkerType, GameObject>();
+}
+
+public static class MouseHelper
+{
+    public static HashSet<int> PressedButtons = new HashSet<int>();
+
+    public static bool GetMouseButtonPressed(int button, bool ignoreUI) => PressedButtons.Contains(button);
+}
+
+public static class CollectionExtensions
+{
+    public static T PickOne<T>(this IEnumerable<T> items)
+    {
+        List<T> list = items.ToList();
+        return list.Count == 0 ? default : list[Random.Range(0, list.Count)];
+    }
+}
+
+public class DeliveryRequestManager
+{
+    public static DeliveryRequestManager Instance = new DeliveryRequestManager();
+    public readonly Dictionary<(InteractiveBuilding building, Good good), int> Requests = new Dictionary<(InteractiveBuilding, Good), int>();
+
+    public void UpdateOrCreateRequest(InteractiveBuilding building, Good good, int quantity) => Requests[(building, good)] = quantity;
+}
+
 public class MapGameplay : MonoBehaviour
 {
     public static MapGameplay Instance;
     public LevelMap Level;
+    private StaggeredCellCoord _currMouseCoord;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update_SelectionFlow() { }
 }
 
 public class WorkforceSettings

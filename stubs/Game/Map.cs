@@ -4,12 +4,47 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 
-public enum BuildingType { Bridge2 }
+public enum BuildingType { Bridge2, CommonHouse, LevelTwoHouse, SmallResidence, CatapultFactory, ChariotMaker }
 
 public enum MapBuildingState { Unavailable, Locked, Unlocked, WorkAgain }
 
+public struct CellCoord
+{
+    public static readonly CellCoord Invalid = new CellCoord(-1, -1);
+    public int x, y;
+
+    public CellCoord(int x, int y) { this.x = x; this.y = y; }
+
+    public static bool operator ==(CellCoord a, CellCoord b) => a.x == b.x && a.y == b.y;
+    public static bool operator !=(CellCoord a, CellCoord b) => !(a == b);
+    public override bool Equals(object obj) => obj is CellCoord c && c == this;
+    public override int GetHashCode() => (x, y).GetHashCode();
+}
+
+public struct StaggeredCellCoord
+{
+    public int x, y;
+    public StaggeredCellCoord(int x, int y) { this.x = x; this.y = y; }
+}
+
+public class Cell
+{
+    public StaggeredCellCoord Coord;
+    public Building Building;
+    public List<WalkerBehavior> Walkers = new List<WalkerBehavior>();
+    public bool HasBuilding => Building != null;
+    public bool HasWalkers => Walkers.Count > 0;
+}
+
 public class LevelMap
 {
+    public List<Cell> Cells = new List<Cell>();
+
+    public Cell GetCell(StaggeredCellCoord coord) => Cells.FirstOrDefault(c => c.Coord.x == coord.x && c.Coord.y == coord.y);
+
+    public List<Cell> GetSurroundingCells(Cell cell, int radius) =>
+        Cells.Where(c => c != cell && System.Math.Abs(c.Coord.x - cell.Coord.x) <= radius && System.Math.Abs(c.Coord.y - cell.Coord.y) <= radius).ToList();
+
     public Dictionary<BuildingType, MapBuildingState> BuildingStates = new Dictionary<BuildingType, MapBuildingState>();
 
     public List<Building> StoredBuildings = new List<Building>();

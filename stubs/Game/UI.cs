@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
+using UnityEngine.UI;
 
 public class NotificationContext
 {
@@ -34,8 +35,12 @@ public class UIManager : MonoBehaviour
     public void StackObscurationState() => obscurationStates++;
     public void ApplyLastObscurationState() => obscurationStates--;
 
+    public WalkerBehavior OpenedWalkerInfo;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnMapReadyCallback() { }
+
+    public void OpenWalkerInfo(WalkerBehavior walker) => OpenedWalkerInfo = walker;
 
     public readonly List<(float quality, FloodYear year)> DisplayedFloods = new List<(float, FloodYear)>();
 
@@ -67,4 +72,25 @@ public class TopBar : MonoBehaviour
     {
         if (_inited) _dateLabel.text = dateText;
     }
+}
+
+public class UISettings
+{
+    public Dictionary<BuildingType, Sprite> BuildingIcons = new Dictionary<BuildingType, Sprite>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public Sprite GetBuildingIcon(BuildingType buildingType) => BuildingIcons.GetValueOrDefault(buildingType);
+}
+
+public class WalkerInfos : MonoBehaviour
+{
+    private GameObject _carryPart;
+    private TextMeshProUGUI _carryGoodsText;
+    private GameObject _currentActionPart;
+    private TextMeshProUGUI _actionText;
+    private Image _walkerPortraitImg;
+    private TextMeshProUGUI _walkerJob;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DisplayContentForWalker(WalkerBehavior walker) { }
 }

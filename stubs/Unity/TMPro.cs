@@ -3,9 +3,12 @@ using UnityEngine;
 
 namespace TMPro
 {
+    public enum TextAlignmentOptions { Left, Center }
+
     public class TMP_Text : MonoBehaviour
     {
         public string text;
+        public TextAlignmentOptions alignment;
         public bool enableWordWrapping = true;
         public float fontSizeMin;
         public float fontSizeMax;

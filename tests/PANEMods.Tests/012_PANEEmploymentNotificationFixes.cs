@@ -88,7 +88,7 @@ namespace PANEMods.Tests
 
             CarrierBehavior carrier = new GameObject("Carrier").AddComponent<CarrierBehavior>();
             carrier.DestinationBuilding = building;
-            carrier.Delivery = new GoodDelivery { Type = Good.Wood };
+            carrier.Delivery = new Merchandise(Good.Wood, 100f);
             workforce.AllWalkers.Add(carrier);
             building.CheckWalkerSpawning();
             Assert.False(Overlays[OverlayProblems.ResourceMissing]);

@@ -1,5 +1,4 @@
 using System.IO;
-using I2.Loc;
 using UnityEngine;
 using Xunit;
 
@@ -14,7 +13,7 @@ namespace PANEMods.Tests
             SerializationSettings.CurrentFamilySavePath = GameFolder;
             GlobalAccessor.PlayerOptions.Gameplay.AutoSaveEnabled = true;
             GlobalAccessor.Level = new LevelMap { CityName = "Cities/#Thebes", CurrentMonth = 0, CurrentYear = -50 };
-            LocalizationManager.Sources[0].Terms["Cities/#Thebes"] = new() { ["English"] = "Thebes" };
+            Translate("Cities/#Thebes", "Thebes");
             UIManager.Instance = new GameObject("UI").AddComponent<UIManager>();
         }
 

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
+using I2.Loc;
 using UnityEngine;
 using Xunit;
 
@@ -48,6 +49,10 @@ namespace PANEMods.Tests
             }
             throw new MissingFieldException(field);
         }
+
+        // Gives a localization term its text in the current language.
+        protected static void Translate(string term, string text) =>
+            LocalizationManager.Sources[0].Terms[term] = new Dictionary<string, string> { [LocalizationManager.CurrentLanguage] = text };
 
         // Builds a chain of GameObjects for a scene path and returns the last one.
         protected static GameObject ScenePath(string path)

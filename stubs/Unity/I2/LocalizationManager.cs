@@ -10,6 +10,14 @@ namespace I2.Loc
         public readonly Dictionary<string, Dictionary<string, string>> Terms = new Dictionary<string, Dictionary<string, string>>();
     }
 
+    public struct LocalizedString
+    {
+        public string mTerm;
+
+        public static implicit operator string(LocalizedString s) => LocalizationManager.GetTranslation(s.mTerm);
+        public static implicit operator LocalizedString(string term) => new LocalizedString { mTerm = term };
+    }
+
     public static class LocalizationManager
     {
         public static List<LanguageSourceData> Sources = new List<LanguageSourceData> { new LanguageSourceData() };
