@@ -139,7 +139,7 @@ public class PANEDockAnimationFix : BaseUnityPlugin
     [HarmonyPostfix]
     private static void UniqueBuildingInitializePatch(UniqueBuilding __instance)
     {
-        if (__instance.Type == BuildingType.DynastyMansion && GlobalAccessor.CurrentMode == GlobalAccessor.GameMode.Play && GlobalAccessor.GameplaySettings != null)
+        if (__instance.Type == BuildingType.DynastyMansion && GlobalAccessor.CurrentMode == GlobalAccessor.GameMode.InGame && GlobalAccessor.GameplaySettings != null)
         {
             try
             {

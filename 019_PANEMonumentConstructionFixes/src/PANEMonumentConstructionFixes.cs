@@ -467,7 +467,7 @@ namespace PANEMonumentConstructionFixes
             {
                 // Only successful saves in normal mode write the side file; other modes keep no
                 // lamp state.
-                if (__result == true && GlobalAccessor.CurrentMode == GlobalAccessor.GameMode.Normal)
+                if (__result == true && GlobalAccessor.CurrentMode == GlobalAccessor.GameMode.InGame)
                 {
                     // use a bogus json object, so game doesn't try to parser additional fields
                     var additionalData = new Dictionary<string, object>();
@@ -522,7 +522,7 @@ namespace PANEMonumentConstructionFixes
                 logger.LogInfo("Loading additional state from " + lastSavePath);
 
                 var additionalGameStatePath = lastSavePath +".ext";
-                if (File.Exists(additionalGameStatePath) && GlobalAccessor.CurrentMode == GlobalAccessor.GameMode.Normal)
+                if (File.Exists(additionalGameStatePath) && GlobalAccessor.CurrentMode == GlobalAccessor.GameMode.InGame)
                 {
                     var additionalGameStateObj = JsonConvert.DeserializeObject<Dictionary<string,object>>(
                         File.ReadAllText(additionalGameStatePath)

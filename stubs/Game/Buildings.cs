@@ -2,6 +2,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using Spine.Unity;
 using UnityEngine;
 
 public enum OverlayProblems { ResourceMissing, NeedWorker }
@@ -11,7 +12,16 @@ public class Building : MonoBehaviour
     public static HashSet<BuildingType> s_resourcesForSpawnIndicatorBuildings = new HashSet<BuildingType>();
     public BuildingType Type;
     public string TypeName;
+    public int RotationIndex;
+    public GameObject ActiveAnimation;
+    public DifficultyValue PriceByDifficulty = new DifficultyValue();
     private Dictionary<OverlayProblems, bool> _problemRiskMap = new Dictionary<OverlayProblems, bool>();
+    private SkeletonAnimation _buildingSpineAnimation;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float CurrentCost() => PriceByDifficulty.GetCurrent(GlobalAccessor.Level.CurrentDifficulty);
+
+    public virtual void Initialize() { }
 }
 
 public class InteractiveBuilding : Building
@@ -25,6 +35,9 @@ public class InteractiveBuilding : Building
     public int StorageCapacity;
     public CarrierBehavior DeliveryWalker;
     public CellCoord SpawnPoint;
+    public bool IsWorkReady;
+    public DifficultyValue CostPerSpawnPerDifficulty = new DifficultyValue();
+    private MapGameplay _mapGameplay;
     internal readonly HashSet<WalkerBehavior> _spawnedWalkers = new HashSet<WalkerBehavior>();
     private bool _shouldBeActive = true;
     private Good _lastMissingGoodForSpawn;
@@ -46,7 +59,13 @@ public class InteractiveBuilding : Building
     public void CheckSupplying() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void DailyUpdate() { }
+    public virtual void DailyUpdate() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetMerchandiseCost() => CostPerSpawnPerDifficulty.GetCurrent(_mapGameplay.Level.CurrentDifficulty);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ToggleAnimation(bool isOn) => ActiveAnimation?.SetActive(isOn);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CheckSurroundingWorkforceAccess() { }
@@ -57,6 +76,36 @@ public class House : InteractiveBuilding
     public int SpaceLeft;
     public int Occupancy;
     public HouseLevel CurrentHouseLevel;
+    public int BaseDesirability;
+    public int DesirabilityStepSize;
+    public int DesirabilityStepValue;
+    public int DesirabilityRange;
+    private int _entertainmentAvailable;
+    private HouseSettings _settings;
+    // The desirability settings of the house's level: base, step size, step value, range.
+    private int[] _levelDesirability = new int[4];
+
+    public void UpdateDesirability()
+    {
+        BaseDesirability = _levelDesirability[0];
+        DesirabilityStepSize = _levelDesirability[1];
+        DesirabilityStepValue = _levelDesirability[2];
+        DesirabilityRange = _levelDesirability[3];
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool HasEnoughEntertainmentForLevel(HouseLevel level) => _entertainmentAvailable >= _settings.GetConfig(level).EntertainmentThreshold;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void Initialize() { }
+}
+
+public class GuildBuilding : InteractiveBuilding { }
+
+public class UniqueBuilding : InteractiveBuilding
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void Initialize() { }
 }
 
 public class UpgradableBuilding : InteractiveBuilding
@@ -102,7 +151,7 @@ public class Fort : Building
     public GameObject WalkerPrefab;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void Initialize() { }
+    public override void Initialize() { }
 }
 
 public class Monument : Building { }
@@ -119,7 +168,19 @@ public class MeadowFarmBuilding : InteractiveBuilding
 
 public class DockBuilding : InteractiveBuilding
 {
-    public TradeBoatBehavior DockedBoat;
+    private TradeBoatBehavior _dockedBoat;
 
-    public TradeBoatBehavior GetDockedBoat() => DockedBoat;
+    public TradeBoatBehavior GetDockedBoat() => _dockedBoat;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetDockedBoat(TradeBoatBehavior boat) => _dockedBoat = boat;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UnDockTradeBoat() => _dockedBoat = null;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void Initialize() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void DailyUpdate() { }
 }

@@ -1,10 +1,20 @@
 // Stand-in for the game's enums; a member stands here when a mod names it.
 public enum Good { Wood, Wheat, Clay, Iron, Marble, Limestone, Plainstone, Sandstone, Granite, GoldBar, Meat, Beer, Planks, Spear, Copper }
 
-public enum HouseLevel { ManorEstateLevel3, ManorEstateLevel4, ManorEstateLevel5, ManorEstateLevel6, ManorEstateLevel7, ManorEstateLevel8 }
+public enum HouseLevel
+{
+    Shanty, Reed, Wooden, Stone, Sturdy, Painted, Villa, Elegant, LargeHouse, GrandManor, BeautifulVilla, MagnificentVilla,
+    ImposingMansion, Patrician, Metropolitan, Noble, Prominent, Grand, GrandPalace, GrandEstate, PalatialEstate,
+    ManorEstateLevel3, ManorEstateLevel4, ManorEstateLevel5, ManorEstateLevel6, ManorEstateLevel7, ManorEstateLevel8 }
 
 public enum Overseer { None, Overseer_Work }
 
 public enum NotificationType { PopupOptional }
 
 public enum SourceType { PopulationHighUnemployment, PopulationLowWorkforce }
+
+public enum DifficultyLevel { VeryEasy, Easy, Normal, Hard, VeryHard, Brutal }
+
+public enum DeityName { Ptah, Seth }
+
+public enum Period { Predynastic, Archaic, OldKingdom, MiddleKingdom, NewKingdom, ValleyOfTheKings, RamsesIIAcrossEgy, AncientConquerors, CleopatrasCapitol }

@@ -7,8 +7,19 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
+public class DifficultyValue
+{
+    public Dictionary<DifficultyLevel, float> Values = new Dictionary<DifficultyLevel, float>();
+
+    public float GetCurrent(DifficultyLevel difficulty) => Values.GetValueOrDefault(difficulty);
+}
+
 public static class GlobalAccessor
 {
+    public enum GameMode { InGame, Missions }
+
+    public static GameMode CurrentMode;
+    public static string LevelPathToLoad = "";
     public static int s_LeftClick = 0;
     public static GameplaySettings GameplaySettings = new GameplaySettings();
     public static LevelMap Level;
@@ -37,6 +48,7 @@ public class PlayerOptions
 public class GameplaySettings
 {
     public Dictionary<WalkerType, GameObject> WalkerPrefabs = new Dictionary<WalkerType, GameObject>();
+    public Dictionary<BuildingType, GameObject> BuildingPrefabs = new Dictionary<BuildingType, GameObject>();
 }
 
 public static class MouseHelper
@@ -63,10 +75,99 @@ public class DeliveryRequestManager
     public void UpdateOrCreateRequest(InteractiveBuilding building, Good good, int quantity) => Requests[(building, good)] = quantity;
 }
 
+public class Family
+{
+    public List<string> CampaignAccomplishedMissionList = new List<string>();
+    public List<string> CustomAccomplishedMissionList = new List<string>();
+    public Period LastPlayedPeriod;
+    public Period HighestReachedPeriod;
+}
+
+public class TempleComplex
+{
+    public DeityName Deity;
+    public bool OracleUpgrade;
+    public bool AltarUpgrade;
+    private int _upgradeCost;
+
+    public int UpgradeCost
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        get => _upgradeCost;
+    }
+}
+
+public class ReligionSettings
+{
+    public float PtahOracleBonus;
+    public float SethAltarBonus;
+}
+
+public class ReligionManager
+{
+    public static ReligionManager Instance = new ReligionManager();
+    public ReligionSettings Settings = new ReligionSettings();
+}
+
+public class MapGameplaySettings
+{
+    private float _fireRiskMax;
+    private float _collapsingRiskMax;
+    private float _diseaseRiskMax;
+    private float _malariaRiskMax;
+    private float _crimeRiskMax;
+}
+
+public class HouseLevelConfig
+{
+    public HouseLevel Level;
+    public string Name;
+    public float FireRisk;
+    public float DiseaseRisk;
+    public float MalariaRisk;
+    public int EntertainmentThreshold;
+    public int ProsperityCap;
+    public int TaxRateMultiplier;
+    public DifficultyValue FireRiskByDifficulty;
+    public DifficultyValue EntertainmentThresholdByDifficulty;
+    public DifficultyValue TaxRateMultiplierByDifficulty;
+    public DifficultyValue ProsperityCapByDifficulty;
+    public DifficultyValue MalariaRiskByDifficulty;
+    public DifficultyValue DiseaseRiskByDifficulty;
+}
+
+public class HouseSettings
+{
+    private List<HouseLevelConfig> _levelConfigs = new List<HouseLevelConfig>();
+    private Dictionary<HouseLevel, HouseLevelConfig> _levelConfigDict;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public HouseLevelConfig GetConfig(HouseLevel level) => (_levelConfigDict ??= _levelConfigs.ToDictionary(c => c.Level))[level];
+}
+
+public class ABaseLevelManager : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Start() { }
+}
+
 public class MapGameplay : MonoBehaviour
 {
     public static MapGameplay Instance;
     public LevelMap Level;
+    public int Treasury;
+    public TempleComplex TempleComplex;
+    public MapGameplaySettings Settings = new MapGameplaySettings();
+    public Family CurrentFamily = new Family();
+
+    public void ChangeTreasury(int amount) => Treasury += amount;
+
+    // At the end of a campaign map the game resets the map's personal savings.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ComputeNextMap() => Level.PersonalSavings = 0;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Start() { }
     private StaggeredCellCoord _currMouseCoord;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -146,6 +247,9 @@ public static class SerializationSettings
 public static class FileManager
 {
     public static bool IsFamilyValidOrTryToFix() => Directory.Exists(SerializationSettings.CurrentFamilySavePath);
+    public static Family SavedFamily;
+
+    public static void SaveFamily(Family family) => SavedFamily = family;
 }
 
 public static class TextInfosHelper
@@ -172,6 +276,9 @@ public class OptionManager : MonoBehaviour
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public IEnumerable GetAvailableResolutions() => Screen.resolutions;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void SaveConfiguration() { }
 }
 
 public class CameraAspectFitter : MonoBehaviour

@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 
-public enum BuildingType { Bridge2, CommonHouse, LevelTwoHouse, SmallResidence, CatapultFactory, ChariotMaker }
+public enum BuildingType { Bridge2, CommonHouse, LevelTwoHouse, SmallResidence, CatapultFactory, ChariotMaker, Dock, DynastyMansion, FamilyMansion, MagicResearch, SethAltar }
 
 public enum MapBuildingState { Unavailable, Locked, Unlocked, WorkAgain }
 
@@ -49,6 +49,19 @@ public class LevelMap
 
     public List<Building> StoredBuildings = new List<Building>();
     public float FloodBaseQuality;
+    public DifficultyLevel CurrentDifficulty;
+    public int KingdomRating;
+    public int PersonalSavings;
+    public bool IsCampaignMap;
+    public string MapName;
+    public Period CampaignPeriod;
+    private int _rescueGift;
+
+    public int RescueGift
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        get => _rescueGift;
+    }
     public int CurrentMonth;
     public int CurrentYear;
     public string CityName;

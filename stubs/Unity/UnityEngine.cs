@@ -19,6 +19,30 @@ namespace UnityEngine
             else if (obj is Component component) component.gameObject?.components.Remove(component);
         }
 
+        // Copies a GameObject with its components and children, as Unity does, under the given parent.
+        public static T Instantiate<T>(T original, Transform parent = null) where T : Object
+        {
+            GameObject source = original as GameObject ?? ((Component)(object)original).gameObject;
+            GameObject copy = Clone(source);
+            copy.name = source.name + "(Clone)";
+            copy.transform.SetParent(parent);
+            return original is GameObject ? (T)(object)copy : (T)(object)copy.components.First(c => c.GetType() == original.GetType());
+        }
+
+        private static GameObject Clone(GameObject source)
+        {
+            GameObject copy = new GameObject(source.name) { activeSelf = source.activeSelf };
+            copy.transform.localPosition = source.transform.localPosition;
+            foreach (Component component in source.components.Skip(1))
+            {
+                Component clone = (Component)component.MemberwiseClone();
+                clone.gameObject = copy;
+                copy.components.Add(clone);
+            }
+            foreach (Transform child in source.transform.children) Clone(child.gameObject).transform.SetParent(copy.transform);
+            return copy;
+        }
+
         public static implicit operator bool(Object obj) => obj is not null && !obj.destroyed;
     }
 
