@@ -15,26 +15,41 @@ public class Building : MonoBehaviour
     public int RotationIndex;
     public GameObject ActiveAnimation;
     public DifficultyValue PriceByDifficulty = new DifficultyValue();
+    public CellCoord SpawnPoint;
+    public bool HasWorkforceAccess;
+    public bool HasSufficientStaff;
+    public bool IsActive = true;
+    public System.Guid SerializationGuid = System.Guid.NewGuid();
+    public int[] DaySinceWalkerVisited = new int[System.Enum.GetValues(typeof(WalkerType)).Length];
     private Dictionary<OverlayProblems, bool> _problemRiskMap = new Dictionary<OverlayProblems, bool>();
     private SkeletonAnimation _buildingSpineAnimation;
+    private bool _hoverInfoShown;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float CurrentCost() => PriceByDifficulty.GetCurrent(GlobalAccessor.Level.CurrentDifficulty);
 
     public virtual void Initialize() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual void DailyUpdate() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual void MouseHoverIn() => _hoverInfoShown = true;
+
+    public virtual void ActivateBuilding(bool byPlayer) => IsActive = true;
+    public virtual void DeactivateBuilding(bool byPlayer) => IsActive = false;
+    public void TryActivateBuilding(bool byPlayer) => ActivateBuilding(byPlayer);
 }
 
 public class InteractiveBuilding : Building
 {
     public int CurrentStaffing;
     public int MaxStaff;
-    public bool HasWorkforceAccess;
     public bool DesactivationByPlayer;
     public bool IsPaused;
     public List<Merchandise> Stocks = new List<Merchandise>();
     public int StorageCapacity;
     public CarrierBehavior DeliveryWalker;
-    public CellCoord SpawnPoint;
     public bool IsWorkReady;
     public DifficultyValue CostPerSpawnPerDifficulty = new DifficultyValue();
     private MapGameplay _mapGameplay;
@@ -59,13 +74,16 @@ public class InteractiveBuilding : Building
     public void CheckSupplying() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public virtual void DailyUpdate() { }
+    public override void DailyUpdate() => base.DailyUpdate();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void PauseBuilding(bool pause) => IsPaused = pause;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float GetMerchandiseCost() => CostPerSpawnPerDifficulty.GetCurrent(_mapGameplay.Level.CurrentDifficulty);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void ToggleAnimation(bool isOn) => ActiveAnimation?.SetActive(isOn);
+    public virtual void ToggleAnimation(bool isOn) => ActiveAnimation?.SetActive(isOn);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CheckSurroundingWorkforceAccess() { }
@@ -91,6 +109,20 @@ public class House : InteractiveBuilding
         DesirabilityStepSize = _levelDesirability[1];
         DesirabilityStepValue = _levelDesirability[2];
         DesirabilityRange = _levelDesirability[3];
+    }
+
+    public string CurrentConditions;
+    private int _daysWithDowngradeConditions;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool HasValidDowngradeConditions(int daysLimit) => _daysWithDowngradeConditions >= daysLimit;
+
+    // Each day without a visit counts for every walker type.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void DailyUpdate()
+    {
+        base.DailyUpdate();
+        for (int i = 0; i < DaySinceWalkerVisited.Length; i++) DaySinceWalkerVisited[i]++;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -156,14 +188,97 @@ public class Fort : Building
 
 public class Monument : Building { }
 
-public class NileFarmBuilding : InteractiveBuilding
+public interface IHaveFertility
 {
-    public Building MetaFarmReference;
+    bool Irrigated { get; }
 }
 
-public class MeadowFarmBuilding : InteractiveBuilding
+public enum FarmAnimationState { Empty, Growing, Ripe }
+
+public class NileFarmBuilding : InteractiveBuilding, IHaveFertility
 {
     public Building MetaFarmReference;
+    public bool WaitingForLaborer;
+    public int TimeSinceLastWalker;
+    public bool Irrigated { get; set; }
+    private SpriteRenderer _groundRenderer;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SpawnDeliveryWalker(Good good) => _spawnedWalkers.Add(new GameObject("Carrier").AddComponent<CarrierBehavior>());
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void Initialize() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void DailyUpdate() => base.DailyUpdate();
+}
+
+public class MeadowFarmBuilding : InteractiveBuilding, IHaveFertility
+{
+    public Building MetaFarmReference;
+    public bool Irrigated { get; set; }
+    private SpriteRenderer _groundRenderer;
+    private FarmAnimationState _currentState;
+    private FarmAnimationState _shownState;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SpawnDeliveryWalker(Good good) => _spawnedWalkers.Add(new GameObject("Carrier").AddComponent<CarrierBehavior>());
+
+    // A new farm starts empty.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void Initialize()
+    {
+        _currentState = FarmAnimationState.Empty;
+        ChangeAnimationState(_currentState);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void DailyUpdate() => base.DailyUpdate();
+
+    private void AssignCurrentAnimationGameObject() { }
+    private void UpdateFieldsDisplay() { }
+    private void UpdateAnimationPosition() { }
+    private void ChangeAnimationState(FarmAnimationState state) => _shownState = state;
+}
+
+public class StorageBuilding : InteractiveBuilding
+{
+    public bool IsGranary;
+    public HashSet<Good> AcceptedGoods = new HashSet<Good>();
+
+    public bool CanAcceptGoods(Good good) => AcceptedGoods.Contains(good);
+}
+
+public class WharfBuilding : InteractiveBuilding
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void DailyUpdate() => base.DailyUpdate();
+}
+
+public class WaterLift : InteractiveBuilding
+{
+    public bool HasWaterAccess;
+    public Building WaterSourceInReach;
+    public Building LinkedWaterSource;
+
+    public void RecomputeLinkedWaterSource() => LinkedWaterSource = IsActive ? WaterSourceInReach : null;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void ActivateBuilding(bool byPlayer) => base.ActivateBuilding(byPlayer);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void DeactivateBuilding(bool byPlayer) => base.DeactivateBuilding(byPlayer);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void ToggleAnimation(bool isOn) => base.ToggleAnimation(isOn);
+}
+
+public class IrrigationDitch : Building
+{
+    public StaggeredCellCoord SouthCornerCell;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RecomputeSprite() { }
 }
 
 public class DockBuilding : InteractiveBuilding
@@ -182,5 +297,5 @@ public class DockBuilding : InteractiveBuilding
     public override void Initialize() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void DailyUpdate() { }
+    public override void DailyUpdate() => base.DailyUpdate();
 }

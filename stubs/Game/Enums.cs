@@ -1,5 +1,5 @@
 // Stand-in for the game's enums; a member stands here when a mod names it.
-public enum Good { Wood, Wheat, Clay, Iron, Marble, Limestone, Plainstone, Sandstone, Granite, GoldBar, Meat, Beer, Planks, Spear, Copper }
+public enum Good { Wood, Wheat, Clay, Iron, Marble, Limestone, Plainstone, Sandstone, Granite, GoldBar, Meat, Beer, Planks, Spear, Copper, Livestock, Fish }
 
 public enum HouseLevel
 {
@@ -15,6 +15,8 @@ public enum SourceType { PopulationHighUnemployment, PopulationLowWorkforce }
 
 public enum DifficultyLevel { VeryEasy, Easy, Normal, Hard, VeryHard, Brutal }
 
-public enum DeityName { Ptah, Seth }
+public enum DeityName { Ptah, Seth, Osiris }
 
 public enum Period { Predynastic, Archaic, OldKingdom, MiddleKingdom, NewKingdom, ValleyOfTheKings, RamsesIIAcrossEgy, AncientConquerors, CleopatrasCapitol }
+
+public enum TerrainType { Grass, Dirt, Sand, Water }

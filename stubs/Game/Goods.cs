@@ -4,6 +4,7 @@ using System.Collections.Generic;
 public class Merchandise
 {
     public static readonly HashSet<Good> IndividualUnits = new HashSet<Good>();
+    public static readonly HashSet<Good> Foods = new HashSet<Good> { Good.Wheat, Good.Meat, Good.Fish };
     public static readonly HashSet<Good> Stones = new HashSet<Good> { Good.Limestone, Good.Plainstone, Good.Sandstone, Good.Granite, Good.Marble };
 
     public Good Type;
@@ -19,5 +20,6 @@ public class Merchandise
 
     public static bool IsIndividualUnit(Good good) => IndividualUnits.Contains(good);
     public bool IsIndividualUnit() => IsIndividualUnit(Type);
+    public static bool IsFood(Good good) => Foods.Contains(good);
     public bool IsStone() => Stones.Contains(Type);
 }

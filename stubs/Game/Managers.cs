@@ -19,6 +19,7 @@ public static class GlobalAccessor
     public enum GameMode { InGame, Missions }
 
     public static GameMode CurrentMode;
+    public static bool DeserializationStep;
     public static string LevelPathToLoad = "";
     public static int s_LeftClick = 0;
     public static GameplaySettings GameplaySettings = new GameplaySettings();
@@ -32,6 +33,7 @@ public class PlayerOptions
     {
         public bool FixedWorkerRatio;
         public bool AutoSaveEnabled;
+        public bool OffroadWaterliftOff;
     }
 
     public GameplaySection Gameplay = new GameplaySection();
@@ -65,6 +67,17 @@ public static class CollectionExtensions
         List<T> list = items.ToList();
         return list.Count == 0 ? default : list[Random.Range(0, list.Count)];
     }
+}
+
+public static class CheatManager
+{
+    public static bool IgnoreWorkforce;
+}
+
+public class CommerceManager
+{
+    public static CommerceManager Instance = new CommerceManager();
+    public HashSet<Good> DisableGoods = new HashSet<Good>();
 }
 
 public class DeliveryRequestManager
@@ -101,6 +114,7 @@ public class ReligionSettings
 {
     public float PtahOracleBonus;
     public float SethAltarBonus;
+    public float OsirisTempleBonus;
 }
 
 public class ReligionManager
@@ -136,8 +150,16 @@ public class HouseLevelConfig
     public DifficultyValue DiseaseRiskByDifficulty;
 }
 
+public class HouseEvolutionLocales
+{
+    public string Evolve_NoMortuary = "Houses/#Evolve_NoMortuary";
+    public string Devolve_NoMortuary = "Houses/#Devolve_NoMortuary";
+    public string Devolve_NoPhysician = "Houses/#Devolve_NoPhysician";
+}
+
 public class HouseSettings
 {
+    public HouseEvolutionLocales HouseEvolutionLocales = new HouseEvolutionLocales();
     private List<HouseLevelConfig> _levelConfigs = new List<HouseLevelConfig>();
     private Dictionary<HouseLevel, HouseLevelConfig> _levelConfigDict;
 
@@ -215,6 +237,7 @@ public class TimeManager : MonoBehaviour
     public int CurrentMonth;
     public int YearsElapsed;
     public bool IsPaused;
+    public bool FieldsOpen = true;
     private int _currentDay;
 
     public int CurrentDay
@@ -225,6 +248,7 @@ public class TimeManager : MonoBehaviour
     }
 
     public void PauseGame(bool pause) => IsPaused = pause;
+    public bool AreFieldsOpen() => FieldsOpen;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void IncrementMonth() => CurrentMonth = (CurrentMonth + 1) % 12;
@@ -265,11 +289,15 @@ public class FloodManager : MonoBehaviour
     public int FloodStartMonth;
     public int FloodFirstDay;
     public int FloodEndMonth;
+    public float NextFloodQuality;
     private UIManager _uiManager;
     private float _nextFloodQuality;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void FloodPredictionNotification() => _uiManager.DisplayFlood(_nextFloodQuality, FloodYear.FIRST);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ComputeNextFloodQuality(float baseQuality) => NextFloodQuality = baseQuality;
 }
 
 public class OptionManager : MonoBehaviour

@@ -3,8 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using UnityEngine;
 
-public enum BuildingType { Bridge2, CommonHouse, LevelTwoHouse, SmallResidence, CatapultFactory, ChariotMaker, Dock, DynastyMansion, FamilyMansion, MagicResearch, SethAltar }
+public enum BuildingType { Bridge2, CommonHouse, LevelTwoHouse, SmallResidence, CatapultFactory, ChariotMaker, Dock, DynastyMansion, FamilyMansion, MagicResearch, SethAltar, WaterLift, Fisherman }
 
 public enum MapBuildingState { Unavailable, Locked, Unlocked, WorkAgain }
 
@@ -30,6 +31,7 @@ public struct StaggeredCellCoord
 public class Cell
 {
     public StaggeredCellCoord Coord;
+    public TerrainType Terrain;
     public Building Building;
     public List<WalkerBehavior> Walkers = new List<WalkerBehavior>();
     public bool HasBuilding => Building != null;
@@ -39,6 +41,11 @@ public class Cell
 public class LevelMap
 {
     public List<Cell> Cells = new List<Cell>();
+    public HashSet<CellCoord> RoadCells = new HashSet<CellCoord>();
+
+    // Both ends lie on the road network.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool AreRoadsConnected(CellCoord from, CellCoord to, bool allowUnfinished) => RoadCells.Contains(from) && RoadCells.Contains(to);
 
     public Cell GetCell(StaggeredCellCoord coord) => Cells.FirstOrDefault(c => c.Coord.x == coord.x && c.Coord.y == coord.y);
 
@@ -75,4 +82,34 @@ public class LevelMap
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static LevelMap LoadMap(string savePath, bool fromResources) => new LevelMap();
+}
+
+public static class Isometric
+{
+    public static int Distance(CellCoord a, CellCoord b) => System.Math.Max(System.Math.Abs(a.x - b.x), System.Math.Abs(a.y - b.y));
+}
+
+public class LevelManager : MonoBehaviour
+{
+    public List<NileFarmBuilding> NileFarms = new List<NileFarmBuilding>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public NileFarmBuilding GetFarmRequiringLaborer(CellCoord fromCoord) => NileFarms.FirstOrDefault(f => f.WaitingForLaborer);
+}
+
+public class RenderSettingContext
+{
+    public string CustomPattern;
+}
+
+public class SpritePatternSelector
+{
+    public class SPSPair
+    {
+        public string Pattern;
+        public Sprite Sprite;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public List<Sprite> GetMatchingSprites(List<SPSPair> pairs, RenderSettingContext context) => pairs.Select(p => p.Sprite).ToList();
 }

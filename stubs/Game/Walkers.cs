@@ -4,9 +4,13 @@ using System.Runtime.CompilerServices;
 using I2.Loc;
 using UnityEngine;
 
-public enum WalkerType { Carrier, BazaarBuyer, BazaarMerchant, MaterialGatherer, Peddler, WineSeller, TrainingCamel, Ferry, Warrior, Archer, Priest, Soldier, EgyptianMercenary }
+public enum WalkerType
+{
+    Carrier, BazaarBuyer, BazaarMerchant, MaterialGatherer, Peddler, WineSeller, TrainingCamel, Ferry, Warrior, Archer, Priest, Soldier, EgyptianMercenary,
+    Booth, Bazaarman, BeerMerchant, Entertainer, Actor, Charioteer, Clerk
+}
 
-public enum WalkerMovementMode { Constant, AStarSearch, AreaConstrainedRandom, Wander, AreaConstrained, Attack }
+public enum WalkerMovementMode { Idle, Constant, AStarSearch, AreaConstrainedRandom, Wander, AreaConstrained, Attack }
 
 public class WalkerSettings
 {
@@ -21,6 +25,12 @@ public class WalkerBehavior : MonoBehaviour
     public WalkerSettings Settings = new WalkerSettings();
     public bool IsFerry;
     private WalkerMovementMode _movementMode;
+
+    public void ChangeDestination(CellCoord destination, bool a, bool b, bool c, Building building)
+    {
+        DestinationBuilding = building;
+        _movementMode = WalkerMovementMode.AStarSearch;
+    }
 }
 
 public class CarrierBehavior : WalkerBehavior
@@ -38,6 +48,9 @@ public class CarrierBehavior : WalkerBehavior
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public string GetItineraryDescription() => _goingFromToLocale;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ComputeAndUpdateDestinationBuilding() { }
 }
 
 public class BazaarBuyerBehavior : WalkerBehavior

@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine: objects, components and the application state the mods touch. Nothing is rendered.
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -113,10 +114,13 @@ namespace UnityEngine
         }
     }
 
-    public class Transform : Component
+    public class Transform : Component, IEnumerable
     {
         internal readonly List<Transform> children = new List<Transform>();
         public Vector3 localPosition;
+        public Vector3 position;
+        public Vector3 localScale = new Vector3(1f, 1f, 1f);
+        public Quaternion rotation;
         public Transform parent { get; private set; }
         public int childCount => children.Count;
         internal string Path => parent == null ? gameObject.name : parent.Path + "/" + gameObject.name;
@@ -129,6 +133,16 @@ namespace UnityEngine
         }
 
         public Transform GetChild(int index) => children[index];
+        public int GetSiblingIndex() => parent?.children.IndexOf(this) ?? 0;
+
+        public void SetSiblingIndex(int index)
+        {
+            if (parent == null) return;
+            parent.children.Remove(this);
+            parent.children.Insert(Math.Min(index, parent.children.Count), this);
+        }
+
+        public IEnumerator GetEnumerator() => children.GetEnumerator();
         public Transform Find(string path) => path.Split('/').Aggregate(this, (t, n) => t?.children.FirstOrDefault(c => c.gameObject.name == n));
     }
 

@@ -20,7 +20,7 @@ namespace UnityEngine
     public static class ImageConversion
     {
         // Takes the size from a PNG's header, as Unity resizes the texture to the image it loads.
-        public static bool LoadImage(this Texture2D texture, byte[] data)
+        public static bool LoadImage(this Texture2D texture, byte[] data, bool markNonReadable = false)
         {
             byte[] signature = { 0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A };
             if (data.Length < 24 || !data.AsSpan(0, 8).SequenceEqual(signature)) return false;
@@ -35,8 +35,20 @@ namespace UnityEngine
         public Texture2D texture;
         public Rect rect;
         public Vector2 pivot;
+        public float pixelsPerUnit = 100f;
 
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect, pivot = pivot, name = texture.name };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
+            new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, name = texture.name };
+    }
+
+    public class Renderer : Component
+    {
+        public int sortingOrder;
+    }
+
+    public class SpriteRenderer : Renderer
+    {
+        public Sprite sprite;
     }
 }
 

@@ -22,6 +22,11 @@ namespace UnityEngine
         public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
     }
 
+    public struct Quaternion
+    {
+        public float x, y, z, w;
+    }
+
     public struct Rect
     {
         public float x, y, width, height;
@@ -38,6 +43,7 @@ namespace UnityEngine
         public static int Min(int a, int b) => Math.Min(a, b);
         public static float Min(float a, float b) => Math.Min(a, b);
         public static int Clamp(int value, int min, int max) => Math.Clamp(value, min, max);
+        public static float Clamp(float value, float min, float max) => Math.Clamp(value, min, max);
         public static int FloorToInt(float f) => (int)Math.Floor(f);
         public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
     }

@@ -104,6 +104,7 @@ namespace PANEMods.Tests
         {
             StartPlugin();
             WalkerBehavior priest = Walker<WalkerBehavior>(WalkerType.Priest, Building<Building>("Temple"), Building<Building>("Shrine"));
+            Set(priest, "_movementMode", WalkerMovementMode.Constant);
             panel.DisplayContentForWalker(priest);
             Assert.Equal("from Temple to Shrine", Text("_actionText"));
             Assert.True(Get<GameObject>(panel, "_currentActionPart").activeSelf);
