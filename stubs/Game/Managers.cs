@@ -69,6 +69,17 @@ public static class CollectionExtensions
     }
 }
 
+public static class AudioManager
+{
+    public static List<string> s_VoicedLanguages = new List<string> { "English" };
+}
+
+public class CoreSceneManager : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void ParseCustomStreamingAssetsLocalizations() { }
+}
+
 public static class CheatManager
 {
     public static bool IgnoreWorkforce;

@@ -93,4 +93,47 @@ public class WalkerInfos : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DisplayContentForWalker(WalkerBehavior walker) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public AudioClip GetWalkerVoiceOver(string conditionLocale, string overrideLanguage = null) => new AudioClip { name = conditionLocale };
+}
+
+public class BriefingPanel : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public AudioClip GetBriefingVoiceOver(string conditionLocale) => new AudioClip { name = conditionLocale };
+}
+
+public class VictoryPanel : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public AudioClip GetVictoryVoice(string conditionLocale) => new AudioClip { name = conditionLocale };
+}
+
+public class PopulationOverseer : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnEnable() { }
+}
+
+public class GiveMoneyLauncher : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Refresh() { }
+}
+
+public class MainMenuPanel : MonoBehaviour { }
+
+public class MenuMenuPanel : MainMenuPanel { }
+
+public class MenuTitlePanel : MainMenuPanel { }
+
+public class MainMenuManager : MonoBehaviour
+{
+    public MainMenuPanel CurrentPanel;
+
+    public T GetPanel<T>() where T : MainMenuPanel => GetComponentInChildren<T>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update() { }
 }

@@ -67,7 +67,7 @@ namespace PANEMods.Tests
         {
             Start<Plugin>();
             Set(topBar, "_inited", false);
-            Set(Get<TextMeshProUGUI>(topBar, "_dateLabel"), "text", "old");
+            Get<TextMeshProUGUI>(topBar, "_dateLabel").text = "old";
             topBar.DisplayDate("March");
             Assert.Equal("old", Label("_dateLabel"));
         }

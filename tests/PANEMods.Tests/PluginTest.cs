@@ -51,8 +51,11 @@ namespace PANEMods.Tests
         }
 
         // Gives a localization term its text in the current language.
-        protected static void Translate(string term, string text) =>
+        protected static void Translate(string term, string text)
+        {
+            LocalizationManager.UpdateSources();
             LocalizationManager.Sources[0].Terms[term] = new Dictionary<string, string> { [LocalizationManager.CurrentLanguage] = text };
+        }
 
         // Builds a chain of GameObjects for a scene path and returns the last one.
         protected static GameObject ScenePath(string path)

@@ -1,13 +1,77 @@
-// Stand-in for I2 Localization: sources keep terms per language; a translation is looked up in the current language.
+// Stand-in for I2 Localization: sources keep terms per language; a translation is looked up in the current language, and a CSV's rows merge into a source.
 using System.Collections.Generic;
+using System.Linq;
+using System.Text;
 using UnityEngine;
 
 namespace I2.Loc
 {
+    public enum eSpreadsheetUpdateMode { None, Replace, Merge, AddNewTerms }
+
     public class LanguageSourceData
     {
         // term -> language -> translation
         public readonly Dictionary<string, Dictionary<string, string>> Terms = new Dictionary<string, Dictionary<string, string>>();
+
+        // The first row names the columns: Key, then optional Type and Desc, then one column a language ("English [en]").
+        public string Import_CSV(string Category, string CSVstring, eSpreadsheetUpdateMode UpdateMode = eSpreadsheetUpdateMode.Replace, char Separator = ',')
+        {
+            List<List<string>> rows = ReadCSV(CSVstring, Separator);
+            if (rows.Count == 0) return "CSV file is empty";
+            List<string> header = rows[0];
+            if (UpdateMode == eSpreadsheetUpdateMode.Replace) Terms.Clear();
+            foreach (List<string> row in rows.Skip(1).Where(r => r.Count > 0 && r[0] != ""))
+            {
+                string term = string.IsNullOrEmpty(Category) ? row[0] : Category + "/" + row[0];
+                if (UpdateMode == eSpreadsheetUpdateMode.AddNewTerms && Terms.ContainsKey(term)) continue;
+                if (!Terms.TryGetValue(term, out Dictionary<string, string> languages)) Terms[term] = languages = new Dictionary<string, string>();
+                for (int column = 1; column < header.Count && column < row.Count; column++)
+                {
+                    if (header[column] == "Type" || header[column] == "Desc") continue;
+                    languages[header[column].Split(" [")[0]] = row[column];
+                }
+            }
+            return string.Empty;
+        }
+
+        private static List<List<string>> ReadCSV(string text, char separator)
+        {
+            List<List<string>> rows = new List<List<string>>();
+            List<string> row = new List<string>();
+            StringBuilder field = new StringBuilder();
+            bool quoted = false;
+            for (int i = 0; i < text.Length; i++)
+            {
+                char c = text[i];
+                if (quoted)
+                {
+                    if (c != '"') field.Append(c);
+                    else if (i + 1 < text.Length && text[i + 1] == '"') field.Append(text[++i]);
+                    else quoted = false;
+                }
+                else if (c == '"') quoted = true;
+                else if (c == separator)
+                {
+                    row.Add(field.ToString());
+                    field.Clear();
+                }
+                else if (c == '\n' || c == '\r')
+                {
+                    if (c == '\r' && i + 1 < text.Length && text[i + 1] == '\n') i++;
+                    row.Add(field.ToString());
+                    field.Clear();
+                    rows.Add(row);
+                    row = new List<string>();
+                }
+                else field.Append(c);
+            }
+            if (field.Length > 0 || row.Count > 0)
+            {
+                row.Add(field.ToString());
+                rows.Add(row);
+            }
+            return rows;
+        }
     }
 
     public struct LocalizedString
@@ -20,16 +84,25 @@ namespace I2.Loc
 
     public static class LocalizationManager
     {
-        public static List<LanguageSourceData> Sources = new List<LanguageSourceData> { new LanguageSourceData() };
+        public static List<LanguageSourceData> Sources = new List<LanguageSourceData>();
         public static string CurrentLanguage = "English";
 
+        public static void UpdateSources()
+        {
+            if (Sources.Count == 0) Sources.Add(new LanguageSourceData());
+        }
+
+        // Localized components refresh their text; the stand-in keeps none.
+        public static void LocalizeAll(bool Force = false) { }
+
+        // A term with no translation in the current language reads as the term itself.
         public static string GetTranslation(string Term, bool FixForRTL = true, int maxLineLengthForRTL = 0, bool ignoreRTLnumbers = true,
             bool applyParameters = false, GameObject localParametersRoot = null, string overrideLanguage = null, bool allowLocalizedParameters = true)
         {
             foreach (LanguageSourceData source in Sources)
                 if (Term != null && source.Terms.TryGetValue(Term, out Dictionary<string, string> languages) && languages.TryGetValue(overrideLanguage ?? CurrentLanguage, out string translation))
                     return translation;
-            return null;
+            return Term;
         }
     }
 }
