@@ -16,10 +16,13 @@ public class DifficultyValue
 
 public static class GlobalAccessor
 {
-    public enum GameMode { InGame, Missions }
+    public enum GameMode { InGame, Missions, LevelEditor }
 
     public static GameMode CurrentMode;
     public static bool DeserializationStep;
+    public static bool IsLevelCampaign;
+    public static List<string> MilitaryMissions = new List<string>();
+    public static List<string> MonumentsMissions = new List<string>();
     public static string LevelPathToLoad = "";
     public static int s_LeftClick = 0;
     public static GameplaySettings GameplaySettings = new GameplaySettings();
@@ -69,9 +72,13 @@ public static class CollectionExtensions
     }
 }
 
-public static class AudioManager
+public class AudioManager
 {
+    public static AudioManager Instance = new AudioManager();
     public static List<string> s_VoicedLanguages = new List<string> { "English" };
+
+    public void RemoveMusic() { }
+    public void RemoveAllAmbiances() { }
 }
 
 public class CoreSceneManager : MonoBehaviour
@@ -285,6 +292,7 @@ public static class FileManager
     public static Family SavedFamily;
 
     public static void SaveFamily(Family family) => SavedFamily = family;
+    public static bool IsValidFileName(string name) => !string.IsNullOrEmpty(name) && name.IndexOfAny(Path.GetInvalidFileNameChars()) < 0;
 }
 
 public static class TextInfosHelper
@@ -316,8 +324,12 @@ public class OptionManager : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public IEnumerable GetAvailableResolutions() => Screen.resolutions;
 
+    public System.Action OnButtonConfirmClickEvent;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void SaveConfiguration() { }
+    private void SaveConfiguration() => SavedConfigurations++;
+
+    internal int SavedConfigurations;
 }
 
 public class CameraAspectFitter : MonoBehaviour

@@ -9,6 +9,12 @@ public enum BuildingType { Bridge2, CommonHouse, LevelTwoHouse, SmallResidence, 
 
 public enum MapBuildingState { Unavailable, Locked, Unlocked, WorkAgain }
 
+public enum MapSize { Small, Medium, Large }
+
+public class TreasuryData { }
+
+public class ScriptedEvent { }
+
 public struct CellCoord
 {
     public static readonly CellCoord Invalid = new CellCoord(-1, -1);
@@ -71,7 +77,33 @@ public class LevelMap
     }
     public int CurrentMonth;
     public int CurrentYear;
+    public int CurrentDay;
+    public int StartingYear;
     public string CityName;
+    public string CityTagLine;
+    public MapSize Size;
+    public int DebtCount;
+    public int LastPaidSalaries;
+    public int LastPaidTaxes;
+    public int PersonalSalaryAnnualTotal;
+    public int GiftMadeThisYear;
+    public int LastGiftMadeMonth;
+    public int LastGiftMadeYear;
+    public int TheftThisYear;
+    public int CurrentSalaryRank;
+    public int PharaohRank;
+    public TreasuryData ThisYearTreasuryData = new TreasuryData();
+    public TreasuryData LastYearTreasuryData = new TreasuryData();
+    public List<NotificationContext> Notifications = new List<NotificationContext>();
+    public List<ScriptedEvent> InstantiatedEvents = new List<ScriptedEvent>();
+    public bool LoadedFromResources;
+    private string _mapPath;
+
+    public string MapPath => _mapPath;
+
+    // Reads the map's parameters; the stand-in's fields already hold them.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void DeserializeParamHeaderBlock() { }
 
     public List<House> GetHouseListFromLevel(HouseLevel level) => GetStoredBuildings<House>(true).Where(h => h.CurrentHouseLevel == level).ToList();
 
@@ -81,7 +113,7 @@ public class LevelMap
     public List<T> GetStoredBuildings<T>(bool includeUnfinished) => StoredBuildings.OfType<T>().ToList();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static LevelMap LoadMap(string savePath, bool fromResources) => new LevelMap();
+    public static LevelMap LoadMap(string savePath, bool fromResources) => new LevelMap { _mapPath = savePath, LoadedFromResources = fromResources };
 }
 
 public static class Isometric

@@ -25,6 +25,11 @@ public class NotificationsUI : MonoBehaviour
     public void DailyUpdate() { }
 }
 
+public class TooltipUser : MonoBehaviour
+{
+    public string TooltipLocale;
+}
+
 public class UIManager : MonoBehaviour
 {
     public static UIManager Instance;
@@ -100,6 +105,16 @@ public class WalkerInfos : MonoBehaviour
 
 public class BriefingPanel : MonoBehaviour
 {
+    private TextMeshProUGUI _title;
+    private TextMeshProUGUI _subTitle;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DisplayBriefingPanel(string title, string subTitle)
+    {
+        _title.text = I2.Loc.LocalizationManager.GetTranslation(title);
+        _subTitle.text = I2.Loc.LocalizationManager.GetTranslation(subTitle);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public AudioClip GetBriefingVoiceOver(string conditionLocale) => new AudioClip { name = conditionLocale };
 }
@@ -122,18 +137,3 @@ public class GiveMoneyLauncher : MonoBehaviour
     public void Refresh() { }
 }
 
-public class MainMenuPanel : MonoBehaviour { }
-
-public class MenuMenuPanel : MainMenuPanel { }
-
-public class MenuTitlePanel : MainMenuPanel { }
-
-public class MainMenuManager : MonoBehaviour
-{
-    public MainMenuPanel CurrentPanel;
-
-    public T GetPanel<T>() where T : MainMenuPanel => GetComponentInChildren<T>();
-
-    [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Update() { }
-}

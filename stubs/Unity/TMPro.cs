@@ -21,6 +21,7 @@ namespace TMPro
         protected TMP_FontAsset m_fontAsset;
         protected bool m_havePropertiesChanged;
         public TextAlignmentOptions alignment;
+        public FontStyles fontStyle = FontStyles.Italic;
         public bool enableWordWrapping = true;
         public float fontSizeMin;
         public float fontSizeMax;

@@ -50,6 +50,11 @@ namespace PANEMods.Tests
             throw new MissingFieldException(field);
         }
 
+        // Calls a method of the object by name, private ones too, as the game's own code would.
+        protected static object Call(object target, string method, params object[] args) =>
+            target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+                .First(m => m.Name == method && !m.IsGenericMethod && m.GetParameters().Length == args.Length).Invoke(target, args);
+
         // Gives a localization term its text in the current language.
         protected static void Translate(string term, string text)
         {

@@ -1,0 +1,234 @@
+// Stand-in for the game's menus: the main menu's panels and history, the campaign selector, loading screen, save dialog and mission details.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using TMPro;
+using UnityEngine;
+using UnityEngine.UI;
+using UnityEngine.Video;
+
+namespace I2.Loc
+{
+    public static class ScriptLocalization
+    {
+        public static class Menu
+        {
+            public static string _BC => LocalizationManager.GetTranslation("Menu/_BC");
+            public static string _AD => LocalizationManager.GetTranslation("Menu/_AD");
+        }
+    }
+}
+
+public class CoreUIManager : MonoBehaviour
+{
+    public static CoreUIManager Instance;
+}
+
+public class MainMenuPanel : MonoBehaviour
+{
+    public virtual void TransitionTo() { }
+}
+
+public class MenuMenuPanel : MainMenuPanel { }
+
+public class MenuTitlePanel : MainMenuPanel { }
+
+public class MenuIntroPanel : MainMenuPanel
+{
+    private VideoPlayer m_VideoPlayer;
+    private CanvasGroup m_VideoPlayerCanvasGroup;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnPrepareComplete() { }
+}
+
+public class MenuOptionsPanel : MainMenuPanel
+{
+    private OptionManager m_OptionsManager;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void TransitionTo() { }
+}
+
+public class CampaignCity : MonoBehaviour
+{
+    public enum ECampaignCityStatus { LOCKED, CURRENT, DONE }
+
+    public ECampaignCityStatus State;
+    private GameObject _monumentMissionIcon;
+    private GameObject _militaryMissionIcon;
+    private string _mapFileName;
+
+    public string MapFileName => _mapFileName;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetState(ECampaignCityStatus state) => State = state;
+}
+
+public class CampaignMap : MonoBehaviour
+{
+    public List<CampaignCity> Cities = new List<CampaignCity>();
+}
+
+public class CampaignSelector : MainMenuPanel
+{
+    private TextMeshProUGUI _DateText;
+    private TextMeshProUGUI _DescriptionText;
+    private CampaignMap _campaignWIdget;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void TransitionTo() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private string FormatDate(int a_date) => a_date.ToString();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Inflate() { }
+}
+
+public class MainMenuManager : MonoBehaviour
+{
+    public class MainMenuHistoryData
+    {
+        public MainMenuPanel Panel;
+    }
+
+    public static MainMenuManager Instance;
+    public MainMenuPanel CurrentPanel;
+    private List<MainMenuHistoryData> m_panelsHistory = new List<MainMenuHistoryData>();
+
+    public T GetPanel<T>() where T : MainMenuPanel => GetComponentInChildren<T>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Init() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update() { }
+
+    public void ShowPanel<T>(bool instant) where T : MainMenuPanel => ShowPanel(GetPanel<T>(), instant);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ShowPanel(MainMenuPanel panel, bool instant)
+    {
+        m_panelsHistory.Add(new MainMenuHistoryData { Panel = panel });
+        CurrentPanel = panel;
+    }
+
+    public void Back()
+    {
+        m_panelsHistory.RemoveAt(m_panelsHistory.Count - 1);
+        CurrentPanel = m_panelsHistory.LastOrDefault()?.Panel;
+    }
+}
+
+public class LoadingScreenManager : MonoBehaviour
+{
+    private GameObject _playButton;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnEnable() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void LoadingComplete() { }
+}
+
+public class CampaignMapEntryWidget : MonoBehaviour
+{
+    private TextMeshProUGUI _DateText;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Inflate(LevelMap a_levelMap) => _DateText.text = a_levelMap.StartingYear.ToString();
+}
+
+public enum CustomMapsSource { Local, Workshop }
+
+public class DynastyButton : MonoBehaviour
+{
+    private TextMeshProUGUI _Date;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Inflate(string a_name, Period a_period) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Inflate(CustomMapsSource a_source) { }
+}
+
+public class CreateFamilyManager : MonoBehaviour
+{
+    private TMP_InputField _inputField;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Init() { }
+}
+
+public class InGameCreateSave : MonoBehaviour
+{
+    private Button m_CreateButton;
+    private TMP_InputField m_NameInputField;
+    private TextMeshProUGUI m_TitleText;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void CheckSaveNameValidity() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Show() => gameObject.SetActive(true);
+}
+
+public enum EMissionType { CAMPAIGN, MISSION, CUSTOM }
+
+public class WinCondition
+{
+    public bool SandboxMode;
+    public int Population;
+    public int HouseQuantity;
+    public int HouseLevel;
+    public int CultureRating;
+    public int ProsperityRating;
+    public int MonumentsRating;
+    public int KingdomRating;
+    public List<BuildingType> RequiredMonuments = new List<BuildingType>();
+}
+
+public class MissionObjectivesMonumentWidget : MonoBehaviour
+{
+    public BuildingType Monument;
+
+    public void Inflate(BuildingType monument) => Monument = monument;
+}
+
+public class MissionDetailsWidget : MonoBehaviour
+{
+    private LevelMap _map;
+    private TextMeshProUGUI _Name;
+    private TextMeshProUGUI _Date;
+    private TextMeshProUGUI _Size;
+    private EMissionType _missionType;
+    private GameObject _FinishedMissionGameObject;
+    private GameObject _SeparatorObjectivesLayout;
+    private LayoutGroup _PopulationObjectivesRoot;
+    private LayoutGroup _ScoreObjectivesRoot;
+    private CanvasGroup _NumbersObjectivesLayout;
+    private GameObject _NumbersObjectivesContent;
+    private GameObject _sandboxText;
+    private Transform _MonumentObjectivesRoot;
+    private MissionObjectivesMonumentWidget _MonumentObjectiveModel;
+    private CanvasGroup _MonumentObjectivesLayout;
+
+    private LevelMap Map => _map;
+
+    // A map is finished once the family has accomplished it.
+    public static bool IsMapFinished(LevelMap map, EMissionType missionType) => FileManager.SavedFamily?.CampaignAccomplishedMissionList.Contains(map.MapName) == true;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetupObjectives(WinCondition winCondition) { }
+}
+
+public class MapEditor : MonoBehaviour
+{
+    private LevelMap _level;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void ModalSave_MapParameters() { }
+}
