@@ -4,6 +4,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Spine.Unity;
 using UnityEngine;
+using Utils;
 
 public enum OverlayProblems { ResourceMissing, NeedWorker }
 
@@ -16,6 +17,8 @@ public class Building : MonoBehaviour
     public GameObject ActiveAnimation;
     public DifficultyValue PriceByDifficulty = new DifficultyValue();
     public CellCoord SpawnPoint;
+    public CellCoord SouthCornerCell;
+    public Sector Category;
     public bool HasWorkforceAccess;
     public bool HasSufficientStaff;
     public bool IsActive = true;
@@ -132,7 +135,11 @@ public class House : InteractiveBuilding
     public override void Initialize() { }
 }
 
-public class GuildBuilding : InteractiveBuilding { }
+public class GuildBuilding : InteractiveBuilding
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SpawnMonumentLaborer(MonumentWorkingTicketLaborer a_ticket, GameObject a_walkerModel) { }
+}
 
 public class UniqueBuilding : InteractiveBuilding
 {
@@ -186,7 +193,26 @@ public class Fort : Building
     public override void Initialize() { }
 }
 
-public class Monument : Building { }
+public class Monument : Building
+{
+    public CellCoord EntryCoord;
+    private PrefabPool<SpriteRenderer> _pyramidComplexTunnelRenderers;
+    private SpriteRenderer _pyramidComplexExitRenderer;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ShowPyramidComplexTunnelPreview()
+    {
+        _pyramidComplexTunnelRenderers?.Get();
+        _pyramidComplexExitRenderer?.gameObject.SetActive(true);
+    }
+}
+
+public class WorkCampBuilding : InteractiveBuilding { }
+
+public class RoyalTombLampBehaviour : MonoBehaviour
+{
+    public int CurrentLampStock { get; private set; }
+}
 
 public interface IHaveFertility
 {
@@ -247,6 +273,14 @@ public class StorageBuilding : InteractiveBuilding
     public HashSet<Good> AcceptedGoods = new HashSet<Good>();
 
     public bool CanAcceptGoods(Good good) => AcceptedGoods.Contains(good);
+
+    public void Remove(Good good, int quantity)
+    {
+        foreach (Merchandise stock in Stocks.Where(m => m.Type == good)) stock.Quantity -= quantity;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SpawnDeliveryForMonument(MonumentWorkingTicketDelivery a_ticket, Merchandise a_delivery) { }
 }
 
 public class WharfBuilding : InteractiveBuilding
@@ -275,8 +309,6 @@ public class WaterLift : InteractiveBuilding
 
 public class IrrigationDitch : Building
 {
-    public StaggeredCellCoord SouthCornerCell;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void RecomputeSprite() { }
 }

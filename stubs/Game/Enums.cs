@@ -20,3 +20,7 @@ public enum DeityName { Ptah, Seth, Osiris }
 public enum Period { Predynastic, Archaic, OldKingdom, MiddleKingdom, NewKingdom, ValleyOfTheKings, RamsesIIAcrossEgy, AncientConquerors, CleopatrasCapitol }
 
 public enum TerrainType { Grass, Dirt, Sand, Water }
+
+public enum Sector { None, Monument }
+
+public enum ESpriteComputation { Default, ExternalTransitionMask }

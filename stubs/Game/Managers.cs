@@ -54,6 +54,7 @@ public class GameplaySettings
 {
     public Dictionary<WalkerType, GameObject> WalkerPrefabs = new Dictionary<WalkerType, GameObject>();
     public Dictionary<BuildingType, GameObject> BuildingPrefabs = new Dictionary<BuildingType, GameObject>();
+    public GameObject MonumentLaborerPrefab;
 }
 
 public static class MouseHelper

@@ -22,6 +22,12 @@ public struct CellCoord
 
     public CellCoord(int x, int y) { this.x = x; this.y = y; }
 
+    // The stand-in's grids share their origin: a cell's world position is its coordinate.
+    public StaggeredCellCoord ToStaggered() => new StaggeredCellCoord(x, y);
+    public Vector3 ToWorldAStar() => new Vector3(x, y, 0f);
+    public Vector3 ToWorldBuilding() => new Vector3(x, y, 0f);
+    public Vector3 ToWorld(int sortingLayer) => new Vector3(x, y, 0f);
+
     public static bool operator ==(CellCoord a, CellCoord b) => a.x == b.x && a.y == b.y;
     public static bool operator !=(CellCoord a, CellCoord b) => !(a == b);
     public override bool Equals(object obj) => obj is CellCoord c && c == this;
@@ -51,9 +57,10 @@ public class LevelMap
 
     // Both ends lie on the road network.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public bool AreRoadsConnected(CellCoord from, CellCoord to, bool allowUnfinished) => RoadCells.Contains(from) && RoadCells.Contains(to);
+    public bool AreRoadsConnected(CellCoord roadA, CellCoord roadB, bool allowUnfinished) => RoadCells.Contains(roadA) && RoadCells.Contains(roadB);
 
     public Cell GetCell(StaggeredCellCoord coord) => Cells.FirstOrDefault(c => c.Coord.x == coord.x && c.Coord.y == coord.y);
+    public Cell GetCell(CellCoord coord) => GetCell(coord.ToStaggered());
 
     public List<Cell> GetSurroundingCells(Cell cell, int radius) =>
         Cells.Where(c => c != cell && System.Math.Abs(c.Coord.x - cell.Coord.x) <= radius && System.Math.Abs(c.Coord.y - cell.Coord.y) <= radius).ToList();
@@ -108,7 +115,11 @@ public class LevelMap
     public List<House> GetHouseListFromLevel(HouseLevel level) => GetStoredBuildings<House>(true).Where(h => h.CurrentHouseLevel == level).ToList();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void SaveMap(string savePath) => File.WriteAllText(savePath, CityName);
+    public bool SaveMap(string savePath)
+    {
+        File.WriteAllText(savePath, CityName);
+        return true;
+    }
 
     public List<T> GetStoredBuildings<T>(bool includeUnfinished) => StoredBuildings.OfType<T>().ToList();
 
@@ -116,13 +127,29 @@ public class LevelMap
     public static LevelMap LoadMap(string savePath, bool fromResources) => new LevelMap { _mapPath = savePath, LoadedFromResources = fromResources };
 }
 
+public static class CoordinateExtensions
+{
+    public static CellCoord ToCellCoord(this Vector3 position) => new CellCoord((int)System.Math.Round(position.x), (int)System.Math.Round(position.y));
+}
+
 public static class Isometric
 {
+    // Deeper rows and larger footprints are drawn further back.
+    public static float ComputeZDepthFromSize(StaggeredCellCoord coord, int sortingLayer, int size) => sortingLayer + (coord.y + size) * 0.001f;
+
     public static int Distance(CellCoord a, CellCoord b) => System.Math.Max(System.Math.Abs(a.x - b.x), System.Math.Abs(a.y - b.y));
 }
 
 public class LevelManager : MonoBehaviour
 {
+    public static LevelManager Instance;
+    public GameObject RockPusherPrefab;
+    public GameObject DeliveryManPrefab;
+    public List<Monument> Monuments = new List<Monument>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnMapReadyCallback() { }
+
     public List<NileFarmBuilding> NileFarms = new List<NileFarmBuilding>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -132,6 +159,8 @@ public class LevelManager : MonoBehaviour
 public class RenderSettingContext
 {
     public string CustomPattern;
+    public int Rotation;
+    public string Transition;
 }
 
 public class SpritePatternSelector
@@ -143,5 +172,7 @@ public class SpritePatternSelector
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public List<Sprite> GetMatchingSprites(List<SPSPair> pairs, RenderSettingContext context) => pairs.Select(p => p.Sprite).ToList();
+    public static List<Sprite> GetMatchingSprites(List<SPSPair> pairs, RenderSettingContext context) => pairs.Select(p => p.Sprite).ToList();
+
+    public static Sprite Choose(List<SPSPair> pairs, RenderSettingContext context) => GetMatchingSprites(pairs, context).FirstOrDefault();
 }

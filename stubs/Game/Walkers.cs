@@ -36,6 +36,7 @@ public class WalkerBehavior : MonoBehaviour
 public class CarrierBehavior : WalkerBehavior
 {
     public Merchandise Delivery;
+    public MonumentWorkingTicket Ticket;
     public int GettingMaximumFromStorage;
     private bool _returning;
     private LocalizedString _emptyCartLocale = "Walkers/#Carrier_EmptyCart";

@@ -127,7 +127,7 @@ namespace PANEMods.Tests
             IrrigationDitch ditch = At<IrrigationDitch>(0, 0);
             SpriteRenderer sprite = ditch.gameObject.AddComponent<SpriteRenderer>();
             sprite.sortingOrder = 5;
-            Cell cell = new Cell { Coord = ditch.SouthCornerCell, Terrain = TerrainType.Sand };
+            Cell cell = new Cell { Coord = ditch.SouthCornerCell.ToStaggered(), Terrain = TerrainType.Sand };
             GlobalAccessor.Level.Cells.Add(cell);
 
             ditch.RecomputeSprite();
@@ -142,10 +142,9 @@ namespace PANEMods.Tests
         {
             List<SpritePatternSelector.SPSPair> pairs = new[] { "x_b2_y", "x_b20", "x_b2" }
                 .Select(n => new SpritePatternSelector.SPSPair { Sprite = new Sprite { name = n } }).ToList();
-            SpritePatternSelector selector = new SpritePatternSelector();
 
-            Assert.Equal(new[] { "x_b2_y" }, selector.GetMatchingSprites(pairs, new RenderSettingContext { CustomPattern = "_b2" }).Select(s => s.name));
-            Assert.Equal(3, selector.GetMatchingSprites(pairs, new RenderSettingContext { CustomPattern = "_c2" }).Count);
+            Assert.Equal(new[] { "x_b2_y" }, SpritePatternSelector.GetMatchingSprites(pairs, new RenderSettingContext { CustomPattern = "_b2" }).Select(s => s.name));
+            Assert.Equal(3, SpritePatternSelector.GetMatchingSprites(pairs, new RenderSettingContext { CustomPattern = "_c2" }).Count);
         }
 
         [Fact]

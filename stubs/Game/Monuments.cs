@@ -1,0 +1,164 @@
+// Stand-in for the game's monument construction: work tickets, steps and parts, the walker spawner, the road check's A* helper and the prefab pool.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using UnityEngine;
+
+namespace Utils
+{
+    public class PrefabPool<T> where T : Component
+    {
+        private readonly List<T> instances = new List<T>();
+
+        public void Add(T instance) => instances.Add(instance);
+
+        public T Get()
+        {
+            T instance = instances.FirstOrDefault(i => !i.gameObject.activeSelf);
+            instance?.gameObject.SetActive(true);
+            return instance;
+        }
+        public IEnumerable<T> ActiveInstances() => instances.Where(i => i.gameObject.activeSelf);
+
+        public void Clear()
+        {
+            foreach (T instance in instances) instance.gameObject.SetActive(false);
+        }
+    }
+}
+
+public class MonumentWorkingTicket
+{
+    public Monument Monument;
+    public float Quantity;
+}
+
+public class MonumentWorkingTicketDelivery : MonumentWorkingTicket { }
+
+public class MonumentWorkingTicketLaborer : MonumentWorkingTicket { }
+
+public static class WalkerSpawner
+{
+    public class Context
+    {
+        public GameObject WalkerPrefab;
+        public CellCoord OriginCoord;
+        public Building OriginBuilding;
+        public Building DestinationBuilding;
+        public Action<WalkerBehavior> WalkerSpawnedCallback;
+        public Action WalkerSpawnFailureCallback;
+
+        public Context SetDestinationSpawnPoint(Building destination)
+        {
+            DestinationBuilding = destination;
+            return this;
+        }
+    }
+
+    // A new walker from the prefab, on its way from the origin to the destination.
+    public static void SpawnWalker(Context context, Transform parent)
+    {
+        WalkerBehavior walker = context.WalkerPrefab == null ? null : UnityEngine.Object.Instantiate(context.WalkerPrefab, parent).GetComponent<WalkerBehavior>();
+        if (walker == null)
+        {
+            context.WalkerSpawnFailureCallback?.Invoke();
+            return;
+        }
+        walker.OriginBuilding = context.OriginBuilding;
+        walker.DestinationBuilding = context.DestinationBuilding;
+        context.WalkerSpawnedCallback?.Invoke(walker);
+    }
+}
+
+public class MonumentPart
+{
+    public CellCoord Coordinate;
+    public Vector3 Position;
+    private Sprite _sprite;
+
+    public Sprite GetSprite() => _sprite;
+    public void SetSprite(Sprite sprite, float alpha) => _sprite = sprite;
+}
+
+public class MonumentSpriteComputationData
+{
+    public bool SpriteComputationRotation;
+    public ESpriteComputation SpriteComputationMode;
+    public List<CellCoord> OutsideCells = new List<CellCoord>();
+    public List<SpritePatternSelector.SPSPair> Sprites = new List<SpritePatternSelector.SPSPair>();
+
+    public List<CellCoord> GetOutsideWorldCoordCell(Monument monument) => OutsideCells;
+    public List<SpritePatternSelector.SPSPair> GetSprites(Monument monument) => Sprites;
+}
+
+public class MonumentStepFloorData
+{
+    public int CellSize = 1;
+    public bool UseSorting;
+    public int SortingSize;
+    public int ApplyAdditionalSizeOffset;
+    public int SortingLayer;
+    public float DepthOffset;
+    public MonumentSpriteComputationData SpriteData = new MonumentSpriteComputationData();
+
+    public MonumentSpriteComputationData GetDataForWorldCoordinate(Monument monument, MonumentStepFloor step, CellCoord coordinate) => SpriteData;
+}
+
+public abstract class AMonumentStep<T>
+{
+    private Monument _monument;
+    public T Data;
+    protected readonly Dictionary<CellCoord, MonumentPart> _parts = new Dictionary<CellCoord, MonumentPart>();
+
+    public MonumentPart GetMonumentPart(CellCoord coordinate) => _parts.TryGetValue(coordinate, out MonumentPart part) ? part : _parts[coordinate] = new MonumentPart { Coordinate = coordinate };
+}
+
+public class MonumentStepFloor : AMonumentStep<MonumentStepFloorData>
+{
+    // One mark a side of the cell: '1' where that neighbour lies outside the monument.
+    private char[] ComputeExternalTransitionMask(CellCoord coordinate, int cellSize, List<CellCoord> outside) => new[]
+    {
+        outside.Contains(new CellCoord(coordinate.x, coordinate.y + cellSize)) ? '1' : '0',
+        outside.Contains(new CellCoord(coordinate.x + cellSize, coordinate.y)) ? '1' : '0',
+        outside.Contains(new CellCoord(coordinate.x, coordinate.y - cellSize)) ? '1' : '0',
+        outside.Contains(new CellCoord(coordinate.x - cellSize, coordinate.y)) ? '1' : '0',
+    };
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ComputeSpriteForCell(CellCoord a_coordinate) { }
+}
+
+public class MonumentStepRoyalTombRoom
+{
+    private MonumentPart _roomPart = new MonumentPart();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public MonumentPart BuildRoomPart() => _roomPart;
+}
+
+public static class AStarHelper
+{
+    // The building entry nearest to the start; the stand-in has no graph, so every entry is reachable.
+    private static CellCoord ProcessComputeAndGetNearestBuildingCoord(Vector3 from, Vector3[] entries, bool a, bool b) =>
+        entries.Length == 0 ? CellCoord.Invalid
+            : entries.OrderBy(e => Math.Abs(e.x - from.x) + Math.Abs(e.y - from.y)).First().ToCellCoord();
+}
+
+public class MonumentInfos : MonoBehaviour
+{
+    private Monument _monument;
+
+    private Monument Monument => _monument;
+
+    private bool Connected(IEnumerable<Building> buildings) => buildings.Any(b => GlobalAccessor.Level.AreRoadsConnected(Monument.EntryCoord, b.SpawnPoint, false));
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool AreConnectedByRoad(List<StorageBuilding> buildings) => Connected(buildings);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool AreConnectedByRoad(List<WorkCampBuilding> buildings) => Connected(buildings);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool AreConnectedByRoad(List<GuildBuilding> buildings) => Connected(buildings);
+}
