@@ -48,7 +48,7 @@ namespace PANEMonumentConstructionFixes
             // The config file sits one folder above the game's data folder; when it is missing,
             // the field initializers stay in force: off-road construction on, work camp to storage
             // off, worker position fix off.
-            var JSONFilePath = Path.Combine(Application.dataPath, "../ModConfigs.json");
+            var JSONFilePath = System.IO.Path.Combine(Application.dataPath, "../ModConfigs.json");
             if (File.Exists(JSONFilePath))
             {
                 try
@@ -591,7 +591,7 @@ namespace PANEMonumentConstructionFixes
                 sprite = overriddenMonumentSprites[textureName];
             else
             {
-                var fullPath = Path.Combine(Application.dataPath, $"../ModResources/Textures/{textureName}.png");
+                var fullPath = System.IO.Path.Combine(Application.dataPath, $"../ModResources/Textures/{textureName}.png");
 
                 sprite = CreateSpriteFromPath(textureName, fullPath);
 

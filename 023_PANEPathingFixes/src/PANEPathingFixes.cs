@@ -189,9 +189,9 @@ namespace PANEPathingFixes
                 Building building = cell.Building;
                 // A walker standing on a bridge-style ferry landing is never switched to boat
                 // mode, even on water.
-                bool isNotBridge = building == null || (int)building.Type != (int)BuildingModel.Type.BridgeWayPassengerFerryLanding;
+                bool isNotBridge = building == null || (int)building.Type != (int)BuildingType.BridgeWayPassengerFerryLanding;
                 bool isWater = cell.IsWater();
-                bool isFerryLandingOnWater = (building != null && building.Type == BuildingModel.Type.WayPassengerFerryLanding) && isWater;
+                bool isFerryLandingOnWater = (building != null && building.Type == BuildingType.WayPassengerFerryLanding) && isWater;
                 logger.LogInfo(string.Format("Walker: {0}, isNotBridge: {1}, isWater: {2}, isFerryLandingOnWater: {3}", walker.Type, isNotBridge, isWater, isFerryLandingOnWater));
 
                 if (isNotBridge && (isWater || isFerryLandingOnWater))
@@ -255,7 +255,7 @@ namespace PANEPathingFixes
             // the enumeration.
             foreach (var building in __result.FindAll(delegate(Building b)
             {
-                return b.Type == BuildingModel.Type.WayPassengerFerryLanding;
+                return b.Type == BuildingType.WayPassengerFerryLanding;
             })) {
                 __result.Remove(building);
             }

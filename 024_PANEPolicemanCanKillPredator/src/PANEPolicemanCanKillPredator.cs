@@ -5,7 +5,7 @@ using System.IO;
 using UnityEngine;
 using BepInEx;
 using DG.Tweening;
-using Isometric;
+using static Isometric;
 using I2.Loc.SimpleJSON;
 using HarmonyLib;
 using BepInEx.Logging;

@@ -18,6 +18,8 @@ public class Building : MonoBehaviour
     public DifficultyValue PriceByDifficulty = new DifficultyValue();
     public CellCoord SpawnPoint;
     public CellCoord SouthCornerCell;
+    public int Size = 1;
+    public HashSet<CellCoord> OccupiedCoords = new HashSet<CellCoord>();
     public Sector Category;
     public bool HasWorkforceAccess;
     public bool HasSufficientStaff;
@@ -38,6 +40,26 @@ public class Building : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void MouseHoverIn() => _hoverInfoShown = true;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public CellCoord GetDockPointFromRotation(int rotation) => Isometric.GetTarget(SouthCornerCell, (Isometric.Direction)rotation);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public CellCoord GetFirstValidRoadCellAroundBuilding(bool includeCardinal) => GetFirstCellAroundBuilding(includeCardinal, c => c.ContainsAdditionalData<RoadCellData>());
+
+    // The first cell next to the footprint (diagonal neighbours only with includeCardinal off) that passes the filter.
+    private CellCoord GetFirstCellAroundBuilding(bool includeCardinal, System.Func<Cell, bool> filter)
+    {
+        foreach (CellCoord occupied in OccupiedCoords)
+            foreach (Isometric.Direction direction in System.Enum.GetValues<Isometric.Direction>())
+            {
+                if (!includeCardinal && (int)direction % 2 == 0) continue;
+                CellCoord around = Isometric.GetTarget(occupied, direction);
+                Cell cell = GlobalAccessor.Level.GetCell(around);
+                if (!OccupiedCoords.Contains(around) && cell != null && filter(cell)) return around;
+            }
+        return CellCoord.Invalid;
+    }
 
     public virtual void ActivateBuilding(bool byPlayer) => IsActive = true;
     public virtual void DeactivateBuilding(bool byPlayer) => IsActive = false;
@@ -193,9 +215,40 @@ public class Fort : Building
     public override void Initialize() { }
 }
 
+public interface IMonumentStep
+{
+    void InstantFinish();
+}
+
 public class Monument : Building
 {
     public CellCoord EntryCoord;
+    public bool WasPreBuilt;
+    private List<IMonumentStep> _steps = new List<IMonumentStep>();
+    private int _currentStepIndex;
+    private bool _entryDestroyed;
+    private bool _constructionFinished;
+
+    public bool IsFinished => _currentStepIndex >= _steps.Count;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static void ComputeRequiredMonument() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void Initialize() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void DailyUpdate() => base.DailyUpdate();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnMonumentConstructionFinished()
+    {
+        _constructionFinished = true;
+        DestroyEntry();
+    }
+
+    private void StartCurrentStep(EStartStepMode mode) { }
+    private void DestroyEntry() => _entryDestroyed = true;
     private PrefabPool<SpriteRenderer> _pyramidComplexTunnelRenderers;
     private SpriteRenderer _pyramidComplexExitRenderer;
 
@@ -330,4 +383,35 @@ public class DockBuilding : InteractiveBuilding
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void DailyUpdate() => base.DailyUpdate();
+}
+
+public class RoadblockBuilding : Building { }
+
+public class FerryLandingBuilding : InteractiveBuilding
+{
+    public bool MainFerry;
+    public FerryLandingBuilding ConnectedFerry;
+    public HashSet<CellCoord> WaterPath = new HashSet<CellCoord>();
+    public HashSet<CellCoord> WaterPathOnly = new HashSet<CellCoord>();
+    private HashSet<CellCoord> _dockPoints = new HashSet<CellCoord>();
+
+    public HashSet<CellCoord> DockPoints
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        get => _dockPoints;
+    }
+
+    public CellCoord GetDockPoint() => GetDockPointFromRotation(RotationIndex);
+
+    // The path between the two landings keeps only its water cells.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateWaterPathOnly() => WaterPathOnly = new HashSet<CellCoord>(WaterPath.Where(c => GlobalAccessor.Level.GetCell(c)?.IsWater() == true));
+}
+
+public class GoodCostConstraintSettings
+{
+    public List<Merchandise> NecessaryMerch = new List<Merchandise>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void PostProcessValidateBuildArea(Building building) { }
 }

@@ -19,8 +19,10 @@ public enum DeityName { Ptah, Seth, Osiris }
 
 public enum Period { Predynastic, Archaic, OldKingdom, MiddleKingdom, NewKingdom, ValleyOfTheKings, RamsesIIAcrossEgy, AncientConquerors, CleopatrasCapitol }
 
-public enum TerrainType { Grass, Dirt, Sand, Water }
+public enum TerrainType { Grass, Dirt, Sand, Water, Floodplain }
 
 public enum Sector { None, Monument }
 
 public enum ESpriteComputation { Default, ExternalTransitionMask }
+
+public enum EStartStepMode { Start, Restart }

@@ -20,6 +20,8 @@ public static class GlobalAccessor
 
     public static GameMode CurrentMode;
     public static bool DeserializationStep;
+    public static int FerryPathRecomputeDayCooldown;
+    public static Pathfinding.GraphMask DirectionGraph_Water = 4;
     public static bool IsLevelCampaign;
     public static List<string> MilitaryMissions = new List<string>();
     public static List<string> MonumentsMissions = new List<string>();
@@ -257,6 +259,7 @@ public class TimeManager : MonoBehaviour
     public int YearsElapsed;
     public bool IsPaused;
     public bool FieldsOpen = true;
+    public float SpeedFactor = 1f;
     private int _currentDay;
 
     public int CurrentDay

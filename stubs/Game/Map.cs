@@ -5,9 +5,12 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public enum BuildingType { Bridge2, CommonHouse, LevelTwoHouse, SmallResidence, CatapultFactory, ChariotMaker, Dock, DynastyMansion, FamilyMansion, MagicResearch, SethAltar, WaterLift, Fisherman }
+public enum BuildingType { Bridge2, CommonHouse, LevelTwoHouse, SmallResidence, CatapultFactory, ChariotMaker, Dock, DynastyMansion, FamilyMansion, MagicResearch, SethAltar, WaterLift, Fisherman,
+    WayPassengerFerryLanding, BridgeWayPassengerFerryLanding, Monument15, Monument16, Monument17, Monument18, FactoryMerchBeverageA1, FactoryMerchBeverageA3 }
 
 public enum MapBuildingState { Unavailable, Locked, Unlocked, WorkAgain }
+
+public class RoadCellData { }
 
 public enum MapSize { Small, Medium, Large }
 
@@ -44,6 +47,10 @@ public class Cell
 {
     public StaggeredCellCoord Coord;
     public TerrainType Terrain;
+    public List<object> AdditionalData = new List<object>();
+
+    public bool IsWater() => Terrain == TerrainType.Water;
+    public bool ContainsAdditionalData<T>() => AdditionalData.OfType<T>().Any();
     public Building Building;
     public List<WalkerBehavior> Walkers = new List<WalkerBehavior>();
     public bool HasBuilding => Building != null;
@@ -61,6 +68,11 @@ public class LevelMap
 
     public Cell GetCell(StaggeredCellCoord coord) => Cells.FirstOrDefault(c => c.Coord.x == coord.x && c.Coord.y == coord.y);
     public Cell GetCell(CellCoord coord) => GetCell(coord.ToStaggered());
+    public List<Cell> GetSurroundingCells(CellCoord coord, int radius) => GetSurroundingCells(GetCell(coord) ?? new Cell { Coord = coord.ToStaggered() }, radius);
+    public List<WalkerBehavior> PostDeserializationWalkers = new List<WalkerBehavior>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public List<Building> GetMilitaryDestroyableBuildings() => StoredBuildings.ToList();
 
     public List<Cell> GetSurroundingCells(Cell cell, int radius) =>
         Cells.Where(c => c != cell && System.Math.Abs(c.Coord.x - cell.Coord.x) <= radius && System.Math.Abs(c.Coord.y - cell.Coord.y) <= radius).ToList();
@@ -134,6 +146,13 @@ public static class CoordinateExtensions
 
 public static class Isometric
 {
+    public enum Direction { NORTH, NORTH_EAST, EAST, SOUTH_EAST, SOUTH, SOUTH_WEST, WEST, NORTH_WEST }
+
+    private static readonly (int x, int y)[] steps = { (0, 1), (1, 1), (1, 0), (1, -1), (0, -1), (-1, -1), (-1, 0), (-1, 1) };
+
+    public static CellCoord GetTarget(CellCoord from, Direction direction, int distance = 1) =>
+        new CellCoord(from.x + steps[(int)direction].x * distance, from.y + steps[(int)direction].y * distance);
+
     // Deeper rows and larger footprints are drawn further back.
     public static float ComputeZDepthFromSize(StaggeredCellCoord coord, int sortingLayer, int size) => sortingLayer + (coord.y + size) * 0.001f;
 

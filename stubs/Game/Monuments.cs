@@ -105,8 +105,12 @@ public class MonumentStepFloorData
     public MonumentSpriteComputationData GetDataForWorldCoordinate(Monument monument, MonumentStepFloor step, CellCoord coordinate) => SpriteData;
 }
 
-public abstract class AMonumentStep<T>
+public abstract class AMonumentStep<T> : IMonumentStep
 {
+    public bool Finished;
+
+    public void InstantFinish() => Finished = true;
+
     private Monument _monument;
     public T Data;
     protected readonly Dictionary<CellCoord, MonumentPart> _parts = new Dictionary<CellCoord, MonumentPart>();

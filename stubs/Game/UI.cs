@@ -30,8 +30,16 @@ public class TooltipUser : MonoBehaviour
     public string TooltipLocale;
 }
 
+public class BuildingBar : MonoBehaviour
+{
+    public readonly Dictionary<BuildingType, bool> Locks = new Dictionary<BuildingType, bool>();
+
+    public void SetBuildingLock(BuildingType type, bool locked) => Locks[type] = locked;
+}
+
 public class UIManager : MonoBehaviour
 {
+    private BuildingBar _buildingBar;
     public static UIManager Instance;
     public readonly List<NotificationContext> Notifications = new List<NotificationContext>();
     internal int obscurationStates;

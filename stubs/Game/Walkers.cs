@@ -1,5 +1,6 @@
 // Stand-in for the game's walkers (people, animals and boats moving on the map).
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using I2.Loc;
 using UnityEngine;
@@ -7,10 +8,10 @@ using UnityEngine;
 public enum WalkerType
 {
     Carrier, BazaarBuyer, BazaarMerchant, MaterialGatherer, Peddler, WineSeller, TrainingCamel, Ferry, Warrior, Archer, Priest, Soldier, EgyptianMercenary,
-    Booth, Bazaarman, BeerMerchant, Entertainer, Actor, Charioteer, Clerk
+    Booth, Bazaarman, BeerMerchant, Entertainer, Actor, Charioteer, Clerk, MuleTrade, Policeman
 }
 
-public enum WalkerMovementMode { Idle, Constant, AStarSearch, AreaConstrainedRandom, Wander, AreaConstrained, Attack }
+public enum WalkerMovementMode { Idle, Walking, Constant, AStarSearch, AreaConstrainedRandom, Wander, AreaConstrained, Attack }
 
 public class WalkerSettings
 {
@@ -24,7 +25,27 @@ public class WalkerBehavior : MonoBehaviour
     public WalkerType Type;
     public WalkerSettings Settings = new WalkerSettings();
     public bool IsFerry;
+    public CellCoord CurrentCoord;
+    public Isometric.Direction CurrentDirection;
+    public string CurrentAnimation;
     private WalkerMovementMode _movementMode;
+    private bool _switchAsFerry;
+
+    private LevelMap _level => GlobalAccessor.Level;
+
+    public void SwitchMovementToIdle() => _movementMode = WalkerMovementMode.Idle;
+    public void RemoveWalker() => Destroy(gameObject);
+    public void Die(bool showCorpse) => Destroy(gameObject);
+
+    protected virtual void CheckOtherWalkersOnCell() { }
+    private void CheckFerry() { }
+    private void UpdateLandWaterScale() { }
+    private void ChangeAnimation(string animation, bool loop) => CurrentAnimation = animation;
+    private void ChangeSpriteOrientation_Boat(Isometric.Direction direction, bool force) => CurrentDirection = direction;
+    private void ChangeSpriteOrientation_Walker(Isometric.Direction direction, bool force, bool immediate) => CurrentDirection = direction;
+
+    private Isometric.Direction ComputeNextOrientationDirection(CellCoord from, CellCoord to, bool diagonal) =>
+        System.Enum.GetValues<Isometric.Direction>().First(d => Isometric.GetTarget(from, d) == new CellCoord(from.x + System.Math.Sign(to.x - from.x), from.y + System.Math.Sign(to.y - from.y)));
 
     public void ChangeDestination(CellCoord destination, bool a, bool b, bool c, Building building)
     {
@@ -59,14 +80,42 @@ public class BazaarBuyerBehavior : WalkerBehavior
     public List<Merchandise> ReservedStocks = new List<Merchandise>();
 }
 
-public class FishingBoat : WalkerBehavior
+public class FishingBoat : BoatBehavior
 {
     public enum FishingState { Fishing, DeepFishing, ReturnNoLoad, Unloading, WaitingForCarrier, Blocked }
 
     public FishingState State;
 }
 
-public class TradeBoatBehavior : WalkerBehavior
+public class BoatBehavior : WalkerBehavior { }
+
+public class FollowerBehavior : WalkerBehavior
+{
+    public WalkerBehavior Leader;
+}
+
+public class MerchantBehavior : WalkerBehavior
+{
+    private FollowerBehavior _mule;
+
+    // A merchant on its cell gets a mule to follow it.
+    protected override void CheckOtherWalkersOnCell()
+    {
+        _mule = new GameObject("Mule").AddComponent<FollowerBehavior>();
+        _mule.Type = WalkerType.MuleTrade;
+        _mule.Leader = this;
+    }
+}
+
+public class PolicemanBehavior : WalkerBehavior
+{
+    private bool _attacking;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected override void CheckOtherWalkersOnCell() { }
+}
+
+public class TradeBoatBehavior : BoatBehavior
 {
     private bool _queueOrder;
 }
@@ -88,6 +137,7 @@ public class AnimalBehavior : WalkerBehavior { }
 
 public class PredatorBehavior : AnimalBehavior
 {
+    public WalkerBehavior HunterAttacker;
     private bool _fighting;
     private bool _pursuing;
 

@@ -16,7 +16,11 @@ namespace UnityEngine
         {
             if (obj == null) return;
             obj.destroyed = true;
-            if (obj is GameObject gameObject) GameObject.live.Remove(gameObject);
+            if (obj is GameObject gameObject)
+            {
+                GameObject.live.Remove(gameObject);
+                gameObject.components.ForEach(c => c.destroyed = true);
+            }
             else if (obj is Component component) component.gameObject?.components.Remove(component);
         }
 

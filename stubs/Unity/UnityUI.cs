@@ -68,9 +68,56 @@ namespace TMPro
 
 namespace DG.Tweening
 {
+    public delegate void TweenCallback();
+
+    public class Tween { }
+
+    // Callbacks and intervals laid end to end; each callback runs once time has advanced to its place.
+    public class Sequence : Tween
+    {
+        private readonly List<(float time, TweenCallback callback)> callbacks = new List<(float, TweenCallback)>();
+        private float duration, elapsed;
+
+        public Sequence AppendCallback(TweenCallback callback)
+        {
+            callbacks.Add((duration, callback));
+            return this;
+        }
+
+        public Sequence AppendInterval(float interval)
+        {
+            duration += interval;
+            return this;
+        }
+
+        internal bool Advance(float deltaTime)
+        {
+            elapsed += deltaTime;
+            while (callbacks.Count > 0 && callbacks[0].time <= elapsed)
+            {
+                TweenCallback callback = callbacks[0].callback;
+                callbacks.RemoveAt(0);
+                callback();
+            }
+            return callbacks.Count == 0;
+        }
+    }
+
     public static class DOTween
     {
         public static float timeScale = 1f;
+        private static readonly List<Sequence> sequences = new List<Sequence>();
+
+        public static Sequence Sequence()
+        {
+            Sequence sequence = new Sequence();
+            sequences.Add(sequence);
+            return sequence;
+        }
+
+        // Advances every running tween by the given time, as DOTween's manual update mode does.
+        public static void ManualUpdate(float deltaTime, float unscaledDeltaTime) =>
+            sequences.RemoveAll(s => s.Advance(deltaTime * timeScale));
     }
 }
 

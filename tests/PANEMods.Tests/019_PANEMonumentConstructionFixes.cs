@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using Pathfinding;
+using Seeker = Pathfinding.Seeker;
 using UnityEngine;
 using Utils;
 using Xunit;
