@@ -58,7 +58,7 @@ namespace PANEShipwrightFixes
                     return false;
             }
 
-            Cell arg = Enumerable.Last<Vector3>(multiTargetPath.vectorPaths[num]).ToCellCoord();
+            CellCoord arg = Enumerable.Last<Vector3>(multiTargetPath.vectorPaths[num]).ToCellCoord();
             Type type = __instance.GetType();
             // These private members are reached by reflection, so their names must match the
             // game's members exactly, or GetMethod returns null and the call throws.

@@ -21,6 +21,8 @@ public class Building : MonoBehaviour
     public int Size = 1;
     public HashSet<CellCoord> OccupiedCoords = new HashSet<CellCoord>();
     public Sector Category;
+    public bool IsVisible;
+    public AudioClip BuildingSFX;
     public bool HasWorkforceAccess;
     public bool HasSufficientStaff;
     public bool IsActive = true;
@@ -274,8 +276,14 @@ public interface IHaveFertility
 
 public enum FarmAnimationState { Empty, Growing, Ripe }
 
-public class NileFarmBuilding : InteractiveBuilding, IHaveFertility
+public interface IProduceGood
 {
+    Good ProducedGood { get; }
+}
+
+public class NileFarmBuilding : InteractiveBuilding, IHaveFertility, IProduceGood
+{
+    public Good ProducedGood { get; set; }
     public Building MetaFarmReference;
     public bool WaitingForLaborer;
     public int TimeSinceLastWalker;
@@ -292,8 +300,9 @@ public class NileFarmBuilding : InteractiveBuilding, IHaveFertility
     public override void DailyUpdate() => base.DailyUpdate();
 }
 
-public class MeadowFarmBuilding : InteractiveBuilding, IHaveFertility
+public class MeadowFarmBuilding : InteractiveBuilding, IHaveFertility, IProduceGood
 {
+    public Good ProducedGood { get; set; }
     public Building MetaFarmReference;
     public bool Irrigated { get; set; }
     private SpriteRenderer _groundRenderer;
@@ -338,6 +347,16 @@ public class StorageBuilding : InteractiveBuilding
 
 public class WharfBuilding : InteractiveBuilding
 {
+    public bool NeedShip;
+    public bool RequireWood;
+    public bool HasShip;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void Initialize() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Demolish() => GlobalAccessor.Level.StoredBuildings.Remove(this);
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void DailyUpdate() => base.DailyUpdate();
 }
@@ -414,4 +433,38 @@ public class GoodCostConstraintSettings
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PostProcessValidateBuildArea(Building building) { }
+}
+
+public class ShipwrightBuilding : InteractiveBuilding
+{
+    public WharfBuilding TargetWharf;
+    public float WharshipWoodPrice;
+    private bool _checkingWharfReachable;
+    private List<WharfBuilding> _wharfCandidates = new List<WharfBuilding>();
+    private bool _navyFull;
+    private bool _productionEngaged;
+
+    private bool IsNavyFull() => _navyFull;
+    private bool IsEnoughWoodStockForWarship => Stocks.Where(m => m.Type == Good.Wood).Sum(m => m.Quantity) >= WharshipWoodPrice;
+    public void UpdateStockPile() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void WharfCandidateSelection(Pathfinding.Path p) => TargetWharf = _wharfCandidates.FirstOrDefault();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void EngageProduction() => _productionEngaged = true;
+
+    // The finished ship goes to the target wharf.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OutputProduction()
+    {
+        TargetWharf.HasShip = true;
+        _productionEngaged = false;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool IsWharfCandidate(WharfBuilding w) => w.NeedShip && w.IsActive;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void DailyUpdate() => base.DailyUpdate();
 }

@@ -1,5 +1,6 @@
 // Stand-in for the game's enums; a member stands here when a mod names it.
-public enum Good { Wood, Wheat, Clay, Iron, Marble, Limestone, Plainstone, Sandstone, Granite, GoldBar, Meat, Beer, Planks, Spear, Copper, Livestock, Fish }
+public enum Good { Wood, Wheat, Clay, Iron, Marble, Limestone, Plainstone, Sandstone, Granite, GoldBar, Meat, Beer, Planks, Spear, Copper, Livestock, Fish,
+    Grain, Poultry, Figs, MoorFlax, NileGrain, Reed, Lettuce, NileFruits }
 
 public enum HouseLevel
 {
@@ -26,3 +27,9 @@ public enum Sector { None, Monument }
 public enum ESpriteComputation { Default, ExternalTransitionMask }
 
 public enum EStartStepMode { Start, Restart }
+
+public enum MapAnimalType { Antilope, Asp, Duck, Crocodile, Fish, Hippo, Jackal, Lion, Sheep, Ostrich, Scorpio }
+
+public enum MapHumidity { Arid, Normal, Humid }
+
+public enum MapMusicMode { City, Military }

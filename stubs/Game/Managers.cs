@@ -68,6 +68,8 @@ public static class MouseHelper
 
 public static class CollectionExtensions
 {
+    public static List<T> Shuffle<T>(this List<T> list) => list.OrderBy(_ => Random.Range(0, int.MaxValue)).ToList();
+
     public static T PickOne<T>(this IEnumerable<T> items)
     {
         List<T> list = items.ToList();
@@ -75,13 +77,35 @@ public static class CollectionExtensions
     }
 }
 
-public class AudioManager
+public class AudioManager : MonoBehaviour
 {
-    public static AudioManager Instance = new AudioManager();
+    public static AudioManager Instance;
     public static List<string> s_VoicedLanguages = new List<string> { "English" };
+    public AudioClip CurrentMusic;
+    public readonly List<(AudioClip clip, bool withZoomFactor, Vector3 position)> PlayedSFX = new List<(AudioClip, bool, Vector3)>();
+    private MapMusicMode _musicMode;
+    private List<LevelMap.MapMusicData> _mapMusicA = new List<LevelMap.MapMusicData>();
+    private List<LevelMap.MapMusicData> _mapMusicM = new List<LevelMap.MapMusicData>();
 
-    public void RemoveMusic() { }
+    public void RemoveMusic() => CurrentMusic = null;
     public void RemoveAllAmbiances() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void PlaySFX(AudioClip clip, bool loop = false, bool withZoomFactor = true, Vector3 position = default) => PlayedSFX.Add((clip, withZoomFactor, position));
+
+    public void LoadMusicAudioClip(LevelMap.MapMusicData data) => data.Clip = Resources.Load<AudioClip>("Audio/Music/" + data.ClipName);
+
+    // The next track of the current mode, in order.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private AudioClip GetNextMusicClip()
+    {
+        LevelMap.MapMusicData data = GlobalAccessor.Level.MapMusics[_musicMode].FirstOrDefault();
+        if (data != null && data.Clip == null) LoadMusicAudioClip(data);
+        return data?.Clip;
+    }
 }
 
 public class CoreSceneManager : MonoBehaviour
@@ -208,6 +232,9 @@ public class MapGameplay : MonoBehaviour
     // At the end of a campaign map the game resets the map's personal savings.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ComputeNextMap() => Level.PersonalSavings = 0;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool IsNotFortAndMaxFortNotReached(Building building) => true;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start() { }

@@ -5,8 +5,17 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public enum BuildingType { Bridge2, CommonHouse, LevelTwoHouse, SmallResidence, CatapultFactory, ChariotMaker, Dock, DynastyMansion, FamilyMansion, MagicResearch, SethAltar, WaterLift, Fisherman,
-    WayPassengerFerryLanding, BridgeWayPassengerFerryLanding, Monument15, Monument16, Monument17, Monument18, FactoryMerchBeverageA1, FactoryMerchBeverageA3 }
+// The numbers are those 028's sound tables key their buildings by; the other members follow from 200.
+public enum BuildingType
+{
+    NileSoilFarm = 24, LettuceFarm = 25, PoultryFarm = 26, NileFruitFarm = 27, FigFarm = 28, MeadowFarm = 29, MoorFlaxFarm = 30, ReedFarm = 31,
+    BastetTemple = 107, OsirisTemple = 108, PtahTemple = 109, RaTemple = 110, SethTemple = 111,
+    Embalmer = 128, Engineer = 129, TaxFarm = 138, School3 = 141,
+    Bridge2 = 200, CommonHouse, LevelTwoHouse, SmallResidence, CatapultFactory, ChariotMaker, Dock, DynastyMansion, FamilyMansion, MagicResearch, SethAltar, WaterLift, Fisherman,
+    WayPassengerFerryLanding, BridgeWayPassengerFerryLanding, Monument15, Monument16, Monument17, Monument18, FactoryMerchBeverageA1, FactoryMerchBeverageA3,
+    NavalWharf, WoodenWharf, NormalFort, ToweredFort, Castle, PamemerFarm, School2, LyreMaker, Colosseum, Senate, Governance1, Governance2,
+    Palace1, Palace2, Palace3, Pottery, RecruitingPost, Dock1, Granary2, Lumber, Peasant, NormalSoldier
+}
 
 public enum MapBuildingState { Unavailable, Locked, Unlocked, WorkAgain }
 
@@ -133,7 +142,18 @@ public class LevelMap
         return true;
     }
 
-    public List<T> GetStoredBuildings<T>(bool includeUnfinished) => StoredBuildings.OfType<T>().ToList();
+    public MapHumidity Climate;
+    public Dictionary<MapMusicMode, List<MapMusicData>> MapMusics = new Dictionary<MapMusicMode, List<MapMusicData>> { [MapMusicMode.City] = new List<MapMusicData>(), [MapMusicMode.Military] = new List<MapMusicData>() };
+
+    public class MapMusicData
+    {
+        public string ClipName;
+        public int MinPopulationThreshold;
+        public int MaxPopulationThreshold;
+        public AudioClip Clip;
+    }
+
+    public List<T> GetStoredBuildings<T>(bool includeUnfinished = true) => StoredBuildings.OfType<T>().ToList();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static LevelMap LoadMap(string savePath, bool fromResources) => new LevelMap { _mapPath = savePath, LoadedFromResources = fromResources };
@@ -146,6 +166,8 @@ public static class CoordinateExtensions
 
 public static class Isometric
 {
+    public static CellCoord MouseToCell() => Input.mousePosition.ToCellCoord();
+
     public enum Direction { NORTH, NORTH_EAST, EAST, SOUTH_EAST, SOUTH, SOUTH_WEST, WEST, NORTH_WEST }
 
     private static readonly (int x, int y)[] steps = { (0, 1), (1, 1), (1, 0), (1, -1), (0, -1), (-1, -1), (-1, 0), (-1, 1) };
@@ -161,6 +183,7 @@ public static class Isometric
 
 public class LevelManager : MonoBehaviour
 {
+    public List<Building> CityForts = new List<Building>();
     public static LevelManager Instance;
     public GameObject RockPusherPrefab;
     public GameObject DeliveryManPrefab;

@@ -14,8 +14,18 @@ public class NotificationContext
     public Overseer OverseerLink;
 }
 
+public class SFXTrigger : MonoBehaviour
+{
+    private AudioClip _sfxClip;
+}
+
 public class NotificationsUI : MonoBehaviour
 {
+    private SFXTrigger _notificationSFX;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Init() { }
+
     public readonly List<NotificationContext> Shown = new List<NotificationContext>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -54,6 +64,10 @@ public class UIManager : MonoBehaviour
     public void OnMapReadyCallback() { }
 
     public void OpenWalkerInfo(WalkerBehavior walker) => OpenedWalkerInfo = walker;
+
+    public readonly Dictionary<BuildingType, bool> BuildingBarLocks = new Dictionary<BuildingType, bool>();
+
+    public void SetLockBuildingInBuildingBar(BuildingType type, bool locked, bool refresh) => BuildingBarLocks[type] = locked;
 
     public readonly List<(float quality, FloodYear year)> DisplayedFloods = new List<(float, FloodYear)>();
 
@@ -130,6 +144,9 @@ public class BriefingPanel : MonoBehaviour
 public class VictoryPanel : MonoBehaviour
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DisplayVictoryPanel() => gameObject.SetActive(true);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public AudioClip GetVictoryVoice(string conditionLocale) => new AudioClip { name = conditionLocale };
 }
 
@@ -145,3 +162,15 @@ public class GiveMoneyLauncher : MonoBehaviour
     public void Refresh() { }
 }
 
+
+public class BuildingInfos : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DisplayBuildingInfos(Building building) { }
+}
+
+public class StorageOrdersUI : MonoBehaviour
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DisplayStorageUI(InteractiveBuilding building) { }
+}

@@ -133,7 +133,10 @@ public class HunterBehavior : WalkerBehavior
     private HunterState _state;
 }
 
-public class AnimalBehavior : WalkerBehavior { }
+public class AnimalBehavior : WalkerBehavior
+{
+    public MapAnimalType AnimalType;
+}
 
 public class PredatorBehavior : AnimalBehavior
 {

@@ -6,6 +6,12 @@ namespace UnityEngine
     public enum AudioType { UNKNOWN, WAV, MPEG }
 
     public class AudioClip : Object { }
+
+    // The game's built-in resources: every asset asked for is there, named after its path.
+    public static class Resources
+    {
+        public static T Load<T>(string path) where T : Object, new() => new T { name = path.Substring(path.LastIndexOf('/') + 1) };
+    }
 }
 
 namespace UnityEngine.Networking

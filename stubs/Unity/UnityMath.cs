@@ -55,6 +55,17 @@ namespace UnityEngine
     {
         private static readonly System.Random random = new System.Random();
         public static int Range(int minInclusive, int maxExclusive) => random.Next(minInclusive, maxExclusive);
+        public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)random.NextDouble() * (maxInclusive - minInclusive);
+    }
+
+    public static class Time
+    {
+        public static float realtimeSinceStartup;
+    }
+
+    public static class Input
+    {
+        public static Vector3 mousePosition;
     }
 
     public static class Screen

@@ -16,6 +16,7 @@ namespace PANEMods.Tests
         public PANEMenuImprovementsTests()
         {
             MainMenuManager.Instance = menu;
+            AudioManager.Instance = new GameObject("Audio").AddComponent<AudioManager>();
             MapGameplay.Instance = null;
             GlobalAccessor.CurrentMode = GlobalAccessor.GameMode.Missions;
             Translate("Menu/_BC", "BC");

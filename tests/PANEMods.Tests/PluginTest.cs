@@ -33,7 +33,7 @@ namespace PANEMods.Tests
         protected void WriteModConfigs(string json) => File.WriteAllText(Path.Combine(GameFolder, "ModConfigs.json"), json);
 
         // Starts the plugin as the host does: the BepInEx loader adds it to a new GameObject, which runs its Awake.
-        protected static T Start<T>() where T : BaseUnityPlugin => Chainloader.LoadPlugins(typeof(T).Assembly).OfType<T>().Single();
+        protected T Start<T>() where T : BaseUnityPlugin => Chainloader.LoadPlugins(typeof(T).Assembly).OfType<T>().SingleOrDefault() ?? throw new Exception(Log);
 
         // Reads or writes a field of the object (or static field of the type) by name, walking up to the base classes.
         protected static T Get<T>(object target, string field) => (T)FieldOf(target, field).GetValue(target as Type == null ? target : null);

@@ -54,6 +54,14 @@ namespace Pathfinding
         public static ABPath Construct(Vector3 start, Vector3 end) => new ABPath { startPoint = start, endPoint = end };
     }
 
+    public class MultiTargetPath : Path
+    {
+        public int chosenTarget = -1;
+        public bool[] targetsFound = new bool[0];
+        public Vector3[] targetPoints = new Vector3[0];
+        public List<Vector3>[] vectorPaths = new List<Vector3>[0];
+    }
+
     public class AstarPath : MonoBehaviour
     {
         public static void StartPath(Path path)
