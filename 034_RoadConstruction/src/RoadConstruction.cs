@@ -4,7 +4,7 @@ using UnityEngine;
 using System;
 using System.Reflection;
 using System.Reflection.Emit;
-using Isometric;
+using static Isometric;
 using BepInEx.Logging;
 using BepInEx.Configuration;
 using System.Collections.Generic;
@@ -79,8 +79,8 @@ namespace RoadConstruction
 
                             foreach ((Direction x, Direction y) in items)
                             {
-                                CellCoord coordDiagonalX = Isometric.Isometric.GetTarget(cellCoordDiamond, x);
-                                CellCoord coordDiagonalY = Isometric.Isometric.GetTarget(cellCoordDiamond, y);
+                                CellCoord coordDiagonalX = Isometric.GetTarget(cellCoordDiamond, x);
+                                CellCoord coordDiagonalY = Isometric.GetTarget(cellCoordDiamond, y);
                                 Cell cellDiagonalX = levelMap.GetCell(coordDiagonalX);
                                 Cell cellDiagonalY = levelMap.GetCell(coordDiagonalY);
 
@@ -148,7 +148,7 @@ namespace RoadConstruction
                     if (conf_plaza.Value)
                     {
                         //Plaza
-                        if (BuildingType.RedCarpet == __instance.Building.Type)
+                        if (BuildingType.Plaza == __instance.Building.Type)
                         {
                             //hacky - always allow road over plaza
                             result = true;

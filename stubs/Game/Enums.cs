@@ -33,3 +33,5 @@ public enum MapAnimalType { Antilope, Asp, Duck, Crocodile, Fish, Hippo, Jackal,
 public enum MapHumidity { Arid, Normal, Humid }
 
 public enum MapMusicMode { City, Military }
+
+public enum MapFlagType { SpawnPoint_Migrants, SpawnPoint_WildAnimals }

@@ -214,6 +214,18 @@ public class HouseSettings
 
 public class ABaseLevelManager : MonoBehaviour
 {
+    // The cells of a straight drag from start towards end, along the longer axis.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    protected List<CellCoord> ComputeBuildingMode_LineCoordsBetween(CellCoord start, CellCoord end)
+    {
+        Vector2 direction = new Vector2(end.x - start.x, end.y - start.y);
+        int steps = System.Math.Max(System.Math.Abs((int)direction.x), System.Math.Abs((int)direction.y));
+        List<CellCoord> coords = new List<CellCoord> { start };
+        for (int i = 1; i <= steps; i++)
+            coords.Add(new CellCoord(start.x + (int)System.Math.Round(direction.x * i / steps), start.y + (int)System.Math.Round(direction.y * i / steps)));
+        return coords;
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start() { }
 }

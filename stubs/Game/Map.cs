@@ -12,7 +12,7 @@ public enum BuildingType
     BastetTemple = 107, OsirisTemple = 108, PtahTemple = 109, RaTemple = 110, SethTemple = 111,
     Embalmer = 128, Engineer = 129, TaxFarm = 138, School3 = 141,
     Bridge2 = 200, CommonHouse, LevelTwoHouse, SmallResidence, CatapultFactory, ChariotMaker, Dock, DynastyMansion, FamilyMansion, MagicResearch, SethAltar, WaterLift, Fisherman,
-    WayPassengerFerryLanding, BridgeWayPassengerFerryLanding, Monument15, Monument16, Monument17, Monument18, FactoryMerchBeverageA1, FactoryMerchBeverageA3,
+    Plaza, Drainage, RoadBlockade, WayPassengerFerryLanding, BridgeWayPassengerFerryLanding, Monument15, Monument16, Monument17, Monument18, FactoryMerchBeverageA1, FactoryMerchBeverageA3,
     NavalWharf, WoodenWharf, NormalFort, ToweredFort, Castle, PamemerFarm, School2, LyreMaker, Colosseum, Senate, Governance1, Governance2,
     Palace1, Palace2, Palace3, Pottery, RecruitingPost, Dock1, Granary2, Lumber, Peasant, NormalSoldier
 }
@@ -50,11 +50,13 @@ public struct StaggeredCellCoord
 {
     public int x, y;
     public StaggeredCellCoord(int x, int y) { this.x = x; this.y = y; }
+
+    public CellCoord ToDiamond() => new CellCoord(x, y);
 }
 
 public class Cell
 {
-    public StaggeredCellCoord Coord;
+    public StaggeredCellCoord Coordinates;
     public TerrainType Terrain;
     public List<object> AdditionalData = new List<object>();
 
@@ -64,6 +66,10 @@ public class Cell
     public List<WalkerBehavior> Walkers = new List<WalkerBehavior>();
     public bool HasBuilding => Building != null;
     public bool HasWalkers => Walkers.Count > 0;
+
+    // A road goes on open land.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool IsRoadConstructible() => Building == null && !IsWater();
 }
 
 public class LevelMap
@@ -75,16 +81,24 @@ public class LevelMap
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool AreRoadsConnected(CellCoord roadA, CellCoord roadB, bool allowUnfinished) => RoadCells.Contains(roadA) && RoadCells.Contains(roadB);
 
-    public Cell GetCell(StaggeredCellCoord coord) => Cells.FirstOrDefault(c => c.Coord.x == coord.x && c.Coord.y == coord.y);
+    public Cell GetCell(StaggeredCellCoord coord) => Cells.FirstOrDefault(c => c.Coordinates.x == coord.x && c.Coordinates.y == coord.y);
     public Cell GetCell(CellCoord coord) => GetCell(coord.ToStaggered());
-    public List<Cell> GetSurroundingCells(CellCoord coord, int radius) => GetSurroundingCells(GetCell(coord) ?? new Cell { Coord = coord.ToStaggered() }, radius);
+    public Dictionary<MapFlagType, List<CellCoord>> Flags = new Dictionary<MapFlagType, List<CellCoord>>();
+
+    public List<CellCoord> GetAllFlagsCoord(MapFlagType type) => Flags.GetValueOrDefault(type) ?? new List<CellCoord>();
+
+    public List<Cell> GetSurroundingDiagonalCells(Cell cell) =>
+        new[] { Isometric.Direction.NORTH_EAST, Isometric.Direction.SOUTH_EAST, Isometric.Direction.SOUTH_WEST, Isometric.Direction.NORTH_WEST }
+            .Select(d => GetCell(Isometric.GetTarget(cell.Coordinates.ToDiamond(), d))).ToList();
+
+    public List<Cell> GetSurroundingCells(CellCoord coord, int radius) => GetSurroundingCells(GetCell(coord) ?? new Cell { Coordinates = coord.ToStaggered() }, radius);
     public List<WalkerBehavior> PostDeserializationWalkers = new List<WalkerBehavior>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public List<Building> GetMilitaryDestroyableBuildings() => StoredBuildings.ToList();
 
     public List<Cell> GetSurroundingCells(Cell cell, int radius) =>
-        Cells.Where(c => c != cell && System.Math.Abs(c.Coord.x - cell.Coord.x) <= radius && System.Math.Abs(c.Coord.y - cell.Coord.y) <= radius).ToList();
+        Cells.Where(c => c != cell && System.Math.Abs(c.Coordinates.x - cell.Coordinates.x) <= radius && System.Math.Abs(c.Coordinates.y - cell.Coordinates.y) <= radius).ToList();
 
     public Dictionary<BuildingType, MapBuildingState> BuildingStates = new Dictionary<BuildingType, MapBuildingState>();
 

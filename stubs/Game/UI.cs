@@ -1,5 +1,6 @@
 // Stand-in for the game's UI classes: labels carry the text the game or a mod gives them.
 using System.Collections.Generic;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using TMPro;
 using UnityEngine;
@@ -173,4 +174,38 @@ public class StorageOrdersUI : MonoBehaviour
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DisplayStorageUI(InteractiveBuilding building) { }
+}
+
+public class EncyclopediaLink : MonoBehaviour
+{
+    public string Term;
+
+    public void Init(Encylopedia encyclopedia, string term) => Term = term;
+}
+
+public class Encylopedia : MonoBehaviour
+{
+    private string _localeTabSource;
+    private List<EncyclopediaLink> _links = new List<EncyclopediaLink>();
+    private EncyclopediaLink _indexLinkTemplate;
+    private Transform _indexTransform;
+    private bool _initialized;
+
+    private void OnEnable()
+    {
+        if (!_initialized) Init();
+    }
+
+    // One index link a title, in the order of the terms.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Init()
+    {
+        foreach (string term in I2.Loc.LocalizationManager.GetTermsList(_localeTabSource).Where(t => t.EndsWith("_Title")))
+        {
+            EncyclopediaLink link = Instantiate(_indexLinkTemplate, _indexTransform);
+            link.Init(this, term);
+            _links.Add(link);
+        }
+        _initialized = true;
+    }
 }

@@ -72,9 +72,12 @@ namespace HarmonyLib
             Lib.HarmonyMethod patch = new Lib.HarmonyMethod(method);
             if (method.IsDefined(typeof(HarmonyTranspiler)))
             {
-                if (!transpilers.TryGetValue(original, out List<MethodInfo> list)) transpilers[original] = list = new List<MethodInfo>();
-                list.Add(method);
-                harmony.Patch(original, transpiler: new Lib.HarmonyMethod(typeof(Harmony).GetMethod(nameof(TranspilerAdapter), AccessTools.all)));
+                // One adapter a method runs its transpilers in turn; a method whose patches were all undone starts a new list.
+                MethodInfo adapter = typeof(Harmony).GetMethod(nameof(TranspilerAdapter), AccessTools.all);
+                bool adapterOn = Lib.Harmony.GetPatchInfo(original)?.Transpilers.Any(p => p.PatchMethod == adapter) == true;
+                if (!adapterOn) transpilers[original] = new List<MethodInfo>();
+                transpilers[original].Add(method);
+                harmony.Patch(original, transpiler: adapterOn ? null : new Lib.HarmonyMethod(adapter));
                 return;
             }
             harmony.Patch(original,

@@ -202,13 +202,13 @@ namespace PANEMods.Tests
             MouseHelper.PressedButtons.Add(GlobalAccessor.s_LeftClick);
             UIManager.Instance = new GameObject("UI").AddComponent<UIManager>();
             GlobalAccessor.Level = new LevelMap();
-            Cell clicked = new Cell { Coord = new StaggeredCellCoord(5, 5) };
-            Cell neighbour = new Cell { Coord = new StaggeredCellCoord(5, 6) };
+            Cell clicked = new Cell { Coordinates = new StaggeredCellCoord(5, 5) };
+            Cell neighbour = new Cell { Coordinates = new StaggeredCellCoord(5, 6) };
             WalkerBehavior walker = Walker<WalkerBehavior>();
             neighbour.Walkers.Add(walker);
             GlobalAccessor.Level.Cells.AddRange(new[] { clicked, neighbour });
             MapGameplay map = new GameObject("Map").AddComponent<MapGameplay>();
-            Set(map, "_currMouseCoord", clicked.Coord);
+            Set(map, "_currMouseCoord", clicked.Coordinates);
             Action selectionFlow = () => typeof(MapGameplay).GetMethod("Update_SelectionFlow", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Invoke(map, null);
 
             clicked.Building = Building<Building>("House");

@@ -127,7 +127,7 @@ namespace PANEMods.Tests
             IrrigationDitch ditch = At<IrrigationDitch>(0, 0);
             SpriteRenderer sprite = ditch.gameObject.AddComponent<SpriteRenderer>();
             sprite.sortingOrder = 5;
-            Cell cell = new Cell { Coord = ditch.SouthCornerCell.ToStaggered(), Terrain = TerrainType.Sand };
+            Cell cell = new Cell { Coordinates = ditch.SouthCornerCell.ToStaggered(), Terrain = TerrainType.Sand };
             GlobalAccessor.Level.Cells.Add(cell);
 
             ditch.RecomputeSprite();

@@ -46,7 +46,7 @@ namespace PANEMods.Tests
 
         private bool RoadFromMonument()
         {
-            level.Cells.Add(new Cell { Coord = new StaggeredCellCoord(1, 1), Building = monument });
+            level.Cells.Add(new Cell { Coordinates = new StaggeredCellCoord(1, 1), Building = monument });
             return level.AreRoadsConnected(new CellCoord(1, 1), new CellCoord(5, 5), true);
         }
 

@@ -19,7 +19,7 @@ namespace PANEMods.Tests
 
         private Cell Cell(int x, int y, TerrainType terrain = TerrainType.Grass, Building building = null, bool road = false)
         {
-            Cell cell = new Cell { Coord = new StaggeredCellCoord(x, y), Terrain = terrain, Building = building };
+            Cell cell = new Cell { Coordinates = new StaggeredCellCoord(x, y), Terrain = terrain, Building = building };
             if (road) cell.AdditionalData.Add(new RoadCellData());
             level.Cells.Add(cell);
             return cell;

@@ -14,7 +14,7 @@ namespace PANEMods.Tests
             TimeManager.Instance = new GameObject("Time").AddComponent<TimeManager>();
             TimeManager.Instance.SpeedFactor = 2f;
             GlobalAccessor.Level = new LevelMap();
-            Cell here = new Cell { Coord = new StaggeredCellCoord(0, 0) }, next = new Cell { Coord = new StaggeredCellCoord(1, 0) };
+            Cell here = new Cell { Coordinates = new StaggeredCellCoord(0, 0) }, next = new Cell { Coordinates = new StaggeredCellCoord(1, 0) };
             next.Walkers.Add(predator);
             predator.CurrentCoord = new CellCoord(1, 0);
             GlobalAccessor.Level.Cells.AddRange(new[] { here, next });

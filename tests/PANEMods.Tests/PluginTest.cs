@@ -30,6 +30,13 @@ namespace PANEMods.Tests
 
         protected string Log => log.ToString();
 
+        // Sets a plugin's BepInEx config entry in its .cfg file, as a player does.
+        protected void WriteConfig(string guid, string section, string key, bool value)
+        {
+            Directory.CreateDirectory(Path.Combine(GameFolder, "BepInEx/config"));
+            File.WriteAllText(Path.Combine(GameFolder, "BepInEx/config", guid + ".cfg"), $"[{section}]\n{key} = {value.ToString().ToLower()}\n");
+        }
+
         protected void WriteModConfigs(string json) => File.WriteAllText(Path.Combine(GameFolder, "ModConfigs.json"), json);
 
         // Starts the plugin as the host does: the BepInEx loader adds it to a new GameObject, which runs its Awake.

@@ -84,16 +84,34 @@ namespace I2.Loc
 
     public static class LocalizationManager
     {
+        public delegate void OnLocalizeCallback();
+
+        public static event OnLocalizeCallback OnLocalizeEvent;
         public static List<LanguageSourceData> Sources = new List<LanguageSourceData>();
-        public static string CurrentLanguage = "English";
+        private static string currentLanguage = "English";
+
+        // Changing the language localizes everything again.
+        public static string CurrentLanguage
+        {
+            get => currentLanguage;
+            set
+            {
+                currentLanguage = value;
+                LocalizeAll(true);
+            }
+        }
+
+        // The terms of a category (the part of a term before its last '/'); all terms without one.
+        public static List<string> GetTermsList(string Category = null) =>
+            Sources.SelectMany(s => s.Terms.Keys).Where(t => Category == null || (t.LastIndexOf('/') >= 0 && t.Substring(0, t.LastIndexOf('/')) == Category)).Distinct().ToList();
 
         public static void UpdateSources()
         {
             if (Sources.Count == 0) Sources.Add(new LanguageSourceData());
         }
 
-        // Localized components refresh their text; the stand-in keeps none.
-        public static void LocalizeAll(bool Force = false) { }
+        // Localized components refresh their text (the stand-in keeps none), then the listeners hear of it.
+        public static void LocalizeAll(bool Force = false) => OnLocalizeEvent?.Invoke();
 
         // A term with no translation in the current language reads as the term itself.
         public static string GetTranslation(string Term, bool FixForRTL = true, int maxLineLengthForRTL = 0, bool ignoreRTLnumbers = true,
