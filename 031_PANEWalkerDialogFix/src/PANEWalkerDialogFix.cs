@@ -236,7 +236,7 @@ namespace PANEWalkerDialogFix
         {
             // Schools spawn teachers only when the game settings hold a teacher prefab; otherwise
             // the original prefab stays.
-            if (__instance.Type == BuildingType.SCHOOL &&
+            if (__instance.Type == BuildingType.School &&
                 GlobalAccessor.GameplaySettings.WalkerPrefabs.TryGetValue(WalkerType.TEACHER, out GameObject newWalkerPrefab))
             {
                 ((InteractiveBuilding)__instance).WalkerPrefab = newWalkerPrefab;
@@ -295,7 +295,7 @@ namespace PANEWalkerDialogFix
             // than spawning a second one.
             if (walker != null)
             {
-                if ((WalkerMovementMode)walkerMovementMode.GetValue(walker) == WalkerMovementMode.IDLE)
+                if ((WalkerMovementMode)walkerMovementMode.GetValue(walker) == WalkerMovementMode.Idle)
                 {
                     logger.LogInfo($"Scribe is idle at {walker.CurrentCoord}. Redirecting to origin building.");
                     walker.ChangeDestination(walker.OriginBuilding.SpawnPoint, false, false, true, walker.OriginBuilding);
@@ -510,9 +510,9 @@ namespace PANEWalkerDialogFix
         {
             // A merchant still heading to a building gets a trading line. After that, what it sold
             // and bought decides the line, and with neither it falls back to e01.
-            var exports = __instance.TradeOrder.Merchandises.Where(merch => merch.TradedQuantity > 0 && merch.TradeMode == TradeMode.SELL).Count();
+            var exports = __instance.TradeOrder.Merchandises.Where(merch => merch.TradedQuantity > 0 && merch.TradeMode == TradeMode.Export).Count();
 
-            var imports = __instance.TradeOrder.Merchandises.Where(merch => merch.TradedQuantity > 0 && merch.TradeMode == TradeMode.BUY).Count();
+            var imports = __instance.TradeOrder.Merchandises.Where(merch => merch.TradedQuantity > 0 && merch.TradeMode == TradeMode.Import).Count();
 
             __result = "Walkers/#caravan_e01";
 
@@ -569,7 +569,7 @@ namespace PANEWalkerDialogFix
             {
                 foreach (Building building in buildings)
                 {
-                    if ((BuildingType)(((Building)building).Type) == BuildingType.HOUSE)
+                    if ((BuildingType)(((Building)building).Type) == BuildingType.CommonHouse)
                     {
                         var house = (building as House);
                         var houseLevel = (int)house.CurrentHouseLevel;

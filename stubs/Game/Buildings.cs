@@ -23,6 +23,10 @@ public class Building : MonoBehaviour
     public Sector Category;
     public bool IsVisible;
     public AudioClip BuildingSFX;
+    public CellCoord NorthCornerCell;
+    public int Width = 1;
+    public int Height = 1;
+    public float CurrentDamageRisk;
     public bool HasWorkforceAccess;
     public bool HasSufficientStaff;
     public bool IsActive = true;
@@ -36,6 +40,10 @@ public class Building : MonoBehaviour
     public float CurrentCost() => PriceByDifficulty.GetCurrent(GlobalAccessor.Level.CurrentDifficulty);
 
     public virtual void Initialize() { }
+
+    // A walker's visit to the building resets its count of days without one.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnWalkerPassedBy(WalkerType type) => DaySinceWalkerVisited[(int)type] = 0;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void DailyUpdate() { }
@@ -80,13 +88,17 @@ public class InteractiveBuilding : Building
     public bool IsWorkReady;
     public DifficultyValue CostPerSpawnPerDifficulty = new DifficultyValue();
     private MapGameplay _mapGameplay;
-    internal readonly HashSet<WalkerBehavior> _spawnedWalkers = new HashSet<WalkerBehavior>();
+    public GameObject WalkerPrefab;
+    protected HashSet<WalkerBehavior> _spawnedWalkers = new HashSet<WalkerBehavior>();
     private bool _shouldBeActive = true;
     private Good _lastMissingGoodForSpawn;
     private int _minFunctionalStaff;
     private bool _haveGoodsToSpawnWalker = true;
 
     protected bool HaveGoodsToSpawnWalker() => _haveGoodsToSpawnWalker;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void Initialize() => base.Initialize();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SpawnCitizen() => _spawnedWalkers.Add(new GameObject("Citizen").AddComponent<WalkerBehavior>());
@@ -156,7 +168,7 @@ public class House : InteractiveBuilding
     public bool HasEnoughEntertainmentForLevel(HouseLevel level) => _entertainmentAvailable >= _settings.GetConfig(level).EntertainmentThreshold;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void Initialize() { }
+    public override void Initialize() => base.Initialize();
 }
 
 public class GuildBuilding : InteractiveBuilding
@@ -168,7 +180,7 @@ public class GuildBuilding : InteractiveBuilding
 public class UniqueBuilding : InteractiveBuilding
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void Initialize() { }
+    public override void Initialize() => base.Initialize();
 }
 
 public class UpgradableBuilding : InteractiveBuilding
@@ -214,7 +226,7 @@ public class Fort : Building
     public GameObject WalkerPrefab;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void Initialize() { }
+    public override void Initialize() => base.Initialize();
 }
 
 public interface IMonumentStep
@@ -237,7 +249,7 @@ public class Monument : Building
     public static void ComputeRequiredMonument() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void Initialize() { }
+    public override void Initialize() => base.Initialize();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void DailyUpdate() => base.DailyUpdate();
@@ -294,7 +306,7 @@ public class NileFarmBuilding : InteractiveBuilding, IHaveFertility, IProduceGoo
     public void SpawnDeliveryWalker(Good good) => _spawnedWalkers.Add(new GameObject("Carrier").AddComponent<CarrierBehavior>());
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void Initialize() { }
+    public override void Initialize() => base.Initialize();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void DailyUpdate() => base.DailyUpdate();
@@ -316,6 +328,7 @@ public class MeadowFarmBuilding : InteractiveBuilding, IHaveFertility, IProduceG
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Initialize()
     {
+        base.Initialize();
         _currentState = FarmAnimationState.Empty;
         ChangeAnimationState(_currentState);
     }
@@ -352,7 +365,7 @@ public class WharfBuilding : InteractiveBuilding
     public bool HasShip;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void Initialize() { }
+    public override void Initialize() => base.Initialize();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Demolish() => GlobalAccessor.Level.StoredBuildings.Remove(this);
@@ -398,7 +411,7 @@ public class DockBuilding : InteractiveBuilding
     public void UnDockTradeBoat() => _dockedBoat = null;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override void Initialize() { }
+    public override void Initialize() => base.Initialize();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void DailyUpdate() => base.DailyUpdate();

@@ -6,7 +6,9 @@ public enum HouseLevel
 {
     Shanty, Reed, Wooden, Stone, Sturdy, Painted, Villa, Elegant, LargeHouse, GrandManor, BeautifulVilla, MagnificentVilla,
     ImposingMansion, Patrician, Metropolitan, Noble, Prominent, Grand, GrandPalace, GrandEstate, PalatialEstate,
-    ManorEstateLevel3, ManorEstateLevel4, ManorEstateLevel5, ManorEstateLevel6, ManorEstateLevel7, ManorEstateLevel8 }
+    ManorEstateLevel3, ManorEstateLevel4, ManorEstateLevel5, ManorEstateLevel6, ManorEstateLevel7, ManorEstateLevel8,
+    HOUSE_TENT, HOUSE_SHACK
+}
 
 public enum Overseer { None, Overseer_Work }
 

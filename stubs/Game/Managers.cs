@@ -162,8 +162,39 @@ public class ReligionSettings
     public float OsirisTempleBonus;
 }
 
+public class BattleManager
+{
+    public bool BattleIncoming;
+    public bool IsEnemyArmyStronger;
+}
+
+public class EntertainmentManager
+{
+    public static EntertainmentManager Instance = new EntertainmentManager();
+    public int CultureRating;
+
+    public int GetCultureRating() => CultureRating;
+}
+
+public class TutorialEventContext
+{
+    public WalkerType WalkerTypeConcerned;
+}
+
+public class TutorialManager : MonoBehaviour
+{
+    public readonly List<TutorialEventContext> ProcessedEvents = new List<TutorialEventContext>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ProcessTutorialEvent(TutorialEventContext context) => ProcessedEvents.Add(context);
+}
+
 public class ReligionManager
 {
+    public HashSet<DeityName> AngryGods = new HashSet<DeityName>();
+
+    public bool IsAnyGodAngry() => AngryGods.Count > 0;
+
     public static ReligionManager Instance = new ReligionManager();
     public ReligionSettings Settings = new ReligionSettings();
 }
@@ -235,6 +266,15 @@ public class MapGameplay : MonoBehaviour
     public static MapGameplay Instance;
     public LevelMap Level;
     public int Treasury;
+    public int CitySentiment;
+    private int _kingdomRating;
+
+    public int KingdomRating
+    {
+        get => _kingdomRating;
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        set => _kingdomRating = value;
+    }
     public TempleComplex TempleComplex;
     public MapGameplaySettings Settings = new MapGameplaySettings();
     public Family CurrentFamily = new Family();

@@ -12,7 +12,7 @@ public enum BuildingType
     BastetTemple = 107, OsirisTemple = 108, PtahTemple = 109, RaTemple = 110, SethTemple = 111,
     Embalmer = 128, Engineer = 129, TaxFarm = 138, School3 = 141,
     Bridge2 = 200, CommonHouse, LevelTwoHouse, SmallResidence, CatapultFactory, ChariotMaker, Dock, DynastyMansion, FamilyMansion, MagicResearch, SethAltar, WaterLift, Fisherman,
-    Plaza, Drainage, RoadBlockade, WayPassengerFerryLanding, BridgeWayPassengerFerryLanding, Monument15, Monument16, Monument17, Monument18, FactoryMerchBeverageA1, FactoryMerchBeverageA3,
+    Plaza, Drainage, RoadBlockade, School, WayPassengerFerryLanding, BridgeWayPassengerFerryLanding, Monument15, Monument16, Monument17, Monument18, FactoryMerchBeverageA1, FactoryMerchBeverageA3,
     NavalWharf, WoodenWharf, NormalFort, ToweredFort, Castle, PamemerFarm, School2, LyreMaker, Colosseum, Senate, Governance1, Governance2,
     Palace1, Palace2, Palace3, Pottery, RecruitingPost, Dock1, Granary2, Lumber, Peasant, NormalSoldier
 }
@@ -23,7 +23,10 @@ public class RoadCellData { }
 
 public enum MapSize { Small, Medium, Large }
 
-public class TreasuryData { }
+public class TreasuryData
+{
+    public float TaxedPopulationPercentage;
+}
 
 public class ScriptedEvent { }
 
@@ -180,6 +183,13 @@ public static class CoordinateExtensions
 
 public static class Isometric
 {
+    public static IEnumerable<StaggeredCellCoord> GetRingCoordsFromRange(StaggeredCellCoord center, int range)
+    {
+        for (int x = -range; x <= range; x++)
+            for (int y = -range; y <= range; y++)
+                if (System.Math.Max(System.Math.Abs(x), System.Math.Abs(y)) == range) yield return new StaggeredCellCoord(center.x + x, center.y + y);
+    }
+
     public static CellCoord MouseToCell() => Input.mousePosition.ToCellCoord();
 
     public enum Direction { NORTH, NORTH_EAST, EAST, SOUTH_EAST, SOUTH, SOUTH_WEST, WEST, NORTH_WEST }

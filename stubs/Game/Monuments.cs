@@ -49,6 +49,16 @@ public static class WalkerSpawner
         public Action<WalkerBehavior> WalkerSpawnedCallback;
         public Action WalkerSpawnFailureCallback;
 
+        public AmbulomancyGenerator Ambulomancy;
+        public int AmbulomancySpell;
+
+        public Context SetAmbulomancy(AmbulomancyGenerator generator, int spell, int target)
+        {
+            Ambulomancy = generator;
+            AmbulomancySpell = spell;
+            return this;
+        }
+
         public Context SetDestinationSpawnPoint(Building destination)
         {
             DestinationBuilding = destination;

@@ -8,13 +8,15 @@ using UnityEngine;
 public enum WalkerType
 {
     Carrier, BazaarBuyer, BazaarMerchant, MaterialGatherer, Peddler, WineSeller, TrainingCamel, Ferry, Warrior, Archer, Priest, Soldier, EgyptianMercenary,
-    Booth, Bazaarman, BeerMerchant, Entertainer, Actor, Charioteer, Clerk, MuleTrade, Policeman
+    Booth, Bazaarman, BeerMerchant, Entertainer, Actor, Charioteer, Clerk, MuleTrade, Policeman,
+    BARGE, JOB, TAXMAN, TEACHER, BRIEF_TAX, INSPECTOR
 }
 
 public enum WalkerMovementMode { Idle, Walking, Constant, AStarSearch, AreaConstrainedRandom, Wander, AreaConstrained, Attack }
 
 public class WalkerSettings
 {
+    public string ConditionLocalesPrefix;
     public Sprite WalkerPortraitSprite;
 }
 
@@ -23,13 +25,35 @@ public class WalkerBehavior : MonoBehaviour
     public Building DestinationBuilding;
     public Building OriginBuilding;
     public WalkerType Type;
-    public WalkerSettings Settings = new WalkerSettings();
+    private WalkerSettings _walkerSettings = new WalkerSettings();
+    public WalkerSettings Settings => _walkerSettings;
     public bool IsFerry;
     public CellCoord CurrentCoord;
     public Isometric.Direction CurrentDirection;
     public string CurrentAnimation;
     private WalkerMovementMode _movementMode;
     private bool _switchAsFerry;
+    private bool _lastConditionWasSpecific;
+    private float _life = 100f;
+    private float _maxLife = 100f;
+    private float _maxTaxCoverageSeen;
+    private float _maxCollapsingRiskSeen;
+    private BattleManager _battleManager;
+    private WorkforceManager _workforceManager;
+    private MapGameplay _mapGameplay;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetGenericCondition() => _walkerSettings.ConditionLocalesPrefix + "_g01";
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual string GetSpecificCondition() => string.Empty;
+
+    // Every building the walker passes hears of it.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void NotifyNeighborhood(HashSet<Building> buildings)
+    {
+        foreach (Building building in buildings) building.OnWalkerPassedBy(Type);
+    }
 
     private LevelMap _level => GlobalAccessor.Level;
 
@@ -94,9 +118,27 @@ public class FollowerBehavior : WalkerBehavior
     public WalkerBehavior Leader;
 }
 
+public enum TradeMode { Import, Export }
+
+public class TradeOrderMerchandise
+{
+    public Good Type;
+    public TradeMode TradeMode;
+    public float TradedQuantity;
+}
+
+public class TradeOrder
+{
+    public List<TradeOrderMerchandise> Merchandises = new List<TradeOrderMerchandise>();
+}
+
 public class MerchantBehavior : WalkerBehavior
 {
+    public TradeOrder TradeOrder = new TradeOrder();
     private FollowerBehavior _mule;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override string GetSpecificCondition() => "Walkers/#caravan_e01";
 
     // A merchant on its cell gets a mule to follow it.
     protected override void CheckOtherWalkersOnCell()
@@ -117,6 +159,11 @@ public class PolicemanBehavior : WalkerBehavior
 
 public class TradeBoatBehavior : BoatBehavior
 {
+    public TradeOrder TradeOrder = new TradeOrder();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override string GetSpecificCondition() => "Walkers/#barge_e03";
+
     private bool _queueOrder;
 }
 
@@ -151,4 +198,24 @@ public class PredatorBehavior : AnimalBehavior
     public void Pursue() => _pursuing = true;
 }
 
-public class CriminalBehavior : WalkerBehavior { }
+public class CriminalBehavior : WalkerBehavior
+{
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override string GetSpecificCondition() => "Walkers/#criminal_e01";
+}
+
+public class AmbulomancyGenerator : MonoBehaviour
+{
+    public Building SpawnBuilding { get; private set; }
+}
+
+public class WalkerShiftCondition
+{
+    private WalkerType _walkerType;
+
+    public WalkerType WalkerType
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        get => _walkerType;
+    }
+}

@@ -44,6 +44,7 @@ namespace UnityEngine
     {
         public static int Abs(int value) => Math.Abs(value);
         public static int Min(int a, int b) => Math.Min(a, b);
+        public static float Max(float a, float b) => Math.Max(a, b);
         public static float Min(float a, float b) => Math.Min(a, b);
         public static int Clamp(int value, int min, int max) => Math.Clamp(value, min, max);
         public static float Clamp(float value, float min, float max) => Math.Clamp(value, min, max);
