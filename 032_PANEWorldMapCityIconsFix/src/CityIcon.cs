@@ -20,6 +20,8 @@ namespace PANEWorldMapCityIconsFix
 		Gaza,
 		PlayerCity,
 		PharaohCity,
-		EgyptianCity
+		EgyptianCity,
+		PharaohCityHighRank,
+		PharaohCityLowRank
 	}
 }

@@ -22,6 +22,7 @@ public class Building : MonoBehaviour
     public HashSet<CellCoord> OccupiedCoords = new HashSet<CellCoord>();
     public Sector Category;
     public bool IsVisible;
+    public List<SpriteRenderer> SpriteRendererAllPreview = new List<SpriteRenderer>();
     public AudioClip BuildingSFX;
     public CellCoord NorthCornerCell;
     public int Width = 1;
@@ -231,6 +232,7 @@ public class Fort : Building
 
 public interface IMonumentStep
 {
+    Material Material { get; set; }
     void InstantFinish();
 }
 
@@ -239,6 +241,7 @@ public class Monument : Building
     public CellCoord EntryCoord;
     public bool WasPreBuilt;
     private List<IMonumentStep> _steps = new List<IMonumentStep>();
+    private List<AMonumentStepData> Steps = new List<AMonumentStepData>();
     private int _currentStepIndex;
     private bool _entryDestroyed;
     private bool _constructionFinished;

@@ -37,3 +37,9 @@ public enum MapHumidity { Arid, Normal, Humid }
 public enum MapMusicMode { City, Military }
 
 public enum MapFlagType { SpawnPoint_Migrants, SpawnPoint_WildAnimals }
+
+public enum PharaohRank { Low, High, Pharaoh }
+
+public enum CityStatus { Neutral, Ally, Beylik, Lord, Enemy }
+
+public enum KeyId { PAN_LEFT, PAN_RIGHT, PAN_UP, PAN_DOWN, Snapshot }

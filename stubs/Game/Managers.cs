@@ -16,7 +16,7 @@ public class DifficultyValue
 
 public static class GlobalAccessor
 {
-    public enum GameMode { InGame, Missions, LevelEditor }
+    public enum GameMode { InGame, Missions, LevelEditor, Geopolitics }
 
     public static GameMode CurrentMode;
     public static bool DeserializationStep;
@@ -28,6 +28,7 @@ public static class GlobalAccessor
     public static string LevelPathToLoad = "";
     public static int s_LeftClick = 0;
     public static GameplaySettings GameplaySettings = new GameplaySettings();
+    public static MonumentSettings MonumentSettings = new MonumentSettings();
     public static LevelMap Level;
     public static PlayerOptions PlayerOptions = new PlayerOptions();
 }
@@ -50,6 +51,43 @@ public class PlayerOptions
     }
 
     public GraphicsSection Graphics = new GraphicsSection();
+}
+
+public class MonumentSettings
+{
+    public Material PartMaterial;
+}
+
+public class KeyBinding
+{
+    public KeyId Id;
+    public KeyCode KeyCode;
+}
+
+public static class ControlsHelper
+{
+    public static List<KeyBinding> Bindings = new List<KeyBinding>();
+
+    public static KeyBinding GetBindingByKeyId(KeyId id) => Bindings.FirstOrDefault(b => b.Id == id);
+
+    // Held when the key bound to it is down; an unbound key is never held.
+    public static bool GetKeyHeld(KeyId id)
+    {
+        KeyBinding binding = GetBindingByKeyId(id);
+        return binding != null && Input.GetKey(binding.KeyCode);
+    }
+}
+
+public class CameraManager : MonoBehaviour
+{
+    public static CameraManager Instance;
+    public Camera ActiveCam;
+    public float ZoomMax = 20f;
+    private float _zoomRangeMin = 2f;
+    private float _zoomStep = 1f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update() { }
 }
 
 public class GameplaySettings

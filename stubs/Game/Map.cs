@@ -12,7 +12,7 @@ public enum BuildingType
     BastetTemple = 107, OsirisTemple = 108, PtahTemple = 109, RaTemple = 110, SethTemple = 111,
     Embalmer = 128, Engineer = 129, TaxFarm = 138, School3 = 141,
     Bridge2 = 200, CommonHouse, LevelTwoHouse, SmallResidence, CatapultFactory, ChariotMaker, Dock, DynastyMansion, FamilyMansion, MagicResearch, SethAltar, WaterLift, Fisherman,
-    Plaza, Drainage, RoadBlockade, School, WayPassengerFerryLanding, BridgeWayPassengerFerryLanding, Monument15, Monument16, Monument17, Monument18, FactoryMerchBeverageA1, FactoryMerchBeverageA3,
+    Plaza, Drainage, RoadBlockade, School, Mausoleum, SunTemple, Pyramid, WayPassengerFerryLanding, BridgeWayPassengerFerryLanding, Monument15, Monument16, Monument17, Monument18, FactoryMerchBeverageA1, FactoryMerchBeverageA3,
     NavalWharf, WoodenWharf, NormalFort, ToweredFort, Castle, PamemerFarm, School2, LyreMaker, Colosseum, Senate, Governance1, Governance2,
     Palace1, Palace2, Palace3, Pottery, RecruitingPost, Dock1, Granary2, Lumber, Peasant, NormalSoldier
 }
@@ -135,8 +135,9 @@ public class LevelMap
     public int LastGiftMadeMonth;
     public int LastGiftMadeYear;
     public int TheftThisYear;
-    public int CurrentSalaryRank;
-    public int PharaohRank;
+    public PharaohRank CurrentSalaryRank;
+    public PharaohRank PharaohRank;
+    public Dictionary<string, WorldMapCityState> MapCityStates = new Dictionary<string, WorldMapCityState>();
     public TreasuryData ThisYearTreasuryData = new TreasuryData();
     public TreasuryData LastYearTreasuryData = new TreasuryData();
     public List<NotificationContext> Notifications = new List<NotificationContext>();

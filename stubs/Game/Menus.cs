@@ -54,7 +54,7 @@ public class MenuOptionsPanel : MainMenuPanel
 
 public class CampaignCity : MonoBehaviour
 {
-    public enum ECampaignCityStatus { LOCKED, CURRENT, DONE }
+    public enum ECampaignCityStatus { LOCKED, CURRENT, DONE, Selectable }
 
     public ECampaignCityStatus State;
     private GameObject _monumentMissionIcon;
@@ -86,6 +86,13 @@ public class CampaignSelector : MainMenuPanel
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Inflate() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void ShowCity() { }
+
+    // The campaign map scrolls to the position.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void MoveTo(Vector2 a_position) => _campaignWIdget.transform.localPosition = new Vector3(-a_position.x, -a_position.y, 0f);
 }
 
 public class MainMenuManager : MonoBehaviour
@@ -231,4 +238,63 @@ public class MapEditor : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void ModalSave_MapParameters() { }
+}
+
+public class WorldMapCityState
+{
+    public string CityTermName;
+    public CityStatus Status;
+    public int Variation;
+    public bool CanTrade;
+    public bool TradeFromLand;
+}
+
+public class WorldMapCity : MonoBehaviour
+{
+    public string CityNameTerm;
+    public WorldMapCityState State;
+    private Transform m_Scaler;
+    private GameObject m_TradeFlagLayout;
+    private TextMeshProUGUI m_CityNameText;
+    private Image m_CityIconImage;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateDisplay() => m_CityNameText.text = I2.Loc.LocalizationManager.GetTranslation(CityNameTerm);
+}
+
+public class WorldMapCitiesLink : MonoBehaviour
+{
+    public enum ELinkType { Land, Water }
+
+    public WorldMapCity StartCity;
+    private Image m_LineImage;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetType(ELinkType a_type) => m_LineImage.color = new Color(1f, 1f, 1f, 1f);
+}
+
+public class WorldMapDetails : MonoBehaviour
+{
+    public bool IsActive;
+}
+
+public class WorldMap : MonoBehaviour
+{
+    public WorldMapDetails Details;
+    private List<WorldMapCity> _cities = new List<WorldMapCity>();
+    private float _mapScale = 1f;
+    private Vector2 _mapCenter;
+    private RectTransform _mapContainerRect;
+    private RectTransform _mapFullRect;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateWidgetsScale() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Show() => gameObject.SetActive(true);
+
+    private void ZoomTo(float scale) => _mapScale = scale;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Update() { }
 }

@@ -102,8 +102,29 @@ public class MonumentSpriteComputationData
     public List<SpritePatternSelector.SPSPair> GetSprites(Monument monument) => Sprites;
 }
 
-public class MonumentStepFloorData
+public class AMonumentStepData { }
+
+public class MonumentSpritesData
 {
+    public List<Sprite> Sprites = new List<Sprite>();
+
+    public List<Sprite> GetSprites(Monument monument) => Sprites;
+}
+
+public class MonumentSpriteConstraint
+{
+    public MonumentSpritesData SpritesData = new MonumentSpritesData();
+}
+
+public static class MonumentStepFactory
+{
+    public static IMonumentStep CreateStep(Monument monument, AMonumentStepData data) => data is MonumentStepFloorData floor ? new MonumentStepFloor { Data = floor } : null;
+}
+
+public class MonumentStepFloorData : AMonumentStepData
+{
+    public List<MonumentSpriteConstraint> SpritesConstraints = new List<MonumentSpriteConstraint>();
+    public MonumentSpritesData SpritesDefault = new MonumentSpritesData();
     public int CellSize = 1;
     public bool UseSorting;
     public int SortingSize;
@@ -118,6 +139,7 @@ public class MonumentStepFloorData
 public abstract class AMonumentStep<T> : IMonumentStep
 {
     public bool Finished;
+    public Material Material { get; set; }
 
     public void InstantFinish() => Finished = true;
 

@@ -37,6 +37,7 @@ namespace UnityEngine
         private static GameObject Clone(GameObject source)
         {
             GameObject copy = new GameObject(source.name) { activeSelf = source.activeSelf };
+            if (source.transform.GetType() != typeof(Transform)) copy.AddComponent(source.transform.GetType());
             copy.transform.localPosition = source.transform.localPosition;
             foreach (Component component in source.components.Skip(1))
             {
@@ -71,6 +72,19 @@ namespace UnityEngine
 
         public Component AddComponent(Type type)
         {
+            // A RectTransform takes the place of the plain Transform, as in Unity.
+            if (typeof(Transform).IsAssignableFrom(type) && components.Count > 0)
+            {
+                Transform old = transform, replacement = (Transform)Activator.CreateInstance(type);
+                replacement.gameObject = this;
+                replacement.name = name;
+                replacement.localPosition = old.localPosition;
+                replacement.SetParent(old.parent);
+                old.SetParent(null);
+                foreach (Transform child in old.children.ToList()) child.SetParent(replacement);
+                components[0] = replacement;
+                return replacement;
+            }
             Component component = (Component)Activator.CreateInstance(type, true);
             component.gameObject = this;
             component.name = name;
@@ -87,7 +101,10 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>() =>
             GetComponents<T>().Concat(transform.children.SelectMany(c => c.gameObject.GetComponentsInChildren<T>())).ToArray();
 
-        public static GameObject Find(string name) => live.FirstOrDefault(g => g.name == name || g.transform.Path == name);
+        public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+
+        // Like Unity, only active objects are found.
+        public static GameObject Find(string name) => live.FirstOrDefault(g => g.activeInHierarchy && (g.name == name || g.transform.Path == name));
     }
 
     public class Component : Object
@@ -118,6 +135,12 @@ namespace UnityEngine
         }
     }
 
+    public class RectTransform : Transform
+    {
+        public Vector3 anchoredPosition3D;
+        public Rect rect;
+    }
+
     public class Transform : Component, IEnumerable
     {
         internal readonly List<Transform> children = new List<Transform>();
@@ -137,6 +160,7 @@ namespace UnityEngine
         }
 
         public Transform GetChild(int index) => children[index];
+        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public int GetSiblingIndex() => parent?.children.IndexOf(this) ?? 0;
 
         public void SetSiblingIndex(int index)
@@ -155,10 +179,27 @@ namespace UnityEngine
         public static string dataPath = ".";
     }
 
+    public interface ILogger
+    {
+        bool logEnabled { get; set; }
+    }
+
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine(message);
-        public static void LogWarning(object message) => Console.WriteLine(message);
-        public static void LogError(object message) => Console.WriteLine(message);
+        private class ConsoleLogger : ILogger
+        {
+            public bool logEnabled { get; set; } = true;
+        }
+
+        public static ILogger logger = new ConsoleLogger();
+
+        private static void Write(object message)
+        {
+            if (logger.logEnabled) Console.WriteLine(message);
+        }
+
+        public static void Log(object message) => Write(message);
+        public static void LogWarning(object message) => Write(message);
+        public static void LogError(object message) => Write(message);
     }
 }

@@ -14,7 +14,7 @@ namespace UnityEngine
             this.height = height;
         }
 
-        public void Apply(bool updateMipmaps) { }
+        public void Apply(bool updateMipmaps = true) { }
     }
 
     public static class ImageConversion
@@ -62,6 +62,11 @@ namespace UnityEngine.UI
     public class Image : Graphic
     {
         public Sprite sprite;
+
+        public void SetNativeSize()
+        {
+            if (sprite != null && transform is RectTransform rectTransform) rectTransform.rect = new Rect(0f, 0f, sprite.rect.width, sprite.rect.height);
+        }
     }
 }
 

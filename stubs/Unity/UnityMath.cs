@@ -1,5 +1,6 @@
 // Stand-in for Unity's math and screen types: real arithmetic, state that the host or a test sets.
 using System;
+using System.Collections.Generic;
 
 namespace UnityEngine
 {
@@ -7,7 +8,13 @@ namespace UnityEngine
     {
         public float x, y, z;
         public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
+        public static Vector3 one => new Vector3(1f, 1f, 1f);
+        public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
+        public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
+        public static Vector3 operator *(Vector3 a, float f) => new Vector3(a.x * f, a.y * f, a.z * f);
+        public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
+        public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
         public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
     }
 
@@ -16,6 +23,12 @@ namespace UnityEngine
         public float x, y;
         public Vector2(float x, float y) { this.x = x; this.y = y; }
         public static Vector2 one => new Vector2(1f, 1f);
+        public static Vector2 zero => new Vector2(0f, 0f);
+        public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
+        public static bool operator ==(Vector2 a, Vector2 b) => a.x == b.x && a.y == b.y;
+        public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
+        public override bool Equals(object obj) => obj is Vector2 v && v == this;
+        public override int GetHashCode() => (x, y).GetHashCode();
     }
 
     public struct Color
@@ -45,6 +58,9 @@ namespace UnityEngine
         public static int Abs(int value) => Math.Abs(value);
         public static int Min(int a, int b) => Math.Min(a, b);
         public static float Max(float a, float b) => Math.Max(a, b);
+        public static float Sqrt(float f) => (float)Math.Sqrt(f);
+        public static float Sign(float f) => f >= 0f ? 1f : -1f;
+        public static bool Approximately(float a, float b) => Math.Abs(b - a) < Math.Max(1E-06f * Math.Max(Math.Abs(a), Math.Abs(b)), float.Epsilon * 8f);
         public static float Min(float a, float b) => Math.Min(a, b);
         public static int Clamp(int value, int min, int max) => Math.Clamp(value, min, max);
         public static float Clamp(float value, float min, float max) => Math.Clamp(value, min, max);
@@ -64,9 +80,16 @@ namespace UnityEngine
         public static float realtimeSinceStartup;
     }
 
+    public enum KeyCode { None, LeftArrow, RightArrow, UpArrow, DownArrow, F12 }
+
     public static class Input
     {
         public static Vector3 mousePosition;
+        public static HashSet<KeyCode> heldKeys = new HashSet<KeyCode>();
+        public static Dictionary<string, float> axes = new Dictionary<string, float>();
+
+        public static bool GetKey(KeyCode key) => heldKeys.Contains(key);
+        public static float GetAxis(string axisName) => axes.GetValueOrDefault(axisName);
     }
 
     public static class Screen
@@ -79,5 +102,18 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         public Rect rect = new Rect(0f, 0f, 1f, 1f);
+        public float orthographicSize = 5f;
+
+        // An orthographic camera: the screen's height spans twice the size in world units, centred on the camera.
+        public Vector3 ScreenToWorldPoint(Vector3 position)
+        {
+            float unitsPerPixel = 2f * orthographicSize / Screen.height;
+            return transform.position + new Vector3((position.x - Screen.width / 2f) * unitsPerPixel, (position.y - Screen.height / 2f) * unitsPerPixel, 0f);
+        }
+    }
+
+    public class Material : Object
+    {
+        public Material(Material source) => name = source?.name;
     }
 }

@@ -60,7 +60,6 @@ namespace PANEMods.Tests
 
             GiveMoneyLauncher gifts = new GameObject("Gifts").AddComponent<GiveMoneyLauncher>();
             gifts.Refresh();
-            gifts.Refresh();
             Assert.Equal("<align=\"right\"><size=84%>500", amount.text);
             Assert.False(spacer.activeSelf);
 

@@ -111,16 +111,16 @@ namespace PANEMods.Tests
             Set(dialog, "m_NameInputField", name);
             TextMeshProUGUI title = Text(dialog, "m_TitleText");
 
-            name.text = "Thebes";
+            name.text = "Memphis";
             dialog.Show();
+            Assert.Equal("Menu/#Enter_Save_Name", title.text);
+            Assert.True(create.interactable);
+
+            name.text = "Thebes";
+            dialog.CheckSaveNameValidity();
             Assert.Equal("Menu/#Save_Already_Exists", title.text);
             Assert.False(create.interactable);
             Assert.False(background.activeSelf);
-
-            name.text = "Memphis";
-            dialog.CheckSaveNameValidity();
-            Assert.Equal("Menu/#Enter_Save_Name", title.text);
-            Assert.True(create.interactable);
         }
 
         [Fact]

@@ -49,7 +49,7 @@ namespace PANEMods.Tests
             LevelMap level = new LevelMap
             {
                 CityName = "Missions/#C45_name", StartingYear = -750, CurrentYear = -740, CurrentMonth = 5, CurrentDay = 12,
-                DebtCount = 2, GiftMadeThisYear = 3, LastGiftMadeYear = -741, PharaohRank = 4, CurrentSalaryRank = 9,
+                DebtCount = 2, GiftMadeThisYear = 3, LastGiftMadeYear = -741, PharaohRank = PharaohRank.High, CurrentSalaryRank = PharaohRank.Pharaoh,
             };
             level.Notifications.Add(new NotificationContext());
             level.InstantiatedEvents.Add(new ScriptedEvent());
@@ -60,7 +60,7 @@ namespace PANEMods.Tests
             Assert.Equal("AncientConquerors01-PiYer", level.MapName);
 
             level.SaveMap(path);
-            Assert.Equal((-750, 0, 0, 0, 0, -99999999, 4), (level.CurrentYear, level.CurrentMonth, level.CurrentDay, level.DebtCount, level.GiftMadeThisYear, level.LastGiftMadeYear, level.CurrentSalaryRank));
+            Assert.Equal((-750, 0, 0, 0, 0, -99999999, PharaohRank.High), (level.CurrentYear, level.CurrentMonth, level.CurrentDay, level.DebtCount, level.GiftMadeThisYear, level.LastGiftMadeYear, level.CurrentSalaryRank));
             Assert.Empty(level.Notifications);
             Assert.Empty(level.InstantiatedEvents);
             Assert.True(File.Exists(path));

@@ -26,6 +26,7 @@ namespace PANEMods.Tests
             Directory.CreateDirectory(Path.Combine(GameFolder, "Game_Data"));
             Application.dataPath = Path.Combine(GameFolder, "Game_Data");
             Console.SetOut(log);
+            Debug.logger.logEnabled = true;
         }
 
         protected string Log => log.ToString();
