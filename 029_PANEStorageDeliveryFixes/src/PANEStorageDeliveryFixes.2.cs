@@ -220,11 +220,11 @@ namespace PANEStorageDeliveryFixes
 
 				var goodCandidateStorages = new HashSet<StorageBuilding>();
 				GoodData data;
-				if (level.GoodData.TryGetValue(good, out data) && data.TradedWithOtherCities != GoodAvailability.NotTraded) {
+				if (level.GoodData.TryGetValue(good, out data) && data.TradedWithOtherCities != GoodAvailability.NotAvailable) {
 					if (
-						data.TradedWithOtherCities == GoodAvailability.Both ||
-						(isExport && data.TradedWithOtherCities == GoodAvailability.Buying) ||
-						(!isExport && data.TradedWithOtherCities == GoodAvailability.Selling)
+						data.TradedWithOtherCities == GoodAvailability.ImportExport ||
+						(isExport && data.TradedWithOtherCities == GoodAvailability.Import) ||
+						(!isExport && data.TradedWithOtherCities == GoodAvailability.Export)
 					) {
 						CommerceManager.CityTradeRoute route = __instance.GetTradeRouteForCity(order.OriginCity);
 						int totalStoredGoods = __instance.GetTotalStoredGoods(good);
@@ -430,7 +430,7 @@ namespace PANEStorageDeliveryFixes
 
 					logger.LogInfo($"Redirecting walker to alternate storage.");
 					return false;
-				} else if (____movementMode != WalkerMovementMode.NONE || __instance.DestinationBuilding != null) {
+				} else if (____movementMode != WalkerMovementMode.Idle || __instance.DestinationBuilding != null) {
 					// just run original - movement mode already idle. Sets proper variables
 					__instance.SwitchMovementToIdle();
 					__instance.DestinationBuilding = null;
@@ -663,7 +663,7 @@ namespace PANEStorageDeliveryFixes
 			// Walkers that were idle after loading are sent on to their destination building
 			foreach (var walker in ____spawnedWalkers) {
 				if (idleWalkersOnReload.Contains(walker)) {
-					bool idle = (WalkerMovementMode)walkerMovementMode.GetValue(walker) == WalkerMovementMode.NONE;
+					bool idle = (WalkerMovementMode)walkerMovementMode.GetValue(walker) == WalkerMovementMode.Idle;
 					if (idle && walker.DestinationBuilding != null && !(walker is BoatBehavior) && !(walker is CarrierBehavior)) {
 						logger.LogInfo($"Walker {walker.Type} is still idle at {walker.CurrentCoord} but has destination building {walker.DestinationBuilding.Type}. Redirecting to destination building.");
 						walker.ChangeDestination(walker.DestinationBuilding.SpawnPoint, false, false, true, walker.DestinationBuilding);

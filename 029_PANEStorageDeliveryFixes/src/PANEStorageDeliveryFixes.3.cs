@@ -46,7 +46,7 @@ namespace PANEStorageDeliveryFixes
 			WalkerBehavior walker
 		)
 		{
-			bool idle = (WalkerMovementMode)walkerMovementMode.GetValue(walker) == WalkerMovementMode.NONE;
+			bool idle = (WalkerMovementMode)walkerMovementMode.GetValue(walker) == WalkerMovementMode.Idle;
 			if (
 			idle && walker.DestinationBuilding != null && !(walker is BoatBehavior) && !(walker is CarrierBehavior)) {
 				logger.LogInfo($"Walker {walker.Type} is idle at {walker.CurrentCoord} but has destination building {walker.DestinationBuilding.Type}.");
@@ -62,7 +62,7 @@ namespace PANEStorageDeliveryFixes
 			nameof(BazaarBuilding.CheckBazaarStocks)
 		)]
 		[HarmonyPrefix]
-		private static bool CheckBazaarStocksPatch(DockBuilding __instance)
+		private static bool CheckBazaarStocksPatch(BazaarBuilding __instance)
 		{
 			// Trading allowed only if at least half staffing
 			return __instance.CurrentStaffing >= (__instance.MaxStaff / 2);

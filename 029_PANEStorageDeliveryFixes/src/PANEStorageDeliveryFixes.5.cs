@@ -80,8 +80,8 @@ namespace PANEStorageDeliveryFixes
 				storage.ProcessDelivery(merch);
 
 				// ProcessDelivery lowers merch.Quantity by what it stores, so this counts from the
-				// full initial quantity down to what is left over.
-				int boughtQuantity = initialQuantity - (int)merch.Quantity;
+				// capped quantity down to what is left over.
+				int boughtQuantity = (int)Mathf.Min(importQty, initialQuantity) - (int)merch.Quantity;
 
 				tradable.TradedQuantity += boughtQuantity;
 

@@ -53,7 +53,7 @@ namespace PANEStorageDeliveryFixes
 			// static defaults until the parsing below overwrites them.
 			Harmony.CreateAndPatchAll(typeof(PANEStorageDeliveryFixes));
 
-			string jsonPath = Path.Combine(Application.dataPath, "../ModConfigs.json");
+			string jsonPath = System.IO.Path.Combine(Application.dataPath, "../ModConfigs.json");
 			if (File.Exists(jsonPath)) {
 				try {
 					string jsonString = File.ReadAllText(jsonPath);

@@ -91,6 +91,7 @@ public class InteractiveBuilding : Building
     private MapGameplay _mapGameplay;
     public GameObject WalkerPrefab;
     protected HashSet<WalkerBehavior> _spawnedWalkers = new HashSet<WalkerBehavior>();
+    protected bool _walkerSpawning;
     private bool _shouldBeActive = true;
     private Good _lastMissingGoodForSpawn;
     private int _minFunctionalStaff;
@@ -105,7 +106,15 @@ public class InteractiveBuilding : Building
     public void SpawnCitizen() => _spawnedWalkers.Add(new GameObject("Citizen").AddComponent<WalkerBehavior>());
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void CheckWalkerSpawning() { }
+    public virtual void CheckWalkerSpawning() { }
+
+    private int GetSpawnedWalkerCount() => _spawnedWalkers.Count;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public virtual void OnWalkerRemoveCallback(WalkerBehavior walker) => _spawnedWalkers.Remove(walker);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void PostLoadLinkWithWalker(WalkerBehavior walker) => _spawnedWalkers.Add(walker);
 
     public bool HasGoodRequirements() => Stocks.Count > 0;
     public int GetStorageFreeSpace(Good good) => StorageCapacity - (int)Stocks.Where(m => m.Type == good).Sum(m => m.Quantity);
@@ -174,6 +183,11 @@ public class House : InteractiveBuilding
 
 public class GuildBuilding : InteractiveBuilding
 {
+    public int MaximumGuildWorkers = 4;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void CheckWalkerSpawning() { }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void SpawnMonumentLaborer(MonumentWorkingTicketLaborer a_ticket, GameObject a_walkerModel) { }
 }
@@ -277,7 +291,47 @@ public class Monument : Building
     }
 }
 
-public class WorkCampBuilding : InteractiveBuilding { }
+public class WorkCampBuilding : InteractiveBuilding
+{
+    private int _spawnDelay;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void ResetSpawnDelay() => _spawnDelay = WorkforceManager.Instance.Settings.WalkerSpawnInterval;
+
+    // The delay counts down a day at a time.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void DailyUpdate()
+    {
+        base.DailyUpdate();
+        _spawnDelay = System.Math.Max(0, _spawnDelay - 1);
+    }
+}
+
+public class GathererBuilding : InteractiveBuilding
+{
+    public int MaximumGatherers = 3;
+    public Merchandise Stock = new Merchandise(Good.Wood, 0f);
+    public float MaximumCapacity = 100f;
+    public bool IsHunter;
+    public CarrierBehavior HideDeliveryWalker;
+    private float _gathererCapacity = 10f;
+
+    private bool CheckWalkerSpawning_Hunting() => true;
+    private bool CheckWalkerSpawning_Collectible() => true;
+
+    public void SpawnWalker() => _spawnedWalkers.Add(new GameObject("Gatherer").AddComponent<GathererBehavior>());
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void CheckWalkerSpawning() { }
+}
+
+public class BazaarBuilding : InteractiveBuilding
+{
+    public bool StocksChecked;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void CheckBazaarStocks() => StocksChecked = true;
+}
 
 public class RoyalTombLampBehaviour : MonoBehaviour
 {
@@ -348,9 +402,61 @@ public class MeadowFarmBuilding : InteractiveBuilding, IHaveFertility, IProduceG
 public class StorageBuilding : InteractiveBuilding
 {
     public bool IsGranary;
+    public bool ReservationLocked;
     public HashSet<Good> AcceptedGoods = new HashSet<Good>();
+    public List<Merchandise> IncomingStocks = new List<Merchandise>();
+    public List<Merchandise> StockReservations = new List<Merchandise>();
+    private int _carrierSpawnedCount;
 
-    public bool CanAcceptGoods(Good good) => AcceptedGoods.Contains(good);
+    public bool CanAcceptGoods(Good good) => AcceptedGoods.Contains(good) && GetStorageFreeSpace(good) > 0;
+    public int GetStorageQuantity(Good good, bool includeReserved) => (int)Stocks.Where(m => m.Type == good).Sum(m => m.Quantity);
+    public bool IsGoodAvailable(Good good, bool includeReserved) => GetStorageQuantity(good, includeReserved) > 0;
+    public bool IsFull() => Stocks.Sum(m => m.Quantity) >= StorageCapacity;
+    public bool IsEmpty() => Stocks.Sum(m => m.Quantity) <= 0;
+    public void AddIncomingStock(Merchandise merch) => IncomingStocks.Add(merch);
+    public void RemoveIncomingStock(Merchandise merch, bool all) => IncomingStocks.RemoveAll(m => m.UniqueId == merch.UniqueId);
+    public void AddStockReservation(Merchandise merch) => StockReservations.Add(merch);
+    public void RemoveStockReservation(Merchandise merch, bool all) => StockReservations.RemoveAll(m => m.UniqueId == merch.UniqueId);
+
+    // Stores as much as fits; the merchandise keeps what is left over.
+    public void ProcessDelivery(Merchandise merch)
+    {
+        int stored = System.Math.Min((int)merch.Quantity, CanAcceptGoods(merch.Type) ? GetStorageFreeSpace(merch.Type) : 0);
+        Merchandise stock = Stocks.FirstOrDefault(m => m.Type == merch.Type);
+        if (stock == null) Stocks.Add(stock = new Merchandise(merch.Type, 0f));
+        stock.Quantity += stored;
+        merch.Quantity -= stored;
+    }
+
+    // Takes out as much as there is, up to the quantity.
+    public Merchandise Withdraw(Good good, int quantity, bool fromReservation)
+    {
+        int taken = System.Math.Min(quantity, GetStorageQuantity(good, fromReservation));
+        Remove(good, taken);
+        return new Merchandise(good, taken);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool HasAvailableCarrier(bool isGetMaxRequest) => _carrierSpawnedCount < 1;
+
+    // A carrier leaves with the goods for the building that asked for them.
+    public void SpawnDeliveryForSupplying(Building destination, Merchandise merch)
+    {
+        Remove(merch.Type, (int)merch.Quantity);
+        CarrierBehavior carrier = new GameObject("Carrier").AddComponent<CarrierBehavior>();
+        carrier.OriginBuilding = this;
+        carrier.DestinationBuilding = destination;
+        carrier.Delivery = merch;
+        _spawnedWalkers.Add(carrier);
+        _carrierSpawnedCount++;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void OnWalkerRemoveCallback(WalkerBehavior walker)
+    {
+        base.OnWalkerRemoveCallback(walker);
+        _carrierSpawnedCount--;
+    }
 
     public void Remove(Good good, int quantity)
     {
@@ -404,6 +510,24 @@ public class IrrigationDitch : Building
 public class DockBuilding : InteractiveBuilding
 {
     private TradeBoatBehavior _dockedBoat;
+    private TradeMerchandise _currentTradable;
+    private StorageBuilding _targetStorage;
+    private TradeOrder _currentOrder;
+    private int _walkerSpawningCount;
+    private int _maxSimultaneousWalkers = 2;
+
+    // A carrier takes the current tradable to or from the storage.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SpawnWalker(StorageBuilding destination) => _walkerSpawningCount++;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ProcessDelivery(Merchandise merch) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ProcessCityExport(Merchandise merch) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void OnWalkerRemoveCallback(WalkerBehavior walker) => base.OnWalkerRemoveCallback(walker);
 
     public TradeBoatBehavior GetDockedBoat() => _dockedBoat;
 

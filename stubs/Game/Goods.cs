@@ -7,19 +7,41 @@ public class Merchandise
     public static readonly HashSet<Good> Foods = new HashSet<Good> { Good.Wheat, Good.Meat, Good.Fish };
     public static readonly HashSet<Good> Stones = new HashSet<Good> { Good.Limestone, Good.Plainstone, Good.Sandstone, Good.Granite, Good.Marble };
 
+    private static uint lastId;
     public Good Type;
     public float Quantity;
-    public uint Reserved;
+    public uint UniqueId;
 
-    public Merchandise(Good type, float quantity, uint reserved = 0u)
+    public Merchandise(Good type, float quantity, uint uniqueId = 0u)
     {
         Type = type;
         Quantity = quantity;
-        Reserved = reserved;
+        UniqueId = uniqueId;
     }
+
+    public static uint GenerateUniqueId() => ++lastId;
 
     public static bool IsIndividualUnit(Good good) => IndividualUnits.Contains(good);
     public bool IsIndividualUnit() => IsIndividualUnit(Type);
     public static bool IsFood(Good good) => Foods.Contains(good);
     public bool IsStone() => Stones.Contains(Type);
+}
+
+public enum GoodAvailability { None, NotAvailable, Import, Export, ImportExport }
+
+public enum TradeRule { None, Power, Equilibrium, PowerExport, City, UsePriceGradient, OnlyExchange, AlwaysSell, CannotTrade }
+
+public class GoodData
+{
+    public GoodAvailability TradedWithOtherCities;
+    public TradeRule AppliedRule;
+    public int Quantity;
+    public int ThisYearImportedQuantity;
+    public int ThisYearExportedQuantity;
+}
+
+public class GoodPrice
+{
+    public int BuyPrice;
+    public int SellPrice;
 }

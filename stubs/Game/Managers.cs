@@ -159,16 +159,90 @@ public static class CheatManager
 
 public class CommerceManager
 {
+    public class CityTradeRoute
+    {
+        public Dictionary<Good, int> ExportedThisYear = new Dictionary<Good, int>();
+        public Dictionary<Good, int> ImportedThisYear = new Dictionary<Good, int>();
+    }
+
     public static CommerceManager Instance = new CommerceManager();
     public HashSet<Good> DisableGoods = new HashSet<Good>();
+    public HashSet<Good> StockpilingGoods = new HashSet<Good>();
+    public Dictionary<Good, int> OverseerImportQuantity = new Dictionary<Good, int>();
+    public int PerGoodMerchantCapacity = 400;
+    public float RaBlessingExportPriceModifier = 1f;
+    public List<Good> UpdatedGoodNeeds = new List<Good>();
+    private int _exportVolumeModifier;
+    private Dictionary<Good, int> _overseerImportQuantity = new Dictionary<Good, int>();
+    private Dictionary<Good, int> _overseerExportQuantity = new Dictionary<Good, int>();
+    private readonly Dictionary<WorldMapCityState, CityTradeRoute> routes = new Dictionary<WorldMapCityState, CityTradeRoute>();
+
+    public CityTradeRoute GetTradeRouteForCity(WorldMapCityState city) => routes.TryGetValue(city, out CityTradeRoute route) ? route : routes[city] = new CityTradeRoute();
+    public int GetTotalStoredGoods(Good good) => GlobalAccessor.Level.GetTotalGoodQuantity(good);
+    public void UpdateGoodNeeds(Good good) => UpdatedGoodNeeds.Add(good);
+
+    // The storages that take part in the order's trade, nearest first.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public List<StorageBuilding> FindAvailableStorageAndUpdateOrder(CellCoord coord, TradeOrder order, StorageBuilding currentStorage, TradeMerchandise specificTradable, bool bookOrder, bool returnAllCandidates) =>
+        GlobalAccessor.Level.GetStoredBuildings<StorageBuilding>(false).OrderBy(s => Isometric.Distance(coord, s.SpawnPoint)).ToList();
+
+    public StorageBuilding FindUniqueAvailableStorageAndUpdateOrder(CellCoord coord, TradeOrder order, StorageBuilding currentStorage, TradeMerchandise specificTradable) =>
+        FindAvailableStorageAndUpdateOrder(coord, order, currentStorage, specificTradable, true, false)?.FirstOrDefault();
 }
+
+public class BuildingDeliveryRequest
+{
+    public Building Building { get; set; }
+    public Good Good { get; set; }
+    public int Quantity { get; set; }
+}
+
+public class MonumentPendingRequest : BuildingDeliveryRequest { }
 
 public class DeliveryRequestManager
 {
     public static DeliveryRequestManager Instance = new DeliveryRequestManager();
-    public readonly Dictionary<(InteractiveBuilding building, Good good), int> Requests = new Dictionary<(InteractiveBuilding, Good), int>();
+    private List<object> _processingDeliveryRequest = new List<object>();
+    private List<object> _pendingDeliveryRequest = new List<object>();
+    private readonly List<object> _computedMonumentRequests = new List<object>();
 
-    public void UpdateOrCreateRequest(InteractiveBuilding building, Good good, int quantity) => Requests[(building, good)] = quantity;
+    public void UpdateOrCreateRequest(InteractiveBuilding building, Good good, int quantity)
+    {
+        BuildingDeliveryRequest request = _pendingDeliveryRequest.OfType<BuildingDeliveryRequest>().FirstOrDefault(r => r.Building == building && r.Good == good);
+        if (request == null) _pendingDeliveryRequest.Add(request = new BuildingDeliveryRequest { Building = building, Good = good });
+        request.Quantity = quantity;
+    }
+
+    // Each pending request is served by the first valid storage holding its good.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DailyUpdate()
+    {
+        foreach (BuildingDeliveryRequest request in _pendingDeliveryRequest.OfType<BuildingDeliveryRequest>().ToList())
+        {
+            StorageBuilding storage = GlobalAccessor.Level.GetStoredBuildings<StorageBuilding>(false).FirstOrDefault(s => IsValidCandidateBuilding(s, false) && s.IsGoodAvailable(request.Good, true));
+            if (storage == null) continue;
+            Merchandise merch = new Merchandise(request.Good, System.Math.Min(request.Quantity, storage.GetStorageQuantity(request.Good, true)), Merchandise.GenerateUniqueId());
+            storage.SpawnDeliveryForSupplying(ConsumeRequest(request, merch), merch);
+        }
+    }
+
+    private void ComputeMonumentRequest(object request) => _computedMonumentRequests.Add(request);
+
+    private bool IsValidCandidateBuilding(StorageBuilding storage, bool forMonument) =>
+        storage.HasWorkforceAccess && storage.HasSufficientStaff && storage.SpawnPoint != CellCoord.Invalid;
+
+    // The request shrinks by what is sent and is done once nothing is left.
+    private Building ConsumeRequest(object request, Merchandise merch)
+    {
+        BuildingDeliveryRequest delivery = (BuildingDeliveryRequest)request;
+        delivery.Quantity -= (int)merch.Quantity;
+        if (delivery.Quantity <= 0) _pendingDeliveryRequest.Remove(request);
+        return delivery.Building;
+    }
+
+    private StorageBuilding FindStorageBuildingForGood(BuildingType[] types, Good good, CellCoord coord) =>
+        GlobalAccessor.Level.GetStoredBuildings<StorageBuilding>(false).Where(s => types.Contains(s.Type) && s.CanAcceptGoods(good))
+            .OrderBy(s => Isometric.Distance(coord, s.SpawnPoint)).FirstOrDefault();
 }
 
 public class Family
@@ -337,6 +411,7 @@ public class MapGameplay : MonoBehaviour
 public class WorkforceSettings
 {
     public float WorkersFixedRatio;
+    public int WalkerSpawnInterval = 10;
 }
 
 public class WorkforceManager : MonoBehaviour

@@ -12,7 +12,7 @@ public enum BuildingType
     BastetTemple = 107, OsirisTemple = 108, PtahTemple = 109, RaTemple = 110, SethTemple = 111,
     Embalmer = 128, Engineer = 129, TaxFarm = 138, School3 = 141,
     Bridge2 = 200, CommonHouse, LevelTwoHouse, SmallResidence, CatapultFactory, ChariotMaker, Dock, DynastyMansion, FamilyMansion, MagicResearch, SethAltar, WaterLift, Fisherman,
-    Plaza, Drainage, RoadBlockade, School, Mausoleum, SunTemple, Pyramid, WayPassengerFerryLanding, BridgeWayPassengerFerryLanding, Monument15, Monument16, Monument17, Monument18, FactoryMerchBeverageA1, FactoryMerchBeverageA3,
+    Plaza, Drainage, RoadBlockade, School, StorageYard, Mausoleum, SunTemple, Pyramid, WayPassengerFerryLanding, BridgeWayPassengerFerryLanding, Monument15, Monument16, Monument17, Monument18, FactoryMerchBeverageA1, FactoryMerchBeverageA3,
     NavalWharf, WoodenWharf, NormalFort, ToweredFort, Castle, PamemerFarm, School2, LyreMaker, Colosseum, Senate, Governance1, Governance2,
     Palace1, Palace2, Palace3, Pottery, RecruitingPost, Dock1, Granary2, Lumber, Peasant, NormalSoldier
 }
@@ -26,6 +26,8 @@ public enum MapSize { Small, Medium, Large }
 public class TreasuryData
 {
     public float TaxedPopulationPercentage;
+    public int Import;
+    public int Exports;
 }
 
 public class ScriptedEvent { }
@@ -107,6 +109,13 @@ public class LevelMap
 
     public List<Building> StoredBuildings = new List<Building>();
     public float FloodBaseQuality;
+    public int Treasury;
+    public int LossThisMonth;
+    public int GainThisMonth;
+    public Dictionary<Good, GoodData> GoodData = new Dictionary<Good, GoodData>();
+    public Dictionary<Good, GoodPrice> GoodImportExportPrice = new Dictionary<Good, GoodPrice>();
+
+    public int GetTotalGoodQuantity(Good good) => GetStoredBuildings<StorageBuilding>().Sum(s => s.GetStorageQuantity(good, true));
     public DifficultyLevel CurrentDifficulty;
     public int KingdomRating;
     public int PersonalSavings;
@@ -216,6 +225,11 @@ public class LevelManager : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnMapReadyCallback() { }
+
+    // Goods in the city's storages; those without workforce count only when asked.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public int GetGoodTotalStoredQuantity(Good good, bool ignoreWorkforce) =>
+        GlobalAccessor.Level.GetStoredBuildings<StorageBuilding>().Where(s => ignoreWorkforce || s.HasWorkforceAccess).Sum(s => s.GetStorageQuantity(good, true));
 
     public List<NileFarmBuilding> NileFarms = new List<NileFarmBuilding>();
 

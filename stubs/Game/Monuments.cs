@@ -175,6 +175,9 @@ public class MonumentStepRoyalTombRoom
 
 public static class AStarHelper
 {
+    public static StorageBuilding ComputeAndGetNearestStorage(CellCoord from, IEnumerable<StorageBuilding> storages, bool a, bool fromLand) =>
+        storages.OrderBy(s => Isometric.Distance(from, s.SpawnPoint)).FirstOrDefault();
+
     // The building entry nearest to the start; the stand-in has no graph, so every entry is reachable.
     private static CellCoord ProcessComputeAndGetNearestBuildingCoord(Vector3 from, Vector3[] entries, bool a, bool b) =>
         entries.Length == 0 ? CellCoord.Invalid

@@ -9,7 +9,7 @@ public enum WalkerType
 {
     Carrier, BazaarBuyer, BazaarMerchant, MaterialGatherer, Peddler, WineSeller, TrainingCamel, Ferry, Warrior, Archer, Priest, Soldier, EgyptianMercenary,
     Booth, Bazaarman, BeerMerchant, Entertainer, Actor, Charioteer, Clerk, MuleTrade, Policeman,
-    BARGE, JOB, TAXMAN, TEACHER, BRIEF_TAX, INSPECTOR
+    BARGE, JOB, TAXMAN, TEACHER, BRIEF_TAX, INSPECTOR, Cart, Gatherer
 }
 
 public enum WalkerMovementMode { Idle, Walking, Constant, AStarSearch, AreaConstrainedRandom, Wander, AreaConstrained, Attack }
@@ -33,6 +33,7 @@ public class WalkerBehavior : MonoBehaviour
     public string CurrentAnimation;
     private WalkerMovementMode _movementMode;
     private bool _switchAsFerry;
+    private Pathfinding.Seeker _seeker;
     private bool _lastConditionWasSpecific;
     private float _life = 100f;
     private float _maxLife = 100f;
@@ -82,6 +83,9 @@ public class CarrierBehavior : WalkerBehavior
 {
     public Merchandise Delivery;
     public MonumentWorkingTicket Ticket;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void StartDeserializationFrom() { }
     public int GettingMaximumFromStorage;
     private bool _returning;
     private LocalizedString _emptyCartLocale = "Walkers/#Carrier_EmptyCart";
@@ -102,6 +106,16 @@ public class CarrierBehavior : WalkerBehavior
 public class BazaarBuyerBehavior : WalkerBehavior
 {
     public List<Merchandise> ReservedStocks = new List<Merchandise>();
+    private bool _goingToStorage;
+    private StorageBuilding _storage;
+
+    // At the storage it set out for, the buyer takes what it reserved.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnDestinationReached()
+    {
+        if (_goingToStorage && _storage != null)
+            foreach (Merchandise stock in ReservedStocks) _storage.Withdraw(stock.Type, (int)stock.Quantity, true);
+    }
 }
 
 public class FishingBoat : BoatBehavior
@@ -120,16 +134,39 @@ public class FollowerBehavior : WalkerBehavior
 
 public enum TradeMode { Import, Export }
 
-public class TradeOrderMerchandise
+public enum TradeVolume { None, Low, Normal, High }
+
+public static class TradeVolumeExtensions
 {
-    public Good Type;
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static TradeVolume GetIncrease(this TradeVolume volume) => volume == TradeVolume.High ? volume : volume + 1;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static TradeVolume GetDecrease(this TradeVolume volume) => volume == TradeVolume.None ? volume : volume - 1;
+}
+
+public class TradeMerchandise
+{
+    public Good Good;
     public TradeMode TradeMode;
-    public float TradedQuantity;
+    public int Quantity;
+    public int TradedQuantity;
+    public TradeVolume TradeVolume;
+
+    public Merchandise ToMerchandise() => new Merchandise(Good, Quantity, Merchandise.GenerateUniqueId());
 }
 
 public class TradeOrder
 {
-    public List<TradeOrderMerchandise> Merchandises = new List<TradeOrderMerchandise>();
+    public WorldMapCityState OriginCity;
+    public List<TradeMerchandise> Merchandises = new List<TradeMerchandise>();
+    public HashSet<Good> ProcessedGoods = new HashSet<Good>();
+    public List<StorageBuilding> ProcessedStorages = new List<StorageBuilding>();
+    public TradeMerchandise CurrentTradable;
+
+    // The loaded order's current tradable is a copy read on its own.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void StartDeserializationFrom() => CurrentTradable = CurrentTradable == null ? null : new TradeMerchandise { Good = CurrentTradable.Good, Quantity = CurrentTradable.Quantity };
 }
 
 public class MerchantBehavior : WalkerBehavior
@@ -139,6 +176,25 @@ public class MerchantBehavior : WalkerBehavior
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override string GetSpecificCondition() => "Walkers/#caravan_e01";
+
+    // The city buys the tradable into the storage.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ProcessCityExport(TradeOrder order, TradeMerchandise tradable, StorageBuilding storage)
+    {
+        Merchandise merch = tradable.ToMerchandise();
+        storage.ProcessDelivery(merch);
+        tradable.TradedQuantity += tradable.Quantity - (int)merch.Quantity;
+        tradable.Quantity = (int)merch.Quantity;
+    }
+
+    // The city sells the tradable from the storage.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ProcessCityImport(TradeOrder order, TradeMerchandise tradable, StorageBuilding storage)
+    {
+        int sold = (int)storage.Withdraw(tradable.Good, tradable.Quantity, true).Quantity;
+        tradable.TradedQuantity += sold;
+        tradable.Quantity -= sold;
+    }
 
     // A merchant on its cell gets a mule to follow it.
     protected override void CheckOtherWalkersOnCell()

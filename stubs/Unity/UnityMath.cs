@@ -1,6 +1,7 @@
 // Stand-in for Unity's math and screen types: real arithmetic, state that the host or a test sets.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -57,6 +58,9 @@ namespace UnityEngine
     {
         public static int Abs(int value) => Math.Abs(value);
         public static int Min(int a, int b) => Math.Min(a, b);
+        public static int Min(params int[] values) => values.Min();
+        public static float Min(params float[] values) => values.Min();
+        public static int Max(int a, int b) => Math.Max(a, b);
         public static float Max(float a, float b) => Math.Max(a, b);
         public static float Sqrt(float f) => (float)Math.Sqrt(f);
         public static float Sign(float f) => f >= 0f ? 1f : -1f;

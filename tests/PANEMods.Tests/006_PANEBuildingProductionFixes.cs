@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using Pathfinding;
 using UnityEngine;
 using Xunit;
@@ -58,15 +60,16 @@ namespace PANEMods.Tests
         {
             ProductionBuilding catapults = Workshop(BuildingType.CatapultFactory, new Merchandise(Good.Planks, 150f), new Merchandise(Good.Beer, 190f));
             catapults.StorageCapacity = 200;
-            DeliveryRequestManager.Instance.Requests.Clear();
+            DeliveryRequestManager requests = new DeliveryRequestManager();
+            DeliveryRequestManager.Instance = requests;
+            int Requested(Good good) => Get<List<object>>(requests, "_pendingDeliveryRequest").Cast<BuildingDeliveryRequest>().SingleOrDefault(r => r.Good == good)?.Quantity ?? 0;
 
             catapults.CheckSupplying();
-            Assert.False(DeliveryRequestManager.Instance.Requests.ContainsKey((catapults, Good.Planks)));
-            Assert.Equal(10, DeliveryRequestManager.Instance.Requests[(catapults, Good.Beer)]);
+            Assert.Equal((0, 10), (Requested(Good.Planks), Requested(Good.Beer)));
 
             catapults.Stocks[0].Quantity = 50f;
             catapults.CheckSupplying();
-            Assert.Equal(150, DeliveryRequestManager.Instance.Requests[(catapults, Good.Planks)]);
+            Assert.Equal(150, Requested(Good.Planks));
         }
 
         [Fact]

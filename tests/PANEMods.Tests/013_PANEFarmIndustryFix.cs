@@ -76,6 +76,7 @@ namespace PANEMods.Tests
             foreach (StorageBuilding storage in new[] { granary, yard, unstaffed })
             {
                 storage.AcceptedGoods.UnionWith(new[] { Good.Wood, Good.Wheat });
+                storage.StorageCapacity = 1000;
                 storage.HasWorkforceAccess = storage.HasSufficientStaff = storage != unstaffed;
             }
             CarrierBehavior carrier = new GameObject("Carrier").AddComponent<CarrierBehavior>();

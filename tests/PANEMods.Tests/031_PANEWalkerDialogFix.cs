@@ -101,7 +101,7 @@ namespace PANEMods.Tests
         public void BargeMerchantAndTombRobberLines()
         {
             TradeBoatBehavior barge = Walker<TradeBoatBehavior>(WalkerType.BARGE);
-            barge.TradeOrder.Merchandises.Add(new TradeOrderMerchandise { TradedQuantity = 5f });
+            barge.TradeOrder.Merchandises.Add(new TradeMerchandise { TradedQuantity = 5 });
             Assert.Equal("Walkers/#barge_e05", barge.GetSpecificCondition());
 
             DockBuilding dock = new GameObject("Dock").AddComponent<DockBuilding>();
@@ -119,7 +119,7 @@ namespace PANEMods.Tests
             Assert.Equal("Walkers/#barge_e02", barge.GetSpecificCondition());
 
             MerchantBehavior merchant = Walker<MerchantBehavior>(WalkerType.Carrier);
-            merchant.TradeOrder.Merchandises.Add(new TradeOrderMerchandise { TradedQuantity = 3f, TradeMode = TradeMode.Export });
+            merchant.TradeOrder.Merchandises.Add(new TradeMerchandise { TradedQuantity = 3, TradeMode = TradeMode.Export });
             Assert.Equal("Walkers/#caravan_e04", merchant.GetSpecificCondition());
             merchant.TradeOrder.Merchandises[0].TradeMode = TradeMode.Import;
             Assert.Equal("Walkers/#caravan_e05", merchant.GetSpecificCondition());
