@@ -134,15 +134,16 @@ public class FollowerBehavior : WalkerBehavior
 
 public enum TradeMode { Import, Export }
 
-public enum TradeVolume { None, Low, Normal, High }
+// A route's yearly volume of a good; 029 reads the number as the quantity.
+public enum TradeVolume { None = 0, Low = 1000, Normal = 2000, High = 4000 }
 
 public static class TradeVolumeExtensions
 {
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static TradeVolume GetIncrease(this TradeVolume volume) => volume == TradeVolume.High ? volume : volume + 1;
+    public static TradeVolume GetIncrease(this TradeVolume volume) => volume == TradeVolume.None ? TradeVolume.Low : volume == TradeVolume.Low ? TradeVolume.Normal : TradeVolume.High;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static TradeVolume GetDecrease(this TradeVolume volume) => volume == TradeVolume.None ? volume : volume - 1;
+    public static TradeVolume GetDecrease(this TradeVolume volume) => volume == TradeVolume.High ? TradeVolume.Normal : volume == TradeVolume.Normal ? TradeVolume.Low : TradeVolume.None;
 }
 
 public class TradeMerchandise
