@@ -1453,9 +1453,9 @@ namespace PANEBuildingInfoFixes
                             // 0, or a large domicilium of size 2, has 4 variations, while size 3
                             // or more, or a smaller size 2, has 2 variations. Any other house
                             // keeps 1, and the modulo keeps it at v0.
-                            if (house.Size == 1 && house.CurrentHouseLevel > 0 || house.Size == 2 && house.CurrentHouseLevel >= HouseLevelType.LargeDomiciliumT1 && house.CurrentHouseLevel <= HouseLevelType.LargeDomiciliumT4) {
+                            if (house.Size == 1 && house.CurrentHouseLevel > 0 || house.Size == 2 && house.CurrentHouseLevel >= HouseLevel.LargeDomiciliumT1 && house.CurrentHouseLevel <= HouseLevel.LargeDomiciliumT4) {
                                 variationCount = 4;
-                            } else if (house.Size >= 3 || house.Size == 2 && house.CurrentHouseLevel < HouseLevelType.LargeDomiciliumT1) {
+                            } else if (house.Size >= 3 || house.Size == 2 && house.CurrentHouseLevel < HouseLevel.LargeDomiciliumT1) {
                                 variationCount = 2;
                             }
 

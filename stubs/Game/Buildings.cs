@@ -36,6 +36,32 @@ public class Building : MonoBehaviour
     private Dictionary<OverlayProblems, bool> _problemRiskMap = new Dictionary<OverlayProblems, bool>();
     private SkeletonAnimation _buildingSpineAnimation;
     private bool _hoverInfoShown;
+    protected MapGameplay _mapGameplay;
+    private OverlayManager _overlayManager;
+    private SpriteRenderer _spriteRenderer;
+    private GameObject[] _buildingParts = new GameObject[0];
+    public string LocaleTypeName;
+    public float CurrentFireRisk;
+    public List<Sprite> RotationSprites = new List<Sprite>();
+    public Color MaskColor;
+    public bool FlatLayer;
+
+    public void SetBuildingMaskColor(Color color) => MaskColor = color;
+
+    // The next of the building's rotation sprites, turning the given way.
+    public Sprite RetrieveNextRotationSprite(int direction)
+    {
+        RotationIndex = ((RotationIndex - direction) % 4 + 4) % 4;
+        return RotationSprites.Count > RotationIndex ? RotationSprites[RotationIndex] : null;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ChangeBuildingFlatLayer() => FlatLayer = !FlatLayer;
+
+    // The overlay's hover line: the level reached, in steps of levelStep up to maxLevel.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private string GetOverlaysHoverInfosLocale(float percentage, int levelStep, int maxLevel, string localeRoot) =>
+        I2.Loc.LocalizationManager.GetTranslation($"Overlays/{localeRoot}_{System.Math.Min(maxLevel, (int)(percentage * maxLevel) / levelStep * levelStep)}");
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float CurrentCost() => PriceByDifficulty.GetCurrent(GlobalAccessor.Level.CurrentDifficulty);
@@ -88,8 +114,13 @@ public class InteractiveBuilding : Building
     public CarrierBehavior DeliveryWalker;
     public bool IsWorkReady;
     public DifficultyValue CostPerSpawnPerDifficulty = new DifficultyValue();
-    private MapGameplay _mapGameplay;
     public GameObject WalkerPrefab;
+    public bool HasEmptyStock;
+    public bool IsWalkerOut;
+    public I2.Loc.LocalizedString WorkerIsInLocale = "";
+    public I2.Loc.LocalizedString WorkerIsOutLocale = "";
+
+    public void UpdateStockPile() { }
     protected HashSet<WalkerBehavior> _spawnedWalkers = new HashSet<WalkerBehavior>();
     protected bool _walkerSpawning;
     private bool _shouldBeActive = true;
@@ -161,6 +192,55 @@ public class House : InteractiveBuilding
     }
 
     public string CurrentConditions;
+    public bool IsWaterSupplied;
+    public bool HitByMalaria;
+    public bool HitByPlague;
+    public float CurrentCrimeRisk;
+    public float CurrentMalariaRisk;
+    public float CurrentDiseaseRisk;
+    private string _variation = "v0";
+    private bool _wellAccess;
+    private Dictionary<Good, Merchandise> _larder = new Dictionary<Good, Merchandise>();
+    private Dictionary<Good, Merchandise> _stock = new Dictionary<Good, Merchandise>();
+    private Dictionary<Good, Merchandise> _luxuryGoods = new Dictionary<Good, Merchandise>();
+    private LevelManager _levelManager;
+    private OverlayIndicator _overlayIndicator;
+    private TileOverlay _lastTileOverlay;
+    private float _lastOverlayValueRendered;
+    private bool _lastWellAccess;
+
+    private bool WellAccess => _wellAccess;
+    public void ResfreshHouseDisplay() { }
+
+    public IEnumerable<Merchandise> FoodGoods
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        get => _larder.Values;
+    }
+
+    public IEnumerable<Merchandise> Goods
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        get => _stock.Values;
+    }
+
+    public IEnumerable<Merchandise> LuxuryGoods
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        get => _luxuryGoods.Values;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetOverallEntertainmentCoveragePercentage() => _entertainmentAvailable;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetAccessLevelLocale(float percentage, string localeRoot) => I2.Loc.LocalizationManager.GetTranslation($"Overlays/{localeRoot}_{(int)percentage / 25 * 25}");
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void RenderTileOverlay() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void MouseHoverIn() => base.MouseHoverIn();
     private int _daysWithDowngradeConditions;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -183,6 +263,10 @@ public class House : InteractiveBuilding
 
 public class GuildBuilding : InteractiveBuilding
 {
+    public EGuildType GuildType;
+
+    private bool HasEnoughGoods() => Stocks.Any(m => m.Quantity > 0f);
+
     public int MaximumGuildWorkers = 4;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -194,6 +278,9 @@ public class GuildBuilding : InteractiveBuilding
 
 public class UniqueBuilding : InteractiveBuilding
 {
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public override void MouseHoverIn() => base.MouseHoverIn();
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Initialize() => base.Initialize();
 }
@@ -222,6 +309,7 @@ public class AboveWaterConstraintSettings
 
 public class ProductionBuilding : InteractiveBuilding
 {
+    public Good ProducedGood;
     private Good _lastMissingGoodForProd;
     private bool _walkerSpawning;
     private bool _productionAchieved;
@@ -236,9 +324,14 @@ public class ProductionBuilding : InteractiveBuilding
     }
 }
 
-public class Fort : Building
+public class Company
 {
-    public GameObject WalkerPrefab;
+    public object DistantBattle;
+}
+
+public class Fort : InteractiveBuilding
+{
+    public Company Company = new Company();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Initialize() => base.Initialize();
@@ -253,6 +346,9 @@ public interface IMonumentStep
 public class Monument : Building
 {
     public CellCoord EntryCoord;
+    public Dictionary<Good, int> GoodsRequiredForFullMonument = new Dictionary<Good, int>();
+
+    public Dictionary<Good, int> GetGoodsRequiredForFullMonument() => GoodsRequiredForFullMonument;
     public bool WasPreBuilt;
     private List<IMonumentStep> _steps = new List<IMonumentStep>();
     private List<AMonumentStepData> Steps = new List<AMonumentStepData>();
@@ -313,6 +409,8 @@ public class GathererBuilding : InteractiveBuilding
     public Merchandise Stock = new Merchandise(Good.Wood, 0f);
     public float MaximumCapacity = 100f;
     public bool IsHunter;
+    public bool HideActive;
+    public Merchandise HideStock = new Merchandise(Good.Wood, 0f);
     public CarrierBehavior HideDeliveryWalker;
     private float _gathererCapacity = 10f;
 
@@ -374,6 +472,8 @@ public class MeadowFarmBuilding : InteractiveBuilding, IHaveFertility, IProduceG
     public Good ProducedGood { get; set; }
     public Building MetaFarmReference;
     public bool Irrigated { get; set; }
+    public List<Month> HarvestMonths = new List<Month>();
+    public FarmingType FarmingType;
     private SpriteRenderer _groundRenderer;
     private FarmAnimationState _currentState;
     private FarmAnimationState _shownState;
@@ -407,6 +507,9 @@ public class StorageBuilding : InteractiveBuilding
     public List<Merchandise> IncomingStocks = new List<Merchandise>();
     public List<Merchandise> StockReservations = new List<Merchandise>();
     private int _carrierSpawnedCount;
+    public List<SpriteRenderer> StorageSlotRenderers = new List<SpriteRenderer>();
+
+    private void UpdateStorageDisplay() { }
 
     public bool CanAcceptGoods(Good good) => AcceptedGoods.Contains(good) && GetStorageFreeSpace(good) > 0;
     public int GetStorageQuantity(Good good, bool includeReserved) => (int)Stocks.Where(m => m.Type == good).Sum(m => m.Quantity);
@@ -586,8 +689,6 @@ public class ShipwrightBuilding : InteractiveBuilding
 
     private bool IsNavyFull() => _navyFull;
     private bool IsEnoughWoodStockForWarship => Stocks.Where(m => m.Type == Good.Wood).Sum(m => m.Quantity) >= WharshipWoodPrice;
-    public void UpdateStockPile() { }
-
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void WharfCandidateSelection(Pathfinding.Path p) => TargetWharf = _wharfCandidates.FirstOrDefault();
 
@@ -607,4 +708,72 @@ public class ShipwrightBuilding : InteractiveBuilding
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void DailyUpdate() => base.DailyUpdate();
+}
+
+public class TempleComplex : InteractiveBuilding
+{
+    public DeityName Deity;
+    public bool OracleUpgrade;
+    public bool AltarUpgrade;
+    private int _upgradeCost;
+
+    public int UpgradeCost
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        get => _upgradeCost;
+    }
+
+    public void UpgradeAltar() => AltarUpgrade = true;
+    public void UpgradeOracle() => OracleUpgrade = true;
+}
+
+public class Tower : InteractiveBuilding
+{
+    public bool HasSentry;
+}
+
+public class RecruiterBuilding : InteractiveBuilding
+{
+    private Fort TargetFort;
+    private Tower TargetTower;
+}
+
+public class StageLocales
+{
+    public I2.Loc.LocalizedString NoShows = "Buildings/#Stage_NoShows";
+}
+
+public class Performer
+{
+    public bool OnStage;
+}
+
+public class StageBuilding : InteractiveBuilding
+{
+    public Dictionary<WalkerType, Performer> Performers = new Dictionary<WalkerType, Performer>();
+    public StageLocales Locales = new StageLocales();
+}
+
+public class GardenBuilding : Building
+{
+    public bool CreatedAsSingle;
+    public int VariationIndex;
+
+    public int GetVariationCountBySize(int size) => size == 1 ? 4 : 2;
+    public void SetToSizeAndVariationSprite(int size, int variation) => VariationIndex = variation;
+}
+
+public class Plaza : Building
+{
+    public int VariationIndex;
+
+    public int GetVariationCountBySize(int size) => size == 1 ? 4 : 2;
+    public void SetToSizeAndVariationSprite(int size, int variation) => VariationIndex = variation;
+}
+
+public static class RoadAccessChecker
+{
+    // A building reaches the roads from its spawn point.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public static bool HasRoadAccess(Building building) => GlobalAccessor.Level.RoadCells.Contains(building.SpawnPoint);
 }

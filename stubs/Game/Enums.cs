@@ -1,13 +1,15 @@
 // Stand-in for the game's enums; a member stands here when a mod names it.
 public enum Good { Wood, Wheat, Clay, Iron, Marble, Limestone, Plainstone, Sandstone, Granite, GoldBar, Meat, Beer, Planks, Spear, Copper, Livestock, Fish,
-    Grain, Poultry, Figs, MoorFlax, NileGrain, Reed, Lettuce, NileFruits }
+    Grain, Poultry, Figs, MoorFlax, NileGrain, Reed, Lettuce, NileFruits,
+    MudBricks, TreasuryTablet, GraniteBlocks, MarbleBlocks, Reeds, PapyrusScrolls, GreekStatue, Chariots, Emmer, Barley, Lentils, GameMeat, Milk,
+    Pomegranate, Onion, Linen, Pottery, Beads, GlazedBeads, GlassBeads, LuxuryMaterials, EgyptianStatue, Silver, Jewelry, Straw }
 
 public enum HouseLevel
 {
     Shanty, Reed, Wooden, Stone, Sturdy, Painted, Villa, Elegant, LargeHouse, GrandManor, BeautifulVilla, MagnificentVilla,
     ImposingMansion, Patrician, Metropolitan, Noble, Prominent, Grand, GrandPalace, GrandEstate, PalatialEstate,
     ManorEstateLevel3, ManorEstateLevel4, ManorEstateLevel5, ManorEstateLevel6, ManorEstateLevel7, ManorEstateLevel8,
-    HOUSE_TENT, HOUSE_SHACK
+    HOUSE_TENT, HOUSE_SHACK, LargeDomiciliumT1, LargeDomiciliumT2, LargeDomiciliumT3, LargeDomiciliumT4
 }
 
 public enum Overseer { None, Overseer_Work }
@@ -18,7 +20,15 @@ public enum SourceType { PopulationHighUnemployment, PopulationLowWorkforce }
 
 public enum DifficultyLevel { VeryEasy, Easy, Normal, Hard, VeryHard, Brutal }
 
-public enum DeityName { Ptah, Seth, Osiris }
+public enum DeityName { Ptah, Seth, Osiris, Bast }
+
+public enum EGuildType { Carpenter, Mason, Constructor }
+
+public enum TileOverlay { None, FireRisk, ArchitectRisk, Entertainment, MagistrateAccess, WaterSupply }
+
+public enum Month { January, February, March, April, May, June, July, August, September, October, November, December }
+
+public enum FarmingType { Flax, Grains, Vegetables }
 
 public enum Period { Predynastic, Archaic, OldKingdom, MiddleKingdom, NewKingdom, ValleyOfTheKings, RamsesIIAcrossEgy, AncientConquerors, CleopatrasCapitol }
 

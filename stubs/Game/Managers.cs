@@ -20,6 +20,9 @@ public static class GlobalAccessor
 
     public static GameMode CurrentMode;
     public static bool DeserializationStep;
+    public static int s_MiddleClick = 2;
+    public static Tooltip Tooltip = new Tooltip();
+    public static TilemapRenderSettings TilemapRenderSettings = new TilemapRenderSettings();
     public static int FerryPathRecomputeDayCooldown;
     public static Pathfinding.GraphMask DirectionGraph_Water = 4;
     public static bool IsLevelCampaign;
@@ -53,6 +56,19 @@ public class PlayerOptions
     public GraphicsSection Graphics = new GraphicsSection();
 }
 
+public class TilemapRenderSettings
+{
+    public Gradient EntertainmentFilterColors = new Gradient();
+    public Gradient EducationFilterColors = new Gradient();
+    public Gradient HealthFilterColors = new Gradient();
+    public Gradient ReligionFilterColors = new Gradient();
+    public Gradient TaxCoverageFilterColors = new Gradient();
+    public Gradient BazaarAccessFilterColors = new Gradient();
+    public Gradient MagistrateFilterColors = new Gradient();
+    public Gradient WaterFilterColors = new Gradient();
+    public Color WellColor;
+}
+
 public class MonumentSettings
 {
     public Material PartMaterial;
@@ -66,6 +82,7 @@ public class KeyBinding
 
 public static class ControlsHelper
 {
+    public static bool Locked;
     public static List<KeyBinding> Bindings = new List<KeyBinding>();
 
     public static KeyBinding GetBindingByKeyId(KeyId id) => Bindings.FirstOrDefault(b => b.Id == id);
@@ -253,19 +270,6 @@ public class Family
     public Period HighestReachedPeriod;
 }
 
-public class TempleComplex
-{
-    public DeityName Deity;
-    public bool OracleUpgrade;
-    public bool AltarUpgrade;
-    private int _upgradeCost;
-
-    public int UpgradeCost
-    {
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        get => _upgradeCost;
-    }
-}
 
 public class ReligionSettings
 {
@@ -304,6 +308,7 @@ public class TutorialManager : MonoBehaviour
 public class ReligionManager
 {
     public HashSet<DeityName> AngryGods = new HashSet<DeityName>();
+    public object LastFestival;
 
     public bool IsAnyGodAngry() => AngryGods.Count > 0;
 
@@ -318,6 +323,12 @@ public class MapGameplaySettings
     private float _diseaseRiskMax;
     private float _malariaRiskMax;
     private float _crimeRiskMax;
+
+    public float FireRiskMax => _fireRiskMax;
+    public float CollapsingRiskMax => _collapsingRiskMax;
+    public float DiseaseRiskMax => _diseaseRiskMax;
+    public float MalariaRiskMax => _malariaRiskMax;
+    public float CrimeRiskMax => _crimeRiskMax;
 }
 
 public class HouseLevelConfig
@@ -355,8 +366,25 @@ public class HouseSettings
     public HouseLevelConfig GetConfig(HouseLevel level) => (_levelConfigDict ??= _levelConfigs.ToDictionary(c => c.Level))[level];
 }
 
+public class BuildPreview
+{
+    public Building PreviewBuilding;
+}
+
+public class BuildContext
+{
+    public BuildingType CurrentType;
+    public int RotationIndex;
+    public BuildPreview MainPreview = new BuildPreview();
+}
+
 public class ABaseLevelManager : MonoBehaviour
 {
+    private object _buildContext;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void BuildMode_RecomputePreview() { }
+
     // The cells of a straight drag from start towards end, along the longer axis.
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected List<CellCoord> ComputeBuildingMode_LineCoordsBetween(CellCoord start, CellCoord end)
@@ -399,6 +427,11 @@ public class MapGameplay : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsNotFortAndMaxFortNotReached(Building building) => true;
+
+    public bool FlatModeAvailable = true;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private bool IsFlatModeCompatible() => FlatModeAvailable;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start() { }
@@ -494,6 +527,7 @@ public static class FileManager
 public static class TextInfosHelper
 {
     public static string ConvertMonthToShortName(int month) => CultureInfo.InvariantCulture.DateTimeFormat.AbbreviatedMonthNames[month];
+    public static string FormatWhiteNumbers(int number) => $"<color=#ffffff>{number}</color>";
 }
 
 public enum FloodYear { FIRST, SECOND }

@@ -12,7 +12,16 @@ public enum BuildingType
     BastetTemple = 107, OsirisTemple = 108, PtahTemple = 109, RaTemple = 110, SethTemple = 111,
     Embalmer = 128, Engineer = 129, TaxFarm = 138, School3 = 141,
     Bridge2 = 200, CommonHouse, LevelTwoHouse, SmallResidence, CatapultFactory, ChariotMaker, Dock, DynastyMansion, FamilyMansion, MagicResearch, SethAltar, WaterLift, Fisherman,
-    Plaza, Drainage, RoadBlockade, School, StorageYard, Mausoleum, SunTemple, Pyramid, WayPassengerFerryLanding, BridgeWayPassengerFerryLanding, Monument15, Monument16, Monument17, Monument18, FactoryMerchBeverageA1, FactoryMerchBeverageA3,
+    Plaza, Drainage, RoadBlockade, School, StorageYard,
+    Water, Road, Garden, Booth, Bandstand, Pavilion, Clinic, Observatory, Junction, Quarry, Beach, SubstractTool, Exportable, Importable,
+    Tribunal, Colonnade, ScrollCabinet, Temple, Oracle, Chapel, Palisade, GardenPath, Library, Caesareum, Pharos, BrickCorePyramid, SunDisk,
+    Mastaba, Mastaba_C1, Mastaba_C2, BentPyramid, SteppedPyramid, BentPyramid_C1, BentPyramid_C2,
+    BrickCorePyramid_C1, BrickCorePyramid_C2, BrickCorePyramid_C3, BrickCorePyramid_C4, BrickCorePyramid_C5,
+    SteppedPyramid_C1, SteppedPyramid_C2, SteppedPyramid_C3, SteppedPyramid_C4, SteppedPyramid_C5,
+    Pyramid_C1, Pyramid_C2, Pyramid_C3, Pyramid_C4, Pyramid_C5, Obelisk, Sphinx, TombKings, CollapsedMonumentFoundation,
+    Fort, FortArchers, FortCavalry, FortInfantry, FlaxFarm, Shrine, Altar, Peristyle, Gymnasium, Onager, FestivalSquare, DwellingPart1x1,
+    Rubble, Ferry, Bazaar, Wharf, DistributionCenter, Raft, Market, GuildCarpenters, GuildMasons, GuildConstructors, Mausoleum_C1, Mausoleum_C2,
+    Bridge, VillagePalace, TownPalace, CityPalace, GameHunter, DyeWorks, Mortuary, SenetHouse, Zoo, PoliceStation, Courthouse, StatueBig, Storage, Mausoleum, SunTemple, Pyramid, WayPassengerFerryLanding, BridgeWayPassengerFerryLanding, Monument15, Monument16, Monument17, Monument18, FactoryMerchBeverageA1, FactoryMerchBeverageA3,
     NavalWharf, WoodenWharf, NormalFort, ToweredFort, Castle, PamemerFarm, School2, LyreMaker, Colosseum, Senate, Governance1, Governance2,
     Palace1, Palace2, Palace3, Pottery, RecruitingPost, Dock1, Granary2, Lumber, Peasant, NormalSoldier
 }
@@ -21,6 +30,11 @@ public enum MapBuildingState { Unavailable, Locked, Unlocked, WorkAgain }
 
 public class RoadCellData { }
 
+public class CellGroup
+{
+    public Cell MainCell;
+}
+
 public enum MapSize { Small, Medium, Large }
 
 public class TreasuryData
@@ -28,6 +42,7 @@ public class TreasuryData
     public float TaxedPopulationPercentage;
     public int Import;
     public int Exports;
+    public int Construction;
 }
 
 public class ScriptedEvent { }
@@ -63,6 +78,7 @@ public class Cell
 {
     public StaggeredCellCoord Coordinates;
     public TerrainType Terrain;
+    public CellGroup Group;
     public List<object> AdditionalData = new List<object>();
 
     public bool IsWater() => Terrain == TerrainType.Water;
@@ -109,6 +125,8 @@ public class LevelMap
 
     public List<Building> StoredBuildings = new List<Building>();
     public float FloodBaseQuality;
+    public WinCondition WinCondition = new WinCondition();
+    public HashSet<Good> AvailableGoods = new HashSet<Good>();
     public int Treasury;
     public int LossThisMonth;
     public int GainThisMonth;
@@ -217,6 +235,7 @@ public static class Isometric
 
 public class LevelManager : MonoBehaviour
 {
+    public float ActiveServiceInDays = 30f;
     public List<Building> CityForts = new List<Building>();
     public static LevelManager Instance;
     public GameObject RockPusherPrefab;

@@ -185,6 +185,13 @@ public class InGameCreateSave : MonoBehaviour
 
 public enum EMissionType { CAMPAIGN, MISSION, CUSTOM }
 
+public class BurialGood
+{
+    public Good Good;
+    public int Quantity;
+    public bool WasSentToTomb;
+}
+
 public class WinCondition
 {
     public bool SandboxMode;
@@ -196,6 +203,7 @@ public class WinCondition
     public int MonumentsRating;
     public int KingdomRating;
     public List<BuildingType> RequiredMonuments = new List<BuildingType>();
+    public List<BurialGood> BurialGoods = new List<BurialGood>();
 }
 
 public class MissionObjectivesMonumentWidget : MonoBehaviour

@@ -3,6 +3,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using I2.Loc;
+using TMPro;
 using UnityEngine;
 
 namespace Utils
@@ -147,11 +149,18 @@ public abstract class AMonumentStep<T> : IMonumentStep
     public T Data;
     protected readonly Dictionary<CellCoord, MonumentPart> _parts = new Dictionary<CellCoord, MonumentPart>();
 
+    public Dictionary<EGuildType, int> WorkersRequired = new Dictionary<EGuildType, int>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public Dictionary<EGuildType, int> GetWorkersRequired() => new Dictionary<EGuildType, int>(WorkersRequired);
+
     public MonumentPart GetMonumentPart(CellCoord coordinate) => _parts.TryGetValue(coordinate, out MonumentPart part) ? part : _parts[coordinate] = new MonumentPart { Coordinate = coordinate };
 }
 
 public class MonumentStepFloor : AMonumentStep<MonumentStepFloorData>
 {
+    public bool IsPyramid;
+
     // One mark a side of the cell: '1' where that neighbour lies outside the monument.
     private char[] ComputeExternalTransitionMask(CellCoord coordinate, int cellSize, List<CellCoord> outside) => new[]
     {
@@ -187,6 +196,36 @@ public static class AStarHelper
 public class MonumentInfos : MonoBehaviour
 {
     private Monument _monument;
+    private TextMeshProUGUI m_ContentTextModel;
+    private TextMeshProUGUI m_FinishedText;
+    private GameObject _BurialGoodsLayout;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private string GetFinishedText() => LocalizationManager.GetTranslation("Monuments/#Done");
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private string GetWoodForCarpenters(Dictionary<EGuildType, int> a_workersRequired) => string.Empty;
+
+    // One row a good still needed: its quantity and name.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private List<List<string>> GetContentText(Dictionary<Good, int> a_goodsRemaining) =>
+        new List<List<string>> { a_goodsRemaining.Select(g => $"{g.Value} {LocalizationManager.GetTranslation("Names/#" + g.Key)}").ToList() };
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private string GetProgressionText() => LocalizationManager.GetTranslation("Monuments/#Progression");
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private string GetPyramidGoodStored(List<Good> a_goodsRequired) => a_goodsRequired.Select(GetGoodStored).LastOrDefault();
+
+    private string GetGoodStored(Good good) =>
+        GlobalAccessor.Level.GetTotalGoodQuantity(good) > 0 ? string.Format(LocalizationManager.GetTranslation("Monuments/#GoodStored"), good) : string.Empty;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private string GetNoWorkCamp(Dictionary<EGuildType, int> a_workersNeeded) =>
+        a_workersNeeded.ContainsKey(EGuildType.Mason) ? LocalizationManager.GetTranslation("Monuments/#Foreman_NoWorkCamp") : string.Empty;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void RefreshMonument() => _BurialGoodsLayout.SetActive(true);
 
     private Monument Monument => _monument;
 

@@ -166,14 +166,145 @@ public class GiveMoneyLauncher : MonoBehaviour
 
 public class BuildingInfos : MonoBehaviour
 {
+    private TextMeshProUGUI _workerInOutCommentText;
+    private ReligionManager _religionManager;
+    private TextMeshProUGUI _timeSinceLastFestivalText;
+    private TextMeshProUGUI[] _stockEntries = new TextMeshProUGUI[0];
+    private GameObject _stockPart;
+    private GameObject _productionPart;
+    private TextMeshProUGUI _commentLinePrefab;
+    private Button _buildAltarButton;
+    private Button _buildOracleButton;
+    private TextMeshProUGUI _workforceCommentText;
+    private TextMeshProUGUI _buildingDescription;
+    private TextMeshProUGUI _vaultPalaceText;
+    private I2.Loc.LocalizedString _vaultContentLocale = "Buildings/#Vault_Content";
+    private GameObject _workforceCommentContainer;
+    private GameObject _specialCommentsContainer;
+    private bool _hasSpecialComment;
+    private GameObject _commentSectionContainer;
+    private TextMeshProUGUI _altarBuildCostText;
+    private TextMeshProUGUI _oracleBuildCostText;
+    private MapGameplay _mapGameplay;
+    private Building _currentBuilding;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void DisplayBuildingInfos(Building building) { }
+    public void DisplayBuildingInfos(Building building) => Refresh(building);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void DisplayFortUi(Fort fort) { }
+
+    // The panel is filled anew for the building; special comments start empty.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Refresh(Building building)
+    {
+        _currentBuilding = building;
+        _hasSpecialComment = false;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Start() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void AddSpecialCommentLine(string text)
+    {
+        TextMeshProUGUI line = Instantiate(_commentLinePrefab, _specialCommentsContainer.transform);
+        line.text = I2.Loc.LocalizationManager.GetTranslation(text);
+        _hasSpecialComment = true;
+    }
+}
+
+public class ResourceEntry : MonoBehaviour
+{
+    public TextMeshProUGUI ResourceName;
 }
 
 public class StorageOrdersUI : MonoBehaviour
 {
+    private InteractiveBuilding _currentBuilding;
+    private TextMeshProUGUI _walkerCommentText;
+    private Dictionary<Good, ResourceEntry> _entryPerGood = new Dictionary<Good, ResourceEntry>();
+
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void DisplayStorageUI(InteractiveBuilding building) { }
+    public void DisplayStorageUI(InteractiveBuilding building) => _currentBuilding = building;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateWorkerDisplay() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateGoodEntry(Good good) => _entryPerGood[good].ResourceName.text = I2.Loc.LocalizationManager.GetTranslation($"Names/#{good}");
+}
+
+public class BazaarOrdersUI : MonoBehaviour
+{
+    private InteractiveBuilding _currentBuilding;
+    private TextMeshProUGUI _walkerCommentText;
+    private Dictionary<Good, ResourceEntry> _entryPerGood = new Dictionary<Good, ResourceEntry>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateWorkerDisplay() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void UpdateGoodEntry(Good good) => _entryPerGood[good].ResourceName.text = I2.Loc.LocalizationManager.GetTranslation($"Names/#{good}");
+}
+
+public class StoredResourceEntry : MonoBehaviour
+{
+    private TextMeshProUGUI _iconText;
+    private TextMeshProUGUI _quantityText;
+    private int _maxQuantity;
+    private int _currentQuantity;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Initialize(Good good, int currentQuantity, int maxQuantity)
+    {
+        _iconText.text = good.ToString();
+        _currentQuantity = currentQuantity;
+        _maxQuantity = maxQuantity;
+        RefreshDisplay();
+    }
+
+    private void RefreshDisplay() => _quantityText.text = $"{_currentQuantity}/{_maxQuantity}";
+}
+
+public class TradeGoodEntry : MonoBehaviour
+{
+    private TextMeshProUGUI _values;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateData() { }
+}
+
+public class OverlayManager : MonoBehaviour
+{
+    public TileOverlay CurrentOverlay;
+}
+
+public class OverlayIndicator : MonoBehaviour
+{
+    public float Value;
+    public Color Color;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateDisplay(float value, Color color)
+    {
+        Value = value;
+        Color = color;
+    }
+}
+
+public enum TooltipRelativePosition { RightBottomOfInfoPanel }
+
+public class Tooltip
+{
+    public readonly List<string> Lines = new List<string>();
+    public bool Shown;
+
+    public bool IsEmpty => Lines.Count == 0;
+    public void ClearTooltip() => Lines.Clear();
+    public void AddLine(string line) => Lines.Add(line);
+
+    public void DisplayTooltip(object content, TooltipRelativePosition position, bool onlyClose, float x, float y, GameObject target) => Shown = true;
 }
 
 public class EncyclopediaLink : MonoBehaviour

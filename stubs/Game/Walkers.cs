@@ -9,7 +9,7 @@ public enum WalkerType
 {
     Carrier, BazaarBuyer, BazaarMerchant, MaterialGatherer, Peddler, WineSeller, TrainingCamel, Ferry, Warrior, Archer, Priest, Soldier, EgyptianMercenary,
     Booth, Bazaarman, BeerMerchant, Entertainer, Actor, Charioteer, Clerk, MuleTrade, Policeman,
-    BARGE, JOB, TAXMAN, TEACHER, BRIEF_TAX, INSPECTOR, Cart, Gatherer
+    BARGE, JOB, TAXMAN, TEACHER, BRIEF_TAX, INSPECTOR, Cart, Gatherer, Juggler, Musician, Dancer
 }
 
 public enum WalkerMovementMode { Idle, Walking, Constant, AStarSearch, AreaConstrainedRandom, Wander, AreaConstrained, Attack }

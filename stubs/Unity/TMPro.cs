@@ -23,6 +23,7 @@ namespace TMPro
         public TextAlignmentOptions alignment;
         public FontStyles fontStyle = FontStyles.Italic;
         public bool enableWordWrapping = true;
+        public bool autoSizeTextContainer;
         public float fontSizeMin;
         public float fontSizeMax;
 

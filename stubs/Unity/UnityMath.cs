@@ -14,6 +14,10 @@ namespace UnityEngine
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
         public static Vector3 operator *(Vector3 a, float f) => new Vector3(a.x * f, a.y * f, a.z * f);
+        public static bool operator ==(Vector3 a, Vector3 b) => a.x == b.x && a.y == b.y && a.z == b.z;
+        public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
+        public override bool Equals(object obj) => obj is Vector3 v && v == this;
+        public override int GetHashCode() => (x, y, z).GetHashCode();
         public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
         public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
         public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
@@ -36,6 +40,19 @@ namespace UnityEngine
     {
         public float r, g, b, a;
         public Color(float r, float g, float b, float a) { this.r = r; this.g = g; this.b = b; this.a = a; }
+        public static Color white => new Color(1f, 1f, 1f, 1f);
+        public static bool operator ==(Color x, Color y) => x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a;
+        public static bool operator !=(Color x, Color y) => !(x == y);
+        public override bool Equals(object obj) => obj is Color c && c == this;
+        public override int GetHashCode() => (r, g, b, a).GetHashCode();
+    }
+
+    // A gradient between two colours.
+    public class Gradient
+    {
+        public Color from = Color.white, to = Color.white;
+
+        public Color Evaluate(float time) => new Color(from.r + (to.r - from.r) * time, from.g + (to.g - from.g) * time, from.b + (to.b - from.b) * time, from.a + (to.a - from.a) * time);
     }
 
     public struct Quaternion
@@ -57,6 +74,7 @@ namespace UnityEngine
     public static class Mathf
     {
         public static int Abs(int value) => Math.Abs(value);
+        public static int CeilToInt(float f) => (int)Math.Ceiling(f);
         public static int Min(int a, int b) => Math.Min(a, b);
         public static int Min(params int[] values) => values.Min();
         public static float Min(params float[] values) => values.Min();
@@ -84,7 +102,7 @@ namespace UnityEngine
         public static float realtimeSinceStartup;
     }
 
-    public enum KeyCode { None, LeftArrow, RightArrow, UpArrow, DownArrow, F12 }
+    public enum KeyCode { None, LeftArrow, RightArrow, UpArrow, DownArrow, F12, LeftShift, LeftControl, RightControl, LeftAlt, RightAlt }
 
     public static class Input
     {

@@ -23,6 +23,7 @@ namespace UnityEngine.Events
         private readonly List<UnityAction> listeners = new List<UnityAction>();
 
         public void AddListener(UnityAction call) => listeners.Add(call);
+        public void RemoveAllListeners() => listeners.Clear();
         public void Invoke() => listeners.ForEach(l => l());
     }
 }

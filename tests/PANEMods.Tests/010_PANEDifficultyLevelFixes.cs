@@ -41,7 +41,7 @@ namespace PANEMods.Tests
             quarry.Stocks.Add(new Merchandise(Good.Limestone, 0f));
             quarry.CostPerSpawnPerDifficulty = VeryHard(10f);
             Set(quarry, "_mapGameplay", map);
-            map.TempleComplex = new TempleComplex { Deity = DeityName.Ptah, OracleUpgrade = true };
+            map.TempleComplex = Temple(deity: DeityName.Ptah, oracle: true);
             ReligionManager.Instance.Settings.PtahOracleBonus = 1.5f;
             Assert.Equal(45f, quarry.GetMerchandiseCost());
 
@@ -120,7 +120,7 @@ namespace PANEMods.Tests
         {
             StartPlugin($"{{\"EmulateVeryHardDifficulty\": {emulate.ToString().ToLower()}}}");
             map.Level.CurrentDifficulty = difficulty;
-            Assert.Equal(cost, new TempleComplex().UpgradeCost);
+            Assert.Equal(cost, Temple().UpgradeCost);
         }
 
         [Fact]

@@ -19,7 +19,7 @@ namespace PANEMods.Tests
         [Fact]
         public void OsirisAddsItsBonusToTheNextFlood()
         {
-            map.TempleComplex = new TempleComplex { Deity = DeityName.Osiris };
+            map.TempleComplex = Temple(deity: DeityName.Osiris);
             ReligionManager.Instance.Settings.OsirisTempleBonus = 0.25f;
             FloodManager flood = new GameObject("Flood").AddComponent<FloodManager>();
 
@@ -32,7 +32,7 @@ namespace PANEMods.Tests
         [Fact]
         public void PtahSlowsTheEntertainmentAndBazaarCounters()
         {
-            map.TempleComplex = new TempleComplex { Deity = DeityName.Ptah, OracleUpgrade = true };
+            map.TempleComplex = Temple(deity: DeityName.Ptah, oracle: true);
             TimeManager.Instance.CurrentDay = 4;
             house.DailyUpdate();
 
@@ -50,7 +50,7 @@ namespace PANEMods.Tests
         public void PtahWithTheOracleHalvesTheDowngradeDays()
         {
             Set(house, "_daysWithDowngradeConditions", 3);
-            map.TempleComplex = new TempleComplex { Deity = DeityName.Ptah };
+            map.TempleComplex = Temple(deity: DeityName.Ptah);
             Assert.False(house.HasValidDowngradeConditions(7));
             map.TempleComplex.OracleUpgrade = true;
             Assert.True(house.HasValidDowngradeConditions(7));

@@ -63,6 +63,14 @@ namespace PANEMods.Tests
             target.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
                 .First(m => m.Name == method && !m.IsGenericMethod && m.GetParameters().Length == args.Length).Invoke(target, args);
 
+        protected static TempleComplex Temple(DeityName deity = DeityName.Ptah, bool oracle = false)
+        {
+            TempleComplex temple = new GameObject("Temple").AddComponent<TempleComplex>();
+            temple.Deity = deity;
+            temple.OracleUpgrade = oracle;
+            return temple;
+        }
+
         // Gives a localization term its text in the current language.
         protected static void Translate(string term, string text)
         {

@@ -113,6 +113,15 @@ namespace I2.Loc
         // Localized components refresh their text (the stand-in keeps none), then the listeners hear of it.
         public static void LocalizeAll(bool Force = false) => OnLocalizeEvent?.Invoke();
 
+        public static string GetTermTranslation(string Term) => GetTranslation(Term);
+
+        // Fills each {[name]} in the text with its value.
+        public static void ApplyLocalizationParams(ref string translation, Dictionary<string, object> parameters, bool allowLocalizedParameters = true)
+        {
+            foreach (KeyValuePair<string, object> parameter in parameters)
+                translation = translation?.Replace("{[" + parameter.Key + "]}", parameter.Value?.ToString());
+        }
+
         // A term with no translation in the current language reads as the term itself.
         public static string GetTranslation(string Term, bool FixForRTL = true, int maxLineLengthForRTL = 0, bool ignoreRTLnumbers = true,
             bool applyParameters = false, GameObject localParametersRoot = null, string overrideLanguage = null, bool allowLocalizedParameters = true)
