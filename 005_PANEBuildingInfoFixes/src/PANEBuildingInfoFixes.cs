@@ -1034,7 +1034,7 @@ namespace PANEBuildingInfoFixes
         [HarmonyPostfix]
         private static void BuildingInfosProductionBuildingsRefreshPatch(BuildingInfos __instance, Building building, ref TextMeshProUGUI ____workforceCommentText, TextMeshProUGUI ____buildingDescription,
             TextMeshProUGUI ____vaultPalaceText, I2.Loc.LocalizedString ____vaultContentLocale, GameObject ____workforceCommentContainer, GameObject ____specialCommentsContainer,
-            bool ____hasSpecialComment, GameObject ____commentSectionContainer)
+            ref bool ____hasSpecialComment, GameObject ____commentSectionContainer)
         {
             if (building is ShipwrightBuilding) {
                 ShipwrightBuilding shipwright = (ShipwrightBuilding)building;

@@ -66,6 +66,7 @@ public class Building : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public float CurrentCost() => PriceByDifficulty.GetCurrent(GlobalAccessor.Level.CurrentDifficulty);
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Initialize() { }
 
     // A walker's visit to the building resets its count of days without one.

@@ -3,7 +3,8 @@ using System.Collections.Generic;
 
 public class Merchandise
 {
-    public static readonly HashSet<Good> IndividualUnits = new HashSet<Good>();
+    // Blocks and tablets are counted in hundredths of a unit.
+    public static readonly HashSet<Good> IndividualUnits = new HashSet<Good> { Good.GraniteBlocks, Good.TreasuryTablet, Good.MarbleBlocks };
     public static readonly HashSet<Good> Foods = new HashSet<Good> { Good.Wheat, Good.Meat, Good.Fish };
     public static readonly HashSet<Good> Stones = new HashSet<Good> { Good.Limestone, Good.Plainstone, Good.Sandstone, Good.Granite, Good.Marble };
 

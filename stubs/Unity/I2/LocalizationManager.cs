@@ -80,6 +80,7 @@ namespace I2.Loc
 
         public static implicit operator string(LocalizedString s) => LocalizationManager.GetTranslation(s.mTerm);
         public static implicit operator LocalizedString(string term) => new LocalizedString { mTerm = term };
+        public override string ToString() => this;
     }
 
     public static class LocalizationManager
