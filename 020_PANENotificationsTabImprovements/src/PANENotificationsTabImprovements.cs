@@ -322,7 +322,7 @@ namespace PANENotificationsTabImprovements {
 			Dictionary<string, string> ____localeParams) {
 			string title = LocalizationManager.GetTranslation(context.Title, true, 0, true, false, null, null, true);
 			if (____formatParams != null && ____formatParams.Count > 0) {
-				title = string.Format(title, ____formatParams);
+				title = string.Format(title, ____formatParams.ToArray());
 			}
 			if (____localeParams != null && ____localeParams.Count > 0) {
 				Dictionary<string,object> locParams = new Dictionary<string,object>();
@@ -680,7 +680,7 @@ namespace PANENotificationsTabImprovements {
 				ctx.Title = "Events/#Notif_CrimeWave_Title";
 				ctx.NotificationLocale = "Events/#Notif_CrimeWave_Content";
 				ctx.TargetCoordinates = CellCoord.Invalid;
-				IEnumerable<House> cribaLevelHouses = GlobalAccessor.Level.GetStoredBuildings<House>(false).Where(h=>h.CurrentHouseLevel > HouseAppearance.HouseAvatar.Shack);
+				IEnumerable<House> cribaLevelHouses = GlobalAccessor.Level.GetStoredBuildings<House>(false).Where(h=>h.CurrentHouseLevel > HouseLevel.HOUSE_SHACK);
 				// AmountMax is inclusive here, so min 2 and max 4 draws from 2, 3 or 4; a max not
 				// above min always gives min.
 				int robbersRemaining = __instance.AmountMax > __instance.AmountMin ? UnityEngine.Random.Range(__instance.AmountMin, __instance.AmountMax + 1) : __instance.AmountMin;
@@ -1042,7 +1042,7 @@ namespace PANENotificationsTabImprovements {
 		
 		private static void IncrementTriggerTimelineByOneMonth(NotificationContext ctx) {
 			ctx.TriggerYear = TimeManager.Instance.CurrentYear;
-			ctx.TriggerMonth = TimeManager.Instance.CurrentMonth+1;
+			ctx.TriggerMonth = (Month)(TimeManager.Instance.CurrentMonth+1);
 			if (ctx.TriggerMonth > Month.December) {
 				ctx.TriggerYear += 1;
 				ctx.TriggerMonth = Month.January;

@@ -63,8 +63,11 @@ public class Building : MonoBehaviour
     private string GetOverlaysHoverInfosLocale(float percentage, int levelStep, int maxLevel, string localeRoot) =>
         I2.Loc.LocalizationManager.GetTranslation($"Overlays/{localeRoot}_{System.Math.Min(maxLevel, (int)(percentage * maxLevel) / levelStep * levelStep)}");
 
+    protected bool Initialized => IsActive;
+
+    // The price at the current difficulty, less the discount.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public float CurrentCost() => PriceByDifficulty.GetCurrent(GlobalAccessor.Level.CurrentDifficulty);
+    public float CurrentCost(float discount) => PriceByDifficulty.GetCurrent(GlobalAccessor.Level.CurrentDifficulty) * (1f - discount);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Initialize() { }
@@ -211,6 +214,21 @@ public class House : InteractiveBuilding
     private bool _lastWellAccess;
 
     private bool WellAccess => _wellAccess;
+    private CellCoord _criminalSpawnPoint = CellCoord.Invalid;
+    public float CrimeRisk;
+
+    private CellCoord GetCriminalSpawnPoint() => _criminalSpawnPoint;
+    private void ResetHouseCrimeRisk() => CrimeRisk = 0f;
+
+    // A criminal leaves the house for the nearest target.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SpawnCriminal()
+    {
+        Building target = MapGameplay.Instance.GetClosestRobberyTarget(_criminalSpawnPoint);
+        if (_settings.RobberPrefab == null || target == null) return;
+        WalkerSpawner.SpawnWalker(new WalkerSpawner.Context { WalkerPrefab = _settings.RobberPrefab, OriginCoord = _criminalSpawnPoint, OriginBuilding = this }.SetDestinationSpawnPoint(target), null);
+        ResetHouseCrimeRisk();
+    }
     public void ResfreshHouseDisplay() { }
 
     public IEnumerable<Merchandise> FoodGoods
@@ -311,6 +329,7 @@ public class AboveWaterConstraintSettings
 public class ProductionBuilding : InteractiveBuilding
 {
     public Good ProducedGood;
+    public float ProductionProgression;
     private Good _lastMissingGoodForProd;
     private bool _walkerSpawning;
     private bool _productionAchieved;
@@ -350,6 +369,9 @@ public class Monument : Building
     public Dictionary<Good, int> GoodsRequiredForFullMonument = new Dictionary<Good, int>();
 
     public Dictionary<Good, int> GetGoodsRequiredForFullMonument() => GoodsRequiredForFullMonument;
+    public static HashSet<BuildingType> Tombs = new HashSet<BuildingType> { BuildingType.Mastaba, BuildingType.Mastaba_C1, BuildingType.Mastaba_C2, BuildingType.TombKings, BuildingType.Pyramid };
+
+    public static bool IsTomb(BuildingType type) => Tombs.Contains(type);
     public bool WasPreBuilt;
     private List<IMonumentStep> _steps = new List<IMonumentStep>();
     private List<AMonumentStepData> Steps = new List<AMonumentStepData>();

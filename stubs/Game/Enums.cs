@@ -2,25 +2,31 @@
 public enum Good { Wood, Wheat, Clay, Iron, Marble, Limestone, Plainstone, Sandstone, Granite, GoldBar, Meat, Beer, Planks, Spear, Copper, Livestock, Fish,
     Grain, Poultry, Figs, MoorFlax, NileGrain, Reed, Lettuce, NileFruits,
     MudBricks, TreasuryTablet, GraniteBlocks, MarbleBlocks, Reeds, PapyrusScrolls, GreekStatue, Chariots, Emmer, Barley, Lentils, GameMeat, Milk,
-    Pomegranate, Onion, Linen, Pottery, Beads, GlazedBeads, GlassBeads, LuxuryMaterials, EgyptianStatue, Silver, Jewelry, Straw }
+    Pomegranate, Onion, Linen, Pottery, Gold, Beads, GlazedBeads, GlassBeads, LuxuryMaterials, EgyptianStatue, Silver, Jewelry, Straw }
 
 public enum HouseLevel
 {
     Shanty, Reed, Wooden, Stone, Sturdy, Painted, Villa, Elegant, LargeHouse, GrandManor, BeautifulVilla, MagnificentVilla,
     ImposingMansion, Patrician, Metropolitan, Noble, Prominent, Grand, GrandPalace, GrandEstate, PalatialEstate,
     ManorEstateLevel3, ManorEstateLevel4, ManorEstateLevel5, ManorEstateLevel6, ManorEstateLevel7, ManorEstateLevel8,
-    HOUSE_TENT, HOUSE_SHACK, LargeDomiciliumT1, LargeDomiciliumT2, LargeDomiciliumT3, LargeDomiciliumT4
+    LargeDomiciliumT1, LargeDomiciliumT2, LargeDomiciliumT3, LargeDomiciliumT4,
+    // 031's names for the two lowest levels, the tent and the shack.
+    HOUSE_TENT = Shanty, HOUSE_SHACK = Reed
 }
 
-public enum Overseer { None, Overseer_Work }
+public enum Overseer { None, Overseer_Work, Overseer_Politics, Overseer_Commerce, Overseer_Military, Overseer_Treasury, Overseer_Population, Overseer_Religion, Overseer_External_Work_Kingdom }
 
-public enum NotificationType { PopupOptional }
+public enum NotificationType { PopupOptional, Alert, Error, Info, Message }
 
-public enum SourceType { PopulationHighUnemployment, PopulationLowWorkforce }
+public enum SourceType
+{
+    None, PopulationHighUnemployment, PopulationLowWorkforce, Coronation, CrimeWaveGood, Invasion, KingdomRatingDecreased, KingdomRatingIncreased,
+    KingdomRoadBlocked, KingdomRoadBroken, KingdomTroopsRequest, Theft
+}
 
 public enum DifficultyLevel { VeryEasy, Easy, Normal, Hard, VeryHard, Brutal }
 
-public enum DeityName { Ptah, Seth, Osiris, Bast }
+public enum DeityName { Ptah, Seth, Osiris, Bast, Ra, None }
 
 public enum EGuildType { Carpenter, Mason, Constructor }
 
@@ -50,6 +56,6 @@ public enum MapFlagType { SpawnPoint_Migrants, SpawnPoint_WildAnimals }
 
 public enum PharaohRank { Low, High, Pharaoh }
 
-public enum CityStatus { Neutral, Ally, Beylik, Lord, Enemy }
+public enum CityStatus { Neutral, Ally, Beylik, Lord, Enemy, Inactive, Incorporated }
 
 public enum KeyId { PAN_LEFT, PAN_RIGHT, PAN_UP, PAN_DOWN, Snapshot }

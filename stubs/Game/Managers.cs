@@ -16,7 +16,7 @@ public class DifficultyValue
 
 public static class GlobalAccessor
 {
-    public enum GameMode { InGame, Missions, LevelEditor, Geopolitics }
+    public enum GameMode { InGame, Missions, LevelEditor, Geopolitics, Pharaoh }
 
     public static GameMode CurrentMode;
     public static bool DeserializationStep;
@@ -29,6 +29,8 @@ public static class GlobalAccessor
     public static List<string> MilitaryMissions = new List<string>();
     public static List<string> MonumentsMissions = new List<string>();
     public static string LevelPathToLoad = "";
+    public static string CurrentFamilyName;
+    public static BattleManager BattleManager;
     public static int s_LeftClick = 0;
     public static GameplaySettings GameplaySettings = new GameplaySettings();
     public static MonumentSettings MonumentSettings = new MonumentSettings();
@@ -112,6 +114,9 @@ public class GameplaySettings
     public Dictionary<WalkerType, GameObject> WalkerPrefabs = new Dictionary<WalkerType, GameObject>();
     public Dictionary<BuildingType, GameObject> BuildingPrefabs = new Dictionary<BuildingType, GameObject>();
     public GameObject MonumentLaborerPrefab;
+    public int RemoveCost = 2;
+
+    public int GetRemoveCost(DifficultyLevel difficulty) => RemoveCost;
 }
 
 public static class MouseHelper
@@ -197,6 +202,15 @@ public class CommerceManager
     public CityTradeRoute GetTradeRouteForCity(WorldMapCityState city) => routes.TryGetValue(city, out CityTradeRoute route) ? route : routes[city] = new CityTradeRoute();
     public int GetTotalStoredGoods(Good good) => GlobalAccessor.Level.GetTotalGoodQuantity(good);
     public void UpdateGoodNeeds(Good good) => UpdatedGoodNeeds.Add(good);
+    public int GetTotalFreeSpaceGood(Good good) => GlobalAccessor.Level.GetStoredBuildings<StorageBuilding>().Where(s => s.AcceptedGoods.Contains(good)).Sum(s => s.GetStorageFreeSpace(good));
+    private int _exportVolumeMonthCountdown;
+
+    public int ExportVolumeModifier
+    {
+        get => _exportVolumeModifier;
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        set => _exportVolumeModifier = value;
+    }
 
     // The storages that take part in the order's trade, nearest first.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -278,10 +292,30 @@ public class ReligionSettings
     public float OsirisTempleBonus;
 }
 
+public class BattleSettings
+{
+    public float DeafeatBuildingPercentCollapse = 0.1f;
+    public float DeafeatBuildingPercentFire = 0.1f;
+}
+
 public class BattleManager
 {
+    public BattleSettings BattleSettings = new BattleSettings();
     public bool BattleIncoming;
     public bool IsEnemyArmyStronger;
+    public (int army, int warships, PharaohEnemy enemy)? LastBattle;
+    private BattleResults _battleResults = new BattleResults();
+
+    public void ExecuteBattle(int militaryAmount, int warshipAmount, I2.Loc.Pharaoh.Scripts.Managers.BattleSystem.EnemyArmySetting settings, PharaohEnemy enemy, bool naval) =>
+        LastBattle = (militaryAmount, warshipAmount, enemy);
+
+    // A lost battle costs the city some of its buildings.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DestroyRandomBuildings()
+    {
+        foreach (Building building in GlobalAccessor.Level.GetStoredBuildings<Building>().Where(b => b.Type != BuildingType.Road).Take(1).ToList())
+            GlobalAccessor.Level.StoredBuildings.Remove(building);
+    }
 }
 
 public class EntertainmentManager
@@ -299,6 +333,11 @@ public class TutorialEventContext
 
 public class TutorialManager : MonoBehaviour
 {
+    public static TutorialManager Instance;
+    public string DisplayedAlert;
+
+    public void DisplayAlertUI(string title, bool fullscreen, string content, Sprite screenshot) => DisplayedAlert = title;
+
     public readonly List<TutorialEventContext> ProcessedEvents = new List<TutorialEventContext>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -358,6 +397,7 @@ public class HouseEvolutionLocales
 
 public class HouseSettings
 {
+    public GameObject RobberPrefab;
     public HouseEvolutionLocales HouseEvolutionLocales = new HouseEvolutionLocales();
     private List<HouseLevelConfig> _levelConfigs = new List<HouseLevelConfig>();
     private Dictionary<HouseLevel, HouseLevelConfig> _levelConfigDict;
@@ -407,6 +447,16 @@ public class MapGameplay : MonoBehaviour
     public LevelMap Level;
     public int Treasury;
     public int CitySentiment;
+    public bool HasDebt;
+    public int TheftInTheYear;
+
+    // A thief takes a tenth of the treasury.
+    public void StealFromBuilding(Building building) => ChangeTreasury(-Treasury / 10);
+
+    // The nearest house or palace for a thief.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public Building GetClosestRobberyTarget(CellCoord fromCoord) =>
+        Level.GetStoredBuildings<Building>().Where(b => !(b is Monument)).OrderBy(b => Isometric.Distance(fromCoord, b.SouthCornerCell)).FirstOrDefault();
     private int _kingdomRating;
 
     public int KingdomRating
@@ -465,8 +515,18 @@ public class WorkforceManager : MonoBehaviour
 
 public class PopulationManager : MonoBehaviour
 {
+    public enum PopulationMilestone { None, Hundred, Thousand }
+
     public static PopulationManager Instance;
-    public int TotalPopulation;
+    private int _totalPopulation;
+    private PopulationMilestone _lastMilestone;
+
+    public int TotalPopulation
+    {
+        get => _totalPopulation;
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        set => _totalPopulation = value;
+    }
     private int _workforce;
 
     public int Workforce
@@ -481,6 +541,7 @@ public class TimeManager : MonoBehaviour
     public static TimeManager Instance;
     public static int s_MonthDuration = 30;
     public int CurrentMonth;
+    public int CurrentYear;
     public int YearsElapsed;
     public bool IsPaused;
     public bool FieldsOpen = true;
@@ -512,6 +573,7 @@ public class TimeManager : MonoBehaviour
 public static class SerializationSettings
 {
     public static string SaveExtension = "sav";
+    public static string MapExtension = "map";
     public static string CurrentFamilySavePath = ".";
 }
 
@@ -521,12 +583,16 @@ public static class FileManager
     public static Family SavedFamily;
 
     public static void SaveFamily(Family family) => SavedFamily = family;
+    public static IEnumerable<string> ScanForMaps(string folder, bool recursive) => Directory.Exists(folder) ? Directory.GetFiles(folder, "*." + SerializationSettings.MapExtension) : new string[0];
+    public static IEnumerable<string> ScanForContent(string folder, bool recursive, string filter) => Directory.Exists(folder) ? Directory.GetFiles(folder) : new string[0];
+    public static LevelMap GetMapData(string path, bool fromResources) => File.Exists(path) ? new LevelMap { MapName = Path.GetFileNameWithoutExtension(path) } : null;
+
     public static bool IsValidFileName(string name) => !string.IsNullOrEmpty(name) && name.IndexOfAny(Path.GetInvalidFileNameChars()) < 0;
 }
 
 public static class TextInfosHelper
 {
-    public static string ConvertMonthToShortName(int month) => CultureInfo.InvariantCulture.DateTimeFormat.AbbreviatedMonthNames[month];
+    public static string ConvertMonthToShortName(Month month) => CultureInfo.InvariantCulture.DateTimeFormat.AbbreviatedMonthNames[(int)month];
     public static string FormatWhiteNumbers(int number) => $"<color=#ffffff>{number}</color>";
 }
 

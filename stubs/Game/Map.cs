@@ -12,7 +12,8 @@ public enum BuildingType
     BastetTemple = 107, OsirisTemple = 108, PtahTemple = 109, RaTemple = 110, SethTemple = 111,
     Embalmer = 128, Engineer = 129, TaxFarm = 138, School3 = 141,
     Bridge2 = 200, CommonHouse, LevelTwoHouse, SmallResidence, CatapultFactory, ChariotMaker, Dock, DynastyMansion, FamilyMansion, MagicResearch, SethAltar, WaterLift, Fisherman,
-    Plaza, Drainage, RoadBlockade, School, StorageYard,
+    Plaza, Drainage, RoadBlockade, School, StorageYard, Amphitheater, Bar, Barracks, CourtHouse, Fountain, HighTaxCollector, Hospital,
+    MansionL, MansionM, MansionS, MilitaryFortL, MilitaryFortS, PalaceL, PalaceM, PalaceS, ScribeAcademy, ScribeSchool, ScribeUniversity, Theater, Tower,
     Water, Road, Garden, Booth, Bandstand, Pavilion, Clinic, Observatory, Junction, Quarry, Beach, SubstractTool, Exportable, Importable,
     Tribunal, Colonnade, ScrollCabinet, Temple, Oracle, Chapel, Palisade, GardenPath, Library, Caesareum, Pharos, BrickCorePyramid, SunDisk,
     Mastaba, Mastaba_C1, Mastaba_C2, BentPyramid, SteppedPyramid, BentPyramid_C1, BentPyramid_C2,
@@ -42,10 +43,11 @@ public class TreasuryData
     public float TaxedPopulationPercentage;
     public int Import;
     public int Exports;
+    public int Theft;
     public int Construction;
 }
 
-public class ScriptedEvent { }
+
 
 public struct CellCoord
 {
@@ -79,6 +81,7 @@ public class Cell
     public StaggeredCellCoord Coordinates;
     public TerrainType Terrain;
     public CellGroup Group;
+    public bool militaryProtected;
     public List<object> AdditionalData = new List<object>();
 
     public bool IsWater() => Terrain == TerrainType.Water;
@@ -147,7 +150,7 @@ public class LevelMap
         [MethodImpl(MethodImplOptions.NoInlining)]
         get => _rescueGift;
     }
-    public int CurrentMonth;
+    public Month CurrentMonth;
     public int CurrentYear;
     public int CurrentDay;
     public int StartingYear;
@@ -161,18 +164,35 @@ public class LevelMap
     public int GiftMadeThisYear;
     public int LastGiftMadeMonth;
     public int LastGiftMadeYear;
-    public int TheftThisYear;
     public PharaohRank CurrentSalaryRank;
     public PharaohRank PharaohRank;
-    public Dictionary<string, WorldMapCityState> MapCityStates = new Dictionary<string, WorldMapCityState>();
+    public Dictionary<int, WorldMapCityState> MapCityStates = new Dictionary<int, WorldMapCityState>();
     public TreasuryData ThisYearTreasuryData = new TreasuryData();
     public TreasuryData LastYearTreasuryData = new TreasuryData();
     public List<NotificationContext> Notifications = new List<NotificationContext>();
     public List<ScriptedEvent> InstantiatedEvents = new List<ScriptedEvent>();
+    public List<ScriptedEvent> TemplateEvents = new List<ScriptedEvent>();
+    public PharaohEnemy PharaohEnemy;
+    public int TheftThisYear;
     public bool LoadedFromResources;
     private string _mapPath;
 
-    public string MapPath => _mapPath;
+    public string MapPath
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        get => _mapPath;
+        set => _mapPath = value;
+    }
+
+    public readonly List<Building> DeserializedBuildings = new List<Building>();
+
+    // A saved building is read back onto the map; one whose data is broken throws.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void ProcessBuildingDeserialization(Building building)
+    {
+        if (building == null) throw new System.IO.InvalidDataException("Building data is corrupt");
+        DeserializedBuildings.Add(building);
+    }
 
     // Reads the map's parameters; the stand-in's fields already hold them.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -235,6 +255,25 @@ public static class Isometric
 
 public class LevelManager : MonoBehaviour
 {
+    public List<ProductionBuilding> Productions = new List<ProductionBuilding>();
+
+    // A collapse takes a random building of the type off the map.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public CellCoord DestroyRandomBuilding(BuildingType type)
+    {
+        ProductionBuilding building = Productions.FirstOrDefault(p => p.Type == type);
+        if (building == null) return CellCoord.Invalid;
+        Productions.Remove(building);
+        GlobalAccessor.Level.StoredBuildings.Remove(building);
+        return building.NorthCornerCell;
+    }
+
+    // The kingdom road's path came back; the original reports a broken road.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void KingdomRoadIntegrityResult(Pathfinding.Path p)
+    {
+        if (p.vectorPath.Count == 0) UIManager.Instance.DisplayNotification(new NotificationContext { Title = "Events/#Notif_KingdomRoadBroken_Title", SourceType = SourceType.KingdomRoadBroken });
+    }
     public float ActiveServiceInDays = 30f;
     public List<Building> CityForts = new List<Building>();
     public static LevelManager Instance;

@@ -154,6 +154,14 @@ public enum CustomMapsSource { Local, Workshop }
 public class DynastyButton : MonoBehaviour
 {
     private TextMeshProUGUI _Date;
+    private string _folderPath;
+    private bool _isUserMapsFolder;
+
+    private string FolderPath => _folderPath;
+    private bool IsUserMapsFolder => _isUserMapsFolder;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private List<LevelMap> GetMapFromDynasty() => FileManager.ScanForContent(FolderPath, true, null).Select(p => FileManager.GetMapData(p, true)).ToList();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Inflate(string a_name, Period a_period) { }
@@ -242,7 +250,35 @@ public class MissionDetailsWidget : MonoBehaviour
 
 public class MapEditor : MonoBehaviour
 {
+    private static Dictionary<BuildingType, List<BuildingType>> s_LinkBuildingBuildings = new Dictionary<BuildingType, List<BuildingType>>();
     private LevelMap _level;
+    private int _maximumLuxury = 4;
+    private int _maximumFood = 4;
+    private ScriptedEvent _currentEvent;
+    private List<ScriptedEventType> _validTypes = new List<ScriptedEventType>();
+    private TMP_Dropdown _fromCityDropdown, _targetCityDropdown, _eventTypeDropdown, _frequencyDropdown, _reasonDropdown;
+    private GameObject _triggerDelayPart, _targetCityPart, _hasManyGoodsPart, _amountPart, _citiesPart, _reasonPart, _fromCityPart, _armyParams, _onLatenessLink;
+    public readonly List<GameObject> ModalPanels = new List<GameObject>();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Awake() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void AwakeUIEventDetail() { }
+
+    private void UpdateDropdownFromCityId(int cityId, TMP_Dropdown dropdown) => dropdown.value = cityId;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnDropdownEventFrequencyValueChangedCallback(int value) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OnDropdownEventTypeValueChangedCallback(int value) { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void OpenEventDetailPanel(ScriptedEvent scriptedEvent) => _currentEvent = scriptedEvent;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void PushModalPanel(GameObject panel) => ModalPanels.Add(panel);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void ModalSave_MapParameters() { }
@@ -250,6 +286,14 @@ public class MapEditor : MonoBehaviour
 
 public class WorldMapCityState
 {
+    public int CityId;
+    public bool Enabled = true;
+    public List<TradeMerchandise> TradeMerchandises = new List<TradeMerchandise>();
+
+    // Goods no longer traded leave the city's list.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void PurgeUnusedTradedRessources() => TradeMerchandises.RemoveAll(m => m.Quantity <= 0);
+
     public string CityTermName;
     public CityStatus Status;
     public int Variation;

@@ -50,6 +50,7 @@ public static class WalkerSpawner
         public Building DestinationBuilding;
         public Action<WalkerBehavior> WalkerSpawnedCallback;
         public Action WalkerSpawnFailureCallback;
+        public bool FromDeserialization;
 
         public AmbulomancyGenerator Ambulomancy;
         public int AmbulomancySpell;
@@ -69,16 +70,18 @@ public static class WalkerSpawner
     }
 
     // A new walker from the prefab, on its way from the origin to the destination.
-    public static void SpawnWalker(Context context, Transform parent)
+    public static void SpawnWalker(Context context, Action<Pathfinding.Path> preparePath)
     {
-        WalkerBehavior walker = context.WalkerPrefab == null ? null : UnityEngine.Object.Instantiate(context.WalkerPrefab, parent).GetComponent<WalkerBehavior>();
+        WalkerBehavior walker = context.WalkerPrefab == null ? null : UnityEngine.Object.Instantiate(context.WalkerPrefab).GetComponent<WalkerBehavior>();
         if (walker == null)
         {
             context.WalkerSpawnFailureCallback?.Invoke();
             return;
         }
-        walker.OriginBuilding = context.OriginBuilding;
-        walker.DestinationBuilding = context.DestinationBuilding;
+        walker.SetupWalkerFromContext(context);
+        Pathfinding.ABPath path = Pathfinding.ABPath.Construct(context.OriginCoord.ToWorldAStar(), (context.DestinationBuilding?.SpawnPoint ?? context.OriginCoord).ToWorldAStar());
+        preparePath?.Invoke(path);
+        Pathfinding.AstarPath.StartPath(path);
         context.WalkerSpawnedCallback?.Invoke(walker);
     }
 }

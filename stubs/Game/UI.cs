@@ -8,11 +8,39 @@ using UnityEngine.UI;
 
 public class NotificationContext
 {
-    public string Title;
+    private string _title;
+
+    public string Title
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        get => _title;
+        set => _title = value;
+    }
+
+    public string ReasonLocale;
+    public Dictionary<string, string> LocaleParams;
+    public Dictionary<string, string> TitleLocaleParams;
+    public Dictionary<string, string> ReasonLocaleParams;
+    public List<string> FormatParams;
+    public List<string> ReasonFormatParams;
+    public int EventInstanceId = -1;
+    public Month TriggerMonth;
+    public int TriggerYear;
+    public CellCoord TargetCoordinates;
+    public bool ShowFullscreen;
+    public bool ByPassFilters;
+    public bool AsPopup;
+    public DeityName ConcernedGod;
+    public Good EventGood;
+    public string ScreenshotPath;
+    public int TimeUntilElapsing;
     public string NotificationLocale;
     public NotificationType Type;
     public SourceType SourceType;
     public Overseer OverseerLink;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool HasDifferentInfos(NotificationContext other) => other == null || other.Title != Title || other.NotificationLocale != NotificationLocale;
 }
 
 public class SFXTrigger : MonoBehaviour
@@ -23,6 +51,25 @@ public class SFXTrigger : MonoBehaviour
 public class NotificationsUI : MonoBehaviour
 {
     private SFXTrigger _notificationSFX;
+    private Dictionary<NotificationContext, NotificationEntry> _historyEntryPerContext = new Dictionary<NotificationContext, NotificationEntry>();
+    private Transform _notificationHistoryContainer;
+    private NotificationEntry _notificationEntryPrefab;
+    private NotificationEntry _lastSelectedEntry;
+    private CanvasGroup _notifDisplay;
+    private TextMeshProUGUI _notifCount;
+    private GameObject _notificationHistory;
+    public NotificationContext DisplayedFullscreen;
+
+    // A history entry at the end of the list.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void CreateHistory(NotificationContext context, bool seen)
+    {
+        NotificationEntry entry = Instantiate(_notificationEntryPrefab, _notificationHistoryContainer);
+        entry.SetTitle(context);
+        _historyEntryPerContext.Add(context, entry);
+    }
+
+    private void DisplayFullscreen(NotificationContext context) => DisplayedFullscreen = context;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Init() { }

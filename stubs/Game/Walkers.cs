@@ -9,7 +9,7 @@ public enum WalkerType
 {
     Carrier, BazaarBuyer, BazaarMerchant, MaterialGatherer, Peddler, WineSeller, TrainingCamel, Ferry, Warrior, Archer, Priest, Soldier, EgyptianMercenary,
     Booth, Bazaarman, BeerMerchant, Entertainer, Actor, Charioteer, Clerk, MuleTrade, Policeman,
-    BARGE, JOB, TAXMAN, TEACHER, BRIEF_TAX, INSPECTOR, Cart, Gatherer, Juggler, Musician, Dancer
+    BARGE, JOB, TAXMAN, TEACHER, BRIEF_TAX, INSPECTOR, Cart, Gatherer, Juggler, Musician, Dancer, Criminal
 }
 
 public enum WalkerMovementMode { Idle, Walking, Constant, AStarSearch, AreaConstrainedRandom, Wander, AreaConstrained, Attack }
@@ -60,7 +60,21 @@ public class WalkerBehavior : MonoBehaviour
 
     public void SwitchMovementToIdle() => _movementMode = WalkerMovementMode.Idle;
     public void RemoveWalker() => Destroy(gameObject);
-    public void Die(bool showCorpse) => Destroy(gameObject);
+    private bool _queuedForDeletion;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Die(bool showCorpse)
+    {
+        _queuedForDeletion = true;
+        Destroy(gameObject);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void SetupWalkerFromContext(WalkerSpawner.Context context)
+    {
+        OriginBuilding = context.OriginBuilding;
+        DestinationBuilding = context.DestinationBuilding;
+    }
 
     protected virtual void CheckOtherWalkersOnCell() { }
     private void CheckFerry() { }
@@ -257,6 +271,16 @@ public class PredatorBehavior : AnimalBehavior
 
 public class CriminalBehavior : WalkerBehavior
 {
+    private int _minimalTreasuryForRobbery = 100;
+
+    // The thief robs the building it reached.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void RobTarget()
+    {
+        MapGameplay map = MapGameplay.Instance;
+        if (map.Treasury >= _minimalTreasuryForRobbery && DestinationBuilding != null) map.StealFromBuilding(DestinationBuilding);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override string GetSpecificCondition() => "Walkers/#criminal_e01";
 }

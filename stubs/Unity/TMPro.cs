@@ -1,4 +1,5 @@
 // Stand-in for TextMeshPro: text components carry their text, font and settings; nothing is drawn.
+using System.Collections.Generic;
 using System.IO;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -21,6 +22,7 @@ namespace TMPro
         protected TMP_FontAsset m_fontAsset;
         protected bool m_havePropertiesChanged;
         public TextAlignmentOptions alignment;
+        public Color color = Color.white;
         public FontStyles fontStyle = FontStyles.Italic;
         public bool enableWordWrapping = true;
         public bool autoSizeTextContainer;
@@ -52,6 +54,21 @@ namespace TMPro
     }
 
     public class TextMeshProUGUI : TMP_Text { }
+
+    public class TMP_Dropdown : UnityEngine.UI.Selectable
+    {
+        public class OptionData
+        {
+            public string text;
+            public OptionData(string text) => this.text = text;
+        }
+
+        public class DropdownEvent : UnityEngine.Events.UnityEvent<int> { }
+
+        public List<OptionData> options = new List<OptionData>();
+        public int value;
+        public DropdownEvent onValueChanged = new DropdownEvent();
+    }
 }
 
 namespace UnityEngine

@@ -66,6 +66,7 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
+        public GameObject gameObject => this;
         public void SetActive(bool value) => activeSelf = value;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -137,6 +138,7 @@ namespace UnityEngine
 
     public class RectTransform : Transform
     {
+        public Vector2 sizeDelta;
         public Vector3 anchoredPosition3D;
         public Rect rect;
     }
@@ -161,6 +163,7 @@ namespace UnityEngine
 
         public Transform GetChild(int index) => children[index];
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
+        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public int GetSiblingIndex() => parent?.children.IndexOf(this) ?? 0;
 
         public void SetSiblingIndex(int index)

@@ -17,6 +17,16 @@ namespace UnityEngine
 namespace UnityEngine.Events
 {
     public delegate void UnityAction();
+    public delegate void UnityAction<T0>(T0 arg0);
+
+    public class UnityEvent<T0>
+    {
+        private readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
+
+        public void AddListener(UnityAction<T0> call) => listeners.Add(call);
+        public void RemoveAllListeners() => listeners.Clear();
+        public void Invoke(T0 arg0) => listeners.ForEach(l => l(arg0));
+    }
 
     public class UnityEvent
     {
@@ -72,6 +82,16 @@ namespace DG.Tweening
     public delegate void TweenCallback();
 
     public class Tween { }
+
+    public static class ShortcutExtensions
+    {
+        // The fade is not played: the group takes its end value at once.
+        public static Tween DOFade(this UnityEngine.CanvasGroup target, float endValue, float duration)
+        {
+            target.alpha = endValue;
+            return new Tween();
+        }
+    }
 
     // Callbacks and intervals laid end to end; each callback runs once time has advanced to its place.
     public class Sequence : Tween

@@ -35,7 +35,7 @@ namespace PANEMods.Tests
             StartPlugin("{\"EmulateVeryHardDifficulty\": true}");
             Building house = new GameObject("House").AddComponent<Building>();
             house.PriceByDifficulty = VeryHard(100f);
-            Assert.Equal(150f, house.CurrentCost());
+            Assert.Equal(150f, house.CurrentCost(0f));
 
             InteractiveBuilding quarry = new GameObject("Quarry").AddComponent<InteractiveBuilding>();
             quarry.Stocks.Add(new Merchandise(Good.Limestone, 0f));

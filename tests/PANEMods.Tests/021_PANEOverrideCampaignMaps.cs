@@ -48,7 +48,7 @@ namespace PANEMods.Tests
             string path = Path.Combine(GameFolder, "map.map");
             LevelMap level = new LevelMap
             {
-                CityName = "Missions/#C45_name", StartingYear = -750, CurrentYear = -740, CurrentMonth = 5, CurrentDay = 12,
+                CityName = "Missions/#C45_name", StartingYear = -750, CurrentYear = -740, CurrentMonth = Month.June, CurrentDay = 12,
                 DebtCount = 2, GiftMadeThisYear = 3, LastGiftMadeYear = -741, PharaohRank = PharaohRank.High, CurrentSalaryRank = PharaohRank.Pharaoh,
             };
             level.Notifications.Add(new NotificationContext());
@@ -60,7 +60,7 @@ namespace PANEMods.Tests
             Assert.Equal("AncientConquerors01-PiYer", level.MapName);
 
             level.SaveMap(path);
-            Assert.Equal((-750, 0, 0, 0, 0, -99999999, PharaohRank.High), (level.CurrentYear, level.CurrentMonth, level.CurrentDay, level.DebtCount, level.GiftMadeThisYear, level.LastGiftMadeYear, level.CurrentSalaryRank));
+            Assert.Equal((-750, Month.January, 0, 0, 0, -99999999, PharaohRank.High), (level.CurrentYear, level.CurrentMonth, level.CurrentDay, level.DebtCount, level.GiftMadeThisYear, level.LastGiftMadeYear, level.CurrentSalaryRank));
             Assert.Empty(level.Notifications);
             Assert.Empty(level.InstantiatedEvents);
             Assert.True(File.Exists(path));

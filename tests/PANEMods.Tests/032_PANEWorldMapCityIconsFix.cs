@@ -220,7 +220,7 @@ namespace PANEMods.Tests
             MapGameplay.Instance.Level = GlobalAccessor.Level;
             GlobalAccessor.Level.MapName = "OldKingdom02-Saqqara";
             WorldMapCityState byblos = new WorldMapCityState { CityTermName = "Worldmap/#Byblos", Status = CityStatus.Enemy };
-            GlobalAccessor.Level.MapCityStates["Byblos"] = byblos;
+            GlobalAccessor.Level.MapCityStates[1] = byblos;
             UIManager ui = new GameObject("UI").AddComponent<UIManager>();
 
             LevelMap.LoadMap("saqqara.sav", false);
