@@ -203,7 +203,7 @@ public class LevelMap
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool SaveMap(string savePath)
     {
-        File.WriteAllText(savePath, CityName);
+        File.WriteAllLines(savePath, new[] { CityName, CurrentYear.ToString() });
         return true;
     }
 
@@ -221,7 +221,11 @@ public class LevelMap
     public List<T> GetStoredBuildings<T>(bool includeUnfinished = true) => StoredBuildings.OfType<T>().ToList();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static LevelMap LoadMap(string savePath, bool fromResources) => new LevelMap { _mapPath = savePath, LoadedFromResources = fromResources };
+    public static LevelMap LoadMap(string savePath, bool fromResources)
+    {
+        string[] saved = File.Exists(savePath) ? File.ReadAllLines(savePath) : new string[0];
+        return new LevelMap { _mapPath = savePath, LoadedFromResources = fromResources, CityName = saved.FirstOrDefault(), CurrentYear = saved.Length > 1 ? int.Parse(saved[1]) : 0 };
+    }
 }
 
 public static class CoordinateExtensions
