@@ -12,6 +12,7 @@ using UnityEngine.Events;
 using TMPro;
 using Achievements;
 using I2.Loc;
+using I2.Loc.Pharaoh.Scripts.Managers.BattleSystem;
 using System.Runtime.CompilerServices;
 
 namespace PANEOverseerFixes
@@ -2164,7 +2165,7 @@ namespace PANEOverseerFixes
         private static void UpdateWeaponsNeeds(int weaponsmithCount, out int consumption, out int production)
         {
             consumption = 100 * LevelManager.Instance.CityForts.
-                Where(f => f.FortType == CompanyType.Barracks).
+                Where(f => f.FortType == CompanyType.Infantry).
                 Sum(f => 16 - f.Company.GetCurrentCapacity());
 
             production = 600 * weaponsmithCount;
@@ -2198,7 +2199,7 @@ namespace PANEOverseerFixes
         private static void UpdateShieldNeeds(int shieldMakerCount, out int consumption, out int production)
         {
             consumption = 100 * LevelManager.Instance.CityForts.
-                Where(f => f.FortType == CompanyType.Barracks).
+                Where(f => f.FortType == CompanyType.Infantry).
                 Sum(f => 16 - f.GetUpgradedSoldierCount());
 
             production = 600 * shieldMakerCount;
@@ -2798,7 +2799,7 @@ namespace PANEOverseerFixes
         // Shows only the goods remaining for the current monument step.
         [HarmonyPatch(typeof(MonumentInfos), "GetContentText")]
         [HarmonyPrefix]
-        private static bool GetContentTextPrefix(MonumentInfos __instance, ref Dictionary<Good, int> a_goodsRequired)
+        private static bool GetContentTextPrefix(MonumentInfos __instance, ref Dictionary<Good, int> a_goodsRemaining)
         {
             Monument monument = (Monument)(__instance.GetType().GetMethod("get_Monument", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(__instance, new object[] { }));
 
@@ -2807,7 +2808,7 @@ namespace PANEOverseerFixes
             // original method then runs with that replaced argument.
             GetRemainingGoodsForStep(monument.CurrentStep, goodsRequired);
 
-            a_goodsRequired = goodsRequired;
+            a_goodsRemaining = goodsRequired;
             return true;
         }
 
@@ -3157,7 +3158,7 @@ namespace PANEOverseerFixes
                         Title = "Events/#Notif_AttackCancelled_Title",
                         NotificationLocale = "Events/#Notif_AttackCancelled_Content",
                         SourceType = SourceType.MilitaryAttackCancelled,
-                        OverseerLink = Overseer.Military
+                        OverseerLink = Overseer.Overseer_Military
                     });
                 }
             }
@@ -3455,7 +3456,7 @@ namespace PANEOverseerFixes
                 Title = "Events/#Notif_DebtAnniversary_Title",
                 NotificationLocale = "Events/#Notif_DebtAnniversary_Content",
                 SourceType = SourceType.Overlord,
-                OverseerLink = Overseer.Political
+                OverseerLink = Overseer.Overseer_Politics
             });
         }
 
@@ -3572,8 +3573,8 @@ namespace PANEOverseerFixes
                 c => c.CanTrade && c.TradeMerchandises.Any(m => m.Good == good)).ToList();
             logger.LogInfo($"Trade cities count: {tradeCities.Count}");
             
-            bool isImportable = tradeCities.Any(c => c.TradeMerchandises.Any(m => m.Good == good && m.TradeMode == TradeMode.Buy));
-            bool isExportable = tradeCities.Any(c => c.TradeMerchandises.Any(m => m.Good == good && m.TradeMode == TradeMode.Sell));
+            bool isImportable = tradeCities.Any(c => c.TradeMerchandises.Any(m => m.Good == good && m.TradeMode == TradeMode.Import));
+            bool isExportable = tradeCities.Any(c => c.TradeMerchandises.Any(m => m.Good == good && m.TradeMode == TradeMode.Export));
             if (isImportable && isExportable)
                 availability = GoodAvailability.ImportExport;
             else if (isImportable)

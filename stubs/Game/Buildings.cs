@@ -72,6 +72,11 @@ public class Building : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Initialize() { }
 
+    public int ImportExportUpdates;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateImportExportNeeds() => ImportExportUpdates++;
+
     // A walker's visit to the building resets its count of days without one.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void OnWalkerPassedBy(WalkerType type) => DaySinceWalkerVisited[(int)type] = 0;
@@ -117,6 +122,8 @@ public class InteractiveBuilding : Building
     public int StorageCapacity;
     public CarrierBehavior DeliveryWalker;
     public bool IsWorkReady;
+    // The food a year of work gives, in hundredths.
+    public float FoodProduction;
     public DifficultyValue CostPerSpawnPerDifficulty = new DifficultyValue();
     public GameObject WalkerPrefab;
     public bool HasEmptyStock;
@@ -175,6 +182,30 @@ public class InteractiveBuilding : Building
 
 public class House : InteractiveBuilding
 {
+    public List<int> InhabitantsByAge = new List<int>();
+    public bool WasRecentlyVisitedByDoctor, WasRecentlyVisitedByDentist, WasRecentlyVisitedByHerbalist, WasRecentlyVisitedByEmbalmer;
+    public int ActivePriestVisits;
+
+    private int GetActiveCountPriestVisit() => ActivePriestVisits;
+
+    public bool HasTempleAcesses
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        get => ActivePriestVisits > 0;
+    }
+
+    public bool Has2TempleAccesses
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        get => ActivePriestVisits > 1;
+    }
+
+    public bool Has3TempleAccesses
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        get => ActivePriestVisits > 2;
+    }
+
     public int SpaceLeft;
     public int Occupancy;
     public HouseLevel CurrentHouseLevel;
@@ -326,7 +357,7 @@ public class AboveWaterConstraintSettings
     public bool CheckBridgeValidDirection() => true;
 }
 
-public class ProductionBuilding : InteractiveBuilding
+public class ProductionBuilding : InteractiveBuilding, IProduceFood
 {
     public Good ProducedGood;
     public float ProductionProgression;
@@ -342,16 +373,44 @@ public class ProductionBuilding : InteractiveBuilding
         [MethodImpl(MethodImplOptions.NoInlining)]
         get => _productionAchieved;
     }
+
+    public float FoodProductionPerYear
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        get => FoodProduction;
+    }
+}
+
+// A building whose work feeds the city.
+public interface IProduceFood
+{
+    float FoodProductionPerYear { get; }
 }
 
 public class Company
 {
     public object DistantBattle;
+    public int Capacity;
+
+    public int GetCurrentCapacity() => Capacity;
+}
+
+// A company of soldiers in the city; while sent to a distant battle it holds that battle's event.
+public class CompanyBehavior : MonoBehaviour
+{
+    public ScriptedEvent DistantBattle;
+    public int Capacity;
+
+    public int GetCurrentCapacity() => Capacity;
 }
 
 public class Fort : InteractiveBuilding
 {
     public Company Company = new Company();
+    public I2.Loc.Pharaoh.Scripts.Managers.BattleSystem.CompanyType FortType;
+    public int UpgradedSoldiers;
+
+    public int GetUpgradedSoldierCount() => UpgradedSoldiers;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Initialize() => base.Initialize();
@@ -380,6 +439,14 @@ public class Monument : Building
     private bool _constructionFinished;
 
     public bool IsFinished => _currentStepIndex >= _steps.Count;
+    public IMonumentStep CurrentStep => IsFinished ? null : _steps[_currentStepIndex];
+
+    // The goods still to bring; the stand-in counts the whole monument's.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public Dictionary<Good, int> GetGoodsRemainingForFullMonument() => new Dictionary<Good, int>(GoodsRequiredForFullMonument);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Demolish() => GlobalAccessor.Level.StoredBuildings.Remove(this);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static void ComputeRequiredMonument() { }
@@ -426,8 +493,9 @@ public class WorkCampBuilding : InteractiveBuilding
     }
 }
 
-public class GathererBuilding : InteractiveBuilding
+public class GathererBuilding : InteractiveBuilding, IProduceFood
 {
+    public float FoodProductionPerYear => FoodProduction;
     public int MaximumGatherers = 3;
     public Merchandise Stock = new Merchandise(Good.Wood, 0f);
     public float MaximumCapacity = 100f;
@@ -471,8 +539,9 @@ public interface IProduceGood
     Good ProducedGood { get; }
 }
 
-public class NileFarmBuilding : InteractiveBuilding, IHaveFertility, IProduceGood
+public class NileFarmBuilding : InteractiveBuilding, IHaveFertility, IProduceGood, IProduceFood
 {
+    public float FoodProductionPerYear => FoodProduction;
     public Good ProducedGood { get; set; }
     public Building MetaFarmReference;
     public bool WaitingForLaborer;
@@ -490,8 +559,9 @@ public class NileFarmBuilding : InteractiveBuilding, IHaveFertility, IProduceGoo
     public override void DailyUpdate() => base.DailyUpdate();
 }
 
-public class MeadowFarmBuilding : InteractiveBuilding, IHaveFertility, IProduceGood
+public class MeadowFarmBuilding : InteractiveBuilding, IHaveFertility, IProduceGood, IProduceFood
 {
+    public float FoodProductionPerYear => FoodProduction;
     public Good ProducedGood { get; set; }
     public Building MetaFarmReference;
     public bool Irrigated { get; set; }
@@ -536,6 +606,8 @@ public class StorageBuilding : InteractiveBuilding
 
     public bool CanAcceptGoods(Good good) => AcceptedGoods.Contains(good) && GetStorageFreeSpace(good) > 0;
     public int GetStorageQuantity(Good good, bool includeReserved) => (int)Stocks.Where(m => m.Type == good).Sum(m => m.Quantity);
+    public int GetGoodQuantity(Good good) => GetStorageQuantity(good, false);
+    public float CurrentCapacity() => Stocks.Sum(m => m.Quantity);
     public bool IsGoodAvailable(Good good, bool includeReserved) => GetStorageQuantity(good, includeReserved) > 0;
     public bool IsFull() => Stocks.Sum(m => m.Quantity) >= StorageCapacity;
     public bool IsEmpty() => Stocks.Sum(m => m.Quantity) <= 0;
@@ -593,11 +665,20 @@ public class StorageBuilding : InteractiveBuilding
     public void SpawnDeliveryForMonument(MonumentWorkingTicketDelivery a_ticket, Merchandise a_delivery) { }
 }
 
-public class WharfBuilding : InteractiveBuilding
+public class WharfBuilding : InteractiveBuilding, IProduceFood
 {
+    public float FoodProductionPerYear => FoodProduction;
     public bool NeedShip;
     public bool RequireWood;
     public bool HasShip;
+    public bool ShipAway;
+    public bool TransportWharf;
+    public CellCoord DockPoint;
+    public int TransportSlots;
+    public WorldMapCityState ShipLocation;
+
+    public int CountTransportSlot() => TransportSlots;
+    public WorldMapCityState TransportShipLocation() => ShipLocation;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void Initialize() => base.Initialize();

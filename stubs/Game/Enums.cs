@@ -2,7 +2,10 @@
 public enum Good { Wood, Wheat, Clay, Iron, Marble, Limestone, Plainstone, Sandstone, Granite, GoldBar, Meat, Beer, Planks, Spear, Copper, Livestock, Fish,
     Grain, Poultry, Figs, MoorFlax, NileGrain, Reed, Lettuce, NileFruits,
     MudBricks, TreasuryTablet, GraniteBlocks, MarbleBlocks, Reeds, PapyrusScrolls, GreekStatue, Chariots, Emmer, Barley, Lentils, GameMeat, Milk,
-    Pomegranate, Onion, Linen, Pottery, Gold, Beads, GlazedBeads, GlassBeads, LuxuryMaterials, EgyptianStatue, Silver, Jewelry, Straw }
+    Pomegranate, Onion, Linen, Pottery, Gold, Beads, GlazedBeads, GlassBeads, LuxuryMaterials, EgyptianStatue, Silver, Jewelry, Straw,
+    // 022's names.
+    Bricks, Bronze, Chickpeas, CompositeBow, FaceMask, Flax, Gems, Henna, Hides, Honey, Incense, Lamp, Mummification, Oil, Paint, Papyrus, RoundMirror, Sandals, Shields, SyringeSalve, Weapons, Pomegranates = Pomegranate
+}
 
 public enum HouseLevel
 {
@@ -11,7 +14,9 @@ public enum HouseLevel
     ManorEstateLevel3, ManorEstateLevel4, ManorEstateLevel5, ManorEstateLevel6, ManorEstateLevel7, ManorEstateLevel8,
     LargeDomiciliumT1, LargeDomiciliumT2, LargeDomiciliumT3, LargeDomiciliumT4,
     // 031's names for the two lowest levels, the tent and the shack.
-    HOUSE_TENT = Shanty, HOUSE_SHACK = Reed
+    HOUSE_TENT = Shanty, HOUSE_SHACK = Reed,
+    // 022's names.
+    CommonerGreekHouse, LowerMiddleClass, PatricianManor, UpperClass, UpperMiddleClass
 }
 
 public enum Overseer { None, Overseer_Work, Overseer_Politics, Overseer_Commerce, Overseer_Military, Overseer_Treasury, Overseer_Population, Overseer_Religion, Overseer_External_Work_Kingdom }
@@ -21,7 +26,9 @@ public enum NotificationType { PopupOptional, Alert, Error, Info, Message }
 public enum SourceType
 {
     None, PopulationHighUnemployment, PopulationLowWorkforce, Coronation, CrimeWaveGood, Invasion, KingdomRatingDecreased, KingdomRatingIncreased,
-    KingdomRoadBlocked, KingdomRoadBroken, KingdomTroopsRequest, Theft
+    KingdomRoadBlocked, KingdomRoadBroken, KingdomTroopsRequest, Theft,
+    // 022's names.
+    MilitaryAttackCancelled, Overlord
 }
 
 public enum DifficultyLevel { VeryEasy, Easy, Normal, Hard, VeryHard, Brutal }
@@ -38,9 +45,11 @@ public enum FarmingType { Flax, Grains, Vegetables }
 
 public enum Period { Predynastic, Archaic, OldKingdom, MiddleKingdom, NewKingdom, ValleyOfTheKings, RamsesIIAcrossEgy, AncientConquerors, CleopatrasCapitol }
 
-public enum TerrainType { Grass, Dirt, Sand, Water, Floodplain }
+public enum TerrainType { Grass, Dirt, Sand, Water, Floodplain, Marsh }
 
-public enum Sector { None, Monument }
+public enum MapPrey { None, Herds, Birds }
+
+public enum Sector { None, Monument, Miscellaneous }
 
 public enum ESpriteComputation { Default, ExternalTransitionMask }
 
@@ -56,6 +65,6 @@ public enum MapFlagType { SpawnPoint_Migrants, SpawnPoint_WildAnimals }
 
 public enum PharaohRank { Low, High, Pharaoh }
 
-public enum CityStatus { Neutral, Ally, Beylik, Lord, Enemy, Inactive, Incorporated }
+public enum CityStatus { Neutral, Ally, Beylik, Lord, Enemy, Inactive, Incorporated, Independant }
 
 public enum KeyId { PAN_LEFT, PAN_RIGHT, PAN_UP, PAN_DOWN, Snapshot }

@@ -10,17 +10,19 @@ using UnityEngine;
 public enum ScriptedEventType
 {
     None, Request, GiftRequest, EgyptianTroopsRequest, EgyptianTroopsRequestVictory, EgyptianTroopsRequestDefeat, Invasion, MilitaryAttack,
-    GiftAppreciationPositive, GiftAppreciationNegative, ThreatAck, GiftGeneralRequestPositive, GiftFamineReliefPositive, CrimeWave, TroopsSupportRequest
+    GiftAppreciationPositive, GiftAppreciationNegative, ThreatAck, GiftGeneralRequestPositive, GiftFamineReliefPositive, CrimeWave, TroopsSupportRequest,
+    // 022's names.
+    Assistance, Attack, Blockade, RequestFailed
 }
 
-public enum ScriptedEventResolution { None, Accepted, Refused, Forfeited, WarningIssued, General, Postponed }
+public enum ScriptedEventResolution { None, Accepted, Refused, Forfeited, WarningIssued, General, Postponed, Unknown }
 
-public enum ScriptedEventState { Waiting, Triggered, Finished }
+public enum ScriptedEventState { Waiting, Triggered, Finished, Resolved }
 
 public enum EventFrequency { OnTrigger, Yearly }
 
 // The reasons past Festival are the invasions.
-public enum EventReason { None, General, Festival, Invasion, InvasionHighNavy, InvasionForeign }
+public enum EventReason { None, General, Festival, Invasion, InvasionHighNavy, InvasionForeign, AttackFromFarNorth, DistantCityAttacked, EgyptianCityAttacked, KingdomAgainstHimself }
 
 public enum EventOrigin { City, Pharaoh }
 
@@ -108,6 +110,9 @@ public class ScriptedEvent
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateLateStatus() => MonthsElapsed++;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ProcessComply() => Resolution = ScriptedEventResolution.Accepted;
 }
 
 public class InvasionSettings
@@ -120,6 +125,9 @@ public class EventManager : MonoBehaviour
     public static EventManager Instance;
     public InvasionSettings invasionSettings = new InvasionSettings();
     public readonly List<ScriptedEvent> Popups = new List<ScriptedEvent>();
+
+    public IEnumerable<ScriptedEvent> GetRunningEvents() => GlobalAccessor.Level.InstantiatedEvents.Where(e => e.State == ScriptedEventState.Triggered).ToList();
+    public IEnumerable<ScriptedEvent> GetWaitingEvents() => GlobalAccessor.Level.InstantiatedEvents.Where(e => e.State == ScriptedEventState.Waiting).ToList();
 
     public IEnumerable<ScriptedEvent> GetTroopRequestWithStatus() =>
         GlobalAccessor.Level.InstantiatedEvents.Where(e => e.Type == ScriptedEventType.EgyptianTroopsRequest && e.State != ScriptedEventState.Finished).ToList();
@@ -218,6 +226,13 @@ public class BattleResultsScreen : MonoBehaviour
 public class PoliticalOverseer : MonoBehaviour
 {
     private TextMeshProUGUI _headerTitleText;
+    private Dictionary<ScriptedEvent, PoliticalRequestEntry> _entryPerEvent = new Dictionary<ScriptedEvent, PoliticalRequestEntry>();
+    public int DailyUpdates;
+
+    public void DailyUpdate() => DailyUpdates++;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void CreateEntry(ScriptedEvent ev) { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Init() => _headerTitleText.text = string.Format(LocalizationManager.GetTranslation("Overseers/#Politics_Title"), GlobalAccessor.CurrentFamilyName);

@@ -6,6 +6,9 @@ public class Merchandise
     // Blocks and tablets are counted in hundredths of a unit.
     public static readonly HashSet<Good> IndividualUnits = new HashSet<Good> { Good.GraniteBlocks, Good.TreasuryTablet, Good.MarbleBlocks };
     public static readonly HashSet<Good> Foods = new HashSet<Good> { Good.Wheat, Good.Meat, Good.Fish };
+    public static readonly HashSet<Good> Luxuries = new HashSet<Good> { Good.Jewelry, Good.LuxuryMaterials, Good.Gems, Good.Incense };
+
+    public static bool IsLuxuryGood(Good good) => Luxuries.Contains(good);
     public static readonly HashSet<Good> Stones = new HashSet<Good> { Good.Limestone, Good.Plainstone, Good.Sandstone, Good.Granite, Good.Marble };
 
     private static uint lastId;

@@ -100,6 +100,9 @@ public static class ControlsHelper
 public class CameraManager : MonoBehaviour
 {
     public static CameraManager Instance;
+    public CellCoord FocusedCell;
+
+    public void FocusOnCell(CellCoord cell) => FocusedCell = cell;
     public Camera ActiveCam;
     public float ZoomMax = 20f;
     private float _zoomRangeMin = 2f;
@@ -170,6 +173,9 @@ public class AudioManager : MonoBehaviour
 
 public class CoreSceneManager : MonoBehaviour
 {
+    public static CoreSceneManager Instance;
+    private Achievements.AchievementsService AchievementService = new Achievements.AchievementsService();
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void ParseCustomStreamingAssetsLocalizations() { }
 }
@@ -201,7 +207,34 @@ public class CommerceManager
 
     public CityTradeRoute GetTradeRouteForCity(WorldMapCityState city) => routes.TryGetValue(city, out CityTradeRoute route) ? route : routes[city] = new CityTradeRoute();
     public int GetTotalStoredGoods(Good good) => GlobalAccessor.Level.GetTotalGoodQuantity(good);
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateGoodNeeds(Good good) => UpdatedGoodNeeds.Add(good);
+
+    private Dictionary<WorldMapCityState, CityTradeRoute> _cityTradeRoutes => routes;
+    public int GlobalUpdates;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void GlobalUpdateNeeds() => GlobalUpdates++;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void MonthlyUpdate() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void UpdateHouseNeeds() => GlobalUpdates++;
+
+    // A route opens when the treasury can pay its price.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public bool OpenTradeRouteForCity(WorldMapCityState city)
+    {
+        if (MapGameplay.Instance.Treasury < city.OpenTradeRoutePrice) return false;
+        MapGameplay.Instance.ChangeTreasury(-city.OpenTradeRoutePrice);
+        return city.CanTrade = true;
+    }
+
+    public GoodAvailability Availability;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public GoodAvailability HasAvailabilityFor() => Availability;
     public int GetTotalFreeSpaceGood(Good good) => GlobalAccessor.Level.GetStoredBuildings<StorageBuilding>().Where(s => s.AcceptedGoods.Contains(good)).Sum(s => s.GetStorageFreeSpace(good));
     private int _exportVolumeMonthCountdown;
 
@@ -294,6 +327,7 @@ public class ReligionSettings
 
 public class BattleSettings
 {
+    public Sprite TransportBkg, WarshipBkg;
     public float DeafeatBuildingPercentCollapse = 0.1f;
     public float DeafeatBuildingPercentFire = 0.1f;
 }
@@ -309,6 +343,11 @@ public class BattleManager
     public void ExecuteBattle(int militaryAmount, int warshipAmount, I2.Loc.Pharaoh.Scripts.Managers.BattleSystem.EnemyArmySetting settings, PharaohEnemy enemy, bool naval) =>
         LastBattle = (militaryAmount, warshipAmount, enemy);
 
+    public int DebensLost;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public int ComputeDebensLostAfterDefeat() => DebensLost;
+
     // A lost battle costs the city some of its buildings.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DestroyRandomBuildings()
@@ -320,10 +359,69 @@ public class BattleManager
 
 public class EntertainmentManager
 {
+    // The venues' coverage of each kind of show; one rating is over another when every coverage is at least as high.
+    public struct CoverageKey
+    {
+        public float Juggler, Musician, Dancer, Seneth, Zoo;
+
+        public CoverageKey(float juggler, float musician, float dancer, float seneth, float zoo) => (Juggler, Musician, Dancer, Seneth, Zoo) = (juggler, musician, dancer, seneth, zoo);
+
+        public bool IsOverCoverage(CoverageKey other) => Juggler >= other.Juggler && Musician >= other.Musician && Dancer >= other.Dancer && Seneth >= other.Seneth && Zoo >= other.Zoo;
+    }
+
     public static EntertainmentManager Instance = new EntertainmentManager();
     public int CultureRating;
+    public int CityEntertainmentBonus;
+    private ulong _cityEntertainementBonusLastTime, _cultureRatingLastTime;
+    private int _cityEntertainementBonus, _cultureRating;
+    private int _jugglerShowCount, _musicianShowCount, _dancerShowCount;
+    private IEnumerable<StageBuilding> _booths = new List<StageBuilding>(), _bandstands = new List<StageBuilding>(), _pavilions = new List<StageBuilding>();
+    private IEnumerable<InteractiveBuilding> _senethHouses = new List<InteractiveBuilding>(), _zoos = new List<InteractiveBuilding>();
+    private Dictionary<CoverageKey, int> _ratingByCoverage = new Dictionary<CoverageKey, int>();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public int GetCultureRating() => CultureRating;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public int GetCityEntertainmentBonus() => CityEntertainmentBonus;
+
+    // Gathers the city's venues; with shows counted, each stage adds the performers on it.
+    public void CollectData(bool countShows)
+    {
+        List<Building> buildings = GlobalAccessor.Level.GetStoredBuildings<Building>();
+        _booths = buildings.OfType<StageBuilding>().Where(b => b.Type == BuildingType.EntertainmentEstrade).ToList();
+        _bandstands = buildings.OfType<StageBuilding>().Where(b => b.Type == BuildingType.EntertainmentBandstand).ToList();
+        _pavilions = buildings.OfType<StageBuilding>().Where(b => b.Type == BuildingType.EntertainmentPavillion).ToList();
+        _senethHouses = buildings.OfType<InteractiveBuilding>().Where(b => b.Type == BuildingType.EntertainmentRaSennet).ToList();
+        _zoos = buildings.OfType<InteractiveBuilding>().Where(b => b.Type == BuildingType.EntertainmentZoo).ToList();
+        if (!countShows) return;
+        IEnumerable<StageBuilding> stages = _booths.Concat(_bandstands).Concat(_pavilions);
+        int Shows(WalkerType performer) => stages.Count(s => s.Performers.TryGetValue(performer, out Performer p) && p.OnStage);
+        (_jugglerShowCount, _musicianShowCount, _dancerShowCount) = (Shows(WalkerType.Juggler), Shows(WalkerType.Musician), Shows(WalkerType.Dancer));
+    }
+
+    // A kind of show's figures; the last is the people its venues cover.
+    public float[] GetBuildingData(BuildingType type)
+    {
+        float coverage = type == BuildingType.EntertainmentJuggler ? GetJugglerTotalCoverage() : type == BuildingType.EntertainmentMusician ? GetMusicianTotalCoverage()
+            : type == BuildingType.EntertainmentDancer ? GetDancerTotalCoverage() : type == BuildingType.EntertainmentRaSennet ? GetSenethHouseCoverage() : GetZooCoverage();
+        return new float[] { 0f, 0f, 0f, coverage };
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetJugglerTotalCoverage() => _booths.Count(b => b.IsWorkReady) * 400f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetMusicianTotalCoverage() => _bandstands.Count(b => b.IsWorkReady) * 700f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetDancerTotalCoverage() => _pavilions.Count(b => b.IsWorkReady) * 1200f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetSenethHouseCoverage() => _senethHouses.Count(b => b.IsWorkReady) * 5000f;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public float GetZooCoverage() => _zoos.Count(b => b.IsWorkReady) * 7500f;
 }
 
 public class TutorialEventContext
@@ -347,16 +445,41 @@ public class TutorialManager : MonoBehaviour
 public class ReligionManager
 {
     public HashSet<DeityName> AngryGods = new HashSet<DeityName>();
-    public object LastFestival;
+    public Festival LastFestival { get; private set; }
+    private Dictionary<DeityName, float> _deityMood = new Dictionary<DeityName, float>();
+    private Dictionary<DeityName, int> _deityMonthsSinceLastFestival = new Dictionary<DeityName, int>();
+    private I2.Loc.LocalizedString _lastChiefComment;
+    public readonly List<Festival> Festivals = new List<Festival>();
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsAnyGodAngry() => AngryGods.Count > 0;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string GetChiefComment() => _lastChiefComment;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public int GetMonthSinceLastFestival() => _deityMonthsSinceLastFestival.Values.DefaultIfEmpty(-1).Max();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void StartFestival(Festival festival) => Festivals.Add(festival);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void DailyUpdate() { }
 
     public static ReligionManager Instance = new ReligionManager();
     public ReligionSettings Settings = new ReligionSettings();
 }
 
+public class GiftAmountByRank
+{
+    public GiftRank Rank;
+    public int Amount;
+    public int[] BonusPerGiftInYear = new int[0];
+}
+
 public class MapGameplaySettings
 {
+    public List<GiftAmountByRank> GiftAmountByRank = new List<GiftAmountByRank>();
     private float _fireRiskMax;
     private float _collapsingRiskMax;
     private float _diseaseRiskMax;
@@ -441,10 +564,63 @@ public class ABaseLevelManager : MonoBehaviour
     private void Start() { }
 }
 
+public class UndoCommand
+{
+    public int Deben;
+}
+
 public class MapGameplay : MonoBehaviour
 {
     public static MapGameplay Instance;
-    public LevelMap Level;
+    private LevelMap _level;
+    private MapGameplaySettings _settings = new MapGameplaySettings();
+    private TimeManager _timeManager;
+
+    public LevelMap Level { get => _level; set => _level = value; }
+    public MapGameplaySettings Settings { get => _settings; set => _settings = value; }
+    public int CityAnnualSalary;
+    public Building Mansion;
+    public UndoCommand Undo = new UndoCommand();
+    private int _monthlyProsperityRating;
+
+    // The city's prosperity, never above its houses' cap.
+    public int MonthlyProsperityRating
+    {
+        get => _monthlyProsperityRating;
+        set => _monthlyProsperityRating = Mathf.Clamp(value, 0, Level.ProsperityCap);
+    }
+
+    // Ranks the salary is above (positive) or below the rank the Pharaoh granted.
+    public int GetSalaryDelta() => (int)Level.PharaohRank - (int)Level.CurrentSalaryRank;
+
+    public int GetGiftCost(GiftAmountByRank gift) => gift.Amount;
+
+    public GiftRank GetHighestAffordableGift() => Settings.GiftAmountByRank.Where(g => GetGiftCost(g) <= Level.PersonalSavings).Select(g => g.Rank).DefaultIfEmpty(GiftRank.None).Max();
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void MakeGiftToEgypt(GiftRank rank) => Level.PersonalSavings -= Settings.GiftAmountByRank.Where(g => g.Rank == rank).Sum(GetGiftCost);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void ComputeMonthlyProsperityRating() { }
+
+    public int Projections;
+
+    private void ProjectPayroll() => Projections++;
+    private void ProjectTaxes() => Projections++;
+
+    // A new year: this year's accounts become last year's.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void TreasuryYearlyUpdate()
+    {
+        Level.LastYearTreasuryData = Level.ThisYearTreasuryData;
+        Level.ThisYearTreasuryData = new TreasuryData();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void TreasuryMonthlyUpdate() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void ProcessUndoCommand() => ChangeTreasury(Undo.Deben);
     public int Treasury;
     public int CitySentiment;
     public bool HasDebt;
@@ -466,7 +642,6 @@ public class MapGameplay : MonoBehaviour
         set => _kingdomRating = value;
     }
     public TempleComplex TempleComplex;
-    public MapGameplaySettings Settings = new MapGameplaySettings();
     public Family CurrentFamily = new Family();
 
     public void ChangeTreasury(int amount) => Treasury += amount;
@@ -511,11 +686,45 @@ public class WorkforceManager : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DailyUpdate() { }
+
+    // The chief's comment on the workforce, with its figure.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public string FormatChiefComment(string loca_key, int number) => string.Format(I2.Loc.LocalizationManager.GetTranslation(loca_key), number);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public IEnumerable<InteractiveBuilding> GetSectorWorkingBuildings(Sector sector) => GlobalAccessor.Level.GetStoredBuildings<InteractiveBuilding>().Where(b => b.HasWorkforceAccess && b.Category == sector);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public IEnumerable<InteractiveBuilding> GetWorkingBuildings(BuildingType type) => GlobalAccessor.Level.GetStoredBuildings<InteractiveBuilding>().Where(b => b.HasWorkforceAccess && b.Type == type);
 }
 
 public class PopulationManager : MonoBehaviour
 {
     public enum PopulationMilestone { None, Hundred, Thousand }
+
+    public int ChildrenCount;
+    public int ProsperityCap = 100;
+    public bool FoodOK { get; private set; }
+    public string FoodStorageChiefMessage { get; private set; }
+    public string FoodProductionChiefMessage { get; private set; }
+    public List<string> Conditions = new List<string>();
+    private I2.Loc.LocalizedString _housingCapacityLocale, _chiefFoodStockSupply1, _chiefFoodStockSupply2, _chiefFoodStockSupply3, _chiefFoodStockSupply4,
+        _foodNothingInStorageLocale, _foodStorageCountLocale, _foodStorageDurationLocale, _foodProductionLocale,
+        _commentFoodProductionEX2Shrink, _commentFoodProductionEX2Growth, _commentFoodProductionEX2, _commentFoodProductionEX15Shrink, _commentFoodProductionEX15Growth, _commentFoodProductionEX15,
+        _commentFoodProductionEX1Shrink, _commentFoodProductionEX1Growth, _commentFoodProductionEX1, _commentFoodProductionPX2Shrink, _commentFoodProductionPX2Growth, _commentFoodProductionPX2,
+        _commentFoodProductionPX15Shrink, _commentFoodProductionPX15Growth, _commentFoodProductionPX15, _commentFoodProductionPX1Shrink, _commentFoodProductionPX1Growth, _commentFoodProductionPX1;
+    private List<string> _lastFoodComments = new List<string>();
+
+    public bool ZeroPopulation => TotalPopulation == 0;
+
+    public int GetProsperityCap() => ProsperityCap;
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void PopulationUpdate() { }
+
+    // The overseer's lines on the city's people: the game's own texts, one a line.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public List<string> GetConditions(bool refreshComments) => new List<string>(Conditions);
 
     public static PopulationManager Instance;
     private int _totalPopulation;
@@ -539,6 +748,7 @@ public class PopulationManager : MonoBehaviour
 public class TimeManager : MonoBehaviour
 {
     public static TimeManager Instance;
+    public ulong TotalDays;
     public static int s_MonthDuration = 30;
     public int CurrentMonth;
     public int CurrentYear;
@@ -592,6 +802,10 @@ public static class FileManager
 
 public static class TextInfosHelper
 {
+    // The overseer's word for a coverage: none, poor, fair, good or perfect.
+    public static string GetOverseerRatingDescription(float coverage) =>
+        I2.Loc.LocalizationManager.GetTranslation("Overseers/#Rating_" + (coverage <= 0f ? "None" : coverage < 0.5f ? "Poor" : coverage < 0.8f ? "Fair" : coverage < 1f ? "Good" : "Perfect"));
+
     public static string ConvertMonthToShortName(Month month) => CultureInfo.InvariantCulture.DateTimeFormat.AbbreviatedMonthNames[(int)month];
     public static string FormatWhiteNumbers(int number) => $"<color=#ffffff>{number}</color>";
 }

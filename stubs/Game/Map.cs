@@ -24,7 +24,9 @@ public enum BuildingType
     Rubble, Ferry, Bazaar, Wharf, DistributionCenter, Raft, Market, GuildCarpenters, GuildMasons, GuildConstructors, Mausoleum_C1, Mausoleum_C2,
     Bridge, VillagePalace, TownPalace, CityPalace, GameHunter, DyeWorks, Mortuary, SenetHouse, Zoo, PoliceStation, Courthouse, StatueBig, Storage, Mausoleum, SunTemple, Pyramid, WayPassengerFerryLanding, BridgeWayPassengerFerryLanding, Monument15, Monument16, Monument17, Monument18, FactoryMerchBeverageA1, FactoryMerchBeverageA3,
     NavalWharf, WoodenWharf, NormalFort, ToweredFort, Castle, PamemerFarm, School2, LyreMaker, Colosseum, Senate, Governance1, Governance2,
-    Palace1, Palace2, Palace3, Pottery, RecruitingPost, Dock1, Granary2, Lumber, Peasant, NormalSoldier
+    Palace1, Palace2, Palace3, Pottery, RecruitingPost, Dock1, Granary2, Lumber, Peasant, NormalSoldier,
+    // 022's names.
+    DockTransport, DockWarships, EducationLibrary, EducationScribalSchool, EntertainmentBandstand, EntertainmentDancer, EntertainmentEstrade, EntertainmentJuggler, EntertainmentMusician, EntertainmentPavillion, EntertainmentRaSennet, EntertainmentZoo, HealthDentist, HealthEmbalmer, HealthHerbalist, HealthPhysician, MonumentLargeObeliskHatchepsout, MonumentLargeObeliskMenkaure, MonumentLargePyramidAkhenaten, MonumentLargePyramidAmenemhat, MonumentLargePyramidAmenemhatAmun, MonumentLargePyramidAmenemhet, MonumentLargePyramidAmenemhetAhmes, MonumentLargePyramidBah, MonumentLargePyramidHatchepsaout, MonumentLargePyramidHuni, MonumentLargePyramidKhaf, MonumentLargePyramidKharusy, MonumentLargePyramidMenkaure, MonumentLargePyramidMenkhaure, MonumentLargePyramidMerenre, MonumentLargePyramidNeferefere, MonumentLargePyramidNyuserre, MonumentLargePyramidPepi, MonumentLargePyramidSahure, MonumentLargePyramidSekhemket, MonumentLargePyramidSenusret, MonumentLargePyramidTeti, MonumentLargePyramidUserkare, MonumentMediumMastabaAtef, MonumentMediumMastabaAy, MonumentMediumMastabaDjedi, MonumentMediumMastabaDjefa, MonumentMediumMastabaUserkaf, MonumentMediumObeliskPiye, MonumentSmallMastabaAsh, MonumentSmallMastabaHakar, MonumentSmallMastabaLota, MonumentSmallObeliskSesostris, MonumentSmallPyramidIry, MonumentSmallPyramidRahotep, ProductionBowmaker, ProductionBrewery, ProductionBrickworks, ProductionCarpentersGuild, ProductionCattleRanch, ProductionChariotWorkshop, ProductionClayPit, ProductionGemcutter, ProductionHuntingLodge, ProductionJetty, ProductionLampMaker, ProductionMineCopper, ProductionMineGems, ProductionPaintMaker, ProductionPapyrusMakerWorkshop, ProductionPotterWorkshop, ProductionQuarryGranite, ProductionQuarryLimestone, ProductionQuarryPlainstone, ProductionQuarrySandstone, ProductionShieldmaker, ProductionWeaponsmith, ProductionWeavery, StorageFood, StorageGranary
 }
 
 public enum MapBuildingState { Unavailable, Locked, Unlocked, WorkAgain }
@@ -45,6 +47,13 @@ public class TreasuryData
     public int Exports;
     public int Theft;
     public int Construction;
+    public int Balance;
+    public int Gifts;
+    public int MilitaryLosses;
+    public int TotalIncome;
+    public int TotalOutcome;
+
+    public int Net => TotalIncome - TotalOutcome;
 }
 
 
@@ -168,6 +177,14 @@ public class LevelMap
     public PharaohRank PharaohRank;
     public Dictionary<int, WorldMapCityState> MapCityStates = new Dictionary<int, WorldMapCityState>();
     public TreasuryData ThisYearTreasuryData = new TreasuryData();
+    public int LastTributeYear;
+    public List<int> GainOnLast12Months = new List<int>();
+    public List<int> LossOnLast12Months = new List<int>();
+    public int LastYearKingdomRating;
+    public int KingdomAnnualSalary;
+    public int ProsperityCap;
+    public MapPrey PreyType;
+    public List<BuildingType> AvailableBuildings = new List<BuildingType>();
     public TreasuryData LastYearTreasuryData = new TreasuryData();
     public List<NotificationContext> Notifications = new List<NotificationContext>();
     public List<ScriptedEvent> InstantiatedEvents = new List<ScriptedEvent>();
@@ -279,7 +296,9 @@ public class LevelManager : MonoBehaviour
         if (p.vectorPath.Count == 0) UIManager.Instance.DisplayNotification(new NotificationContext { Title = "Events/#Notif_KingdomRoadBroken_Title", SourceType = SourceType.KingdomRoadBroken });
     }
     public float ActiveServiceInDays = 30f;
-    public List<Building> CityForts = new List<Building>();
+    public List<Fort> CityForts = new List<Fort>();
+    public List<CompanyBehavior> CityCompanies = new List<CompanyBehavior>();
+    public List<WharfBuilding> CityWharf = new List<WharfBuilding>();
     public static LevelManager Instance;
     public GameObject RockPusherPrefab;
     public GameObject DeliveryManPrefab;

@@ -286,6 +286,7 @@ public class MapEditor : MonoBehaviour
 
 public class WorldMapCityState
 {
+    public int OpenTradeRoutePrice;
     public int CityId;
     public bool Enabled = true;
     public List<TradeMerchandise> TradeMerchandises = new List<TradeMerchandise>();

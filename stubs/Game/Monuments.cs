@@ -163,6 +163,9 @@ public abstract class AMonumentStep<T> : IMonumentStep
 public class MonumentStepFloor : AMonumentStep<MonumentStepFloorData>
 {
     public bool IsPyramid;
+    public List<MonumentCellArea> CellAreas = new List<MonumentCellArea>();
+
+    public List<MonumentCellArea> GetCellAreaContainer() => CellAreas;
 
     // One mark a side of the cell: '1' where that neighbour lies outside the monument.
     private char[] ComputeExternalTransitionMask(CellCoord coordinate, int cellSize, List<CellCoord> outside) => new[]
@@ -242,4 +245,17 @@ public class MonumentInfos : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool AreConnectedByRoad(List<GuildBuilding> buildings) => Connected(buildings);
+}
+
+public class MonumentDeliveryData
+{
+    public Good GoodType;
+    public float Quantity;
+}
+
+// A part of a monument floor with the goods it still asks for.
+public class MonumentCellArea
+{
+    public bool IsFinished;
+    public List<MonumentDeliveryData> GoodRequirement = new List<MonumentDeliveryData>();
 }

@@ -200,8 +200,13 @@ public class VictoryPanel : MonoBehaviour
 
 public class PopulationOverseer : MonoBehaviour
 {
+    private TextMeshProUGUI _commentText;
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void OnEnable() { }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void RefreshComment() { }
 }
 
 public class GiveMoneyLauncher : MonoBehaviour

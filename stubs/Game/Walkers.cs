@@ -139,7 +139,15 @@ public class FishingBoat : BoatBehavior
     public FishingState State;
 }
 
-public class BoatBehavior : WalkerBehavior { }
+public class BoatBehavior : WalkerBehavior
+{
+    public bool OutputFromShipwright;
+    public WharfBuilding Wharf;
+
+    // A boat at its wharf docks there.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void OnDestinationReached() { if (Wharf != null) Wharf.HasShip = true; }
+}
 
 public class FollowerBehavior : WalkerBehavior
 {

@@ -28,6 +28,8 @@ namespace TMPro
         public bool autoSizeTextContainer;
         public float fontSizeMin;
         public float fontSizeMax;
+        public float fontSize = 36f;
+        public bool enableAutoSizing;
 
         public string text
         {

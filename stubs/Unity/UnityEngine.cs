@@ -121,6 +121,14 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         public bool enabled = true;
+
+        public bool isActiveAndEnabled => enabled && gameObject.activeSelf;
+    }
+
+    // Fills an object's public fields from JSON; fields the JSON doesn't name keep their value.
+    public static class JsonUtility
+    {
+        public static T FromJson<T>(string json) => System.Text.Json.JsonSerializer.Deserialize<T>(json, new System.Text.Json.JsonSerializerOptions { IncludeFields = true });
     }
 
     public class Coroutine { }

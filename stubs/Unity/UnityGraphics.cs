@@ -62,6 +62,7 @@ namespace UnityEngine.UI
     public class Image : Graphic
     {
         public Sprite sprite;
+        public bool preserveAspect;
 
         public void SetNativeSize()
         {

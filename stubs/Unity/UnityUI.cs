@@ -72,8 +72,19 @@ namespace TMPro
 
     public class TMP_InputField : UnityEngine.UI.Selectable
     {
+        public class OnChangeEvent : UnityEngine.Events.UnityEvent<string> { }
+
+        private string m_Text;
         public TMP_Text textComponent;
-        public string text;
+        public bool readOnly;
+        public OnChangeEvent onValueChanged = new OnChangeEvent();
+
+        // A new text tells the listeners.
+        public string text
+        {
+            get => m_Text;
+            set { if (m_Text == value) return; m_Text = value; onValueChanged.Invoke(value); }
+        }
     }
 }
 

@@ -101,7 +101,7 @@ namespace PANEMods.Tests
         public void CopyPickerStopsAtSixFortsAndTenNavalWharves()
         {
             MapGameplay map = new GameObject("Map").AddComponent<MapGameplay>();
-            Building fort = new GameObject("Fort").AddComponent<Building>();
+            Fort fort = new GameObject("Fort").AddComponent<Fort>();
             fort.Type = BuildingType.Castle;
             LevelManager.Instance.CityForts.AddRange(Enumerable.Repeat(fort, 5));
             Assert.True(map.IsNotFortAndMaxFortNotReached(fort));
