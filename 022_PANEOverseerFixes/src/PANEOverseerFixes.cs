@@ -544,8 +544,8 @@ namespace PANEOverseerFixes
         [HarmonyPostfix]
         private static void GetHealthCultureRatingPatch(PublicHealthManager __instance, ref int __result)
         {
-            float physicianCoverage = __instance.GetDentistCoverage();
-            float dentistCoverage = __instance.GetPhysicianCoverage();
+            float physicianCoverage = __instance.GetPhysicianCoverage();
+            float dentistCoverage = __instance.GetDentistCoverage();
             float mortuaryCoverage = __instance.GetMortuaryCoverage();
 
             // Replaces the base rating only when coverage reaches these thresholds. Otherwise the

@@ -184,26 +184,27 @@ public class House : InteractiveBuilding
 {
     public List<int> InhabitantsByAge = new List<int>();
     public bool WasRecentlyVisitedByDoctor, WasRecentlyVisitedByDentist, WasRecentlyVisitedByHerbalist, WasRecentlyVisitedByEmbalmer;
-    public int ActivePriestVisits;
+    // The temples whose priests came by, and those whose priests are still at work.
+    public int TempleAccesses, ActivePriestVisits;
 
     private int GetActiveCountPriestVisit() => ActivePriestVisits;
 
     public bool HasTempleAcesses
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        get => ActivePriestVisits > 0;
+        get => TempleAccesses > 0;
     }
 
     public bool Has2TempleAccesses
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        get => ActivePriestVisits > 1;
+        get => TempleAccesses > 1;
     }
 
     public bool Has3TempleAccesses
     {
         [MethodImpl(MethodImplOptions.NoInlining)]
-        get => ActivePriestVisits > 2;
+        get => TempleAccesses > 2;
     }
 
     public int SpaceLeft;

@@ -15,8 +15,8 @@ public enum HouseLevel
     LargeDomiciliumT1, LargeDomiciliumT2, LargeDomiciliumT3, LargeDomiciliumT4,
     // 031's names for the two lowest levels, the tent and the shack.
     HOUSE_TENT = Shanty, HOUSE_SHACK = Reed,
-    // 022's names.
-    CommonerGreekHouse, LowerMiddleClass, PatricianManor, UpperClass, UpperMiddleClass
+    // 022's names for steps of the same ladder, placed where its comparisons with Patrician and Noble put them.
+    CommonerGreekHouse = Shanty, LowerMiddleClass = Sturdy, UpperMiddleClass = Villa, UpperClass = BeautifulVilla, PatricianManor = Metropolitan
 }
 
 public enum Overseer { None, Overseer_Work, Overseer_Politics, Overseer_Commerce, Overseer_Military, Overseer_Treasury, Overseer_Population, Overseer_Religion, Overseer_External_Work_Kingdom }

@@ -633,13 +633,12 @@ public class MapGameplay : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public Building GetClosestRobberyTarget(CellCoord fromCoord) =>
         Level.GetStoredBuildings<Building>().Where(b => !(b is Monument)).OrderBy(b => Isometric.Distance(fromCoord, b.SouthCornerCell)).FirstOrDefault();
-    private int _kingdomRating;
-
+    // The Pharaoh's opinion of the city, kept with the map.
     public int KingdomRating
     {
-        get => _kingdomRating;
+        get => _level.KingdomRating;
         [MethodImpl(MethodImplOptions.NoInlining)]
-        set => _kingdomRating = value;
+        set => _level.KingdomRating = value;
     }
     public TempleComplex TempleComplex;
     public Family CurrentFamily = new Family();
