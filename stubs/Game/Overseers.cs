@@ -213,7 +213,7 @@ public class CommerceRow : MonoBehaviour
     private TMP_Dropdown _dropdownStatus;
     private GameObject _quantityPart;
     private Button _openTradeButton;
-    private bool _lastRoadState;
+    private GoodAvailability _lastRoadState;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdateData(Good good, GoodAvailability availability) { }

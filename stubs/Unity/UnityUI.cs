@@ -25,7 +25,8 @@ namespace UnityEngine.Events
 
         public void AddListener(UnityAction<T0> call) => listeners.Add(call);
         public void RemoveAllListeners() => listeners.Clear();
-        public void Invoke(T0 arg0) => listeners.ForEach(l => l(arg0));
+        // Listeners added or removed while the event runs take effect on the next call.
+        public void Invoke(T0 arg0) => new List<UnityAction<T0>>(listeners).ForEach(l => l(arg0));
     }
 
     public class UnityEvent
@@ -34,7 +35,7 @@ namespace UnityEngine.Events
 
         public void AddListener(UnityAction call) => listeners.Add(call);
         public void RemoveAllListeners() => listeners.Clear();
-        public void Invoke() => listeners.ForEach(l => l());
+        public void Invoke() => new List<UnityAction>(listeners).ForEach(l => l());
     }
 }
 

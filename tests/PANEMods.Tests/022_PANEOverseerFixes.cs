@@ -357,6 +357,256 @@ namespace PANEMods.Tests
             Assert.Equal(0, level.GiftMadeThisYear);
         }
 
+        private TextMeshProUGUI Text(object owner, string field)
+        {
+            TextMeshProUGUI text = new GameObject(field).AddComponent<TextMeshProUGUI>();
+            Set(owner, field, text);
+            return text;
+        }
+
+        [Fact]
+        public void ImportNeedsComeFromConsumptionLessStock()
+        {
+            StartPlugin();
+            CommerceManager commerce = new CommerceManager();
+            Add<House>(BuildingType.CommonHouse).Size = 2;
+            Add<House>(BuildingType.CommonHouse).Size = 1;
+            Add<InteractiveBuilding>(BuildingType.EntertainmentRaSennet);
+            Add<StorageBuilding>(BuildingType.StorageFood).Stocks.Add(new Merchandise(Good.Beer, 100));
+            level.GoodData[Good.Beer] = new GoodData { AppliedRule = TradeRule.UsePriceGradient };
+            commerce.UpdateGoodNeeds(Good.Beer);
+            Assert.Equal(300 + 200 - 100, Get<Dictionary<Good, int>>(commerce, "_overseerImportQuantity")[Good.Beer]);
+            Assert.Equal(500, level.GoodData[Good.Beer].Quantity);
+
+            level.InstantiatedEvents.Add(new ScriptedEvent { Type = ScriptedEventType.Request, State = ScriptedEventState.Triggered, GoodRequested = Good.Beer, Amount = 1000 });
+            commerce.UpdateGoodNeeds(Good.Beer);
+            Assert.Equal(1400, Get<Dictionary<Good, int>>(commerce, "_overseerImportQuantity")[Good.Beer]);
+
+            commerce.UpdateGoodNeeds(Good.Fish);
+            Assert.False(Get<Dictionary<Good, int>>(commerce, "_overseerImportQuantity").ContainsKey(Good.Fish));
+            commerce.GlobalUpdateNeeds();
+            Assert.Equal(0, commerce.GlobalUpdates);
+        }
+
+        [Fact]
+        public void CommerceRowsNameTheTradeDirectionAndLockOverseerQuantities()
+        {
+            StartPlugin();
+            CommerceRow row = new GameObject("Row").AddComponent<CommerceRow>();
+            TextMeshProUGUI button = Text(row, "_tradeButtonText");
+            Set(row, "_openTradeButton", new GameObject("Open").AddComponent<UnityEngine.UI.Button>());
+            Set(row, "_dropdownStatus", new GameObject("Status").AddComponent<TMP_Dropdown>());
+            Set(row, "_quantityPart", new GameObject("Quantity"));
+            WorldMapCityState city = new WorldMapCityState { CanTrade = true };
+            city.TradeMerchandises.Add(new TradeMerchandise { Good = Good.Beer, TradeMode = TradeMode.Import });
+            level.MapCityStates[1] = city;
+            row.UpdateData(Good.Beer, GoodAvailability.Import);
+            Assert.Equal("Overseers/#Commerce_OpenTradeRouteImport", button.text);
+            row.UpdateData(Good.Fish, GoodAvailability.None);
+            Assert.False(Get<GameObject>(row, "_quantityPart").activeSelf);
+            Assert.Equal(GoodAvailability.NotAvailable, new CommerceManager().HasAvailabilityFor());
+
+            CommerceOverseer overseer = new GameObject("Commerce").AddComponent<CommerceOverseer>();
+            Set(overseer, "_mapGameplay", map);
+            CommerceRow beer = new GameObject("Beer").AddComponent<CommerceRow>();
+            beer.TradeRuleSelector = new GameObject("Rule").AddComponent<TMP_Dropdown>();
+            beer.AvailableChoices = new List<TradeRuleChoice> { new TradeRuleChoice { Rule = TradeRule.AlwaysSell }, new TradeRuleChoice { Rule = TradeRule.UsePriceGradient } };
+            beer.QuantityInput = new GameObject("Input").AddComponent<TMP_InputField>();
+            (beer.QuantityMinus, beer.QuantityPlus) = (new GameObject("-").AddComponent<UnityEngine.UI.Button>(), new GameObject("+").AddComponent<UnityEngine.UI.Button>());
+            Set(beer, "_quantityPart", new GameObject("Quantity"));
+            Set(beer, "_lastRoadState", GoodAvailability.Import);
+            Get<Dictionary<Good, CommerceRow>>(overseer, "_rowByGood")[Good.Beer] = beer;
+            Get<Dictionary<Good, CommerceRow>>(overseer, "_rowByGood")[Good.Fish] = row;
+            level.AvailableGoods.Add(Good.Beer);
+            level.GoodData[Good.Beer] = new GoodData();
+            Call(overseer, "Refresh");
+            Assert.False(row.gameObject.activeSelf);
+            Assert.True(beer.QuantityInput.interactable);
+            beer.TradeRuleSelector.value = 1;
+            beer.TradeRuleSelector.onValueChanged.Invoke(1);
+            Assert.Equal(TradeRule.UsePriceGradient, level.GoodData[Good.Beer].AppliedRule);
+            Assert.False(beer.QuantityInput.interactable || beer.QuantityPlus.gameObject.activeSelf);
+        }
+
+        [Fact]
+        public void FoodOverseerCountsFreePlacesAndMonthsOfFood()
+        {
+            StartPlugin();
+            population.TotalPopulation = 2000;
+            population.Conditions = new List<string> { "production", "storage", "supply", "housing" };
+            foreach (System.Reflection.FieldInfo locale in typeof(PopulationManager).GetFields(System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).Where(f => f.FieldType == typeof(LocalizedString)))
+                locale.SetValue(population, (LocalizedString)("Overseers/" + locale.Name));
+            Translate("Overseers/_housingCapacityLocale", "Room for {0} people");
+            Translate("Overseers/_foodStorageDurationLocale", "{[number]} months");
+            Add<House>(BuildingType.CommonHouse).SpaceLeft = 1;
+            Add<StorageBuilding>(BuildingType.StorageGranary).Stocks.Add(new Merchandise(Good.Grain, 1500));
+
+            List<string> conditions = population.GetConditions(true);
+            Assert.Equal("Room for " + TextInfosHelper.FormatWhiteNumbers(1) + " person", conditions[3]);
+            Assert.EndsWith(TextInfosHelper.FormatWhiteNumbers(3) + " months", conditions[1]);
+            Assert.True(population.FoodOK);
+
+            population.Conditions = new List<string> { "production", "storage", "supply" };
+            Assert.Equal(3, population.GetConditions(false).Count);
+        }
+
+        [Fact]
+        public void WorkforceLeavesOutDeactivatedBuildingsAndKeepsPrioritiesReadOnly()
+        {
+            StartPlugin();
+            Add<InteractiveBuilding>(BuildingType.ProductionBrewery).HasWorkforceAccess = true;
+            InteractiveBuilding off = Add<InteractiveBuilding>(BuildingType.ProductionBrewery);
+            (off.HasWorkforceAccess, off.DesactivationByPlayer) = (true, true);
+            Assert.Single(WorkforceManager.Instance.GetWorkingBuildings(BuildingType.ProductionBrewery));
+
+            Translate("Overseers/#Chief_Unemployment", "{0}% idle");
+            WorkforceManager.Instance.UnemploymentRatio = 0.126f;
+            Assert.Equal("13% idle", WorkforceManager.Instance.FormatChiefComment("Overseers/#Chief_Unemployment", 0));
+
+            Building quarry = Add<InteractiveBuilding>(BuildingType.ProductionQuarryPlainstone);
+            quarry.Initialize();
+            Assert.Equal(Sector.Miscellaneous, quarry.Category);
+            ProductionBuilding idle = Add<ProductionBuilding>(BuildingType.ProductionBrewery);
+            idle.DeactivateBuilding(true);
+            Assert.True(idle.IsActive);
+            idle.ProducedGood = Good.Beer;
+            idle.DeactivateBuilding(true);
+            Assert.False(idle.IsActive);
+
+            WorkforceOverseer overseer = new GameObject("Workforce").AddComponent<WorkforceOverseer>();
+            WorkforceStatsEntry entry = new GameObject("Entry").AddComponent<WorkforceStatsEntry>();
+            entry.PriorityInput = new GameObject("Priority").AddComponent<TMP_InputField>();
+            entry.PriorityInput.text = "0";
+            Get<Dictionary<Sector, WorkforceStatsEntry>>(overseer, "_entryPerSector")[Sector.Monument] = entry;
+            Call(overseer, "Init");
+            Assert.True(entry.PriorityInput.readOnly);
+            Assert.False(entry.PriorityInput.gameObject.activeSelf);
+            entry.PriorityInput.text = "2";
+            Assert.True(entry.PriorityInput.gameObject.activeSelf);
+            Assert.Equal(1, overseer.Refreshes);
+        }
+
+        [Fact]
+        public void MilitaryOverseerTellsOfAttacksAndTroopsAndListsShips()
+        {
+            StartPlugin();
+            ChiefOverseer chief = new GameObject("Chief").AddComponent<ChiefOverseer>();
+            TextMeshProUGUI military = Text(chief, "_militaryText");
+            Call(chief, "UpdateMilitaryText");
+            Assert.Equal("Overseers/#Chief_Military_NoAttack\nOverseers/#Chief_Military_NoTroops", military.text);
+            level.InstantiatedEvents.Add(new ScriptedEvent { Type = ScriptedEventType.Attack, State = ScriptedEventState.Triggered, WaitingMonthThreshold = 2 });
+            LevelManager.Instance.CityCompanies.Add(new GameObject("Company").AddComponent<CompanyBehavior>());
+            LevelManager.Instance.CityCompanies[0].Capacity = 10;
+            Call(chief, "UpdateMilitaryText");
+            Assert.Equal("Overseers/#Chief_Military_AttackSoon", military.text);
+
+            WharfBuilding wharf = new GameObject("Wharf").AddComponent<WharfBuilding>();
+            wharf.ShipAway = true;
+            BoatBehavior ship = new GameObject("Ship").AddComponent<BoatBehavior>();
+            (ship.Wharf, ship.OutputFromShipwright) = (wharf, true);
+            ship.OnDestinationReached();
+            Assert.False(wharf.ShipAway);
+
+            ShipOverseer slot = new GameObject("Slot").AddComponent<ShipOverseer>();
+            GameObject wrapper = new GameObject("Wrapper");
+            wrapper.AddComponent<UnityEngine.UI.Image>();
+            Set(slot, "_activationWrapper", wrapper);
+            Set(slot, "_battleSettings", new BattleSettings());
+            foreach (string field in new[] { "_shipName", "_status", "_location" }) Text(slot, field);
+            MilitaryOverseer overseer = new GameObject("Military").AddComponent<MilitaryOverseer>();
+            Set(overseer, "_shipsOverseers", new[] { slot });
+            LevelManager.Instance.CityWharf.Add(new GameObject("Idle").AddComponent<WharfBuilding>());
+            (wharf.RequireWood, wharf.HasShip, wharf.TransportWharf, wharf.TransportSlots) = (true, true, true, 1);
+            LevelManager.Instance.CityWharf.Add(wharf);
+            Call(overseer, "UpdateShipsView");
+            Call(overseer, "UpdateShipsView");
+            Assert.Same(wharf, Get<WharfBuilding>(slot, "_wharfBuilding"));
+            Assert.Equal("1/2 #Company", Get<TextMeshProUGUI>(slot, "_status").text);
+            Assert.Single(wrapper.GetComponents<UnityEngine.UI.Button>());
+        }
+
+        [Fact]
+        public void PoliticalOverseerNamesRequestsAndTheirRemainingMonths()
+        {
+            StartPlugin();
+            Translate("Overseers/#Request_TimeRemaining_Singular", "{0} month left");
+            PoliticalRequestEntry entry = new GameObject("Entry").AddComponent<PoliticalRequestEntry>();
+            foreach (string field in new[] { "_requestName", "_timingText", "_troopRequestLocationText", "_troopRequestRouteText" }) Text(entry, field);
+            entry.UpdateRequestData(new ScriptedEvent(), 1);
+            Assert.Equal(TextInfosHelper.FormatWhiteNumbers(1) + " month left", Get<TextMeshProUGUI>(entry, "_timingText").text);
+
+            ScriptedEvent request = new ScriptedEvent { Type = ScriptedEventType.Request, Reason = EventReason.Festival };
+            GameObject politics = ScenePath("Canvas/UI/Overseers/PoliticalOverseer");
+            PoliticalOverseer overseer = politics.AddComponent<PoliticalOverseer>();
+            Get<Dictionary<ScriptedEvent, PoliticalRequestEntry>>(overseer, "_entryPerEvent")[request] = entry;
+            Call(overseer, "CreateEntry", request);
+            Assert.Equal("Overseers/#Request_Festival", Get<TextMeshProUGUI>(entry, "_requestName").text);
+            request.ProcessComply();
+            Assert.Equal(1, overseer.DailyUpdates);
+
+            level.MapCityStates[3] = new WorldMapCityState { CityId = 3, CityTermName = "Worldmap/#Abu", TradeFromLand = true };
+            entry.SetupTroopRequest(new ScriptedEvent { RelatedCityId = 3, Reason = EventReason.DistantCityAttacked });
+            Assert.Equal(("Events/#EgyptianCityAttacked_City_Title", "<color=white><b>Worldmap/#Abu</b></color>", "Overseers/#TroopRequest_Small"),
+                (Get<TextMeshProUGUI>(entry, "_requestName").text, Get<TextMeshProUGUI>(entry, "_troopRequestLocationText").text, Get<TextMeshProUGUI>(entry, "_troopRequestRouteText").text));
+        }
+
+        [Fact]
+        public void ChiefNamesTheCrimeLevelAndTheStolenDebens()
+        {
+            StartPlugin();
+            Translate("Overseers/#Chief_Crime_StolenDebens", "{0} debens stolen");
+            ChiefOverseer chief = new GameObject("Chief").AddComponent<ChiefOverseer>();
+            Set(chief, "_mapGameplay", map);
+            TextMeshProUGUI crime = Text(chief, "_crimeText");
+            TooltipUser tooltip = new GameObject("Tooltip").AddComponent<TooltipUser>();
+            Set(chief, "_crimeTooltip", tooltip);
+            Call(chief, "UpdateCrimeText");
+            Assert.Equal("Overseers/#Chief_Crime_0", crime.text);
+            (map.TheftInTheYear, level.TheftThisYear) = (5, 200);
+            Call(chief, "UpdateCrimeText");
+            Assert.Equal(("Overseers/#Chief_Crime_60\n200 debens stolen", "Overseers/#Chief_Crime_60_hover"), (crime.text, tooltip.TooltipLocale));
+        }
+
+        [Fact]
+        public void OverseerRowsShowTheBuildingsPicture()
+        {
+            StartPlugin();
+            GameObject prefab = new GameObject("Physician");
+            prefab.AddComponent<Building>().Width = 2;
+            Sprite picture = new Sprite();
+            prefab.AddComponent<SpriteRenderer>().sprite = picture;
+            GlobalAccessor.GameplaySettings.BuildingPrefabs[BuildingType.HealthPhysician] = prefab;
+            GameObject template = ScenePath("Canvas/UI/Overseers/HealthOverseer/Background/PanelContent/Stats/PhysiciansStats/Banner/Image (1)");
+            template.AddComponent<UnityEngine.UI.Image>();
+            template.AddComponent<RectTransform>();
+            Call(new GameObject("Health").AddComponent<HealthOverseer>(), "Refresh");
+            Assert.Same(picture, template.GetComponent<UnityEngine.UI.Image>().sprite);
+            Assert.Equal(new Vector3(1.4f, 1.4f, 1f), template.transform.localScale);
+            GlobalAccessor.GameplaySettings.BuildingPrefabs.Clear();
+        }
+
+        [Fact]
+        public void MonumentPanelShowsOnlyTheCurrentStepsGoods()
+        {
+            StartPlugin();
+            Monument monument = new GameObject("Pyramid").AddComponent<Monument>();
+            MonumentStepFloor Floor(int granite, bool finished)
+            {
+                MonumentStepFloor floor = new MonumentStepFloor();
+                floor.CellAreas.Add(new MonumentCellArea { IsFinished = finished, GoodRequirement = { new MonumentDeliveryData { GoodType = Good.Granite, Quantity = granite } } });
+                return floor;
+            }
+            List<IMonumentStep> steps = Get<List<IMonumentStep>>(monument, "_steps");
+            steps.AddRange(new[] { Floor(900, true), Floor(300, false), Floor(200, false) });
+            Set(monument, "_currentStepIndex", 1);
+            Assert.Equal(500, monument.GetGoodsRemainingForFullMonument()[Good.Granite]);
+
+            MonumentInfos infos = new GameObject("Infos").AddComponent<MonumentInfos>();
+            Set(infos, "_monument", monument);
+            List<List<string>> rows = (List<List<string>>)Call(infos, "GetContentText", new Dictionary<Good, int> { [Good.Granite] = 1400 });
+            Assert.Equal("300 Names/#Granite", rows.Single().Single());
+        }
+
         [Fact]
         public void InvalidConfigKeepsTheDefaults()
         {
