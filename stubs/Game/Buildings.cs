@@ -72,10 +72,8 @@ public class Building : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void Initialize() { }
 
-    public int ImportExportUpdates;
-
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateImportExportNeeds() => ImportExportUpdates++;
+    public void UpdateImportExportNeeds() { }
 
     // A walker's visit to the building resets its count of days without one.
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -220,7 +220,7 @@ public class CommerceManager
     public void MonthlyUpdate() { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateHouseNeeds() => GlobalUpdates++;
+    public void UpdateHouseNeeds() { }
 
     // A route opens when the treasury can pay its price.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -449,7 +449,6 @@ public class ReligionManager
     private Dictionary<DeityName, float> _deityMood = new Dictionary<DeityName, float>();
     private Dictionary<DeityName, int> _deityMonthsSinceLastFestival = new Dictionary<DeityName, int>();
     private I2.Loc.LocalizedString _lastChiefComment;
-    public readonly List<Festival> Festivals = new List<Festival>();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsAnyGodAngry() => AngryGods.Count > 0;
@@ -461,7 +460,7 @@ public class ReligionManager
     public int GetMonthSinceLastFestival() => _deityMonthsSinceLastFestival.Values.DefaultIfEmpty(-1).Max();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void StartFestival(Festival festival) => Festivals.Add(festival);
+    public void StartFestival(Festival festival) { }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DailyUpdate() { }

@@ -296,7 +296,7 @@ namespace PANEMods.Tests
         public void ObstructedKingdomRoadRaisesItsOwnNotice()
         {
             StartPlugin();
-            LibPath path = new LibPath();
+            Path path = new Path();
             path.path.Add(new GraphNode { position = (Int3)new Vector3(6, 2, 0) });
             Call(LevelManager.Instance, "KingdomRoadIntegrityResult", path);
             NotificationContext notice = UIManager.Instance.Notifications.Single();
@@ -306,8 +306,6 @@ namespace PANEMods.Tests
             Call(LevelManager.Instance, "KingdomRoadIntegrityResult", path);
             Assert.Single(UIManager.Instance.Notifications);
         }
-
-        private class LibPath : Path { }
 
         [Fact]
         public void TradeVolumesMoveOneStepAndRaBonusLastsAYear()

@@ -315,11 +315,11 @@ namespace PANEMods.Tests
             StartPlugin();
             Translate("Overseers/#Chief_Finances_MadeMoney", "Made {0}");
             ChiefOverseer chief = new GameObject("Chief").AddComponent<ChiefOverseer>();
-            Set(chief, "_financeText", new GameObject("Finance").AddComponent<TextMeshProUGUI>());
+            TextMeshProUGUI finance = Text(chief, "_financeText");
             Set(chief, "_financeTooltip", new GameObject("Tooltip").AddComponent<TooltipUser>());
             level.ThisYearTreasuryData.TotalIncome = 700;
             Call(chief, "UpdateFinanceText");
-            Assert.Equal("Made " + TextInfosHelper.FormatWhiteNumbers(700), Get<TextMeshProUGUI>(chief, "_financeText").text);
+            Assert.Equal("Made " + TextInfosHelper.FormatWhiteNumbers(700), finance.text);
 
             TreasuryOverseer treasury = new GameObject("Treasury").AddComponent<TreasuryOverseer>();
             foreach (string row in new[] { "_theftRow", "_tributeRow", "_netRow", "_totalOutcomesRow" }) Set(treasury, row, new GameObject(row).AddComponent<TreasuryStatsRow>());
