@@ -173,7 +173,7 @@ namespace PANEMenuImprovements
                 ___m_CreateButton.interactable = buttonInteractability;
 
                 // Also disable the dialog box's blue background. Looks weird compared to gray.
-                GameObject.Find("CoreCanvas/InGame_SaveGame/CreateSave/Content/Create/Center/Background").SetActive(buttonInteractability);
+                GameObject.Find("CoreCanvas/InGame_SaveGame/CreateSave/Content/Create/Center").transform.Find("Background").gameObject.SetActive(buttonInteractability);
             }
         }
 

@@ -236,7 +236,7 @@ namespace PANEStorageDeliveryFixes
 							int boughtYear = route.ExportedThisYear.ContainsKey(good) ? route.ExportedThisYear[good] : 0;
 							int yearLimit = (int)mercahandise.TradeVolume;
 							if (____exportVolumeModifier > 0) {
-								// The route's trade volume is stepped one level up or down by the
+								// The route's trade volume is raised or lowered (GetIncrease, GetDecrease) by the
 								// sign of the volume modifier; zero keeps the base volume.
 								yearLimit = (int)mercahandise.TradeVolume.GetIncrease();
 							} else if (____exportVolumeModifier < 0) {

@@ -268,7 +268,6 @@ public class DeliveryRequestManager
     public static DeliveryRequestManager Instance = new DeliveryRequestManager();
     private List<object> _processingDeliveryRequest = new List<object>();
     private List<object> _pendingDeliveryRequest = new List<object>();
-    private readonly List<object> _computedMonumentRequests = new List<object>();
 
     public void UpdateOrCreateRequest(InteractiveBuilding building, Good good, int quantity)
     {
@@ -290,7 +289,16 @@ public class DeliveryRequestManager
         }
     }
 
-    private void ComputeMonumentRequest(object request) => _computedMonumentRequests.Add(request);
+    // A monument's request goes to the first storage that holds the good and has a carrier free.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void ComputeMonumentRequest(object request)
+    {
+        BuildingDeliveryRequest delivery = (BuildingDeliveryRequest)request;
+        StorageBuilding storage = GlobalAccessor.Level.GetStoredBuildings<StorageBuilding>(false).FirstOrDefault(s => s.IsGoodAvailable(delivery.Good, true) && s.HasAvailableCarrier(false));
+        if (storage == null) return;
+        Merchandise merch = new Merchandise(delivery.Good, System.Math.Min(delivery.Quantity, storage.GetStorageQuantity(delivery.Good, true)), Merchandise.GenerateUniqueId());
+        storage.SpawnDeliveryForSupplying(ConsumeRequest(request, merch), merch);
+    }
 
     private bool IsValidCandidateBuilding(StorageBuilding storage, bool forMonument) =>
         storage.HasWorkforceAccess && storage.HasSufficientStaff && storage.SpawnPoint != CellCoord.Invalid;
@@ -620,7 +628,8 @@ public class MapGameplay : MonoBehaviour
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ProcessUndoCommand() => ChangeTreasury(Undo.Deben);
-    public int Treasury;
+    // The city's money, kept with the map.
+    public int Treasury { get => _level.Treasury; set => _level.Treasury = value; }
     public int CitySentiment;
     public bool HasDebt;
     public int TheftInTheYear;
@@ -780,14 +789,15 @@ public class TimeManager : MonoBehaviour
 
 public static class SerializationSettings
 {
-    public static string SaveExtension = "sav";
+    public static string SaveExtension = "psav";
     public static string MapExtension = "map";
     public static string CurrentFamilySavePath = ".";
 }
 
 public static class FileManager
 {
-    public static bool IsFamilyValidOrTryToFix() => Directory.Exists(SerializationSettings.CurrentFamilySavePath);
+    // A missing family save folder is made anew.
+    public static bool IsFamilyValidOrTryToFix() => Directory.CreateDirectory(SerializationSettings.CurrentFamilySavePath).Exists;
     public static Family SavedFamily;
 
     public static void SaveFamily(Family family) => SavedFamily = family;
@@ -816,9 +826,9 @@ public class FloodManager : MonoBehaviour
     public int FloodStartMonth;
     public int FloodFirstDay;
     public int FloodEndMonth;
-    public float NextFloodQuality;
     private UIManager _uiManager;
     private float _nextFloodQuality;
+    public float NextFloodQuality { get => _nextFloodQuality; set => _nextFloodQuality = value; }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void FloodPredictionNotification() => _uiManager.DisplayFlood(_nextFloodQuality, FloodYear.FIRST);

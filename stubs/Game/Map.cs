@@ -130,6 +130,20 @@ public class LevelMap
     [MethodImpl(MethodImplOptions.NoInlining)]
     public List<Building> GetMilitaryDestroyableBuildings() => StoredBuildings.ToList();
 
+    // The first building an attacker's path from the coordinate reaches.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public Building GetFirstMilitaryBuildingAccessible(CellCoord from)
+    {
+        foreach (Building building in GetMilitaryDestroyableBuildings())
+        {
+            Pathfinding.ABPath path = Pathfinding.ABPath.Construct(from.ToWorldAStar(), building.SpawnPoint.ToWorldAStar());
+            path.enabledTags = 6151;
+            Pathfinding.AstarPath.StartPath(path);
+            if (!path.error) return building;
+        }
+        return null;
+    }
+
     public List<Cell> GetSurroundingCells(Cell cell, int radius) =>
         Cells.Where(c => c != cell && System.Math.Abs(c.Coordinates.x - cell.Coordinates.x) <= radius && System.Math.Abs(c.Coordinates.y - cell.Coordinates.y) <= radius).ToList();
 
@@ -211,16 +225,31 @@ public class LevelMap
         DeserializedBuildings.Add(building);
     }
 
-    // Reads the map's parameters; the stand-in's fields already hold them.
+    // Reads the map's parameters back in the order the save wrote them.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void DeserializeParamHeaderBlock() { }
+    private void DeserializeParamHeaderBlock(string[] header)
+    {
+        string Line(int index) => index < header.Length ? header[index] : string.Empty;
+        CityName = Line(0);
+        int.TryParse(Line(1), out CurrentYear);
+        MapName = Line(2);
+        int.TryParse(Line(3), out LastTributeYear);
+        if (Line(4) != string.Empty) _mapPath = Line(4);
+    }
+
+    // The save holds the map's parameters, one a line.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void StartSerializationInto(TextWriter writer)
+    {
+        foreach (string line in new[] { CityName, CurrentYear.ToString(), MapName, LastTributeYear.ToString(), MapPath }) writer.WriteLine(line);
+    }
 
     public List<House> GetHouseListFromLevel(HouseLevel level) => GetStoredBuildings<House>(true).Where(h => h.CurrentHouseLevel == level).ToList();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool SaveMap(string savePath)
     {
-        File.WriteAllLines(savePath, new[] { CityName, CurrentYear.ToString() });
+        using (StreamWriter writer = File.CreateText(savePath)) StartSerializationInto(writer);
         return true;
     }
 
@@ -240,8 +269,9 @@ public class LevelMap
     [MethodImpl(MethodImplOptions.NoInlining)]
     public static LevelMap LoadMap(string savePath, bool fromResources)
     {
-        string[] saved = File.Exists(savePath) ? File.ReadAllLines(savePath) : new string[0];
-        return new LevelMap { _mapPath = savePath, LoadedFromResources = fromResources, CityName = saved.FirstOrDefault(), CurrentYear = saved.Length > 1 ? int.Parse(saved[1]) : 0 };
+        LevelMap map = new LevelMap { _mapPath = savePath, LoadedFromResources = fromResources };
+        map.DeserializeParamHeaderBlock(File.Exists(savePath) ? File.ReadAllLines(savePath) : new string[0]);
+        return map;
     }
 }
 

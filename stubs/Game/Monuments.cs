@@ -223,12 +223,16 @@ public class MonumentInfos : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private string GetPyramidGoodStored(List<Good> a_goodsRequired) => a_goodsRequired.Select(GetGoodStored).LastOrDefault();
 
+    // Only storages whose road reaches the monument count.
     private string GetGoodStored(Good good) =>
-        GlobalAccessor.Level.GetTotalGoodQuantity(good) > 0 ? string.Format(LocalizationManager.GetTranslation("Monuments/#GoodStored"), good) : string.Empty;
+        GlobalAccessor.Level.GetStoredBuildings<StorageBuilding>().Any(s => s.GetGoodQuantity(good) > 0 && GlobalAccessor.Level.AreRoadsConnected(Monument.EntryCoord, s.SpawnPoint, false))
+            ? string.Format(LocalizationManager.GetTranslation("Monuments/#GoodStored"), good) : string.Empty;
 
+    // Masons are needed and no work camp's road reaches the monument.
     [MethodImpl(MethodImplOptions.NoInlining)]
     private string GetNoWorkCamp(Dictionary<EGuildType, int> a_workersNeeded) =>
-        a_workersNeeded.ContainsKey(EGuildType.Mason) ? LocalizationManager.GetTranslation("Monuments/#Foreman_NoWorkCamp") : string.Empty;
+        a_workersNeeded.ContainsKey(EGuildType.Mason) && !GlobalAccessor.Level.GetStoredBuildings<WorkCampBuilding>().Any(w => GlobalAccessor.Level.AreRoadsConnected(Monument.EntryCoord, w.SpawnPoint, false))
+            ? LocalizationManager.GetTranslation("Monuments/#Foreman_NoWorkCamp") : string.Empty;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void RefreshMonument() => _BurialGoodsLayout.SetActive(true);

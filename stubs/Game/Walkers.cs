@@ -161,11 +161,13 @@ public enum TradeVolume { None = 0, Low = 1000, Normal = 2000, High = 4000 }
 
 public static class TradeVolumeExtensions
 {
+    // A raised volume that trades at all jumps to High.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static TradeVolume GetIncrease(this TradeVolume volume) => volume == TradeVolume.None ? TradeVolume.Low : volume == TradeVolume.Low ? TradeVolume.Normal : TradeVolume.High;
+    public static TradeVolume GetIncrease(this TradeVolume volume) => volume == TradeVolume.None ? TradeVolume.Low : TradeVolume.High;
 
+    // A lowered volume above Low drops straight to Low.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static TradeVolume GetDecrease(this TradeVolume volume) => volume == TradeVolume.High ? TradeVolume.Normal : volume == TradeVolume.Normal ? TradeVolume.Low : TradeVolume.None;
+    public static TradeVolume GetDecrease(this TradeVolume volume) => volume == TradeVolume.High || volume == TradeVolume.Normal ? TradeVolume.Low : TradeVolume.None;
 }
 
 public class TradeMerchandise
@@ -275,6 +277,20 @@ public class PredatorBehavior : AnimalBehavior
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void Pursue() => _pursuing = true;
+
+    // The prey: the nearest walker on the map that a path reaches.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public WalkerBehavior FindNearestWalker()
+    {
+        foreach (WalkerBehavior walker in GlobalAccessor.Level.Cells.SelectMany(c => c.Walkers).Where(w => !(w is AnimalBehavior)).OrderBy(w => Isometric.Distance(CurrentCoord, w.CurrentCoord)))
+        {
+            Pathfinding.ABPath path = Pathfinding.ABPath.Construct(CurrentCoord.ToWorldAStar(), walker.CurrentCoord.ToWorldAStar());
+            path.enabledTags = 71;
+            Pathfinding.AstarPath.StartPath(path);
+            if (!path.error) return walker;
+        }
+        return null;
+    }
 }
 
 public class CriminalBehavior : WalkerBehavior

@@ -162,8 +162,10 @@ namespace UnityEngine
         public int childCount => children.Count;
         internal string Path => parent == null ? gameObject.name : parent.Path + "/" + gameObject.name;
 
+        // As in Unity, a transform never goes under itself or its own children.
         public void SetParent(Transform newParent)
         {
+            for (Transform above = newParent; above != null; above = above.parent) if (above == this) return;
             parent?.children.Remove(this);
             parent = newParent;
             newParent?.children.Add(this);

@@ -28,9 +28,12 @@ namespace PANEMods.Tests
             StartWithFont();
             TextMeshProUGUI label = new GameObject("Label").AddComponent<TextMeshProUGUI>();
             label.text = "Hello";
-            Assert.Equal("Papyrus", label.font.name);
+            Assert.Equal("Papyrus", Get<TMP_FontAsset>(label, "m_fontAsset").name);
 
             label.font = new TMP_FontAsset { name = "Other" };
+            Assert.Equal("Papyrus", Get<TMP_FontAsset>(label, "m_fontAsset").name);
+
+            Set(label, "m_fontAsset", new TMP_FontAsset { name = "Saved" });
             Assert.Equal("Papyrus", label.font.name);
         }
 

@@ -72,7 +72,7 @@ namespace PANEMods.Tests
             map.Treasury = 10003;
             map.Level.PersonalSavings = 800;
 
-            LevelMap.LoadMap("city.sav", false);
+            LevelMap.LoadMap("city." + SerializationSettings.SaveExtension, false);
             ui.OnMapReadyCallback();
             Assert.Equal((10003, 0, 800), (map.Treasury, map.Level.KingdomRating, map.Level.PersonalSavings));
 

@@ -56,6 +56,9 @@ namespace PANEMods.Tests
 
             Assert.Empty(UIManager.Instance.Notifications);
             Assert.Empty(Get<HashSet<WalkerBehavior>>(building, "_spawnedWalkers"));
+            PopulationManager.Instance.TotalPopulation = 1;
+            building.SpawnCitizen();
+            Assert.Single(Get<HashSet<WalkerBehavior>>(building, "_spawnedWalkers"));
         }
 
         [Fact]

@@ -17,7 +17,7 @@ namespace PANEMods.Tests
             UIManager.Instance = new GameObject("UI").AddComponent<UIManager>();
         }
 
-        private string[] Saves => Directory.GetFiles(GameFolder, "*.sav");
+        private string[] Saves => Directory.GetFiles(GameFolder, "*." + SerializationSettings.SaveExtension);
 
         [Fact]
         public void FirstDayOfTheYearWritesANewNamedSave()
@@ -27,9 +27,10 @@ namespace PANEMods.Tests
             Assert.Empty(Saves);
             Assert.True(GlobalAccessor.PlayerOptions.Gameplay.AutoSaveEnabled);
 
+            SerializationSettings.CurrentFamilySavePath = Path.Combine(GameFolder, "New family");
             time.CurrentDay = 1;
 
-            Assert.StartsWith("Thebes-Jan-50-BC-", Path.GetFileName(Assert.Single(Saves)));
+            Assert.StartsWith("Thebes-Jan-50-BC-", Path.GetFileName(Assert.Single(Directory.GetFiles(SerializationSettings.CurrentFamilySavePath))));
             Assert.False(time.IsPaused);
         }
 
@@ -50,7 +51,7 @@ namespace PANEMods.Tests
             Start<PANEInfiniteAutoSaves.PANEInfiniteAutoSaves>();
             time.IncrementYear();
             time.CurrentDay = 1;
-            Assert.Equal("AutoSave.sav", Path.GetFileName(Assert.Single(Saves)));
+            Assert.Equal("AutoSave." + SerializationSettings.SaveExtension, Path.GetFileName(Assert.Single(Saves)));
         }
     }
 }

@@ -102,7 +102,7 @@ namespace PANEMods.Tests
             StartPlugin();
             GlobalAccessor.CurrentMode = GlobalAccessor.GameMode.InGame;
             SerializationSettings.CurrentFamilySavePath = GameFolder;
-            File.WriteAllText(Path.Combine(GameFolder, "Thebes.psav"), "");
+            File.WriteAllText(Path.Combine(GameFolder, "Thebes." + SerializationSettings.SaveExtension), "");
             GameObject background = ScenePath("CoreCanvas/InGame_SaveGame/CreateSave/Content/Create/Center/Background");
             InGameCreateSave dialog = new GameObject("Save").AddComponent<InGameCreateSave>();
             Button create = new GameObject("Create").AddComponent<Button>();
@@ -121,6 +121,10 @@ namespace PANEMods.Tests
             Assert.Equal("Menu/#Save_Already_Exists", title.text);
             Assert.False(create.interactable);
             Assert.False(background.activeSelf);
+
+            name.text = "Karnak";
+            dialog.CheckSaveNameValidity();
+            Assert.True(background.activeSelf);
         }
 
         [Fact]
@@ -211,14 +215,12 @@ namespace PANEMods.Tests
         {
             StartPlugin(originalProgression: true, singleMissions: true);
             GlobalAccessor.IsLevelCampaign = false;
-            LevelMap level = new LevelMap { MapName = "Archaic01-Nekhen" };
-            Call(level, "DeserializeParamHeaderBlock");
+            LevelMap level = Reload(new LevelMap { MapName = "Archaic01-Nekhen" });
             Assert.True(level.IsCampaignMap);
             Assert.True(GlobalAccessor.IsLevelCampaign);
 
             GlobalAccessor.IsLevelCampaign = false;
-            LevelMap custom = new LevelMap { MapName = "My map" };
-            Call(custom, "DeserializeParamHeaderBlock");
+            LevelMap custom = Reload(new LevelMap { MapName = "My map" });
             Assert.False(custom.IsCampaignMap);
         }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using Seeker = Pathfinding.Seeker;
 using UnityEngine;
 using Utils;
@@ -102,18 +101,20 @@ namespace PANEMods.Tests
             Assert.Same(monument, storage.DeliveryWalker.DestinationBuilding);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool GetNoWorkCamp() => level.AreRoadsConnected(new CellCoord(2, 2), new CellCoord(5, 5), true);
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        private bool GetHousing() => level.AreRoadsConnected(new CellCoord(2, 2), new CellCoord(5, 5), true);
-
         [Fact]
         public void WorkCampToStorageChecksPassByTheirCaller()
         {
             StartPlugin("{\"EnableOffRoadWorkCampToStorage\": true}");
-            Assert.True(GetNoWorkCamp());
-            Assert.False(GetHousing());
+            Translate("Monuments/#GoodStored", "{0} stored");
+            MonumentInfos infos = new GameObject("Infos").AddComponent<MonumentInfos>();
+            Set(infos, "_monument", monument);
+            StorageBuilding storage = new GameObject("Storage").AddComponent<StorageBuilding>();
+            storage.Stocks.Add(new Merchandise(Good.Limestone, 100f));
+            level.StoredBuildings.AddRange(new Building[] { storage, new GameObject("Camp").AddComponent<WorkCampBuilding>() });
+
+            Assert.Equal("Limestone stored", Call(infos, "GetPyramidGoodStored", new List<Good> { Good.Limestone }));
+            Assert.Equal("", Call(infos, "GetNoWorkCamp", new Dictionary<EGuildType, int> { [EGuildType.Mason] = 1 }));
+            Assert.False(level.AreRoadsConnected(new CellCoord(2, 2), new CellCoord(5, 5), true));
         }
 
         [Fact]

@@ -311,7 +311,7 @@ namespace PANEMods.Tests
         public void TradeVolumesMoveOneStepAndRaBonusLastsAYear()
         {
             StartPlugin();
-            Assert.Equal(TradeVolume.Low, TradeVolume.None.GetIncrease());
+            Assert.Equal(TradeVolume.Normal, TradeVolume.Low.GetIncrease());
             Assert.Equal(TradeVolume.Normal, TradeVolume.High.GetDecrease());
 
             CommerceManager commerce = new CommerceManager();
@@ -325,7 +325,7 @@ namespace PANEMods.Tests
         }
 
         [Fact]
-        public void CustomMapsStartAtTheirCurrentYearAndKeepTheirPath()
+        public void CustomMapsStartAtTheirCurrentYearAndSavesKeepTheBareMapName()
         {
             StartPlugin();
             string file = System.IO.Path.Combine(GameFolder, "x." + SerializationSettings.MapExtension);
@@ -333,8 +333,9 @@ namespace PANEMods.Tests
             LevelMap custom = LevelMap.LoadMap(file, false);
             Assert.Equal((-1990, file), (custom.StartingYear, custom.MapPath));
 
-            System.IO.File.Copy(file, file + ".sav");
-            Assert.Equal(0, LevelMap.LoadMap(file + ".sav", false).StartingYear);
+            custom.MapName = "x";
+            LevelMap saved = Reload(custom);
+            Assert.Equal((0, "x." + SerializationSettings.MapExtension), (saved.StartingYear, saved.MapPath));
         }
 
         [Fact]

@@ -31,13 +31,11 @@ namespace PANEMods.Tests
         public void MapNameAndPeriodAreFixedOnLoad()
         {
             StartPlugin(false);
-            LevelMap mission = new LevelMap { CityName = "Missions/#207_name", MapName = "Mission207" };
-            Call(mission, "DeserializeParamHeaderBlock");
+            GlobalAccessor.CurrentMode = GlobalAccessor.GameMode.InGame;
+            LevelMap mission = Reload(new LevelMap { CityName = "Missions/#207_name", MapName = "Mission207" });
             Assert.Equal(("Archaic04a-Abedju", Period.Archaic), (mission.MapName, mission.CampaignPeriod));
 
-            LevelMap campaign = new LevelMap { MapName = "NewKingdom02b-Baki" };
-            Call(campaign, "DeserializeParamHeaderBlock");
-            Assert.Equal(Period.NewKingdom, campaign.CampaignPeriod);
+            Assert.Equal(Period.NewKingdom, Reload(new LevelMap { MapName = "NewKingdom02b-Baki" }).CampaignPeriod);
         }
 
         [Fact]

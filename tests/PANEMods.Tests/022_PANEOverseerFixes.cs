@@ -218,6 +218,8 @@ namespace PANEMods.Tests
         public void KingdomsPayTributeAtTheYearsEndAndDebtIsCounted()
         {
             StartPlugin();
+            level.LastTributeYear = -99999999;
+            Assert.Equal(0, Reload(level).LastTributeYear);
             population.TotalPopulation = 2500;
             map.Treasury = 10000;
             (level.ThisYearTreasuryData.TotalIncome, level.ThisYearTreasuryData.TotalOutcome) = (2000, 1000);

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.CompilerServices;
 using Pathfinding;
 using UnityEngine;
 using Xunit;
@@ -52,33 +51,27 @@ namespace PANEMods.Tests
             Assert.Equal(new[] { new CellCoord(5, 7) }, landing.DockPoints);
         }
 
-        private static Path Search(int tags)
-        {
-            Path path = ABPath.Construct(new Vector3(0f, 0f, 0f), new Vector3(3f, 0f, 0f));
-            path.enabledTags = tags;
-            return path;
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        private static Path FindNearestWalker(Path path)
-        {
-            AstarPath.StartPath(path);
-            return path;
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        private static Path FindNearestHouse(Path path)
-        {
-            AstarPath.StartPath(path);
-            return path;
-        }
+        // Nodes with tags 11 and 6: a mask of 71 or 6151 leaves them out, the widened 6215 crosses both.
+        private static void Tag(int x, int y, uint tag) => AstarPath.TaggedNodes.Add(new GraphNode { position = (Int3)new CellCoord(x, y).ToWorldAStar(), Tag = tag });
 
         [Fact]
-        public void NearestWalkerSearchesGetTheWiderTagMask()
+        public void PreyAndMilitarySearchesGetTheWiderTagMask()
         {
-            Assert.Equal(6215, FindNearestWalker(Search(71)).enabledTags);
-            Assert.Equal(48, FindNearestWalker(Search(48)).enabledTags);
-            Assert.Equal(71, FindNearestHouse(Search(71)).enabledTags);
+            WalkerBehavior prey = new GameObject("Peasant").AddComponent<WalkerBehavior>();
+            prey.CurrentCoord = new CellCoord(3, 0);
+            Cell(3, 0).Walkers.Add(prey);
+            Tag(3, 0, 11);
+            Assert.Same(prey, new GameObject("Lion").AddComponent<PredatorBehavior>().FindNearestWalker());
+
+            Building fort = Building<Building>();
+            fort.SpawnPoint = new CellCoord(6, 0);
+            level.StoredBuildings.Add(fort);
+            Tag(6, 0, 6);
+            Assert.Same(fort, level.GetFirstMilitaryBuildingAccessible(new CellCoord(0, 0)));
+
+            Path other = null;
+            WalkerSpawner.SpawnWalker(new WalkerSpawner.Context { WalkerPrefab = prey.gameObject }, path => (other = path).enabledTags = 71);
+            Assert.Equal(71, other.enabledTags);
         }
 
         [Fact]

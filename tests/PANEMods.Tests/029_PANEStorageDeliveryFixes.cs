@@ -110,6 +110,19 @@ namespace PANEMods.Tests
             Assert.Same(house, far.DeliveryWalker?.DestinationBuilding ?? Get<HashSet<WalkerBehavior>>(far, "_spawnedWalkers").Single().DestinationBuilding);
         }
 
+        [Fact]
+        public void MonumentRequestsAreServedEvenByAYardAtItsCarrierCap()
+        {
+            StartPlugin();
+            StorageBuilding yard = Storage(1, 1, Good.Limestone, 300f);
+            Set(yard, "_carrierSpawnedCount", 2);
+            Monument monument = new GameObject("Pyramid").AddComponent<Monument>();
+            Get<List<object>>(DeliveryRequestManager.Instance, "_pendingDeliveryRequest").Add(new MonumentPendingRequest { Building = monument, Good = Good.Limestone, Quantity = 200 });
+
+            DeliveryRequestManager.Instance.DailyUpdate();
+            Assert.Equal(100, yard.GetStorageQuantity(Good.Limestone, true));
+        }
+
         private (DockBuilding, TradeMerchandise, TradeOrder) Dock(TradeMode mode, int quantity)
         {
             DockBuilding dock = Building<DockBuilding>(0, 0);

@@ -1,3 +1,4 @@
+using System.Linq;
 using UnityEngine;
 using Xunit;
 
@@ -22,9 +23,12 @@ namespace PANEMods.Tests
             map.TempleComplex = Temple(deity: DeityName.Osiris);
             ReligionManager.Instance.Settings.OsirisTempleBonus = 0.25f;
             FloodManager flood = new GameObject("Flood").AddComponent<FloodManager>();
+            UIManager ui = new GameObject("UI").AddComponent<UIManager>();
+            Set(flood, "_uiManager", ui);
 
             flood.ComputeNextFloodQuality(0.5f);
-            Assert.Equal(0.75f, flood.NextFloodQuality);
+            flood.FloodPredictionNotification();
+            Assert.Equal(0.75f, ui.DisplayedFloods.Single().quality);
             flood.ComputeNextFloodQuality(0.9f);
             Assert.Equal(1f, flood.NextFloodQuality);
         }

@@ -223,7 +223,7 @@ namespace PANEMods.Tests
             GlobalAccessor.Level.MapCityStates[1] = byblos;
             UIManager ui = new GameObject("UI").AddComponent<UIManager>();
 
-            LevelMap.LoadMap("saqqara.sav", false);
+            LevelMap.LoadMap("saqqara." + SerializationSettings.SaveExtension, false);
             ui.OnMapReadyCallback();
             Assert.Equal(CityStatus.Enemy, byblos.Status);
 

@@ -52,8 +52,9 @@ namespace PANEMods.Tests
         {
             LocalizationManager.UpdateSources();
             Dictionary<string, Dictionary<string, string>> terms = LocalizationManager.Sources[0].Terms;
-            terms["Guide/Nile_Title"] = new Dictionary<string, string> { ["English"] = "Nile", ["French"] = "Le Nil" };
+            terms["Guide/Nile_Title"] = new Dictionary<string, string> { ["English"] = "Nile", ["French"] = "Nil" };
             terms["Guide/Farms_Title"] = new Dictionary<string, string> { ["English"] = "Farms", ["French"] = "Fermes" };
+            terms["Guide/Bazaar_Title"] = new Dictionary<string, string> { ["English"] = "Market", ["French"] = "Souk" };
             terms["Guide/Farms_Text"] = new Dictionary<string, string> { ["English"] = "About farms" };
             Encylopedia encyclopedia = new GameObject("Encyclopedia").AddComponent<Encylopedia>();
             Set(encyclopedia, "_localeTabSource", "Guide");
@@ -70,14 +71,14 @@ namespace PANEMods.Tests
             StartPlugin();
             Encylopedia encyclopedia = Encyclopedia();
             Call(encyclopedia, "OnEnable");
-            Assert.Equal(new[] { "Guide/Farms_Title", "Guide/Nile_Title" }, Index(encyclopedia));
+            Assert.Equal(new[] { "Guide/Farms_Title", "Guide/Bazaar_Title", "Guide/Nile_Title" }, Index(encyclopedia));
             EncyclopediaLink old = Get<List<EncyclopediaLink>>(encyclopedia, "_links")[0];
 
             LocalizationManager.CurrentLanguage = "French";
-            LocalizationManager.CurrentLanguage = "English";
 
-            Assert.Equal(new[] { "Guide/Farms_Title", "Guide/Nile_Title" }, Index(encyclopedia));
+            Assert.Equal(new[] { "Guide/Farms_Title", "Guide/Nile_Title", "Guide/Bazaar_Title" }, Index(encyclopedia));
             Assert.False(old);
+            LocalizationManager.CurrentLanguage = "English";
         }
 
         [Fact]
@@ -86,7 +87,7 @@ namespace PANEMods.Tests
             StartPlugin("Guide/Encyclopedia Sorting");
             Encylopedia encyclopedia = Encyclopedia();
             Call(encyclopedia, "OnEnable");
-            Assert.Equal(new[] { "Guide/Nile_Title", "Guide/Farms_Title" }, Index(encyclopedia));
+            Assert.Equal(new[] { "Guide/Nile_Title", "Guide/Farms_Title", "Guide/Bazaar_Title" }, Index(encyclopedia));
         }
     }
 }

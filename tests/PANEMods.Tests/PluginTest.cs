@@ -40,6 +40,14 @@ namespace PANEMods.Tests
 
         protected void WriteModConfigs(string json) => File.WriteAllText(Path.Combine(GameFolder, "ModConfigs.json"), json);
 
+        // Saves the map into the game folder and loads it back, as the game does.
+        protected LevelMap Reload(LevelMap map)
+        {
+            string save = Path.Combine(GameFolder, "reload." + SerializationSettings.SaveExtension);
+            map.SaveMap(save);
+            return LevelMap.LoadMap(save, false);
+        }
+
         // Starts the plugin as the host does: the BepInEx loader adds it to a new GameObject, which runs its Awake.
         protected T Start<T>() where T : BaseUnityPlugin => Chainloader.LoadPlugins(typeof(T).Assembly).OfType<T>().SingleOrDefault() ?? throw new Exception(Log);
 
@@ -95,6 +103,7 @@ namespace PANEMods.Tests
         {
             new LibHarmony::HarmonyLib.Harmony("PANEMods.Tests").UnpatchAll();
             Get<List<GameObject>>(typeof(GameObject), "live").Clear();
+            Pathfinding.AstarPath.TaggedNodes.Clear();
             Console.SetOut(console);
             Directory.Delete(GameFolder, true);
         }

@@ -1,5 +1,6 @@
-// Stand-in for the A* Pathfinding Project package: seekers' settings and path requests; the stand-in has no graphs, so a path runs straight from start to end.
+// Stand-in for the A* Pathfinding Project package: seekers' settings and path requests; the stand-in has no graphs, so a path runs straight from start to end, and fails where an end lies on a tagged node that its enabledTags leave out.
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 
 namespace Pathfinding
@@ -30,6 +31,7 @@ namespace Pathfinding
     public class GraphNode
     {
         public Int3 position;
+        public uint Tag;
     }
 
     public class NNConstraint
@@ -64,9 +66,13 @@ namespace Pathfinding
 
     public class AstarPath : MonoBehaviour
     {
+        // The graph's tagged nodes; every other node has no tag that a path could leave out.
+        public static List<GraphNode> TaggedNodes = new List<GraphNode>();
+
         public static void StartPath(Path path)
         {
-            path.vectorPath = new List<Vector3> { path.startPoint, path.endPoint };
+            path.error = TaggedNodes.Any(n => (n.position.Equals((Int3)path.startPoint) || n.position.Equals((Int3)path.endPoint)) && (path.enabledTags >> (int)n.Tag & 1) == 0);
+            path.vectorPath = path.error ? new List<Vector3>() : new List<Vector3> { path.startPoint, path.endPoint };
             path.path = new List<GraphNode> { new GraphNode { position = (Int3)path.startPoint }, new GraphNode { position = (Int3)path.endPoint } };
         }
     }
