@@ -119,11 +119,11 @@ namespace PANEMenuImprovements
             {
                 if (!string.IsNullOrEmpty(origStr))
                 {
-                    // Expects "x - y": split on spaces, token 0 is x and the last token is y; a
+                    // Expects "x - y": split on spaces, token 0 is x and token 2 is y; a
                     // text that is not two years throws and is caught.
                     var splitStr = origStr.Split(' ');
                     var firstYear = FormatYear(int.Parse(splitStr[0].Trim()));
-                    var secondYear = FormatYear(int.Parse(splitStr[splitStr.Length - 1].Trim()));
+                    var secondYear = FormatYear(int.Parse(splitStr[2].Trim()));
                     ____Date.text = $"{firstYear} - {secondYear}";
                 }
             }

@@ -465,7 +465,7 @@ namespace PANEMonumentConstructionFixes
         {
             try
             {
-                // Only successful saves in normal mode write the side file; other modes keep no
+                // Only successful saves of a running game write the side file; other modes keep no
                 // lamp state.
                 if (__result == true && GlobalAccessor.CurrentMode == GlobalAccessor.GameMode.InGame)
                 {

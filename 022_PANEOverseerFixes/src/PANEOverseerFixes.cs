@@ -3560,8 +3560,8 @@ namespace PANEOverseerFixes
         }
 
         /// <summary>
-        /// Classifies a good by what tradeable cities offer. A Buy merchandise marks the good as
-        /// importable and a Sell merchandise marks it as exportable. NotAvailable is returned when
+        /// Classifies a good by what tradeable cities offer. An Import merchandise marks the good as
+        /// importable and an Export merchandise marks it as exportable. NotAvailable is returned when
         /// no tradeable city lists the good at all.
         /// </summary>
         private static GoodAvailability DetermineGoodAvailability(CommerceManager __instance, Good good)

@@ -159,8 +159,12 @@ public class InteractiveBuilding : Building
     public bool HasGoodRequirements() => Stocks.Count > 0;
     public int GetStorageFreeSpace(Good good) => StorageCapacity - (int)Stocks.Where(m => m.Type == good).Sum(m => m.Quantity);
 
+    // Asks for as much of each good it stocks as fits.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void CheckSupplying() { }
+    public void CheckSupplying()
+    {
+        foreach (Merchandise stock in Stocks.Where(m => GetStorageFreeSpace(m.Type) > 0)) DeliveryRequestManager.Instance.UpdateOrCreateRequest(this, stock.Type, GetStorageFreeSpace(stock.Type));
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public override void DailyUpdate() => base.DailyUpdate();
@@ -174,8 +178,9 @@ public class InteractiveBuilding : Building
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual void ToggleAnimation(bool isOn) => ActiveAnimation?.SetActive(isOn);
 
+    // Workers come from the houses around the building.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void CheckSurroundingWorkforceAccess() { }
+    public void CheckSurroundingWorkforceAccess() => HasWorkforceAccess = GlobalAccessor.Level.GetSurroundingCells(SpawnPoint, 2).Any(c => c.Building is House);
 }
 
 public class House : InteractiveBuilding
@@ -361,7 +366,6 @@ public class ProductionBuilding : InteractiveBuilding, IProduceFood
     public Good ProducedGood;
     public float ProductionProgression;
     private Good _lastMissingGoodForProd;
-    private bool _walkerSpawning;
     private bool _productionAchieved;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -504,8 +508,9 @@ public class GathererBuilding : InteractiveBuilding, IProduceFood
     public CarrierBehavior HideDeliveryWalker;
     private float _gathererCapacity = 10f;
 
-    private bool CheckWalkerSpawning_Hunting() => true;
-    private bool CheckWalkerSpawning_Collectible() => true;
+    // A hunter goes out on a map with prey, a collector next to marshland.
+    private bool CheckWalkerSpawning_Hunting() => GlobalAccessor.Level.PreyType != MapPrey.None;
+    private bool CheckWalkerSpawning_Collectible() => GlobalAccessor.Level.GetSurroundingCells(SpawnPoint, 3).Any(c => c.Terrain == TerrainType.Marsh);
 
     public void SpawnWalker() => _spawnedWalkers.Add(new GameObject("Gatherer").AddComponent<GathererBehavior>());
 
@@ -757,7 +762,6 @@ public class FerryLandingBuilding : InteractiveBuilding
     public bool MainFerry;
     public FerryLandingBuilding ConnectedFerry;
     public HashSet<CellCoord> WaterPath = new HashSet<CellCoord>();
-    public HashSet<CellCoord> WaterPathOnly = new HashSet<CellCoord>();
     private HashSet<CellCoord> _dockPoints = new HashSet<CellCoord>();
 
     public HashSet<CellCoord> DockPoints
@@ -768,9 +772,9 @@ public class FerryLandingBuilding : InteractiveBuilding
 
     public CellCoord GetDockPoint() => GetDockPointFromRotation(RotationIndex);
 
-    // The path between the two landings keeps only its water cells.
+    // The game routes the ferry over the water path here.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateWaterPathOnly() => WaterPathOnly = new HashSet<CellCoord>(WaterPath.Where(c => GlobalAccessor.Level.GetCell(c)?.IsWater() == true));
+    public void UpdateWaterPathOnly() { }
 }
 
 public class GoodCostConstraintSettings

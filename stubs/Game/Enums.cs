@@ -1,10 +1,11 @@
 // Stand-in for the game's enums; a member stands here when a mod names it.
-public enum Good { Wood, Wheat, Clay, Iron, Marble, Limestone, Plainstone, Sandstone, Granite, GoldBar, Meat, Beer, Planks, Spear, Copper, Livestock, Fish,
+public enum Good { None, Wood, Wheat, Clay, Iron, Marble, Limestone, Plainstone, Sandstone, Granite, GoldBar, Meat, Beer, Planks, Spear, Copper, Livestock, Fish,
     Grain, Poultry, Figs, MoorFlax, NileGrain, Reed, Lettuce, NileFruits,
-    MudBricks, TreasuryTablet, GraniteBlocks, MarbleBlocks, Reeds, PapyrusScrolls, GreekStatue, Chariots, Emmer, Barley, Lentils, GameMeat, Milk,
+    MudBricks, TreasuryTablet, GraniteBlocks, MarbleBlocks, PapyrusScrolls, GreekStatue, Chariots, Emmer, Barley, Lentils, GameMeat, Milk,
     Pomegranate, Onion, Linen, Pottery, Gold, Beads, GlazedBeads, GlassBeads, LuxuryMaterials, EgyptianStatue, Silver, Jewelry, Straw,
-    // 022's names.
-    Bricks, Bronze, Chickpeas, CompositeBow, FaceMask, Flax, Gems, Henna, Hides, Honey, Incense, Lamp, Mummification, Oil, Paint, Papyrus, RoundMirror, Sandals, Shields, SyringeSalve, Weapons, Pomegranates = Pomegranate
+    // 022's names; where another mod names the same good, one is the other's alias.
+    Bronze, Chickpeas, CompositeBow, FaceMask, Flax, Gems, Henna, Hides, Honey, Incense, Lamp, Mummification, Oil, Paint, RoundMirror, Sandals, Shields, SyringeSalve,
+    Pomegranates = Pomegranate, Bricks = MudBricks, Papyrus = PapyrusScrolls, Weapons = Spear, Reeds = Reed
 }
 
 public enum HouseLevel

@@ -597,7 +597,7 @@ public class MapGameplay : MonoBehaviour
         set => _monthlyProsperityRating = Mathf.Clamp(value, 0, Level.ProsperityCap);
     }
 
-    // Ranks the salary is above (positive) or below the rank the Pharaoh granted.
+    // Ranks the salary is below (positive) or above the rank the ruler granted.
     public int GetSalaryDelta() => (int)Level.PharaohRank - (int)Level.CurrentSalaryRank;
 
     public int GetGiftCost(GiftAmountByRank gift) => gift.Amount;
@@ -641,7 +641,7 @@ public class MapGameplay : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     public Building GetClosestRobberyTarget(CellCoord fromCoord) =>
         Level.GetStoredBuildings<Building>().Where(b => !(b is Monument)).OrderBy(b => Isometric.Distance(fromCoord, b.SouthCornerCell)).FirstOrDefault();
-    // The Pharaoh's opinion of the city, kept with the map.
+    // The ruler's opinion of the city, kept with the map.
     public int KingdomRating
     {
         get => _level.KingdomRating;
@@ -688,8 +688,12 @@ public class WorkforceManager : MonoBehaviour
     public int UnenmploymentOrNeededWorkforce;
     public bool NoUnemployment;
 
+    // Each month's review tells of people out of work.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void MonthlyUpdate() { }
+    public void MonthlyUpdate()
+    {
+        if (UnemploymentRatio > 0f) UIManager.Instance.DisplayNotification(new NotificationContext { Title = "Events/#Notif_HighUnemployement_Title", SourceType = SourceType.PopulationHighUnemployment });
+    }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void DailyUpdate() { }
@@ -858,6 +862,14 @@ public class CameraAspectFitter : MonoBehaviour
     private float _lastScreenHeight;
     private Camera _cam;
 
+    // The camera is letterboxed to 16:9 within the screen.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void UpdateRect() { }
+    private void UpdateRect()
+    {
+        float aspect = 16f / 9f / ((float)Screen.width / Screen.height);
+        _cam.rect = aspect < 1f ? new Rect((1f - aspect) / 2f, 0f, aspect, 1f) : new Rect(0f, (1f - 1f / aspect) / 2f, 1f, 1f / aspect);
+    }
+
+    // Clears the screen around the camera's rect; nothing is drawn here.
+    private IEnumerator ClearScreen() { yield break; }
 }

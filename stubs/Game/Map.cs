@@ -1,4 +1,4 @@
-// Stand-in for the game's map data: the loaded level and its building availability.
+// Stand-in for the game's map data: the loaded level, its cells and building availability, the level manager, isometric coordinates and sprite pattern selection.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;

@@ -1,4 +1,4 @@
-// Stand-in for the game's menus: the main menu's panels and history, the campaign selector, loading screen, save dialog and mission details.
+// Stand-in for the game's menus: the main menu's panels and history, the campaign selector, loading screen, save dialog, mission details, map editor and world map.
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -193,10 +193,10 @@ public static class AStarHelper
     public static StorageBuilding ComputeAndGetNearestStorage(CellCoord from, IEnumerable<StorageBuilding> storages, bool a, bool fromLand) =>
         storages.OrderBy(s => Isometric.Distance(from, s.SpawnPoint)).FirstOrDefault();
 
-    // The building entry nearest to the start; the stand-in has no graph, so every entry is reachable.
+    // The nearest building entry that lies on a cell of the loaded map; none reachable gives CellCoord.Invalid.
     private static CellCoord ProcessComputeAndGetNearestBuildingCoord(Vector3 from, Vector3[] entries, bool a, bool b) =>
-        entries.Length == 0 ? CellCoord.Invalid
-            : entries.OrderBy(e => Math.Abs(e.x - from.x) + Math.Abs(e.y - from.y)).First().ToCellCoord();
+        entries.Where(e => GlobalAccessor.Level.GetCell(e.ToCellCoord()) != null).OrderBy(e => Math.Abs(e.x - from.x) + Math.Abs(e.y - from.y))
+            .Select(e => e.ToCellCoord()).DefaultIfEmpty(CellCoord.Invalid).First();
 }
 
 public class MonumentInfos : MonoBehaviour

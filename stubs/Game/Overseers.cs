@@ -240,10 +240,9 @@ namespace Achievements
         public void SetValueIfBigger(EAchievement achievement, int value) => Values[achievement] = System.Math.Max(value, Values.GetValueOrDefault(achievement));
     }
 
+    // The platform's record of overpaid years; nothing is kept in the stand-in.
     public static class AchievementsUtils
     {
-        public static readonly List<int> OverpaidYears = new List<int>();
-
-        public static void RegisterOverpaid(int year) => OverpaidYears.Add(year);
+        public static void RegisterOverpaid(int year) { }
     }
 }

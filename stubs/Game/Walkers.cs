@@ -74,6 +74,7 @@ public class WalkerBehavior : MonoBehaviour
     {
         OriginBuilding = context.OriginBuilding;
         DestinationBuilding = context.DestinationBuilding;
+        CurrentCoord = context.OriginCoord;
     }
 
     protected virtual void CheckOtherWalkersOnCell() { }
@@ -178,7 +179,10 @@ public class TradeMerchandise
     public int TradedQuantity;
     public TradeVolume TradeVolume;
 
-    public Merchandise ToMerchandise() => new Merchandise(Good, Quantity, Merchandise.GenerateUniqueId());
+    public uint UniqueId = Merchandise.GenerateUniqueId();
+
+    // The trade's merchandise keeps the trade's id, so its reservations can be released.
+    public Merchandise ToMerchandise() => new Merchandise(Good, Quantity, UniqueId);
 }
 
 public class TradeOrder
@@ -200,7 +204,7 @@ public class MerchantBehavior : WalkerBehavior
     private FollowerBehavior _mule;
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override string GetSpecificCondition() => "Walkers/#caravan_e01";
+    public override string GetSpecificCondition() => string.Empty;
 
     // The city buys the tradable into the storage.
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -243,7 +247,7 @@ public class TradeBoatBehavior : BoatBehavior
     public TradeOrder TradeOrder = new TradeOrder();
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public override string GetSpecificCondition() => "Walkers/#barge_e03";
+    public override string GetSpecificCondition() => string.Empty;
 
     private bool _queueOrder;
 }

@@ -23,7 +23,7 @@ namespace TMPro
         protected bool m_havePropertiesChanged;
         public TextAlignmentOptions alignment;
         public Color color = Color.white;
-        public FontStyles fontStyle = FontStyles.Italic;
+        public FontStyles fontStyle = FontStyles.Normal;
         public bool enableWordWrapping = true;
         public bool autoSizeTextContainer;
         public float fontSizeMin;

@@ -137,8 +137,14 @@ namespace UnityEngine
     {
         internal readonly List<string> startedCoroutines = new List<string>();
 
+        // As in Unity, only a method the behaviour has is started.
         public Coroutine StartCoroutine(string methodName)
         {
+            if (GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic) == null)
+            {
+                Debug.LogError($"Coroutine '{methodName}' couldn't be started!");
+                return null;
+            }
             startedCoroutines.Add(methodName);
             return new Coroutine();
         }

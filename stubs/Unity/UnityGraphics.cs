@@ -1,4 +1,4 @@
-// Stand-in for Unity's textures, sprites and UI images: they carry their data; nothing is drawn.
+// Stand-in for Unity's textures, sprites, UI images and event system: they carry their data; nothing is drawn.
 using System;
 
 namespace UnityEngine

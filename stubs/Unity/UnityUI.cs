@@ -1,4 +1,4 @@
-// Stand-in for Unity UI's widgets, events and video player, DOTween's time scale and the DuloGames UI package: state only, nothing is drawn or played.
+// Stand-in for Unity UI's widgets, events and video player, DOTween's time scale and sequences (their callbacks run as time advances) and the DuloGames UI package: state only, nothing is drawn or played.
 using System;
 using System.Collections.Generic;
 using TMPro;
@@ -69,7 +69,7 @@ namespace UnityEngine.Video
 
 namespace TMPro
 {
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2 }
+    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, UpperCase = 16 }
 
     public class TMP_InputField : UnityEngine.UI.Selectable
     {

@@ -102,11 +102,12 @@ namespace PANEMods.Tests
         public void NeedsWorkerIconAndNoWorkWithoutStaff()
         {
             building.MaxStaff = 5;
+            building.HasWorkforceAccess = true;
             building.DailyUpdate();
             building.CheckSurroundingWorkforceAccess();
 
             Assert.True(Overlays[OverlayProblems.NeedWorker]);
-            Assert.Equal(1, Get<int>(building, "_minFunctionalStaff"));
+            Assert.Equal((1, true), (Get<int>(building, "_minFunctionalStaff"), building.HasWorkforceAccess));
 
             building.MaxStaff = 0;
             building.DailyUpdate();

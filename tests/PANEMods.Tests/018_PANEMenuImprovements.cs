@@ -77,9 +77,9 @@ namespace PANEMods.Tests
             TextMeshProUGUI dynastyDate = Text(dynasty, "_Date", "-3100 - 30");
             dynasty.Inflate("Archaic", Period.Archaic);
             Assert.Equal("3100 BC - 30 AD", dynastyDate.text);
-            dynastyDate.text = "Custom maps";
+            dynastyDate.text = "12";
             dynasty.Inflate(CustomMapsSource.Local);
-            Assert.Equal("Custom maps", dynastyDate.text);
+            Assert.Equal("12", dynastyDate.text);
 
             Assert.Equal("30 AD", Call(Panel<CampaignSelector>(), "FormatDate", 30));
         }
@@ -91,6 +91,7 @@ namespace PANEMods.Tests
             CreateFamilyManager family = new GameObject("Family").AddComponent<CreateFamilyManager>();
             TMP_InputField input = new GameObject("Input").AddComponent<TMP_InputField>();
             input.textComponent = new GameObject("Text").AddComponent<TextMeshProUGUI>();
+            input.textComponent.fontStyle = FontStyles.Italic;
             Set(family, "_inputField", input);
             Call(family, "Init");
             Assert.Equal(FontStyles.Normal, input.textComponent.fontStyle);

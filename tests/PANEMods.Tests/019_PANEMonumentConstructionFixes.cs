@@ -73,8 +73,12 @@ namespace PANEMods.Tests
             MonumentInfos infos = new GameObject("Infos").AddComponent<MonumentInfos>();
             Set(infos, "_monument", monument);
             Assert.True(infos.AreConnectedByRoad(new List<StorageBuilding>()));
-            Assert.True(infos.AreConnectedByRoad(new List<WorkCampBuilding> { new GameObject("Camp").AddComponent<WorkCampBuilding>() }));
-            Assert.True(infos.AreConnectedByRoad(new List<GuildBuilding> { new GameObject("Guild").AddComponent<GuildBuilding>() }));
+            WorkCampBuilding camp = new GameObject("Camp").AddComponent<WorkCampBuilding>();
+            level.Cells.Add(new Cell { Coordinates = camp.SpawnPoint.ToStaggered() });
+            Assert.True(infos.AreConnectedByRoad(new List<WorkCampBuilding> { camp }));
+            GuildBuilding guild = new GameObject("Guild").AddComponent<GuildBuilding>();
+            guild.SpawnPoint = new CellCoord(7, 7);
+            Assert.False(infos.AreConnectedByRoad(new List<GuildBuilding> { guild }));
         }
 
         [Fact]

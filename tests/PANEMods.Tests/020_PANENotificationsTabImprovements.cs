@@ -237,7 +237,10 @@ namespace PANEMods.Tests
             tomb.Type = BuildingType.Mastaba;
             tomb.WasPreBuilt = true;
             tomb.EntryCoord = new CellCoord(3, 4);
-            LevelManager.Instance.Monuments.Add(tomb);
+            GlobalAccessor.Level.Cells.Add(new Cell { Coordinates = tomb.EntryCoord.ToStaggered() });
+            Monument unreachable = new GameObject("Tomb").AddComponent<Monument>();
+            (unreachable.Type, unreachable.WasPreBuilt, unreachable.EntryCoord) = (BuildingType.Mastaba, true, new CellCoord(9, 9));
+            LevelManager.Instance.Monuments.AddRange(new[] { unreachable, tomb });
             Assert.Same(tomb, map.GetClosestRobberyTarget(new CellCoord(10, 10)));
 
             map.KingdomRating = 50;

@@ -386,6 +386,10 @@ namespace PANEMods.Tests
 
             commerce.UpdateGoodNeeds(Good.Fish);
             Assert.False(Get<Dictionary<Good, int>>(commerce, "_overseerImportQuantity").ContainsKey(Good.Fish));
+            level.AvailableGoods.Add(Good.MudBricks);
+            level.GoodData[Good.MudBricks] = new GoodData();
+            commerce.MonthlyUpdate();
+            Assert.True(Get<Dictionary<Good, int>>(commerce, "_overseerImportQuantity").ContainsKey(Good.MudBricks));
             commerce.GlobalUpdateNeeds();
             Assert.Equal(0, commerce.GlobalUpdates);
         }
@@ -471,7 +475,7 @@ namespace PANEMods.Tests
             ProductionBuilding idle = Add<ProductionBuilding>(BuildingType.ProductionBrewery);
             idle.DeactivateBuilding(true);
             Assert.True(idle.IsActive);
-            idle.ProducedGood = Good.Beer;
+            idle.ProducedGood = Good.Wood;
             idle.DeactivateBuilding(true);
             Assert.False(idle.IsActive);
 

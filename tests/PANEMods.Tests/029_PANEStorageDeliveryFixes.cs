@@ -148,7 +148,7 @@ namespace PANEMods.Tests
             Assert.Single(storage.IncomingStocks);
             Assert.Equal(0, Get<int>(dock, "_walkerSpawningCount"));
 
-            level.Treasury = -5000;
+            MapGameplay.Instance.Treasury = -5000;
             dock.SpawnWalker(storage);
             Assert.Single(Get<HashSet<WalkerBehavior>>(dock, "_spawnedWalkers"));
             Assert.Null(Get<TradeMerchandise>(dock, "_currentTradable"));
@@ -267,12 +267,14 @@ namespace PANEMods.Tests
         public void LandImportsAreRefusedWhileTheCityIsBroke()
         {
             StartPlugin();
-            level.Treasury = -6000;
+            MapGameplay.Instance.ChangeTreasury(-6000);
             StorageBuilding storage = Storage(1, 1, Good.Wood, 0f);
             TradeOrder order = new TradeOrder();
             TradeMerchandise tradable = new TradeMerchandise { Good = Good.Wood, Quantity = 400 };
+            storage.AddIncomingStock(tradable.ToMerchandise());
             new GameObject("Merchant").AddComponent<MerchantBehavior>().ProcessCityExport(order, tradable, storage);
             Assert.Equal((0, 0), (storage.GetStorageQuantity(Good.Wood, true), tradable.Quantity));
+            Assert.Empty(storage.IncomingStocks);
         }
 
         [Fact]
@@ -283,6 +285,11 @@ namespace PANEMods.Tests
             guild.CheckWalkerSpawning();
             Assert.Equal(1, guild.MaximumGuildWorkers);
 
+            level.Cells.Add(new Cell { Coordinates = new CellCoord(2, 0).ToStaggered(), Terrain = TerrainType.Marsh });
+            GathererBuilding hunter = Building<GathererBuilding>(1, 0, staff: 2);
+            hunter.IsHunter = true;
+            hunter.CheckWalkerSpawning();
+            Assert.Empty(Get<HashSet<WalkerBehavior>>(hunter, "_spawnedWalkers"));
             GathererBuilding gatherer = Building<GathererBuilding>(1, 0, staff: 2);
             gatherer.CheckWalkerSpawning();
             gatherer.CheckWalkerSpawning();

@@ -176,6 +176,7 @@ namespace PANEMods.Tests
             house.DailyUpdate();
             Assert.Same(house, house.GetComponent<AmbulomancyGenerator>().SpawnBuilding);
             Assert.Contains($"Scribe walker spawned: {house.SerializationGuid}", Log);
+            Assert.Equal(new CellCoord(4, 4), GameObject.Find("Scribe(Clone)").GetComponent<WalkerBehavior>().CurrentCoord);
 
             WalkerBehavior idle = new GameObject("Idle").AddComponent<WalkerBehavior>();
             idle.Type = WalkerType.BRIEF_TAX;

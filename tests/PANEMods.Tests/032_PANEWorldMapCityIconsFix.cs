@@ -49,6 +49,7 @@ namespace PANEMods.Tests
             GlobalAccessor.Level.PharaohRank = PharaohRank.High;
             WorldMapCity lord = City("Worldmap/#Thebes", CityStatus.Lord, canTrade: false), ally = City("Worldmap/#Abu", CityStatus.Ally),
                 byblos = City("Worldmap/#Byblos", CityStatus.Neutral, canTrade: false), unknown = City("Worldmap/#Nowhere", CityStatus.Enemy);
+            Get<TextMeshProUGUI>(lord, "m_CityNameText").fontStyle = FontStyles.UpperCase;
             foreach (WorldMapCity city in new[] { lord, ally, byblos, unknown }) city.UpdateDisplay();
 
             Assert.Equal(new[] { PANEWorldMapCityIconsFix.CityIcon.PharaohCityHighRank, PANEWorldMapCityIconsFix.CityIcon.EgyptianCity, PANEWorldMapCityIconsFix.CityIcon.Lebanon, PANEWorldMapCityIconsFix.CityIcon.ForeignCityGeneric },
