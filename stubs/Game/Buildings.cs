@@ -163,7 +163,11 @@ public class InteractiveBuilding : Building
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void CheckSupplying()
     {
-        foreach (Merchandise stock in Stocks.Where(m => GetStorageFreeSpace(m.Type) > 0)) DeliveryRequestManager.Instance.UpdateOrCreateRequest(this, stock.Type, GetStorageFreeSpace(stock.Type));
+        foreach (Merchandise stock in Stocks)
+        {
+            int freeSpace = GetStorageFreeSpace(stock.Type);
+            if (freeSpace > 0) DeliveryRequestManager.Instance.UpdateOrCreateRequest(this, stock.Type, freeSpace);
+        }
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -283,10 +283,15 @@ public class DeliveryRequestManager
         foreach (BuildingDeliveryRequest request in _pendingDeliveryRequest.OfType<BuildingDeliveryRequest>().ToList())
         {
             StorageBuilding storage = GlobalAccessor.Level.GetStoredBuildings<StorageBuilding>(false).FirstOrDefault(s => IsValidCandidateBuilding(s, false) && s.IsGoodAvailable(request.Good, true));
-            if (storage == null) continue;
-            Merchandise merch = new Merchandise(request.Good, System.Math.Min(request.Quantity, storage.GetStorageQuantity(request.Good, true)), Merchandise.GenerateUniqueId());
-            storage.SpawnDeliveryForSupplying(ConsumeRequest(request, merch), merch);
+            if (storage != null) Send(request, storage);
         }
+    }
+
+    // The storage sends as much of the request as it holds.
+    private void Send(BuildingDeliveryRequest request, StorageBuilding storage)
+    {
+        Merchandise merch = new Merchandise(request.Good, System.Math.Min(request.Quantity, storage.GetStorageQuantity(request.Good, true)), Merchandise.GenerateUniqueId());
+        storage.SpawnDeliveryForSupplying(ConsumeRequest(request, merch), merch);
     }
 
     // A monument's request goes to the first storage that holds the good and has a carrier free.
@@ -295,9 +300,7 @@ public class DeliveryRequestManager
     {
         BuildingDeliveryRequest delivery = (BuildingDeliveryRequest)request;
         StorageBuilding storage = GlobalAccessor.Level.GetStoredBuildings<StorageBuilding>(false).FirstOrDefault(s => s.IsGoodAvailable(delivery.Good, true) && s.HasAvailableCarrier(false));
-        if (storage == null) return;
-        Merchandise merch = new Merchandise(delivery.Good, System.Math.Min(delivery.Quantity, storage.GetStorageQuantity(delivery.Good, true)), Merchandise.GenerateUniqueId());
-        storage.SpawnDeliveryForSupplying(ConsumeRequest(request, merch), merch);
+        if (storage != null) Send(delivery, storage);
     }
 
     private bool IsValidCandidateBuilding(StorageBuilding storage, bool forMonument) =>

@@ -223,7 +223,7 @@ public class MonumentInfos : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private string GetPyramidGoodStored(List<Good> a_goodsRequired) => a_goodsRequired.Select(GetGoodStored).LastOrDefault();
 
-    // Only storages whose road reaches the monument count.
+    // Only storages whose road reaches the monument count; asked here, not through Connected, so the road check's caller is this method.
     private string GetGoodStored(Good good) =>
         GlobalAccessor.Level.GetStoredBuildings<StorageBuilding>().Any(s => s.GetGoodQuantity(good) > 0 && GlobalAccessor.Level.AreRoadsConnected(Monument.EntryCoord, s.SpawnPoint, false))
             ? string.Format(LocalizationManager.GetTranslation("Monuments/#GoodStored"), good) : string.Empty;
