@@ -32,8 +32,9 @@ namespace PANEBuildingProductionFixes
                 try
                 {
                     // Clamped to 1..100, so the refund of 100 minus the cost in the
-                    // ProductionAchieved postfix stays between 0 and 99.
-                    ChariotCopperCost = Mathf.Clamp(JSON.Parse(System.IO.File.ReadAllText(configFilePath))["ChariotCopperCost"].AsInt, 1, 100);
+                    // ProductionAchieved postfix stays between 0 and 99; a missing key keeps the cost.
+                    JSONNode chariotCopperCostJson = JSON.Parse(System.IO.File.ReadAllText(configFilePath))["ChariotCopperCost"];
+                    ChariotCopperCost = string.IsNullOrEmpty(chariotCopperCostJson.Value) ? ChariotCopperCost : Mathf.Clamp(chariotCopperCostJson.AsInt, 1, 100);
                     // The static constructor has already filled the table, so this overwrites the
                     // copper entry that was built with the default of 100.
                     buildingProductionRequirements[BuildingType.ChariotMaker][Good.Copper] = ChariotCopperCost;

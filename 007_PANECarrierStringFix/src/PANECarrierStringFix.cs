@@ -176,9 +176,9 @@ namespace PANECarrierStringFix
                         Good type = stock.Type;
                         string prefix = returning ? string.Empty : LocalizationManager.GetTranslation("Walkers/#bazaarbuyer_buying");
                         string stockText = GetGoodText(type, Mathf.FloorToInt(stock.Quantity), returning);
-                        // Each reserved stock is appended in turn. The prefix is dropped when it
-                        // is empty, because Trim removes the leading space.
-                        itemText += $"{prefix} {stockText}".Trim();
+                        // Each reserved stock is appended in turn, after a comma. The prefix is
+                        // dropped when it is empty, because Trim removes the leading space.
+                        itemText += (itemText.Length > 0 ? ", " : "") + $"{prefix} {stockText}".Trim();
                     }
 
                     ____carryGoodsText.text = itemText;
@@ -389,13 +389,13 @@ namespace PANECarrierStringFix
 
         private static string GetGoodText(Good good, int quantity, bool showQuantity) {
             string goodName = LocalizationManager.GetTranslation(
-                (enableGoodGroupNamesFlavor ? "GroupNames" : "Names") + "/#" + good.ToString(),
+                (enableGoodGroupNamesFlavor ? "GroupNames" : "Names") + "/#" + (good == Good.GoldBar ? "GoldIngot" : good.ToString()),
                 true
             );
             // When the quantity is hidden, Trim drops the separating space, so only the name
             // remains.
             string stockText = ((showQuantity ? $"<color=#ffffff><b>{quantity.ToString()}</b></color>" : "") + " " + goodName).Trim();
-            return $"<sprite name=\"{good.ToString()}\"> {stockText}".Trim();
+            return $"<sprite name=\"{(good == Good.GoldBar ? "Gold" : good.ToString())}\"> {stockText}".Trim();
         }
 
         [HarmonyPatch(typeof(CarrierBehavior), "GetItineraryDescription")]

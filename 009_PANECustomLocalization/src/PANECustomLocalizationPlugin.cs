@@ -81,7 +81,7 @@ namespace PANECustomLocalization
                 if (!string.IsNullOrEmpty(matchingFile))
                 {
                     logger.LogInfo("Loading custom file: '" + matchingFile + "'.");
-                    __result = LoadAudioClip(matchingFile);
+                    __result = LoadAudioClip(matchingFile) ?? __result;
                 }
                 else
                 {
@@ -117,7 +117,7 @@ namespace PANECustomLocalization
                 if (!string.IsNullOrEmpty(matchingFile))
                 {
                     logger.LogInfo("Loading custom file: '" + matchingFile + "'.");
-                    __result = LoadAudioClip(matchingFile);
+                    __result = LoadAudioClip(matchingFile) ?? __result;
                 }
                 else
                 {
@@ -169,15 +169,14 @@ namespace PANECustomLocalization
             AudioClip audioClip = null;
 
             //We need to load WAV and MP3 files using Unity Web Request for their codecs.
-            UnityWebRequest www = UnityWebRequestMultimedia.GetAudioClip("file://" + path, GetAudioType(path));
+            using UnityWebRequest www = UnityWebRequestMultimedia.GetAudioClip("file://" + path, GetAudioType(path));
             www.SendWebRequest();
 
             // Blocks the calling frame until the request finishes, so the clip is returned from
             // this same call instead of arriving on a later frame.
             while (!www.isDone) { }
 
-            // On failure the method returns null, and the patch then replaces the game's clip with
-            // null.
+            // On failure the method returns null, and the patch then keeps the game's clip.
             if (!www.isNetworkError && !www.isHttpError)
             {
                 audioClip = DownloadHandlerAudioClip.GetContent(www);

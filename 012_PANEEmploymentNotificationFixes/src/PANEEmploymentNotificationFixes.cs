@@ -144,9 +144,9 @@ namespace PANEEmploymentNotificationFixes
 		private static bool CheckSurroundingWorkforceAccessPatch(InteractiveBuilding __instance, ref int ____minFunctionalStaff)
 		{
 			// With a minimum of one, a staffable building with zero workers stops working
-			// entirely; returning false skips the original check.
+			// entirely; returning true lets the original check run with that minimum.
 			if (__instance.MaxStaff > 0) ____minFunctionalStaff = 1; // for staffable buildings either there is enough staff or stuff broke
-			return false;
+			return true;
 		}
 	}
 }

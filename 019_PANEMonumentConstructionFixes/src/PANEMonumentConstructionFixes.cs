@@ -199,8 +199,7 @@ namespace PANEMonumentConstructionFixes
                 // and takes no goods out of storage.
                 return false;
             }
-            // Goods are removed before the walker spawns; the failure callback is empty, so a
-            // failed spawn does not put them back.
+            // Goods are removed before the walker spawns; a failed spawn puts them back.
             __instance.Remove(a_delivery.Type, (int)a_delivery.Quantity);
             var ctx = new WalkerSpawner.Context { WalkerPrefab = walkerPrefab, OriginCoord = __instance.SpawnPoint, OriginBuilding = __instance, WalkerSpawnedCallback = delegate (WalkerBehavior w)
             {
@@ -210,7 +209,7 @@ namespace PANEMonumentConstructionFixes
                 __instance.DeliveryWalker.Ticket = a_ticket;
             }, WalkerSpawnFailureCallback = delegate ()
             {
-                
+                __instance.ProcessDelivery(new Merchandise(a_delivery.Type, (int)a_delivery.Quantity));
             } };
             WalkerSpawner.SpawnWalker(ctx.SetDestinationSpawnPoint(a_ticket.Monument), null);
             return false;

@@ -960,8 +960,8 @@ namespace PANENotificationsTabImprovements {
 				int reasonVariant = 1 + UnityEngine.Random.Range(0,3);
 				showFullscreen = true;
 				// connectedCity comes from the suffix lookup and is null when the city id is
-				// unknown.
-				if(connectedCity.Status == CityStatus.Incorporated) {
+				// unknown; such a city counts as not incorporated.
+				if(connectedCity?.Status == CityStatus.Incorporated) {
 					if(currEvent.Resolution == ScriptedEventResolution.General || currEvent.Resolution == ScriptedEventResolution.WarningIssued || currEvent.Resolution == ScriptedEventResolution.Accepted) {
 						notifTitleBaseLocKey = "Events/#DistantBattleWon_Title";
 						notifBodyBaseLocKey = "Events/#DistantBattleWon_Content";

@@ -655,7 +655,7 @@ namespace PANEOverseerFixes
             {
                 num4--;
             }
-            else if (unemploymentRatio < 0.5f)
+            else if (unemploymentRatio < 0.05f)
             {
                 num4++;
             }
@@ -3200,6 +3200,7 @@ namespace PANEOverseerFixes
         [HarmonyPatch(typeof(ShipOverseer), "Init")]
         [HarmonyPrefix]
         public static bool ShipOverseerInitPatch(
+            ShipOverseer __instance,
             GameObject ____activationWrapper,
             TextMeshProUGUI ____shipName,
             TextMeshProUGUI ____status,
@@ -3226,14 +3227,15 @@ namespace PANEOverseerFixes
                 ____status.gameObject.SetActive(true);
                 ____location.gameObject.SetActive(true);
             }
-            // Adds the button only once, so repeated Init calls do not stack focus listeners.
+            // Adds the button only once, so repeated Init calls do not stack focus listeners; the
+            // listener focuses the wharf of the overseer's latest Init.
             if (____activationWrapper.GetComponent<Button>() == null)
             {
                 Button button = ____activationWrapper.AddComponent<Button>();
                 button.transform.SetParent(____activationWrapper.transform);
                 button.onClick.AddListener(delegate ()
                 {
-                    CameraManager.Instance.FocusOnCell(wharf.DockPoint);
+                    CameraManager.Instance.FocusOnCell(((WharfBuilding)__instance.GetType().GetField("_wharfBuilding", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(__instance)).DockPoint);
                 });
             }
             return false;

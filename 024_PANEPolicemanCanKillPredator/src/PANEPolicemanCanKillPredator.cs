@@ -67,14 +67,13 @@ namespace PANEPolicemanCanKillPredator
 				LevelMap level = (LevelMap)levelInfo.GetValue(__instance);
 				
 				// Detection
-				bool attacking = ____attacking;
 				// Looks one cell around the policeman and takes the first predator not already
 				// claimed by an attacker. If there is none, nothing is scheduled.
 				PredatorBehavior predatorAround = level.GetSurroundingCells(__instance.CurrentCoord, 1).SelectMany((Cell c) => c.Walkers).Where((WalkerBehavior walker) => walker is PredatorBehavior && !((PredatorBehavior)walker).HunterAttacker).Cast<PredatorBehavior>().FirstOrDefault();
 
 				if (predatorAround != null)
 				{
-					attacking = true;
+					____attacking = true;
 					// Marks the predator as claimed, so the filter above makes other policemen
 					// skip it and the kill is scheduled once.
 					predatorAround.HunterAttacker = __instance;
@@ -97,7 +96,7 @@ namespace PANEPolicemanCanKillPredator
 						// set back to walking here, directly on the private field.
 						movementModeField.SetValue(__instance, WalkerMovementMode.Walking);
 						typeof(WalkerBehavior).GetMethod("ChangeAnimation", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(__instance, new object[] { "Walking", true });
-						attacking = false;
+						typeof(PolicemanBehavior).GetField("_attacking", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(__instance, false);
 					});
 				}
 			}

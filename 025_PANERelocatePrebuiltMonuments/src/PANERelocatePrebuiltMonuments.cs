@@ -106,7 +106,8 @@ public class PANERelocatePrebuiltMonuments : BaseUnityPlugin
             foreach (BuildingType type in cityMonuments)
             {
                 // The building bar is read by reflection from a private UIManager field so its
-                // lock icons match the level's building states.
+                // lock icons match the level's building states; before the bar exists only the
+                // states are set, and OnMapReadyCallback sets its icons later.
                 BuildingBar _buildingBar = (BuildingBar) UIManager.Instance.GetType().GetField("_buildingBar", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(UIManager.Instance);
                 // A type is unlocked only while no stored monument of that type is flagged
                 // prebuilt; once one exists, the type is locked so it cannot be placed a second
@@ -115,12 +116,12 @@ public class PANERelocatePrebuiltMonuments : BaseUnityPlugin
                 {
                     logger.LogInfo($"Unlocking building: {type}");
                     level.BuildingStates[type] = MapBuildingState.Unlocked;
-                    _buildingBar.SetBuildingLock(type, false);
+                    _buildingBar?.SetBuildingLock(type, false);
                 } else
                 {
                     logger.LogInfo($"Locking building: {type}");
                     level.BuildingStates[type] = MapBuildingState.Locked;
-                    _buildingBar.SetBuildingLock(type, true);
+                    _buildingBar?.SetBuildingLock(type, true);
                 }
 
             }

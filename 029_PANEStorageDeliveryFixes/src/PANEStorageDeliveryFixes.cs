@@ -62,9 +62,9 @@ namespace PANEStorageDeliveryFixes
 					// absent key keeps 2 delivery and 4 getting walkers.
 					StorageYardMaxDeliveryWalkers = ClampDefaultMax(config["StorageYardMaxDeliveryWalkers"].AsInt, 1, 2);
 					StorageYardMaxGettingWalkers = ClampDefaultMax(config["StorageYardMaxGettingWalkers"].AsInt, 2, 4);
-					// A missing key reads as false here, so an existing config without this entry
-					// turns the debt guard off.
-					PreventImportOnBroke = config["PreventImportOnBroke"].AsBool;
+					// A missing key keeps the debt guard on.
+					JSONNode preventImportOnBrokeJson = config["PreventImportOnBroke"];
+					PreventImportOnBroke = string.IsNullOrEmpty(preventImportOnBrokeJson.Value) || preventImportOnBrokeJson.AsBool;
 
 					// Backwards compatibility
 					JSONNode oldOrigConfigJson = config["UseOriginalStorageYardWalkerCount"];

@@ -103,6 +103,10 @@ namespace RoadConstruction
                             // Diagonal neighbours are walked after the adjacent-pair test, so a
                             // ditch already refused above can only stay refused here.
                             List<Cell> cells = levelMap.GetSurroundingDiagonalCells(__instance);
+                            // Only the previous ditch check's diagonals count; this check's own
+                            // replace them.
+                            HashSet<CellCoord> previousNoRoadCoords = new HashSet<CellCoord>(noRoadCoords);
+                            noRoadCoords.Clear();
                             foreach (Cell cell in cells)
                             {
                                 //ignore roads over ditches => scenario when road over ditch creates road over ditch over road
@@ -134,7 +138,7 @@ namespace RoadConstruction
                             }
 
                             //allows to build road over 3 ditches in row
-                            if (result == true && noRoadCoords.Contains(cellCoordDiamond))
+                            if (result == true && previousNoRoadCoords.Contains(cellCoordDiamond))
                             {
                                 noRoadCoords.Clear();
                                 //when road above ditch, can place road only on middle diagonal and only in case the road is one more road before so its on the straight line

@@ -32,8 +32,6 @@ public class PANE_UI_UX_Fixes_Plugin : BaseUnityPlugin
 
     private static ConfigEntry<bool> conf_EncycloSorting;
 
-    private static LocalizationManager.OnLocalizeCallback onLocalizeHandler;
-
     private void Awake()
     {
         PANE_UI_UX_Fixes_Plugin.logger = base.Logger;
@@ -139,6 +137,8 @@ public class PANE_UI_UX_Fixes_Plugin : BaseUnityPlugin
                     // This handler removes itself before doing anything else, so a language change
                     // rebuilds the index once. The rebuilt Init runs through this prefix again and
                     // registers a new handler.
+                    // Each encyclopedia keeps its own handler, so one's handler never removes another's.
+                    LocalizationManager.OnLocalizeCallback onLocalizeHandler = null;
                     onLocalizeHandler = delegate
                     {
                         LocalizationManager.OnLocalizeEvent -= onLocalizeHandler;

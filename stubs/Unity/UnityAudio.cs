@@ -16,7 +16,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Networking
 {
-    public class UnityWebRequest
+    public class UnityWebRequest : System.IDisposable
     {
         internal string uri;
         public bool isDone;
@@ -36,6 +36,9 @@ namespace UnityEngine.Networking
             }
             isDone = true;
         }
+
+        // Nothing native is held here.
+        public void Dispose() { }
     }
 
     public static class UnityWebRequestMultimedia

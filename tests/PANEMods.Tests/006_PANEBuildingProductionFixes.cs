@@ -8,9 +8,9 @@ namespace PANEMods.Tests
 {
     public class PANEBuildingProductionFixesTests : PluginTest
     {
-        public PANEBuildingProductionFixesTests()
+        private void StartPlugin(string configs = "{\"ChariotCopperCost\": 40}")
         {
-            WriteModConfigs("{\"ChariotCopperCost\": 40}");
+            WriteModConfigs(configs);
             Start<PANEBuildingProductionFixes.PANEBuildingProductionFixes>();
         }
 
@@ -25,6 +25,7 @@ namespace PANEMods.Tests
         [Fact]
         public void WorkshopsNeedTheirTableOfGoods()
         {
+            StartPlugin();
             ProductionBuilding chariots = Workshop(BuildingType.ChariotMaker, new Merchandise(Good.Spear, 100f), new Merchandise(Good.Copper, 40f));
             Assert.True(chariots.HasEnoughGoods());
             Assert.True(Get<bool>(chariots, "_shouldBeActive"));
@@ -42,8 +43,18 @@ namespace PANEMods.Tests
         }
 
         [Fact]
+        public void ConfigWithoutTheCostKeepsTheDefaultCost()
+        {
+            // The cost a new game starts with, before any config is read.
+            Set(typeof(PANEBuildingProductionFixes.PANEBuildingProductionFixes), "ChariotCopperCost", 100);
+            StartPlugin("{\"AllowLongBridges\": true}");
+            Assert.False(Workshop(BuildingType.ChariotMaker, new Merchandise(Good.Spear, 100f), new Merchandise(Good.Copper, 99f)).HasEnoughGoods());
+        }
+
+        [Fact]
         public void ProducedChariotRefundsCopper()
         {
+            StartPlugin();
             ProductionBuilding chariots = Workshop(BuildingType.ChariotMaker, new Merchandise(Good.Copper, 0f));
             Set(chariots, "_productionAchieved", true);
 
@@ -58,6 +69,7 @@ namespace PANEMods.Tests
         [Fact]
         public void SuppliesAreRequestedInWholeUnits()
         {
+            StartPlugin();
             ProductionBuilding catapults = Workshop(BuildingType.CatapultFactory, new Merchandise(Good.Planks, 150f), new Merchandise(Good.Beer, 190f));
             catapults.StorageCapacity = 200;
             DeliveryRequestManager requests = new DeliveryRequestManager();
@@ -75,6 +87,7 @@ namespace PANEMods.Tests
         [Fact]
         public void FortWalkersPathOnTheLandGraph()
         {
+            StartPlugin();
             Fort fort = new GameObject("Fort").AddComponent<Fort>();
             fort.WalkerPrefab = new GameObject("Soldier");
             Seeker seeker = fort.WalkerPrefab.AddComponent<Seeker>();

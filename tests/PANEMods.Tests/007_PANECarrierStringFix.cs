@@ -115,6 +115,10 @@ namespace PANEMods.Tests
             panel.DisplayContentForWalker(buyer);
             Assert.Equal("buying <sprite name=\"Wood\"> wood", Text("_carryGoodsText"));
             Assert.Equal("from Bazaar to Granary", Text("_actionText"));
+
+            buyer.ReservedStocks[0] = new Merchandise(Good.GoldBar, 20f);
+            panel.DisplayContentForWalker(buyer);
+            Assert.Equal("buying <sprite name=\"Gold\"> gold ingots", Text("_carryGoodsText"));
         }
 
         [Fact]

@@ -102,7 +102,8 @@ namespace PANEMods.Tests
         public void NeedsWorkerIconAndNoWorkWithoutStaff()
         {
             building.MaxStaff = 5;
-            building.HasWorkforceAccess = true;
+            GlobalAccessor.Level = new LevelMap();
+            GlobalAccessor.Level.Cells.Add(new Cell { Coordinates = new StaggeredCellCoord(1, 1), Building = new GameObject("House").AddComponent<House>() });
             building.DailyUpdate();
             building.CheckSurroundingWorkforceAccess();
 

@@ -52,10 +52,10 @@ namespace PANEMods.Tests
             TextMeshProUGUI count = Get<TextMeshProUGUI>(ui, "_notifCount");
             Dictionary<NotificationContext, NotificationEntry> entries = Get<Dictionary<NotificationContext, NotificationEntry>>(ui, "_historyEntryPerContext");
 
-            NotificationContext alert = new NotificationContext { Type = NotificationType.Alert, Title = "X", TriggerYear = -1500, TriggerMonth = Month.March };
+            NotificationContext alert = new NotificationContext { Type = NotificationType.Alert, Title = "X {0}", FormatParams = new List<string> { "5" }, TriggerYear = -1500, TriggerMonth = Month.March };
             Call(ui, "CreateHistory", alert, false);
             Assert.True(entries[alert].IsHistory);
-            Assert.Equal("Mar 1500 BC: X", Get<TextMeshProUGUI>(entries[alert], "_notificationTitle").text);
+            Assert.Equal("Mar 1500 BC: X 5", Get<TextMeshProUGUI>(entries[alert], "_notificationTitle").text);
             Assert.Equal("1", count.text);
 
             NotificationContext info = new NotificationContext { Type = NotificationType.Info, Title = "Y" };
@@ -218,6 +218,14 @@ namespace PANEMods.Tests
             invasion.Prepare();
             Assert.Equal(1, invasion.InvasionDelay);
             Assert.Contains("Invasion event 5 has 0 delay. Setting it to 1.", Log);
+        }
+
+        [Fact]
+        public void TroopRequestOfAnUnknownCityIsShownAsACitySaved()
+        {
+            StartPlugin();
+            new GameObject("Events").AddComponent<EventManager>().CreatePopupContentForEvent(new ScriptedEvent { Type = ScriptedEventType.EgyptianTroopsRequest, RelatedCityId = 9, Resolution = ScriptedEventResolution.Accepted });
+            Assert.Equal("Events/#EgyptianCitySaved_Title", UIManager.Instance.Notifications.Last().Title);
         }
 
         [Fact]

@@ -191,7 +191,7 @@ namespace PANEMods.Tests
             StartPlugin();
             level.ProsperityCap = 100;
             map.MonthlyProsperityRating = 50;
-            WorkforceManager.Instance.UnemploymentRatio = 0.05f;
+            WorkforceManager.Instance.UnemploymentRatio = 0.04f;
             YearOfAccounts(1200, 1000);
             time.CurrentMonth = 2;
             Call(map, "ComputeMonthlyProsperityRating");

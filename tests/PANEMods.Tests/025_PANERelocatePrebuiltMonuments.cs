@@ -40,6 +40,10 @@ namespace PANEMods.Tests
 
             Monument(BuildingType.Monument18).Initialize();
             Assert.False(bar.Locks.ContainsKey(BuildingType.Monument18));
+
+            Set(UIManager.Instance, "_buildingBar", null);
+            Monument(BuildingType.Monument16).Initialize();
+            Assert.Equal(MapBuildingState.Locked, GlobalAccessor.Level.BuildingStates[BuildingType.Monument16]);
         }
 
         [Fact]

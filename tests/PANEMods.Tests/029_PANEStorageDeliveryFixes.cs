@@ -266,7 +266,7 @@ namespace PANEMods.Tests
         [Fact]
         public void LandImportsAreRefusedWhileTheCityIsBroke()
         {
-            StartPlugin();
+            StartPlugin("{\"StorageYardMaxDeliveryWalkers\": 2}");
             MapGameplay.Instance.ChangeTreasury(-6000);
             StorageBuilding storage = Storage(1, 1, Good.Wood, 0f);
             TradeOrder order = new TradeOrder();

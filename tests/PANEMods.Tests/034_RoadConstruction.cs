@@ -34,7 +34,7 @@ namespace PANEMods.Tests
         {
             StartPlugin();
             Cell straight = Cell(5, 5, BuildingType.Drainage);
-            Cell(6, 6, BuildingType.Drainage);
+            Cell next = Cell(6, 6, BuildingType.Drainage);
             Cell(4, 4, BuildingType.Drainage);
             Assert.True(straight.IsRoadConstructible());
 
@@ -46,6 +46,10 @@ namespace PANEMods.Tests
             Cell end = Cell(40, 40, BuildingType.Drainage);
             Cell(41, 41, BuildingType.Drainage);
             Assert.False(end.IsRoadConstructible());
+
+            // After other checks, a diagonal of the first straight spot takes the plain rule again.
+            Cell(7, 7, BuildingType.Drainage);
+            Assert.True(next.IsRoadConstructible());
         }
 
         [Fact]
