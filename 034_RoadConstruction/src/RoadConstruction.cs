@@ -105,8 +105,8 @@ namespace RoadConstruction
                             List<Cell> cells = levelMap.GetSurroundingDiagonalCells(__instance);
                             // Only the previous ditch check's diagonals count; this check's own
                             // replace them.
-                            HashSet<CellCoord> previousNoRoadCoords = new HashSet<CellCoord>(noRoadCoords);
-                            noRoadCoords.Clear();
+                            HashSet<CellCoord> previousNoRoadCoords = noRoadCoords;
+                            noRoadCoords = new HashSet<CellCoord>();
                             foreach (Cell cell in cells)
                             {
                                 //ignore roads over ditches => scenario when road over ditch creates road over ditch over road
