@@ -66,19 +66,19 @@ namespace PANEAlwaysShowPopulationUnemployment
 			if (!____inited) return;
 
 			// Caps the shown count at 9999999 so the fixed 20-point label keeps a bounded width.
-			string arg = Mathf.Min(population, 9999999).ToString("0");
+			string populationText = Mathf.Min(population, 9999999).ToString("0");
 
 			// Free housing is the sum of SpaceLeft over every stored house, recomputed on each
 			// population refresh.
-			string arg2 = MapGameplay.Instance.Level.GetStoredBuildings<House>(true).Sum((House h) => h.SpaceLeft).ToString("0");
-			string text = "<color=white>" + arg + " (" + arg2 + ")</color>";
+			string freeHousingText = MapGameplay.Instance.Level.GetStoredBuildings<House>(true).Sum((House h) => h.SpaceLeft).ToString("0");
+			string text = "<color=white>" + populationText + " (" + freeHousingText + ")</color>";
 
 
-			((TMP_Text)____populationLabel).enableWordWrapping = false;
-			((TMP_Text)____populationLabel).fontSizeMin = 20f;
-			((TMP_Text)____populationLabel).fontSizeMax = 20f;
+			____populationLabel.enableWordWrapping = false;
+			____populationLabel.fontSizeMin = 20f;
+			____populationLabel.fontSizeMax = 20f;
 
-			((TMP_Text)____populationLabel).text = text;
+			____populationLabel.text = text;
 
 			// The block's x is reset to -240 on every refresh.
 			Transform populationBlockTransform = GameObject.Find("Canvas/UI/Bars/TopBar/CenterPanel/PopulationBlock").transform;
@@ -96,11 +96,11 @@ namespace PANEAlwaysShowPopulationUnemployment
 
 			if (!____inited) return;
 
-			string arg = Mathf.Min(money, 1000000000f).ToString("0") ?? "";
+			string moneyText = Mathf.Min(money, 1000000000f).ToString("0");
 			// Balances from -5000 up to just below zero are yellow, those below -5000 are red, and
 			// zero or more is white.
-			string text = money < 0f ? ((!(money < -5000f)) ? "yellow" : "red") : "white";
-			((TMP_Text)____moneyLabel).text = "<color=" + text + ">" + arg + "</color>";
+			string color = money < 0f ? (money < -5000f ? "red" : "yellow") : "white";
+			____moneyLabel.text = "<color=" + color + ">" + moneyText + "</color>";
 		}
 
 
@@ -111,10 +111,10 @@ namespace PANEAlwaysShowPopulationUnemployment
 			if (!____inited) return;
 			// Any ratio not above zero, NaN included, shows "0%". Otherwise it rounds to a whole
 			// percent, so 0.034 shows "3%".
-			string arg = ((!(____workforceManager.UnemploymentRatio > 0f)) ? "0%" : (Mathf.RoundToInt(____workforceManager.UnemploymentRatio * 100f).ToString() + "%"));
-			string arg2 = ____workforceManager.UnenmploymentOrNeededWorkforce.ToString();
-			string text = "<color=white>" + arg + "(" + arg2 + ")</color> " + dateText;
-			((TMP_Text)____dateLabel).text = text;
+			string ratioText = ____workforceManager.UnemploymentRatio > 0f ? Mathf.RoundToInt(____workforceManager.UnemploymentRatio * 100f).ToString() + "%" : "0%";
+			string workforceText = ____workforceManager.UnenmploymentOrNeededWorkforce.ToString();
+			string text = "<color=white>" + ratioText + "(" + workforceText + ")</color> " + dateText;
+			____dateLabel.text = text;
 		}
 
 	}
