@@ -35,7 +35,7 @@ namespace PANEBuildingInfoFixes
             = typeof(Building).GetField("_overlayManager", BindingFlags.NonPublic | BindingFlags.Instance);
         private static readonly MethodInfo getOverlaysHoverInfosLocaleMethod
             = typeof(Building).GetMethod("GetOverlaysHoverInfosLocale", BindingFlags.NonPublic | BindingFlags.Instance);
-        private static readonly MethodInfo GetWellAccessMethod
+        private static readonly MethodInfo getWellAccessMethod
             = typeof(House).GetMethod("get_WellAccess", BindingFlags.NonPublic | BindingFlags.Instance);
         private static List<BuildingType> vaultBuildingTypes;
 
@@ -282,7 +282,7 @@ namespace PANEBuildingInfoFixes
         public static void BuildingInfosFortsPatch(Fort fort, TextMeshProUGUI ____workerInOutCommentText)
         {
             ____workerInOutCommentText.text = LocalizationManager.GetTranslation("Overseers/#Chief_Military_TroopsSent");
-            ((Component)____workerInOutCommentText).gameObject.SetActive(fort.Company.DistantBattle != null);
+            ____workerInOutCommentText.gameObject.SetActive(fort.Company.DistantBattle != null);
         }
 
         [HarmonyPatch(typeof(BuildingInfos), "Refresh")]
@@ -847,7 +847,7 @@ namespace PANEBuildingInfoFixes
                 float serviceDays = GetServicesDaysWithBastOracleOffset(____levelManager);
                 // A house with no water supply gets 0 no matter how long ago a walker visited.
                 float waterValue = __instance.IsWaterSupplied ? (1f - __instance.DaySinceWalkerVisited[27] / serviceDays) : 0f;
-                bool hasWellAccess = (bool)GetWellAccessMethod.Invoke(__instance, new object[] { });
+                bool hasWellAccess = (bool)getWellAccessMethod.Invoke(__instance, new object[] { });
                 // Well access is part of the cache key, because it changes the colour without
                 // changing waterValue.
                 if (____lastTileOverlay != ____overlayManager.CurrentOverlay || ____lastOverlayValueRendered != waterValue || ____lastWellAccess != hasWellAccess) {
@@ -905,9 +905,9 @@ namespace PANEBuildingInfoFixes
             if (____currentBuilding is StorageBuilding || ____currentBuilding is DockBuilding) {
                 // Reads the private spawned-walker set by reflection. The state comes only from
                 // the first carrier found; with no carrier it stays "DeliveryManIn".
-                HashSet<WalkerBehavior> _spawnedWalkers = (HashSet<WalkerBehavior>)____currentBuilding.GetType().GetField("_spawnedWalkers", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(____currentBuilding);
+                HashSet<WalkerBehavior> spawnedWalkers = (HashSet<WalkerBehavior>)____currentBuilding.GetType().GetField("_spawnedWalkers", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(____currentBuilding);
                 string deliveryManState = "DeliveryManIn";
-                foreach (WalkerBehavior walker in _spawnedWalkers) {
+                foreach (WalkerBehavior walker in spawnedWalkers) {
                     if (walker is CarrierBehavior) {
                         CarrierBehavior carrier = (CarrierBehavior)walker;
                         // A returning carrier is reported as coming back first, before any pending
@@ -965,8 +965,8 @@ namespace PANEBuildingInfoFixes
                         text = LocalizationManager.GetTranslation($"Buildings/#Storage_DeliveryManBack");
                     }
 
-                    ((TMP_Text)____workerInOutCommentText).text = text;
-                    ((Component)____workerInOutCommentText).gameObject.SetActive(value: true);
+                    ____workerInOutCommentText.text = text;
+                    ____workerInOutCommentText.gameObject.SetActive(value: true);
                     return;
                 }
             } 
@@ -1384,7 +1384,7 @@ namespace PANEBuildingInfoFixes
 
         [HarmonyPatch(typeof(House), nameof(House.LuxuryGoods), MethodType.Getter)]
         [HarmonyPrefix]
-        public static bool HouseFoodLuxuryPatch(Dictionary<Good, Merchandise> ____luxuryGoods, ref IEnumerable<Merchandise> __result) 
+        public static bool HouseLuxuryGoodsPatch(Dictionary<Good, Merchandise> ____luxuryGoods, ref IEnumerable<Merchandise> __result) 
         {
             __result = PopulateHouseGoodsFrom(____luxuryGoods, luxuryTypesOrder);
             return false;
@@ -1443,10 +1443,10 @@ namespace PANEBuildingInfoFixes
             // Check for Shift + Middle Click
             if (Input.GetKey(KeyCode.LeftShift) && MouseHelper.GetMouseButtonPressed(GlobalAccessor.s_MiddleClick, false)) {
                 try {
-                    Cell mainCell_ = GlobalAccessor.Level.GetCell(____currMouseCoord);
-                    if (mainCell_ != null && mainCell_.HasBuilding) {
-                        if (mainCell_.Building.Type == BuildingType.DwellingPart1x1) {
-                            House house = (House)mainCell_.Building;
+                    Cell clickedCell = GlobalAccessor.Level.GetCell(____currMouseCoord);
+                    if (clickedCell != null && clickedCell.HasBuilding) {
+                        if (clickedCell.Building.Type == BuildingType.DwellingPart1x1) {
+                            House house = (House)clickedCell.Building;
                             
                             int variationCount = 1;
                             // Variation count depends on house size and level: size 1 above level
@@ -1459,7 +1459,7 @@ namespace PANEBuildingInfoFixes
                                 variationCount = 2;
                             }
 
-                            string variation = ((string)houseVariationField.GetValue(house));
+                            string variation = (string)houseVariationField.GetValue(house);
                             // The last character of the variation string is taken as its index.
                             // For example, "v3" with 4 variations becomes v0. A non-digit
                             // character makes Convert throw, which the catch below logs.
@@ -1467,8 +1467,8 @@ namespace PANEBuildingInfoFixes
                             
                             houseVariationField.SetValue(house, $"v{currentVariation}");
                             house.ResfreshHouseDisplay();
-                        } else if (mainCell_.Building.Type == BuildingType.Garden) {
-                            GardenBuilding garden = (GardenBuilding)mainCell_.Building;
+                        } else if (clickedCell.Building.Type == BuildingType.Garden) {
+                            GardenBuilding garden = (GardenBuilding)clickedCell.Building;
 
                             // Only gardens placed as a single piece are turned to another
                             // variation.
@@ -1480,22 +1480,22 @@ namespace PANEBuildingInfoFixes
                             int currentVariation = (garden.VariationIndex + 1) % variationCount;
                             
                             garden.SetToSizeAndVariationSprite(garden.Size, currentVariation);
-                        } else if (mainCell_.Building.Type == BuildingType.Plaza) {
-                            Plaza plaza = (Plaza)mainCell_.Building;
+                        } else if (clickedCell.Building.Type == BuildingType.Plaza) {
+                            Plaza plaza = (Plaza)clickedCell.Building;
                             // Multi-cell building
-                            if (mainCell_.Group != null) {
-                                Cell mainCell = mainCell_.Group.MainCell;
+                            if (clickedCell.Group != null) {
+                                Cell mainCell = clickedCell.Group.MainCell;
                                 if (mainCell != null && mainCell.HasBuilding && mainCell.Building.Type == BuildingType.Plaza) {
                                     plaza = (Plaza)mainCell.Building;
                                 }
                             }
 
                             int variationCount = plaza.GetVariationCountBySize(plaza.Size);
-                            int _currentVariation = (plaza.VariationIndex + 1) % variationCount;
+                            int currentVariation = (plaza.VariationIndex + 1) % variationCount;
                 
-                            plaza.SetToSizeAndVariationSprite(plaza.Size, _currentVariation);
-                        } else if (!disallowedBuildingRotations.Contains(mainCell_.Building.Type) ) {
-                            var building = mainCell_.Building;
+                            plaza.SetToSizeAndVariationSprite(plaza.Size, currentVariation);
+                        } else if (!disallowedBuildingRotations.Contains(clickedCell.Building.Type) ) {
+                            var building = clickedCell.Building;
 
                             // Sprite rotation for any building not in the disallowed set. The big
                             // statue offset is then kept in step with the new rotation index.
