@@ -105,7 +105,7 @@ namespace PANECarrierStringFix
                 // Goods counted as individual units are stored at 100 per unit, so the value is
                 // scaled down for display. For example, a quantity of 250 shows as FloorToInt(2.5)
                 // = 2.
-                float toDisplayMuliplier = individualUnit ? 0.01f : 1f;
+                float toDisplayMultiplier = individualUnit ? 0.01f : 1f;
                 Good type = __instance.Delivery.Type;
                 string key = enableGoodGroupNamesFlavor ? "GroupNames" : "Names";
                 // Gold bars use the "GoldIngot" localization key. Every other good uses its enum
@@ -136,12 +136,11 @@ namespace PANECarrierStringFix
                     }
                 }
 
-                string text = string.Format(itineraryText, Mathf.FloorToInt(toDisplayMuliplier * (float)__instance.Delivery.Quantity), goodNameText);
+                string text = string.Format(itineraryText, Mathf.FloorToInt(toDisplayMultiplier * __instance.Delivery.Quantity), goodNameText);
                 // The sprite asset names gold "Gold", which differs from both the enum name and
                 // the localization key.
                 string goodName = type == Good.GoldBar ? "Gold" : type.ToString();
-                string final = $"<sprite name=\"{goodName}\"> {text}";
-                __result = final;
+                __result = $"<sprite name=\"{goodName}\"> {text}";
             }
             // Returning false skips the game's own method, so __result alone decides the text.
             // When there is no delivery or the quantity is zero or less, the empty-cart text is
@@ -185,22 +184,10 @@ namespace PANECarrierStringFix
                     ____carryPart.SetActive(true);
                 }
 
-                string destination;
-                string origin = (bazaarBuyerBehavior.OriginBuilding != null) ? bazaarBuyerBehavior.OriginBuilding.TypeName : null;
-                if (origin == null)
-                {
-                    origin = "Unknown";
-                }
-                destination = origin;
-                string destination2;
-                string destination3 = (bazaarBuyerBehavior.DestinationBuilding != null) ? bazaarBuyerBehavior.DestinationBuilding.TypeName : null;
+                string origin = (bazaarBuyerBehavior.OriginBuilding != null ? bazaarBuyerBehavior.OriginBuilding.TypeName : null) ?? "Unknown";
                 // When there is no destination building, the destination name falls back to the
                 // origin name. This keeps both format arguments filled.
-                if ((destination2 = destination3) == null)
-                {
-                    destination2 = destination;
-                }
-                destination = destination2;
+                string destination = (bazaarBuyerBehavior.DestinationBuilding != null ? bazaarBuyerBehavior.DestinationBuilding.TypeName : null) ?? origin;
                 string translationKey = returning
                     ? "Walkers/#Carrier_ReturningTo"
                     : "Walkers/#Carrier_GoingFromTo";
@@ -281,10 +268,10 @@ namespace PANECarrierStringFix
                 }
                 else if (dockBuilding.GetDockedBoat() != boatBehavior)
                 {
-                    FieldInfo inQ = boatBehavior.GetType().GetField("_queueOrder", BindingFlags.Instance | BindingFlags.NonPublic);
+                    FieldInfo queueOrderField = boatBehavior.GetType().GetField("_queueOrder", BindingFlags.Instance | BindingFlags.NonPublic);
                     // A boat shows as waiting only when the private _queueOrder flag is set and it
                     // is pathfinding. Otherwise it shows as still heading to the dock.
-                    if ((bool)inQ.GetValue(boatBehavior) && movementMode == WalkerMovementMode.AStarSearch)
+                    if ((bool)queueOrderField.GetValue(boatBehavior) && movementMode == WalkerMovementMode.AStarSearch)
                     {
                         text = "Walkers/#Barge_Waiting";
                     }
@@ -503,14 +490,14 @@ namespace PANECarrierStringFix
                         return;
                     }
 
-                    foreach (Cell cell2 in surroundingCells)
+                    foreach (Cell surroundingCell in surroundingCells)
                     {
-                        if (cell2.HasWalkers)
+                        if (surroundingCell.HasWalkers)
                         {
-                            WalkerBehavior walkerBehavior2 = cell2.Walkers.PickOne<WalkerBehavior>();
-                            if (walkerBehavior2 != null)
+                            WalkerBehavior surroundingWalker = surroundingCell.Walkers.PickOne<WalkerBehavior>();
+                            if (surroundingWalker != null)
                             {
-                                UIManager.Instance.OpenWalkerInfo(walkerBehavior2);
+                                UIManager.Instance.OpenWalkerInfo(surroundingWalker);
                                 return;
                             }
                         }
@@ -540,7 +527,7 @@ namespace PANECarrierStringFix
 
             // The colour is reset on every call because the image is reused across walkers, and a
             // tint from a previous soldier would otherwise remain.
-            ____walkerPortraitImg.color = new Color(1f, 1f, 1f, 1f);
+            ____walkerPortraitImg.color = Color.white;
             if (!walker.IsFerry && replaceSoldierPortraits)
             {
                 if (walker.Type == WalkerType.Warrior || walker.Type == WalkerType.Archer)
@@ -562,17 +549,17 @@ namespace PANECarrierStringFix
                 if (walker.Type == WalkerType.Priest && infantrySprite != null)
                 {
                     ____walkerPortraitImg.sprite = infantrySprite;
-                    ____walkerPortraitImg.color = new Color(1f, 1f, 1f, 1f);
+                    ____walkerPortraitImg.color = Color.white;
                 }
                 else if (walker.Type == WalkerType.Warrior && archerSprite != null)
                 {
                     ____walkerPortraitImg.sprite = archerSprite;
-                    ____walkerPortraitImg.color = new Color(1f, 1f, 1f, 1f);
+                    ____walkerPortraitImg.color = Color.white;
                 }
                 else if (walker.Type == WalkerType.Archer && charioteerSprite != null)
                 {
                     ____walkerPortraitImg.sprite = charioteerSprite;
-                    ____walkerPortraitImg.color = new Color(1f, 1f, 1f, 1f);
+                    ____walkerPortraitImg.color = Color.white;
                 }
             }
             // A criminal heading to a monument is labelled as a tomb robber.
@@ -591,14 +578,14 @@ namespace PANECarrierStringFix
             byte[] data = File.ReadAllBytes(path);
             // The initial size is only a placeholder, because LoadImage resizes the texture to
             // match the image. If LoadImage fails, the texture keeps this size.
-            Texture2D texture2D = new Texture2D(255, 479);
-            texture2D.name = name;
-            texture2D.LoadImage(data);
-            texture2D.Apply(true);
+            Texture2D texture = new Texture2D(255, 479);
+            texture.name = name;
+            texture.LoadImage(data);
+            texture.Apply(true);
             // Vector2.one places the pivot at the top-right corner of the sprite.
             return Sprite.Create(
-                texture2D,
-                new Rect(0f, 0f, (float)texture2D.width, (float)texture2D.height),
+                texture,
+                new Rect(0f, 0f, texture.width, texture.height),
                 Vector2.one
             );
         }
