@@ -20,10 +20,6 @@ namespace PANECustomFont
 
         private static TMP_FontAsset fontAsset;
 
-        public PANECustomFont()
-        {
-        }
-
         private void Awake()
         {
             logger = this.Logger;
@@ -166,22 +162,22 @@ namespace PANECustomFont
             }
 
             //500
-            GameObject ActiveImpersonationHighlight = GameObject.Find("Canvas/UI/PopUpAnchor/GiveMoneyPopup(Clone)/Content/Background/GiftAmount/Amount500/ButtonBkg/background/price/Spacer");
+            GameObject priceSpacer = GameObject.Find("Canvas/UI/PopUpAnchor/GiveMoneyPopup(Clone)/Content/Background/GiftAmount/Amount500/ButtonBkg/background/price/Spacer");
             // Find returns null when the popup or a button path is absent, and SetActive would
             // then throw here.
-            ActiveImpersonationHighlight.SetActive(false);
+            priceSpacer.SetActive(false);
             //1000
-            ActiveImpersonationHighlight = GameObject.Find("Canvas/UI/PopUpAnchor/GiveMoneyPopup(Clone)/Content/Background/GiftAmount/Amount1000/ButtonBkg/background/price/Spacer");
-            ActiveImpersonationHighlight.SetActive(false);
+            priceSpacer = GameObject.Find("Canvas/UI/PopUpAnchor/GiveMoneyPopup(Clone)/Content/Background/GiftAmount/Amount1000/ButtonBkg/background/price/Spacer");
+            priceSpacer.SetActive(false);
             //2000
-            ActiveImpersonationHighlight = GameObject.Find("Canvas/UI/PopUpAnchor/GiveMoneyPopup(Clone)/Content/Background/GiftAmount/Amount2000/ButtonBkg/background/price/Spacer");
-            ActiveImpersonationHighlight.SetActive(false);
+            priceSpacer = GameObject.Find("Canvas/UI/PopUpAnchor/GiveMoneyPopup(Clone)/Content/Background/GiftAmount/Amount2000/ButtonBkg/background/price/Spacer");
+            priceSpacer.SetActive(false);
             //5000
-            ActiveImpersonationHighlight = GameObject.Find("Canvas/UI/PopUpAnchor/GiveMoneyPopup(Clone)/Content/Background/GiftAmount/Amount5000/ButtonBkg/background/price/Spacer");
-            ActiveImpersonationHighlight.SetActive(false);
+            priceSpacer = GameObject.Find("Canvas/UI/PopUpAnchor/GiveMoneyPopup(Clone)/Content/Background/GiftAmount/Amount5000/ButtonBkg/background/price/Spacer");
+            priceSpacer.SetActive(false);
             //everything
-            ActiveImpersonationHighlight = GameObject.Find("Canvas/UI/PopUpAnchor/GiveMoneyPopup(Clone)/Content/Background/GiftAmount/AmountAll/ButtonBkg/background/price/Spacer");
-            ActiveImpersonationHighlight.SetActive(false);
+            priceSpacer = GameObject.Find("Canvas/UI/PopUpAnchor/GiveMoneyPopup(Clone)/Content/Background/GiftAmount/AmountAll/ButtonBkg/background/price/Spacer");
+            priceSpacer.SetActive(false);
         }
 
         // Menu panel:
