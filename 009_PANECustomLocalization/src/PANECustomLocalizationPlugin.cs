@@ -24,7 +24,7 @@ namespace PANECustomLocalization
             logger = this.Logger;
             logger.LogInfo($"Plugin PANE.CustomLocalization is loaded!");
             // Registers every Harmony-attributed static method in this class as a patch.
-            Harmony.CreateAndPatchAll(typeof(PANECustomLocalizationPlugin), null);
+            Harmony.CreateAndPatchAll(typeof(PANECustomLocalizationPlugin));
             logger.LogInfo($"PANECustomLocalization applied!");
         }
 
