@@ -174,14 +174,14 @@ namespace PANEDifficultyLevelFixes
             logger.LogInfo($"Plugin {ModGUID} is loaded!");
 
             // Load mod settings via JSON file.
-            string MODSJSONPath = Path.Combine(Application.dataPath, "../ModConfigs.json");
+            string modConfigsPath = Path.Combine(Application.dataPath, "../ModConfigs.json");
             // If the file is missing, all three flags stay false and every mod change is inert. If
             // parsing fails partway, flags already assigned keep their values.
-            if (File.Exists(MODSJSONPath))
+            if (File.Exists(modConfigsPath))
             {
                 try
                 {
-                    var modKeyValueJsonString = File.ReadAllText(MODSJSONPath);
+                    var modKeyValueJsonString = File.ReadAllText(modConfigsPath);
                     var modJsonValue = JSON.Parse(modKeyValueJsonString);
 
                     emulateVeryHardDifficulty = modJsonValue["EmulateVeryHardDifficulty"].AsBool;
@@ -374,7 +374,7 @@ namespace PANEDifficultyLevelFixes
         {
             // Levels beyond PalatialEstate are clamped so the dictionary lookups below always find
             // a key.
-            if ((int)level > (int)HouseLevel.PalatialEstate)
+            if (level > HouseLevel.PalatialEstate)
             {
                 logger.LogInfo($"Passed house level {level} is greater than palatial estate, so returning palatial estate config");
                 level = HouseLevel.PalatialEstate;
@@ -390,11 +390,11 @@ namespace PANEDifficultyLevelFixes
 
                 foreach (HouseLevelConfig config in ____levelConfigs)
                 {
-                    HouseLevel level2 = config.Level;
+                    HouseLevel configLevel = config.Level;
                     // Risk values and the per-difficulty tables are copied from the game config.
                     // Only the three indexed fields come from the override table.
-                    houseConfigDictVeryHard[level2] = CreateConfigFrom(config, houseConfigsVeryHard);
-                    houseConfigDictHard[level2] = CreateConfigFrom(config, houseConfigsHard);
+                    houseConfigDictVeryHard[configLevel] = CreateConfigFrom(config, houseConfigsVeryHard);
+                    houseConfigDictHard[configLevel] = CreateConfigFrom(config, houseConfigsHard);
                 }
             }
 
