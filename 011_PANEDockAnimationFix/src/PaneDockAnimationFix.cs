@@ -17,10 +17,6 @@ public class PANEDockAnimationFix : BaseUnityPlugin
 
     private static ManualLogSource logger;
 
-    public PANEDockAnimationFix()
-    {
-    }
-
     private void Awake()
     {
         logger = Logger;
