@@ -24,8 +24,6 @@ namespace PANEEmploymentNotificationFixes
 		/// </summary>
 		private static FieldInfo problemRiskMapField = typeof(Building).GetField("_problemRiskMap", BindingFlags.NonPublic | BindingFlags.Instance);
 
-		public PANEEmploymentNotificationFixes() { }
-
 		void Awake()
 		{
 			logger = Logger;
@@ -108,9 +106,9 @@ namespace PANEEmploymentNotificationFixes
 		{
 			// The result of the original spawning check is recomputed here because the postfix
 			// cannot see why it declined to spawn.
-			bool result = (bool)__instance.GetType().GetMethod("HaveGoodsToSpawnWalker", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(__instance, new object[] { });
+			bool haveGoodsToSpawnWalker = (bool)__instance.GetType().GetMethod("HaveGoodsToSpawnWalker", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(__instance, new object[] { });
 
-			if (!result)
+			if (!haveGoodsToSpawnWalker)
 			{
 				// Without goods to spawn a walker the building is marked inactive.
 				____shouldBeActive = false;
@@ -118,8 +116,8 @@ namespace PANEEmploymentNotificationFixes
 				{
 					// The flag is set only when no carrier is already heading here with the last
 					// missing good, so an incoming delivery suppresses it.
-					bool value = WorkforceManager.Instance.AllWalkers.Any((WalkerBehavior w) => { return w is CarrierBehavior && w.DestinationBuilding == __instance && (w as CarrierBehavior).Delivery.Type == ____lastMissingGoodForSpawn; }) == false;
-					((System.Collections.Generic.Dictionary<OverlayProblems, bool>)problemRiskMapField.GetValue(__instance))[OverlayProblems.ResourceMissing] = value;
+					bool resourceMissing = !WorkforceManager.Instance.AllWalkers.Any(w => w is CarrierBehavior carrier && w.DestinationBuilding == __instance && carrier.Delivery.Type == ____lastMissingGoodForSpawn);
+					((System.Collections.Generic.Dictionary<OverlayProblems, bool>)problemRiskMapField.GetValue(__instance))[OverlayProblems.ResourceMissing] = resourceMissing;
 				}
 			}
 		}
@@ -129,10 +127,10 @@ namespace PANEEmploymentNotificationFixes
 		private static void ProblemsOverlayPatch(InteractiveBuilding __instance)
 		{
 			// Buildings with no staff slots never get the worker icon.
-			bool value = __instance.CurrentStaffing == 0 && __instance.MaxStaff > 0;
+			bool needWorker = __instance.CurrentStaffing == 0 && __instance.MaxStaff > 0;
 
 			// Adds worker icon above building sprite
-			((System.Collections.Generic.Dictionary<OverlayProblems, bool>)problemRiskMapField.GetValue(__instance))[OverlayProblems.NeedWorker] = value;
+			((System.Collections.Generic.Dictionary<OverlayProblems, bool>)problemRiskMapField.GetValue(__instance))[OverlayProblems.NeedWorker] = needWorker;
 		}
 
 		/// <summary>
