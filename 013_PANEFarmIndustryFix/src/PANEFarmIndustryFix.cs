@@ -10,7 +10,7 @@ using UnityEngine;
 
 namespace PANEFarmIndustryFix
 {
-	[BepInPlugin(ModGUID, "PANEFarmIndustryFix", VersionString)]
+	[BepInPlugin(ModGUID, ModName, VersionString)]
 	public class PANEFarmIndustryFix : BaseUnityPlugin
 	{
 		private const string ModGUID = "PANE.Farm.Industry.Fix";
@@ -39,8 +39,8 @@ namespace PANEFarmIndustryFix
 				__result = null;
 				return false;
 			}
-			int num = int.MaxValue;
-			NileFarmBuilding nileFarmBuilding = null;
+			int nearestDistance = int.MaxValue;
+			NileFarmBuilding nearestFarm = null;
 			foreach (NileFarmBuilding nileFarm in __instance.NileFarms)
 			{
 				// skip the not active farms
@@ -49,16 +49,16 @@ namespace PANEFarmIndustryFix
 						&& nileFarm.IsActive
 						)
 				{
-					int num2 = Isometric.Distance(fromCoord, nileFarm.SpawnPoint);
+					int distance = Isometric.Distance(fromCoord, nileFarm.SpawnPoint);
 					// Using <= means that on equal distances the farm later in NileFarms wins.
-					if (num2 <= num)
+					if (distance <= nearestDistance)
 					{
-						num = num2;
-						nileFarmBuilding = nileFarm;
+						nearestDistance = distance;
+						nearestFarm = nileFarm;
 					}
 				}
 			}
-			__result = nileFarmBuilding;
+			__result = nearestFarm;
 			return false;
 		}
 
@@ -69,13 +69,13 @@ namespace PANEFarmIndustryFix
 			LevelMap level = GlobalAccessor.Level;
 			// Candidates are sorted nearest first, so the first storage that accepts the good is
 			// the closest one.
-			List<StorageBuilding> list = (from s in level.GetStoredBuildings<StorageBuilding>(false)
+			List<StorageBuilding> candidates = (from s in level.GetStoredBuildings<StorageBuilding>(false)
 																		where IsValidCandidateBuilding(s) && level.AreRoadsConnected(spawnPoint, s.SpawnPoint, true)
 																		orderby Isometric.Distance(spawnPoint, s.SpawnPoint)
-																		select s).ToList<StorageBuilding>();
+																		select s).ToList();
 
 			StorageBuilding result = null;
-			foreach (StorageBuilding storageBuilding in list)
+			foreach (StorageBuilding storageBuilding in candidates)
 			{
 				// Food may go to any storage, including granaries. Other goods skip granaries.
 				// With no match the result stays null.
@@ -135,11 +135,11 @@ namespace PANEFarmIndustryFix
 			CarrierBehavior __instance,	WalkerMovementMode ____movementMode
 		)
 		{
-			Building origin = ((WalkerBehavior)__instance).OriginBuilding;
+			Building origin = __instance.OriginBuilding;
 			// This runs after the game's own search and only fills in a destination when an idle
 			// farm carrier was left without one.
 			if (____movementMode == WalkerMovementMode.Idle
-					&& ((WalkerBehavior)__instance).DestinationBuilding == null
+					&& __instance.DestinationBuilding == null
 					&& (origin is NileFarmBuilding || origin is MeadowFarmBuilding)
 				 )
 			{
@@ -149,8 +149,8 @@ namespace PANEFarmIndustryFix
 				if (targetBuilding != null)
 				{
 					logger.LogInfo("Found a target building for farm walker");
-					((WalkerBehavior)__instance).DestinationBuilding = targetBuilding;
-					((WalkerBehavior)__instance).ChangeDestination(targetBuilding.SpawnPoint, false, false, false, targetBuilding);
+					__instance.DestinationBuilding = targetBuilding;
+					__instance.ChangeDestination(targetBuilding.SpawnPoint, false, false, false, targetBuilding);
 				}
 
 			}
@@ -174,12 +174,11 @@ namespace PANEFarmIndustryFix
 		{
 			try
 			{
-				GameObject GO;
-				if (__instance is MeadowFarmBuilding) GO = ____groundRenderer.gameObject.transform.parent?.gameObject;  //we want the root of Farmland. "Nile land" is just the one in the AutomaticAnimations child.
-				else GO = ____groundRenderer.gameObject;
-				SpriteRenderer IrrigatedFields = ____groundRenderer;
+				GameObject farmland;
+				if (__instance is MeadowFarmBuilding) farmland = ____groundRenderer.gameObject.transform.parent?.gameObject;  //we want the root of Farmland. "Nile land" is just the one in the AutomaticAnimations child.
+				else farmland = ____groundRenderer.gameObject;
 
-				if (GO == null || IrrigatedFields == null)
+				if (farmland == null || ____groundRenderer == null)
 				{
 					Debug.LogWarning("Parent GameObject or SpriteRenderer is null.");
 					return;
@@ -187,54 +186,54 @@ namespace PANEFarmIndustryFix
 
 				// Initialize can run more than once for the same farm, and this check on direct
 				// child names stops a second irrigated layer being added.
-				if (!GO.transform.Cast<Transform>().Any(child => child.name.Contains("Irrigated")))
+				if (!farmland.transform.Cast<Transform>().Any(child => child.name.Contains("Irrigated")))
 				{
-					SpriteRenderer srend = null;
+					SpriteRenderer irrigatedRenderer = null;
 					// LoadImage resizes the texture to the decoded image.
-					Texture2D tex = new Texture2D(2, 2); //The starting size is irrelevant.
-					tex.name = "Irrigated";
-					ImageConversion.LoadImage(tex, farmIrrigationImageData, false);
+					Texture2D texture = new Texture2D(2, 2); //The starting size is irrelevant.
+					texture.name = "Irrigated";
+					ImageConversion.LoadImage(texture, farmIrrigationImageData, false);
 					if (__instance is NileFarmBuilding)
 					{
 						GameObject container = new GameObject("Irrigated");
-						container.transform.SetParent(GO.transform);
-						container.transform.position = GO.transform.position;
-						container.transform.localScale = GO.transform.localScale;
-						container.transform.rotation = GO.transform.rotation;
-						srend = container.AddComponent<SpriteRenderer>();
+						container.transform.SetParent(farmland.transform);
+						container.transform.position = farmland.transform.position;
+						container.transform.localScale = farmland.transform.localScale;
+						container.transform.rotation = farmland.transform.rotation;
+						irrigatedRenderer = container.AddComponent<SpriteRenderer>();
 						// The bottom-centre pivot and the ground sprite's pixelsPerUnit make the
 						// overlay line up and scale with the field it covers.
 						Sprite newIrrigatedSprite =
 																	Sprite.Create(
-																		tex,
-																		new Rect(0, 0, tex.width, tex.height),
+																		texture,
+																		new Rect(0, 0, texture.width, texture.height),
 																		new Vector2(0.5f, 0),
-																		IrrigatedFields.sprite.pixelsPerUnit
+																		____groundRenderer.sprite.pixelsPerUnit
 																	);
-						srend.sprite = newIrrigatedSprite;
-						srend.sprite.name = tex.name;
-						srend.sortingOrder = 0; //This will be the order that comes into play after all the other layers in the gameObject get generated and loaded, somewhere between the layers "10" and "20".
+						irrigatedRenderer.sprite = newIrrigatedSprite;
+						irrigatedRenderer.sprite.name = texture.name;
+						irrigatedRenderer.sortingOrder = 0; //This will be the order that comes into play after all the other layers in the gameObject get generated and loaded, somewhere between the layers "10" and "20".
 					}
 					if (__instance is MeadowFarmBuilding)
 					{
 						//This is what gets Meadows to appear at all.
 						//Clone the ground renderer's object and give it the irrigated sprite.
-						GameObject GONew = UnityEngine.Object.Instantiate(IrrigatedFields.gameObject, GO.transform);
+						GameObject irrigatedClone = UnityEngine.Object.Instantiate(____groundRenderer.gameObject, farmland.transform);
 						
-						GONew.transform.SetSiblingIndex(IrrigatedFields.gameObject.transform.GetSiblingIndex()); //Just placing the GONew animator object in the hierarchy in exactly the same place as its original animator object. Not too important.
+						irrigatedClone.transform.SetSiblingIndex(____groundRenderer.gameObject.transform.GetSiblingIndex()); //Just placing the irrigatedClone animator object in the hierarchy in exactly the same place as its original animator object. Not too important.
 
-						GONew.name = "Irrigated";
+						irrigatedClone.name = "Irrigated";
 
-						srend = GONew.GetComponent<SpriteRenderer>();
+						irrigatedRenderer = irrigatedClone.GetComponent<SpriteRenderer>();
 						Sprite newIrrigatedSprite =
 																	Sprite.Create(
-																		tex,
-																		new Rect(0, 0, tex.width, tex.height),
+																		texture,
+																		new Rect(0, 0, texture.width, texture.height),
 																		new Vector2(0.5f, 0f),
-																		srend.sprite.pixelsPerUnit
+																		irrigatedRenderer.sprite.pixelsPerUnit
 																	);
-						srend.sprite = newIrrigatedSprite;
-						srend.sprite.name = tex.name;
+						irrigatedRenderer.sprite = newIrrigatedSprite;
+						irrigatedRenderer.sprite.name = texture.name;
 					}
 
 
@@ -242,7 +241,7 @@ namespace PANEFarmIndustryFix
 
 					// This is set after the meadow clone is made, so the clone keeps the ground
 					// renderer's old order while the ground drops below the irrigated layer.
-					IrrigatedFields.sortingOrder = -1;
+					____groundRenderer.sortingOrder = -1;
 				}
 			}
 			catch (Exception ex)
@@ -284,13 +283,13 @@ namespace PANEFarmIndustryFix
 		{
 			try
 			{
-				SpriteRenderer sr = ((Component)__instance.transform).GetComponent<SpriteRenderer>();
+				SpriteRenderer spriteRenderer = __instance.transform.GetComponent<SpriteRenderer>();
 				Cell cell = GlobalAccessor.Level.GetCell(__instance.SouthCornerCell);
 				// Ditches on dirt or grass are pushed below other sprites. Other terrain keeps the
 				// order the game computed.
-				if (sr != null)
+				if (spriteRenderer != null)
 					if (cell.Terrain == TerrainType.Dirt || cell.Terrain == TerrainType.Grass)
-						sr.sortingOrder = -1;
+						spriteRenderer.sortingOrder = -1;
 			}
 			catch (Exception ex)
 			{
@@ -310,13 +309,13 @@ namespace PANEFarmIndustryFix
 				// "x_b2_y" but drops "x_b20". The list may end up empty.
 				if (context != null && context.CustomPattern != null && context.CustomPattern.StartsWith("_b"))
 				{
-					List<Sprite> list = new List<Sprite>();
+					List<Sprite> matchingSprites = new List<Sprite>();
 					foreach (Sprite sprite in __result)
 					{
 						if (sprite != null && sprite.name.Contains(context.CustomPattern + "_"))
-							list.Add(sprite);
+							matchingSprites.Add(sprite);
 					}
-					__result = list;
+					__result = matchingSprites;
 				}
 			}
 			catch (Exception ex)
@@ -334,9 +333,9 @@ namespace PANEFarmIndustryFix
 		{
 			// This checks the fish setting on every daily update and then returns true so the
 			// original DailyUpdate still runs.
-			if (((Building)__instance).Type == BuildingType.Fisherman)
-				if (CommerceManager.Instance.DisableGoods.Contains(Good.Fish)) ((Building)__instance).DeactivateBuilding(true);
-				else ((Building)__instance).TryActivateBuilding(true);
+			if (__instance.Type == BuildingType.Fisherman)
+				if (CommerceManager.Instance.DisableGoods.Contains(Good.Fish)) __instance.DeactivateBuilding(true);
+				else __instance.TryActivateBuilding(true);
 			return true;
 		}
 
@@ -361,7 +360,6 @@ namespace PANEFarmIndustryFix
 			ref InteractiveBuilding __instance
 		)
 		{
-			LevelMap level = GlobalAccessor.Level;
 			// This runs for every paused building, but only water lifts are deactivated.
 			if (__instance.Type == BuildingType.WaterLift && __instance.IsPaused)
 				__instance.DeactivateBuilding(false);
@@ -401,12 +399,12 @@ namespace PANEFarmIndustryFix
 			// isOn and the lift has water access.
 			if (!__instance.ActiveAnimation.activeSelf) //Are we "deactivated"?
 			{
-				var _buildingSpineAnimation = (Spine.Unity.SkeletonAnimation)buildingSpineAnimationField.GetValue(__instance);
+				var buildingSpineAnimation = (Spine.Unity.SkeletonAnimation)buildingSpineAnimationField.GetValue(__instance);
 				// Maps RotationIndex 0 to 3 to the animation number, and any other index throws.
 				// For example, rotation 1 maps to 4, which the "00" format turns into
 				// "04_Working".
-				int rotIndex = waterLiftAnimationIndex[__instance.RotationIndex];
-				_buildingSpineAnimation.AnimationName = $"{rotIndex:00}_Working";
+				int animationIndex = waterLiftAnimationIndex[__instance.RotationIndex];
+				buildingSpineAnimation.AnimationName = $"{animationIndex:00}_Working";
 			}
 			__instance.ActiveAnimation.SetActive(isOn && __instance.HasWaterAccess);
 			return false;
