@@ -9,7 +9,7 @@ using UnityEngine;
 namespace PANEFixedWorkerRatioCalcFix
 {
     
-    [BepInPlugin("PANEFixedWorkerRatioCalcFix", "PANE_FixedWorkerRatioCalcFix", "0.0.1")]
+    [BepInPlugin(ModGUID, ModName, VersionString)]
     public class PANEFixedWorkerRatioCalcFix : BaseUnityPlugin
     {
         private const string ModGUID = "PANEFixedWorkerRatioCalcFix";
@@ -20,11 +20,11 @@ namespace PANEFixedWorkerRatioCalcFix
         private void Awake()
         {
             logger = Logger;
-            logger.LogInfo("Plugin " + PANEFixedWorkerRatioCalcFix.ModGUID +  " is loaded!" );
+            logger.LogInfo("Plugin " + ModGUID +  " is loaded!" );
             // Patches every Harmony-annotated static method in this class; patches that fail to
             // apply surface as exceptions here, at load.
             Harmony.CreateAndPatchAll(typeof(PANEFixedWorkerRatioCalcFix));
-            logger.LogInfo(PANEFixedWorkerRatioCalcFix.ModGUID + " applied!" );
+            logger.LogInfo(ModGUID + " applied!" );
         }
 
         // applied when the game calculates the available workforce in the population manager
@@ -37,7 +37,7 @@ namespace PANEFixedWorkerRatioCalcFix
             // empty city.
             if(__instance.TotalPopulation > 0)
             {            
-                if(GlobalAccessor.PlayerOptions.Gameplay.FixedWorkerRatio == true )
+                if(GlobalAccessor.PlayerOptions.Gameplay.FixedWorkerRatio)
                 {
                     int totalManorWorkers = 0;
                     foreach(HouseLevel manorEstateHousingLevel in manorEstateHousingLevels)
@@ -48,10 +48,10 @@ namespace PANEFixedWorkerRatioCalcFix
 
                     // If manor occupancy were ever above TotalPopulation, this would go negative
                     // and the floored result would be zero or below.
-                    int WorkforceWithoutManorEstates = __instance.TotalPopulation - totalManorWorkers;
+                    int workforceWithoutManorEstates = __instance.TotalPopulation - totalManorWorkers;
                     // For example, with 1000 residents, 120 in manor estates and a ratio of 0.45,
                     // floor(880 * 0.45) gives 396 workers.
-                    __result = (Mathf.FloorToInt( WorkforceWithoutManorEstates * WorkforceManager.Instance.Settings.WorkersFixedRatio));
+                    __result = Mathf.FloorToInt(workforceWithoutManorEstates * WorkforceManager.Instance.Settings.WorkersFixedRatio);
                 }
             }
         }
@@ -97,11 +97,11 @@ namespace PANEFixedWorkerRatioCalcFix
                 int workersAssignedToBuildings = 0;
                 // Only buildings with workforce access that are neither switched off by the player
                 // nor paused count toward the staffing total and can receive extra workers.
-                System.Func<InteractiveBuilding, bool> func = (InteractiveBuilding building)
+                System.Func<InteractiveBuilding, bool> countsTowardStaffing = (InteractiveBuilding building)
                 			        => building.HasWorkforceAccess && !building.DesactivationByPlayer 
 				                   && !building.IsPaused;
                 List<InteractiveBuilding> interactiveBuildings = GlobalAccessor.Level.GetStoredBuildings<InteractiveBuilding>(true)
-						      	            .Where(func).ToList();
+						      	            .Where(countsTowardStaffing).ToList();
                 foreach(InteractiveBuilding interactiveBuilding in interactiveBuildings)
                     workersAssignedToBuildings += interactiveBuilding.CurrentStaffing;
 
