@@ -51,10 +51,10 @@ namespace PANEFloodNotificationFixes
 
             // Month after the flood ends, wrapping to month 0 when the flood ends in month 11 or
             // later; an end month of 4 gives month 5.
-            int towarningmonth = __instance.FloodEndMonth >= 11 ? 0 : __instance.FloodEndMonth + 1;
+            int warningMonth = __instance.FloodEndMonth >= 11 ? 0 : __instance.FloodEndMonth + 1;
             // Returning false skips the game's own method, so its warning only runs on maps with a
             // positive flood base quality and only in that month.
-            return GlobalAccessor.Level.FloodBaseQuality > 0f && currentMonth == towarningmonth; // warning
+            return GlobalAccessor.Level.FloodBaseQuality > 0f && currentMonth == warningMonth; // warning
         }
     }
 }
