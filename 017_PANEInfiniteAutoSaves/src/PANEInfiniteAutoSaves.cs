@@ -88,12 +88,12 @@ public class PANEInfiniteAutoSaves : BaseUnityPlugin
             // Negative years are shown as BC without the sign, so year -50 gives "50-BC".
             string yearInCustomFormat = year >= 0 ? $"{year}-AD" : $"{-year}-BC";
 
-            string cityAndDateInfo = monthInCustomFormat + "-" + yearInCustomFormat;
+            string dateInCustomFormat = monthInCustomFormat + "-" + yearInCustomFormat;
             string cityName = LocalizationManager.GetTranslation(level.CityName);
             // The real-time stamp keeps names unique, so two saves for the same city and game date
             // never overwrite each other.
             string timestampInNativeFormat = DateTime.Now.ToString("dd-MMM-yyyy_HH-mm-ss");
-            string saveGameName = cityName + "-" + cityAndDateInfo + "-" + timestampInNativeFormat + "." + SerializationSettings.SaveExtension;
+            string saveGameName = cityName + "-" + dateInCustomFormat + "-" + timestampInNativeFormat + "." + SerializationSettings.SaveExtension;
             string newSaveGamePath = Path.Combine(SerializationSettings.CurrentFamilySavePath, saveGameName);
             logger.LogInfo($"Savegame path: {newSaveGamePath}");
 
