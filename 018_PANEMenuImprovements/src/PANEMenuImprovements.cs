@@ -135,7 +135,7 @@ namespace PANEMenuImprovements
 
         [HarmonyPatch(typeof(CreateFamilyManager), "Init")]
         [HarmonyPostfix]
-        public static void LoadingCompletePatch(TMP_InputField ____inputField)
+        public static void CreateFamilyManagerInitPatch(TMP_InputField ____inputField)
         {
             ____inputField.textComponent.fontStyle = FontStyles.Normal;
         }
@@ -150,8 +150,8 @@ namespace PANEMenuImprovements
                 var saveName = ___m_NameInputField.text;
                 // Only the .psav extension in the current family's save folder is checked for an
                 // existing save.
-                var editorSaveFileName = saveName + ".psav";
-                var saveExists = File.Exists(Path.Combine(SerializationSettings.CurrentFamilySavePath, editorSaveFileName));
+                var saveFileName = saveName + ".psav";
+                var saveExists = File.Exists(Path.Combine(SerializationSettings.CurrentFamilySavePath, saveFileName));
                 var filenameIsInvalid = !FileManager.IsValidFileName(saveName);
                 var isEmpty = string.IsNullOrEmpty(saveName);
 
@@ -330,11 +330,11 @@ namespace PANEMenuImprovements
                 logger.LogInfo("Setting video url");
                 // Path is relative to the game's data folder, one level up, matching the check in
                 // CampaignSelectorInflatePatch.
-                var modVideoName = Path.Combine(Application.dataPath, "../ModResources/Videos/" + videoName);
+                var modVideoPath = Path.Combine(Application.dataPath, "../ModResources/Videos/" + videoName);
 
-                if (File.Exists(modVideoName))
+                if (File.Exists(modVideoPath))
                 {
-                    ___m_VideoPlayer.url = modVideoName;
+                    ___m_VideoPlayer.url = modVideoPath;
                 }
                 isVideoUrlSet = true;
             }
@@ -450,7 +450,7 @@ namespace PANEMenuImprovements
 
         [HarmonyPatch(typeof(CampaignCity), "SetState")]
         [HarmonyPostfix]
-        public static void CampaignCityInflatePatch(CampaignCity __instance, GameObject ____monumentMissionIcon, GameObject ____militaryMissionIcon, string ____mapFileName)
+        public static void CampaignCitySetStatePatch(CampaignCity __instance, GameObject ____monumentMissionIcon, GameObject ____militaryMissionIcon, string ____mapFileName)
         {
             // Icons show only on the current city; other states always hide both.
             if (__instance.State != CampaignCity.ECampaignCityStatus.CURRENT)
@@ -460,12 +460,12 @@ namespace PANEMenuImprovements
                 return;
             }
 
-            var MilitaryMission = GlobalAccessor.MilitaryMissions.Contains(____mapFileName);
+            var militaryMission = GlobalAccessor.MilitaryMissions.Contains(____mapFileName);
             // A map listed as both military and monuments shows only the military icon.
-            var MonumentsMission = !MilitaryMission && GlobalAccessor.MonumentsMissions.Contains(____mapFileName);
+            var monumentsMission = !militaryMission && GlobalAccessor.MonumentsMissions.Contains(____mapFileName);
 
-            ____militaryMissionIcon.SetActive(MilitaryMission);
-            ____monumentMissionIcon.SetActive(MonumentsMission);
+            ____militaryMissionIcon.SetActive(militaryMission);
+            ____monumentMissionIcon.SetActive(monumentsMission);
 
             var taglineKey = missionToTaglines.GetValueOrDefault(____mapFileName, string.Empty);
             // Tooltips are overridden only when the tagline key has a real translation; an
@@ -515,7 +515,7 @@ namespace PANEMenuImprovements
 
         [HarmonyPatch(typeof(MissionDetailsWidget), "SetupObjectives")]
         [HarmonyPostfix]
-        public static void MissionDetailsInflatePatch(MissionDetailsWidget __instance, TextMeshProUGUI ____Name, TextMeshProUGUI ____Date, TextMeshProUGUI ____Size, EMissionType ____missionType, GameObject ____FinishedMissionGameObject, GameObject ____SeparatorObjectivesLayout, LayoutGroup ____PopulationObjectivesRoot, LayoutGroup ____ScoreObjectivesRoot, CanvasGroup ____NumbersObjectivesLayout, GameObject ____NumbersObjectivesContent, GameObject ____sandboxText, WinCondition winCondition, Transform ____MonumentObjectivesRoot, MissionObjectivesMonumentWidget ____MonumentObjectiveModel, CanvasGroup ____MonumentObjectivesLayout)
+        public static void MissionDetailsSetupObjectivesPatch(MissionDetailsWidget __instance, TextMeshProUGUI ____Name, TextMeshProUGUI ____Date, TextMeshProUGUI ____Size, EMissionType ____missionType, GameObject ____FinishedMissionGameObject, GameObject ____SeparatorObjectivesLayout, LayoutGroup ____PopulationObjectivesRoot, LayoutGroup ____ScoreObjectivesRoot, CanvasGroup ____NumbersObjectivesLayout, GameObject ____NumbersObjectivesContent, GameObject ____sandboxText, WinCondition winCondition, Transform ____MonumentObjectivesRoot, MissionObjectivesMonumentWidget ____MonumentObjectiveModel, CanvasGroup ____MonumentObjectivesLayout)
         {
             // Map is read through its non-public getter by reflection; a rename in the game would
             // make GetMethod return null and this throw.
