@@ -48,21 +48,21 @@ namespace PANEMonumentConstructionFixes
             // The config file sits one folder above the game's data folder; when it is missing,
             // the field initializers stay in force: off-road construction on, work camp to storage
             // off, worker position fix off.
-            var JSONFilePath = System.IO.Path.Combine(Application.dataPath, "../ModConfigs.json");
-            if (File.Exists(JSONFilePath))
+            var modConfigsPath = System.IO.Path.Combine(Application.dataPath, "../ModConfigs.json");
+            if (File.Exists(modConfigsPath))
             {
                 try
                 {
-                    var modConfigsJson = File.ReadAllText(JSONFilePath);
+                    var modConfigsJson = File.ReadAllText(modConfigsPath);
                     JSONNode node = JSON.Parse(modConfigsJson);
 
-                    var off_road_construction_json = node["EnableOffRoadMonumentConstruction"];
-                    var offRoadWorkCampStorage_json = node["EnableOffRoadWorkCampToStorage"];
+                    var offRoadConstructionJson = node["EnableOffRoadMonumentConstruction"];
+                    var offRoadWorkCampToStorageJson = node["EnableOffRoadWorkCampToStorage"];
                     
                     // default to true
-                    enableOffRoadMonumentConstruction = string.IsNullOrEmpty(off_road_construction_json.Value) || off_road_construction_json.AsBool;
+                    enableOffRoadMonumentConstruction = string.IsNullOrEmpty(offRoadConstructionJson.Value) || offRoadConstructionJson.AsBool;
                     // default to false, to avoid freezes on existing saves
-                    enableOffRoadWorkCampToStorage = !string.IsNullOrEmpty(offRoadWorkCampStorage_json.Value) && offRoadWorkCampStorage_json.AsBool;
+                    enableOffRoadWorkCampToStorage = !string.IsNullOrEmpty(offRoadWorkCampToStorageJson.Value) && offRoadWorkCampToStorageJson.AsBool;
 
                     fixPyramidWorkerPositions = node["FixPyramidWorkerPositions"].AsBool;
                 }
@@ -91,10 +91,10 @@ namespace PANEMonumentConstructionFixes
             // Returning true lets the original run; returning false with __result set makes the
             // game treat the two cells as connected.
             bool runOriginalMethod = true;
-            if (enableOffRoadMonumentConstruction == false) return runOriginalMethod;
+            if (!enableOffRoadMonumentConstruction) return runOriginalMethod;
 
             // if workcamp->storage is not patched then stick to original patch logic
-            if (enableOffRoadWorkCampToStorage == false) 
+            if (!enableOffRoadWorkCampToStorage) 
             {   
                 // stock code is checking both road cells for null, before checking for nullref. Weird.
                 Cell cellA = __instance.GetCell(roadA);
@@ -115,10 +115,8 @@ namespace PANEMonumentConstructionFixes
             // then add a few additional overrides
 
             // apply additional overrides for AreRoadsConnected() calls from work camp->storage logic
-            var stackTrace = new StackFrame(2, false);
-            var method = stackTrace.GetMethod();
-            var methodName = method.Name;
-            var className = method.DeclaringType.Name;
+            var callerFrame = new StackFrame(2, false);
+            var methodName = callerFrame.GetMethod().Name;
             
             // Substring matching is used so that compiler-generated names such as lambdas or
             // iterator classes inside these methods still match.
@@ -235,7 +233,7 @@ namespace PANEMonumentConstructionFixes
         {
             // When off-road construction is off, the seekers keep the game's default road-bound
             // flags.
-            if (enableOffRoadMonumentConstruction == false) return;
+            if (!enableOffRoadMonumentConstruction) return;
 
             //100 0100 0011
             seeker.traversableTags = 1091;
@@ -283,8 +281,8 @@ namespace PANEMonumentConstructionFixes
             if (dataForWorldCoordinate.SpriteComputationMode == ESpriteComputation.ExternalTransitionMask)
             {
                 List<CellCoord> outsideWorldCoordCell = dataForWorldCoordinate.GetOutsideWorldCoordCell(monument);
-                char[] value = (char[])computeExternalTransitionMaskMethod.Invoke(__instance, new object[] { a_coordinate, __instance.Data.CellSize, outsideWorldCoordCell });
-                renderSettingContext.Transition = new string(value);
+                char[] transitionMask = (char[])computeExternalTransitionMaskMethod.Invoke(__instance, new object[] { a_coordinate, __instance.Data.CellSize, outsideWorldCoordCell });
+                renderSettingContext.Transition = new string(transitionMask);
             }
             Sprite sprite = SpritePatternSelector.Choose(dataForWorldCoordinate.GetSprites(monument), renderSettingContext);
             monumentPart.SetSprite(sprite, 1f);
@@ -295,11 +293,11 @@ namespace PANEMonumentConstructionFixes
             // The empty string is used when there is no sprite or texture; it still goes through
             // the override lookup and is cached like any other name.
             if (sprite != null && sprite.texture != null) textureName = sprite.texture.name;
-            Sprite overridenSprite = FindMonumentTexture(textureName);
-            if (overridenSprite != null)
+            Sprite overriddenSprite = FindMonumentTexture(textureName);
+            if (overriddenSprite != null)
             {
                 logger.LogInfo("Overriding sprite for " + textureName);
-                monumentPart.SetSprite(overridenSprite, 1f);
+                monumentPart.SetSprite(overriddenSprite, 1f);
             }
 
             if (__instance.Data.UseSorting)
@@ -351,7 +349,7 @@ namespace PANEMonumentConstructionFixes
 
         [HarmonyPatch(typeof(Monument), "ShowPyramidComplexTunnelPreview")]
         [HarmonyPrefix]
-        static bool ShowPyramidComplexTunnelPreviewPostfix(PrefabPool<SpriteRenderer> ____pyramidComplexTunnelRenderers)
+        static bool ShowPyramidComplexTunnelPreviewPrefix(PrefabPool<SpriteRenderer> ____pyramidComplexTunnelRenderers)
         {
             // Clearing the pool before the original runs stops renderers from the last preview
             // staying active and being shifted a second time in the postfix.
@@ -411,11 +409,11 @@ namespace PANEMonumentConstructionFixes
                 var monument = (Monument)(__instance.GetType().GetMethod("get_Monument", BindingFlags.NonPublic | BindingFlags.Instance)).Invoke(__instance, new object[] { });
                 var entryCoord = monument.EntryCoord.ToWorldAStar();   
 
-                var buildingEntryCoods = buildings.Select((Building b) => b.SpawnPoint.ToWorldAStar()).ToArray<Vector3>();
+                var buildingEntryCoords = buildings.Select((Building b) => b.SpawnPoint.ToWorldAStar()).ToArray<Vector3>();
 
                 // because the method is static private, we need to explicitly access it
                 CellCoord nearestBuildingCoord = (CellCoord)(typeof(AStarHelper).GetMethod("ProcessComputeAndGetNearestBuildingCoord", BindingFlags.Static | BindingFlags.NonPublic))
-                    .Invoke(null, new object[] { entryCoord, buildingEntryCoods, true, true });
+                    .Invoke(null, new object[] { entryCoord, buildingEntryCoords, true, true });
                 
                 // A building counts as connected when an A* search from the monument entry reaches
                 // at least one building spawn point.
@@ -466,7 +464,7 @@ namespace PANEMonumentConstructionFixes
             {
                 // Only successful saves of a running game write the side file; other modes keep no
                 // lamp state.
-                if (__result == true && GlobalAccessor.CurrentMode == GlobalAccessor.GameMode.InGame)
+                if (__result && GlobalAccessor.CurrentMode == GlobalAccessor.GameMode.InGame)
                 {
                     // use a bogus json object, so game doesn't try to parser additional fields
                     var additionalData = new Dictionary<string, object>();
