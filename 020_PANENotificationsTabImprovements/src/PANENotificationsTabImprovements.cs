@@ -211,8 +211,8 @@ namespace PANENotificationsTabImprovements {
 		/// </summary>
 		private static List<string> notificationLocaleReplaceSuffixes = new List<string> { "_Reminder", "_Overdue", "_Warning", "_FirstReminder", "_LastReminder" };
 		
-		private static MethodInfo DynastyButtonFolderPathMethod = typeof(DynastyButton).GetMethod("get_FolderPath", BindingFlags.Instance | BindingFlags.NonPublic);
-		private static MethodInfo IsUserMapsFolderMethod = typeof(DynastyButton).GetMethod("get_IsUserMapsFolder", BindingFlags.Instance | BindingFlags.NonPublic);
+		private static MethodInfo dynastyButtonFolderPathMethod = typeof(DynastyButton).GetMethod("get_FolderPath", BindingFlags.Instance | BindingFlags.NonPublic);
+		private static MethodInfo isUserMapsFolderMethod = typeof(DynastyButton).GetMethod("get_IsUserMapsFolder", BindingFlags.Instance | BindingFlags.NonPublic);
 		
 		private void Awake() {
 			logger = this.Logger;
@@ -329,8 +329,8 @@ namespace PANENotificationsTabImprovements {
 				foreach(var kvp in ____localeParams) locParams.Add(kvp.Key,kvp.Value);
 				LocalizationManager.ApplyLocalizationParams(ref title, locParams, true);
 			}
-			string str = (context.TriggerYear < 0) ? ScriptLocalization.Menu._BC : ScriptLocalization.Menu._AD;
-			string turnTitle = string.Format("{0} {1} {2}", TextInfosHelper.ConvertMonthToShortName(context.TriggerMonth), Mathf.Abs(context.TriggerYear), str);
+			string era = (context.TriggerYear < 0) ? ScriptLocalization.Menu._BC : ScriptLocalization.Menu._AD;
+			string turnTitle = string.Format("{0} {1} {2}", TextInfosHelper.ConvertMonthToShortName(context.TriggerMonth), Mathf.Abs(context.TriggerYear), era);
 			// History entries get a date prefix, e.g. "Jan 1500 BC: " for a negative year.
 			string fullTitle = (enableOriginalNotificationsTabFormat && __instance.IsHistory ? $"{turnTitle}: " : string.Empty) + title;
 			____notificationTitle.text = fullTitle;
@@ -454,8 +454,8 @@ namespace PANENotificationsTabImprovements {
 		[HarmonyPostfix]
 		private static void OnDropdownEventFrequencyValueChangedCallbackPatch(TMP_Dropdown ____frequencyDropdown, GameObject ____triggerDelayPart) {
 			// The trigger delay part is shown only for frequency index 2.
-			bool isTriggerDelayActive = !(____frequencyDropdown.value == 2);
-			____triggerDelayPart.SetActive(!isTriggerDelayActive);
+			bool isTriggerDelayActive = ____frequencyDropdown.value == 2;
+			____triggerDelayPart.SetActive(isTriggerDelayActive);
 		}
 		
 		[HarmonyPatch(typeof(EventManager),"GetEventLocalizationBaseKey")]
@@ -545,12 +545,12 @@ namespace PANENotificationsTabImprovements {
 			Building destinationBuilding = __instance.DestinationBuilding;
 			if(destinationBuilding is Monument robbedTomb) {
 				string notifTitle = "Events/#Notif_TheftBurialGoods_Prebuilt";
-				int killAmt = 10;
+				int kingdomRatingLoss = 10;
 				// Player-built tombs cost the most valuable buried good and 5 kingdom rating;
 				// prebuilt tombs only cost 10 rating.
 				if(!robbedTomb.WasPreBuilt) {
 					notifTitle = "Events/#Notif_TheftBurialGoods_Current";
-					killAmt = 5;
+					kingdomRatingLoss = 5;
 					IEnumerable<BurialGood> burialGoods = ____mapGameplay.Level.WinCondition.BurialGoods.Where(b=>b.WasSentToTomb);
 					if(burialGoods.Count() > 0) {
 						// Take the good with the highest base buy price(there's artefacts with varying base buy prices, so harder to know them ahead of time)
@@ -569,7 +569,7 @@ namespace PANENotificationsTabImprovements {
 					Type=NotificationType.Error,
 					SourceType=SourceType.Theft
 				});
-				____mapGameplay.KingdomRating -= killAmt;
+				____mapGameplay.KingdomRating -= kingdomRatingLoss;
 				return false;
 			}
 			// Ordinary theft needs enough treasury and no debt, as the original did.
@@ -624,7 +624,7 @@ namespace PANENotificationsTabImprovements {
 
 		[HarmonyPatch(typeof(WalkerBehavior),"Die")]
 		[HarmonyPrefix]
-		private static bool CriminalDiePostfix(WalkerBehavior __instance, bool ____queuedForDeletion) {
+		private static bool CriminalDiePrefix(WalkerBehavior __instance, bool ____queuedForDeletion) {
 			if(!____queuedForDeletion && __instance.Type == WalkerType.Criminal) {
 				if(__instance.DestinationBuilding is Monument) {
 					logger.LogInfo("Tomb robber apprehended. Increasing kingdom rating.");
@@ -680,16 +680,16 @@ namespace PANENotificationsTabImprovements {
 				ctx.Title = "Events/#Notif_CrimeWave_Title";
 				ctx.NotificationLocale = "Events/#Notif_CrimeWave_Content";
 				ctx.TargetCoordinates = CellCoord.Invalid;
-				IEnumerable<House> cribaLevelHouses = GlobalAccessor.Level.GetStoredBuildings<House>(false).Where(h=>h.CurrentHouseLevel > HouseLevel.HOUSE_SHACK);
+				IEnumerable<House> eligibleHouses = GlobalAccessor.Level.GetStoredBuildings<House>(false).Where(h=>h.CurrentHouseLevel > HouseLevel.HOUSE_SHACK);
 				// AmountMax is inclusive here, so min 2 and max 4 draws from 2, 3 or 4; a max not
 				// above min always gives min.
 				int robbersRemaining = __instance.AmountMax > __instance.AmountMin ? UnityEngine.Random.Range(__instance.AmountMin, __instance.AmountMax + 1) : __instance.AmountMin;
 				logger.LogInfo($"Generating {robbersRemaining} robbers for crime wave");
-				if(cribaLevelHouses != null && cribaLevelHouses.Count() > 0) {
-					while(robbersRemaining > 0) robbersRemaining -= GenerateRobbers(cribaLevelHouses,robbersRemaining);
+				if(eligibleHouses != null && eligibleHouses.Count() > 0) {
+					while(robbersRemaining > 0) robbersRemaining -= GenerateRobbers(eligibleHouses,robbersRemaining);
 					// The notice points at the first eligible house, or stays invalid when none
 					// exist.
-					ctx.TargetCoordinates = cribaLevelHouses.First().SouthCornerCell;
+					ctx.TargetCoordinates = eligibleHouses.First().SouthCornerCell;
 				}
 				IncrementTriggerTimelineByOneMonth(ctx);
 				UIManager.Instance.DisplayNotification(ctx);
@@ -1016,7 +1016,7 @@ namespace PANENotificationsTabImprovements {
 				notifTitleBaseLocKey = $"Events/#{eventLocalizationBaseKey}_{eventLocalizationTitleSuffix}";
 				notifBodyBaseLocKey = $"Events/#{eventLocalizationBaseKey}_{eventLocalizationMsgSuffix}";
 			}
-			string eventAmount = Merchandise.IsIndividualUnit(currEvent.GoodRequested) == true
+			string eventAmount = Merchandise.IsIndividualUnit(currEvent.GoodRequested)
 				? $"{currEvent.Amount/100}"
 				: $"{currEvent.Amount}";
 			List<string> formatParams = new List<string>{eventAmount, currEvent.WaitingMonthThreshold.ToString()};
@@ -1401,9 +1401,9 @@ namespace PANENotificationsTabImprovements {
 		private static ScriptedEvent FindConnectedInvasionEvent(ScriptedEvent currEvent) {
 			// Unlike request lookups, an invasion only counts once finished, whatever its
 			// resolution.
-			ScriptedEvent findInvasionEvent = GlobalAccessor.Level.InstantiatedEvents.LastOrDefault(s => s.State == ScriptedEventState.Finished && s.InstanceId == currEvent.FromEventInstanceId && s.InstanceId != ScriptedEvent.s_InvalidId);
-			if(findInvasionEvent== null || findInvasionEvent.Type != ScriptedEventType.Invasion) return null;
-			return findInvasionEvent;
+			ScriptedEvent invasionEvent = GlobalAccessor.Level.InstantiatedEvents.LastOrDefault(s => s.State == ScriptedEventState.Finished && s.InstanceId == currEvent.FromEventInstanceId && s.InstanceId != ScriptedEvent.s_InvalidId);
+			if(invasionEvent== null || invasionEvent.Type != ScriptedEventType.Invasion) return null;
+			return invasionEvent;
 		}
 		
 		private static string GetInvasionArmyType(ScriptedEvent ev) {
@@ -1571,16 +1571,16 @@ namespace PANENotificationsTabImprovements {
 		[HarmonyPatch(typeof(DynastyButton),"GetMapFromDynasty")]
 		[HarmonyPrefix]
 		private static bool GetMapFromDynastyPatch(DynastyButton __instance, ref List<LevelMap> __result) {
-			string folderPath = (string) DynastyButtonFolderPathMethod.Invoke(__instance,new object[]{});
+			string folderPath = (string) dynastyButtonFolderPathMethod.Invoke(__instance,new object[]{});
 			// An empty folder path sets an empty result, yet the scan below still runs and
 			// replaces it.
 			if(string.IsNullOrEmpty(folderPath)) __result = new List<LevelMap>();
-			bool isUserMapsFolder = (bool) IsUserMapsFolderMethod.Invoke(__instance,new object[]{});
-			List<string> scanedForContentPath = isUserMapsFolder ? FileManager.ScanForMaps(folderPath, false).ToList<string>() : FileManager.ScanForContent(folderPath, true, null).ToList<string>();
+			bool isUserMapsFolder = (bool) isUserMapsFolderMethod.Invoke(__instance,new object[]{});
+			List<string> scannedMapPaths = isUserMapsFolder ? FileManager.ScanForMaps(folderPath, false).ToList() : FileManager.ScanForContent(folderPath, true, null).ToList();
 
 			List<LevelMap> levelMapList = new List<LevelMap>();
-			if (scanedForContentPath.Count > 0) {
-				foreach (string path in scanedForContentPath) {
+			if (scannedMapPaths.Count > 0) {
+				foreach (string path in scannedMapPaths) {
 					LevelMap mapData = FileManager.GetMapData(path, !isUserMapsFolder);
 					if (mapData != null) {
 						levelMapList.Add(mapData);
@@ -1739,9 +1739,9 @@ namespace PANENotificationsTabImprovements {
 			if(context.Type == NotificationType.Message) {
 				if(context.EventGood == Good.Gold) {
 					// Gold is shown as deben with its sprite.
-					string publicRating = "Deben";
-					string publicRatingTranslated = LocalizationManager.GetTranslation($"Names/#{publicRating}");
-					____goodName.text = $"<sprite name=\"{publicRating}\">{publicRatingTranslated}";
+					string debenName = "Deben";
+					string debenNameTranslated = LocalizationManager.GetTranslation($"Names/#{debenName}");
+					____goodName.text = $"<sprite name=\"{debenName}\">{debenNameTranslated}";
 				}
 			}
 			
@@ -1826,23 +1826,23 @@ namespace PANENotificationsTabImprovements {
 			____maximumLuxury = 8;
 			
 			// Add the ability to create buildings side-by-side(link color indicates error, but game object placement is successful)
-			Dictionary<BuildingType, List<BuildingType>> s_LinkBuildingBuildings = (Dictionary<BuildingType, List<BuildingType>>) typeof(MapEditor).GetField("s_LinkBuildingBuildings",BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+			Dictionary<BuildingType, List<BuildingType>> linkBuildingBuildings = (Dictionary<BuildingType, List<BuildingType>>) typeof(MapEditor).GetField("s_LinkBuildingBuildings",BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
 			// Fountains no longer link; the groups below link each member to the other three.
-			s_LinkBuildingBuildings.Remove(BuildingType.Fountain);
-			s_LinkBuildingBuildings[BuildingType.Barracks] = new List<BuildingType>{BuildingType.Tower,BuildingType.MilitaryFortS,BuildingType.MilitaryFortL};
-			s_LinkBuildingBuildings[BuildingType.Tower] = new List<BuildingType>{BuildingType.Barracks,BuildingType.MilitaryFortS,BuildingType.MilitaryFortL};
-			s_LinkBuildingBuildings[BuildingType.MilitaryFortS] = new List<BuildingType>{BuildingType.Barracks,BuildingType.Tower,BuildingType.MilitaryFortL};
-			s_LinkBuildingBuildings[BuildingType.MilitaryFortL] = new List<BuildingType>{BuildingType.Barracks,BuildingType.Tower,BuildingType.MilitaryFortS};
+			linkBuildingBuildings.Remove(BuildingType.Fountain);
+			linkBuildingBuildings[BuildingType.Barracks] = new List<BuildingType>{BuildingType.Tower,BuildingType.MilitaryFortS,BuildingType.MilitaryFortL};
+			linkBuildingBuildings[BuildingType.Tower] = new List<BuildingType>{BuildingType.Barracks,BuildingType.MilitaryFortS,BuildingType.MilitaryFortL};
+			linkBuildingBuildings[BuildingType.MilitaryFortS] = new List<BuildingType>{BuildingType.Barracks,BuildingType.Tower,BuildingType.MilitaryFortL};
+			linkBuildingBuildings[BuildingType.MilitaryFortL] = new List<BuildingType>{BuildingType.Barracks,BuildingType.Tower,BuildingType.MilitaryFortS};
 			
-			s_LinkBuildingBuildings[BuildingType.Hospital] = new List<BuildingType>{BuildingType.ScribeSchool,BuildingType.ScribeAcademy,BuildingType.ScribeUniversity};
-			s_LinkBuildingBuildings[BuildingType.ScribeSchool] = new List<BuildingType>{BuildingType.Hospital,BuildingType.ScribeAcademy,BuildingType.ScribeUniversity};
-			s_LinkBuildingBuildings[BuildingType.ScribeAcademy] = new List<BuildingType>{BuildingType.Hospital,BuildingType.ScribeSchool,BuildingType.ScribeUniversity};
-			s_LinkBuildingBuildings[BuildingType.ScribeUniversity] = new List<BuildingType>{BuildingType.Hospital,BuildingType.ScribeSchool,BuildingType.ScribeAcademy};
+			linkBuildingBuildings[BuildingType.Hospital] = new List<BuildingType>{BuildingType.ScribeSchool,BuildingType.ScribeAcademy,BuildingType.ScribeUniversity};
+			linkBuildingBuildings[BuildingType.ScribeSchool] = new List<BuildingType>{BuildingType.Hospital,BuildingType.ScribeAcademy,BuildingType.ScribeUniversity};
+			linkBuildingBuildings[BuildingType.ScribeAcademy] = new List<BuildingType>{BuildingType.Hospital,BuildingType.ScribeSchool,BuildingType.ScribeUniversity};
+			linkBuildingBuildings[BuildingType.ScribeUniversity] = new List<BuildingType>{BuildingType.Hospital,BuildingType.ScribeSchool,BuildingType.ScribeAcademy};
 			
-			s_LinkBuildingBuildings[BuildingType.Bar] = new List<BuildingType>{BuildingType.Theater,BuildingType.Amphitheater,BuildingType.Colosseum};
-			s_LinkBuildingBuildings[BuildingType.Theater] = new List<BuildingType>{BuildingType.Bar,BuildingType.Amphitheater,BuildingType.Colosseum};
-			s_LinkBuildingBuildings[BuildingType.Amphitheater] = new List<BuildingType>{BuildingType.Bar,BuildingType.Theater,BuildingType.Colosseum};
-			s_LinkBuildingBuildings[BuildingType.Colosseum] = new List<BuildingType>{BuildingType.Bar,BuildingType.Theater,BuildingType.Amphitheater};
+			linkBuildingBuildings[BuildingType.Bar] = new List<BuildingType>{BuildingType.Theater,BuildingType.Amphitheater,BuildingType.Colosseum};
+			linkBuildingBuildings[BuildingType.Theater] = new List<BuildingType>{BuildingType.Bar,BuildingType.Amphitheater,BuildingType.Colosseum};
+			linkBuildingBuildings[BuildingType.Amphitheater] = new List<BuildingType>{BuildingType.Bar,BuildingType.Theater,BuildingType.Colosseum};
+			linkBuildingBuildings[BuildingType.Colosseum] = new List<BuildingType>{BuildingType.Bar,BuildingType.Theater,BuildingType.Amphitheater};
 		}
 	}
 }
