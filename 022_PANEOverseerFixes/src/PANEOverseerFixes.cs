@@ -401,50 +401,50 @@ namespace PANEOverseerFixes
         [HarmonyPrefix]
         private static bool UpdateFinanceTextPatch(ref TextMeshProUGUI ____financeText, ref TooltipUser ____financeTooltip)
         {
-            StringBuilder stringBuilder = new StringBuilder();
-            StringBuilder stringBuilder2 = new StringBuilder();
+            StringBuilder financeLines = new StringBuilder();
+            StringBuilder tooltipLines = new StringBuilder();
             LevelMap level = GlobalAccessor.Level;
             int net = level.ThisYearTreasuryData.Net;
 
             // Earnings line
             if (net > 0)
             {
-                stringBuilder.Append(string.Format(LocalizationManager.GetTranslation("Overseers/#Chief_Finances_MadeMoney", true, 0, true, false, (GameObject)null, null, true), TextInfosHelper.FormatWhiteNumbers(net)));
-                stringBuilder2.Append(string.Format(LocalizationManager.GetTranslation("Overseers/#Chief_Finances_MadeMoney_hover", true, 0, true, false, (GameObject)null, null, true), TextInfosHelper.FormatWhiteNumbers(net)));
+                financeLines.Append(string.Format(LocalizationManager.GetTranslation("Overseers/#Chief_Finances_MadeMoney", true, 0, true, false, null, null, true), TextInfosHelper.FormatWhiteNumbers(net)));
+                tooltipLines.Append(string.Format(LocalizationManager.GetTranslation("Overseers/#Chief_Finances_MadeMoney_hover", true, 0, true, false, null, null, true), TextInfosHelper.FormatWhiteNumbers(net)));
             }
 
             // Loss line
             else if (net < 0)
             {
-                stringBuilder.Append(string.Format(LocalizationManager.GetTranslation("Overseers/#Chief_Finances_LostMoney", true, 0, true, false, (GameObject)null, null, true), TextInfosHelper.FormatWhiteNumbers(net)));
-                stringBuilder2.Append(string.Format(LocalizationManager.GetTranslation("Overseers/#Chief_Finances_LostMoney_hover", true, 0, true, false, (GameObject)null, null, true), TextInfosHelper.FormatWhiteNumbers(net)));
+                financeLines.Append(string.Format(LocalizationManager.GetTranslation("Overseers/#Chief_Finances_LostMoney", true, 0, true, false, null, null, true), TextInfosHelper.FormatWhiteNumbers(net)));
+                tooltipLines.Append(string.Format(LocalizationManager.GetTranslation("Overseers/#Chief_Finances_LostMoney_hover", true, 0, true, false, null, null, true), TextInfosHelper.FormatWhiteNumbers(net)));
             }
 
             // Neutral line
             else
             {
-                stringBuilder.Append(LocalizationManager.GetTranslation("Overseers/#Chief_Finances_EquivalentLastYear", true, 0, true, false, (GameObject)null, null, true));
+                financeLines.Append(LocalizationManager.GetTranslation("Overseers/#Chief_Finances_EquivalentLastYear", true, 0, true, false, null, null, true));
             }
 
             // Low taxes line
-            if (level.GetStoredBuildings<House>(true).Any((House h) => true) && level.ThisYearTreasuryData.TaxedPopulationPercentage < 50)
+            if (level.GetStoredBuildings<House>(true).Any() && level.ThisYearTreasuryData.TaxedPopulationPercentage < 50)
             {
-                stringBuilder.AppendLine();
-                stringBuilder.Append(LocalizationManager.GetTranslation("Overseers/#Chief_Finances_LowTaxesCoverage", true, 0, true, false, (GameObject)null, null, true));
-                if (stringBuilder2.Length > 0)
+                financeLines.AppendLine();
+                financeLines.Append(LocalizationManager.GetTranslation("Overseers/#Chief_Finances_LowTaxesCoverage", true, 0, true, false, null, null, true));
+                if (tooltipLines.Length > 0)
                 {
-                    stringBuilder2.AppendLine();
+                    tooltipLines.AppendLine();
                 }
 
-                stringBuilder2.Append(LocalizationManager.GetTranslation("Overseers/#Chief_Finances_LowTaxesCoverage_hover", true, 0, true, false, (GameObject)null, null, true));
+                tooltipLines.Append(LocalizationManager.GetTranslation("Overseers/#Chief_Finances_LowTaxesCoverage_hover", true, 0, true, false, null, null, true));
             }
 
-            ____financeText.text = stringBuilder.ToString();
-            string text = stringBuilder2.ToString();
-            if (text.Length > 0)
+            ____financeText.text = financeLines.ToString();
+            string tooltipText = tooltipLines.ToString();
+            if (tooltipText.Length > 0)
             {
                 ____financeTooltip.enabled = true;
-                ____financeTooltip.TooltipLocale = text;
+                ____financeTooltip.TooltipLocale = tooltipText;
                 return false;
             }
 
@@ -512,7 +512,7 @@ namespace PANEOverseerFixes
             ____library.gameObject.SetActive(false);
             IEnumerable<BuildingType> availableBuildings = ____mapGameplay.Level.AvailableBuildings;
             IEnumerable<InteractiveBuilding> storedBuildings = ____mapGameplay.Level.GetStoredBuildings<InteractiveBuilding>(false);
-            PopulationManager Instance = PopulationManager.Instance;
+            PopulationManager populationManager = PopulationManager.Instance;
 
             // Rows are shown only for buildings the level allows; the rest stay hidden from the
             // SetActive(false) above.
@@ -520,14 +520,14 @@ namespace PANEOverseerFixes
             {
                 int scribalSchoolCount = GetInteractiveBuildingCount(storedBuildings.Where((InteractiveBuilding i) => i.Type == BuildingType.EducationScribalSchool));
 
-                ____scribalSchools.SetValues(scribalSchoolCount, stats.ScribalCanEducate, Instance.ChildrenCount, TextInfosHelper.GetOverseerRatingDescription(stats.ScribalCoverage));
+                ____scribalSchools.SetValues(scribalSchoolCount, stats.ScribalCanEducate, populationManager.ChildrenCount, TextInfosHelper.GetOverseerRatingDescription(stats.ScribalCoverage));
                 ____scribalSchools.gameObject.SetActive(true);
             }
 
             if (availableBuildings.Contains(BuildingType.EducationLibrary))
             {
                 int libraryCount = GetInteractiveBuildingCount(storedBuildings.Where((InteractiveBuilding i) => i.Type == BuildingType.EducationLibrary));
-                ____library.SetValues(libraryCount, stats.LibraryCanEducate, Instance.TotalPopulation, TextInfosHelper.GetOverseerRatingDescription(stats.LibraryCoverage));
+                ____library.SetValues(libraryCount, stats.LibraryCanEducate, populationManager.TotalPopulation, TextInfosHelper.GetOverseerRatingDescription(stats.LibraryCoverage));
                 ____library.gameObject.SetActive(true);
             }
             return false;
@@ -634,164 +634,164 @@ namespace PANEOverseerFixes
             }
 
             __instance.Level.ProsperityCap = Mathf.Min(PopulationManager.Instance.GetProsperityCap(), 100);
-            int num = __instance.MonthlyProsperityRating;
-            int num2 = 0;
+            int previousRating = __instance.MonthlyProsperityRating;
+            int adviceIndex = 0;
 
             // Advice
-            int num3 = 0;
+            int causeAdviceIndex = 0;
 
-            int num4 = __instance.MonthlyProsperityRating;
+            int rating = __instance.MonthlyProsperityRating;
             float unemploymentRatio = WorkforceManager.Instance.UnemploymentRatio;
 
             if (unemploymentRatio > 0.25f)
             {
-                num4 -= 3;
+                rating -= 3;
             }
             else if (unemploymentRatio > 0.17f)
             {
-                num4 -= 2;
+                rating -= 2;
             }
             else if (unemploymentRatio > 0.1f)
             {
-                num4--;
+                rating--;
             }
             else if (unemploymentRatio < 0.05f)
             {
-                num4++;
+                rating++;
             }
 
             int salaryForPlayer = __instance.CityAnnualSalary - __instance.Level.KingdomAnnualSalary;
             if (salaryForPlayer < -5)
             {
-                num4 -= 3;
+                rating -= 3;
             }
             else if (salaryForPlayer < -3)
             {
-                num4 -= 2;
+                rating -= 2;
             }
             else if (salaryForPlayer < 0)
             {
-                num4--;
+                rating--;
             }
             else if (salaryForPlayer > 4)
             {
-                num4 += 3;
+                rating += 3;
             }
             else if (salaryForPlayer > 1)
             {
-                num4 += 2;
+                rating += 2;
             }
             else if (salaryForPlayer > 0)
             {
-                num4++;
+                rating++;
             }
 
             // Retrieve total gain/ loss over the last 12 months
-            int num5 = __instance.Level.GainOnLast12Months.Sum();
-            int num6 = __instance.Level.LossOnLast12Months.Sum();
-            float num7 = 1f;
-            if (num5 != num6)
+            int totalGain = __instance.Level.GainOnLast12Months.Sum();
+            int totalLoss = __instance.Level.LossOnLast12Months.Sum();
+            float gainLossRatio = 1f;
+            if (totalGain != totalLoss)
             {
                 // Both sums are ints, but dividing by the float Max keeps the fraction.
-                num7 = num5 / Mathf.Max(1f, num6);
+                gainLossRatio = totalGain / Mathf.Max(1f, totalLoss);
             }
 
-            if (num7 < 0.5f)
+            if (gainLossRatio < 0.5f)
             {
-                num4 -= 6;
+                rating -= 6;
             }
-            else if (num7 <= 0.8f)
+            else if (gainLossRatio <= 0.8f)
             {
-                num4 -= 3;
+                rating -= 3;
             }
-            else if (num7 < 1f)
+            else if (gainLossRatio < 1f)
             {
-                num4--;
+                rating--;
             }
-            else if (num7 < 1.5f)
+            else if (gainLossRatio < 1.5f)
             {
-                num4++;
+                rating++;
             }
-            else if (num7 < 2f)
+            else if (gainLossRatio < 2f)
             {
-                num4 += 3;
+                rating += 3;
             }
             else
             {
-                num4 += 6;
+                rating += 6;
             }
 
             // Only one cause is picked for advice, in priority order: negative income, then
-            // unemployment, then low wages. num3 stays 0 when there is none.
-            if (num7 < 1)
+            // unemployment, then low wages. causeAdviceIndex stays 0 when there is none.
+            if (gainLossRatio < 1)
             {
-                num3 = ProsperityAdviceStrings.IndexOf("Overseers/#Ratings_Prosperity_NegativeIncome");
+                causeAdviceIndex = ProsperityAdviceStrings.IndexOf("Overseers/#Ratings_Prosperity_NegativeIncome");
             }
             else if (unemploymentRatio > 0.1f)
             {
-                num3 = ProsperityAdviceStrings.IndexOf("Overseers/#Ratings_Prosperity_HighUnemployment");
+                causeAdviceIndex = ProsperityAdviceStrings.IndexOf("Overseers/#Ratings_Prosperity_HighUnemployment");
             }
             else if (salaryForPlayer < 0)
             {
-                num3 = ProsperityAdviceStrings.IndexOf("Overseers/#Ratings_Prosperity_LowWages");
+                causeAdviceIndex = ProsperityAdviceStrings.IndexOf("Overseers/#Ratings_Prosperity_LowWages");
             }
 
 
             if (__instance.TempleComplex != null)
             {
-                num4++;
+                rating++;
             }
 
 
-            IEnumerable<InteractiveBuilding> storedBuildings2 = __instance.Level.GetStoredBuildings<InteractiveBuilding>(true);
+            IEnumerable<InteractiveBuilding> interactiveBuildings = __instance.Level.GetStoredBuildings<InteractiveBuilding>(true);
 
-            if (storedBuildings2.Count((InteractiveBuilding t) => t.Type == BuildingType.EntertainmentZoo) > 0)
+            if (interactiveBuildings.Count((InteractiveBuilding t) => t.Type == BuildingType.EntertainmentZoo) > 0)
             {
-                num4++;
+                rating++;
             }
 
-            if (storedBuildings2.Count((InteractiveBuilding t) => t.Type == BuildingType.EntertainmentRaSennet) > 0)
+            if (interactiveBuildings.Count((InteractiveBuilding t) => t.Type == BuildingType.EntertainmentRaSennet) > 0)
             {
-                num4++;
+                rating++;
             }
 
             // The value is read back after setting because the setter may clamp it, and the advice
             // compares against the stored value.
-            __instance.MonthlyProsperityRating = num4;
-            num4 = __instance.MonthlyProsperityRating;
+            __instance.MonthlyProsperityRating = rating;
+            rating = __instance.MonthlyProsperityRating;
 
-            if (num4 == 100)
+            if (rating == 100)
             {
-                num2 = ProsperityAdviceStrings.IndexOf("Overseers/#Ratings_Prosperity_100");
+                adviceIndex = ProsperityAdviceStrings.IndexOf("Overseers/#Ratings_Prosperity_100");
             }
-            else if (num4 == __instance.Level.ProsperityCap)
+            else if (rating == __instance.Level.ProsperityCap)
             {
-                num2 = ProsperityAdviceStrings.IndexOf("Overseers/#Ratings_Prosperity_LowLevelHouses");
+                adviceIndex = ProsperityAdviceStrings.IndexOf("Overseers/#Ratings_Prosperity_LowLevelHouses");
             }
-            else if (num4 < num)
+            else if (rating < previousRating)
             {
-                num2 = num3;
+                adviceIndex = causeAdviceIndex;
             }
-            else if (num4 == num)
+            else if (rating == previousRating)
             {
-                if (num3 > 0)
+                if (causeAdviceIndex > 0)
                 {
-                    num2 = num3;
+                    adviceIndex = causeAdviceIndex;
                 }
-                else if (num4 <= __instance.Level.ProsperityCap)
+                else if (rating <= __instance.Level.ProsperityCap)
                 {
-                    num2 = ProsperityAdviceStrings.IndexOf("Overseers/#Ratings_Prosperity_LowLevelHouses");
+                    adviceIndex = ProsperityAdviceStrings.IndexOf("Overseers/#Ratings_Prosperity_LowLevelHouses");
                 }
             }
-            else if (num4 > num)
+            else if (rating > previousRating)
             {
-                num2 = ProsperityAdviceStrings.IndexOf("Overseers/#Ratings_Prosperity_RatingRising");
+                adviceIndex = ProsperityAdviceStrings.IndexOf("Overseers/#Ratings_Prosperity_RatingRising");
             }
 
             TreasuryAdditionalData treasuryAdditionalData = new TreasuryAdditionalData((uint)GlobalAccessor.Level.LastTributeYear);
             // The advice index is stored in the packed tribute field and must be repacked into
             // LastTributeYear, otherwise it is lost.
-            treasuryAdditionalData.LastProsperityRatingAdvice = (uint)num2;
+            treasuryAdditionalData.LastProsperityRatingAdvice = (uint)adviceIndex;
             logger.LogInfo($"Evaluated prosperity advice: {ProsperityAdviceStrings[Convert.ToInt32(treasuryAdditionalData.LastProsperityRatingAdvice)]}, id: {treasuryAdditionalData.LastProsperityRatingAdvice}");
 
             GlobalAccessor.Level.LastTributeYear = (int)treasuryAdditionalData.ToInt();
@@ -1117,38 +1117,38 @@ namespace PANEOverseerFixes
         {
             // Moods below 0.5 count as unhappy and moods of 0.7 or more count as happy. Any
             // unhappy god takes priority over happy ones.
-            int num = ____deityMood.Count((KeyValuePair<DeityName, float> g) => g.Value < 0.5f);
-            int num2 = ____deityMood.Count((KeyValuePair<DeityName, float> g) => g.Value >= 0.7f);
+            int unhappyGods = ____deityMood.Count((KeyValuePair<DeityName, float> g) => g.Value < 0.5f);
+            int happyGods = ____deityMood.Count((KeyValuePair<DeityName, float> g) => g.Value >= 0.7f);
 
-            if (num == 0)
+            if (unhappyGods == 0)
             {
-                if (num2 == 0)
+                if (happyGods == 0)
                 {
                     ____lastChiefComment = "Overseers/#Chief_Religion_Appeased";
                 }
                 else
                 {
                     // Four and five gods share a single comment.
-                    string suffix = num2 <= 3 ? num2.ToString() : "4_5";
+                    string suffix = happyGods <= 3 ? happyGods.ToString() : "4_5";
                     ____lastChiefComment = "Overseers/#Chief_Religion_Happy_" + suffix;
                 }
             }
             else
             {
                 // Four and five gods share a single comment.
-                string suffix = num <= 3 ? num.ToString() : "4_5";
-                string text = "Overseers/#Chief_Religion_Furious_" + suffix;
-                LocalizedString localizedString = text + "_1";
-                LocalizedString localizedString2 = text + "_2";
+                string suffix = unhappyGods <= 3 ? unhappyGods.ToString() : "4_5";
+                string furiousKey = "Overseers/#Chief_Religion_Furious_" + suffix;
+                LocalizedString furiousComment = furiousKey + "_1";
+                LocalizedString angryComment = furiousKey + "_2";
                 // The _2 variant is used when some god is angry. Angry means a mood below 0.3, as
                 // set by IsAnyGodAngryPatch.
                 if (__instance.IsAnyGodAngry())
                 {
-                    ____lastChiefComment = localizedString2;
+                    ____lastChiefComment = angryComment;
                 }
                 else
                 {
-                    ____lastChiefComment = localizedString;
+                    ____lastChiefComment = furiousComment;
                 }
             }
 
@@ -1165,53 +1165,53 @@ namespace PANEOverseerFixes
             IEnumerable<ScriptedEvent> runningAttackEvents = runningEvents.Where((ScriptedEvent e) => e.Type == ScriptedEventType.Blockade || e.Type == ScriptedEventType.Attack);
             IEnumerable<ScriptedEvent> runningStaticMilitaryAssistanceEvent = runningEvents.Where((ScriptedEvent e) => e.Type == ScriptedEventType.Assistance);
 
-            List<string> list = new List<string>();
+            List<string> militaryLines = new List<string>();
             if (runningAttackEvents.Any())
             {
                 // The attack that comes soonest decides the wording; 3 or fewer time units
                 // remaining counts as soon.
                 if (runningAttackEvents.OrderBy((ScriptedEvent i) => i.TimeRemaining).FirstOrDefault().TimeRemaining <= 3)
                 {
-                    list.Add(LocalizationManager.GetTranslation("Overseers/#Chief_Military_AttackSoon", true, 0, true, false, (GameObject)null, null, true));
+                    militaryLines.Add(LocalizationManager.GetTranslation("Overseers/#Chief_Military_AttackSoon", true, 0, true, false, null, null, true));
                 }
                 else
                 {
-                    list.Add(LocalizationManager.GetTranslation("Overseers/#Chief_Military_AttackComing", true, 0, true, false, (GameObject)null, null, true));
+                    militaryLines.Add(LocalizationManager.GetTranslation("Overseers/#Chief_Military_AttackComing", true, 0, true, false, null, null, true));
                 }
             }
             else
             {
-                list.Add(LocalizationManager.GetTranslation("Overseers/#Chief_Military_NoAttack", true, 0, true, false, (GameObject)null, null, true));
+                militaryLines.Add(LocalizationManager.GetTranslation("Overseers/#Chief_Military_NoAttack", true, 0, true, false, null, null, true));
             }
 
             if (runningStaticMilitaryAssistanceEvent.Any((ScriptedEvent tr) => tr.State == ScriptedEventState.Triggered && LevelManager.Instance.CityCompanies.Any((CompanyBehavior company) => company.DistantBattle == tr)))
             {
-                list.Add(LocalizationManager.GetTranslation("Overseers/#Chief_Military_TroopsSent", true, 0, true, false, (GameObject)null, null, true));
+                militaryLines.Add(LocalizationManager.GetTranslation("Overseers/#Chief_Military_TroopsSent", true, 0, true, false, null, null, true));
             }
             if (runningStaticMilitaryAssistanceEvent.Any((ScriptedEvent tr) => tr.Resolution == ScriptedEventResolution.Unknown && tr.State == ScriptedEventState.Triggered))
             {
-                list.Add(LocalizationManager.GetTranslation("Overseers/#Chief_Military_RequestForTroops", true, 0, true, false, (GameObject)null, null, true));
+                militaryLines.Add(LocalizationManager.GetTranslation("Overseers/#Chief_Military_RequestForTroops", true, 0, true, false, null, null, true));
             }
 
             IEnumerable<CompanyBehavior> cityCompanies = LevelManager.Instance.CityCompanies;
 
-            bool flag = true;
+            bool noTroops = true;
             foreach (CompanyBehavior companyBehavior in cityCompanies)
             {
                 if (companyBehavior.GetCurrentCapacity() > 0)
                 {
-                    flag = false;
+                    noTroops = false;
                     break;
                 }
             }
-            if (flag)
+            if (noTroops)
             {
-                list.Add(LocalizationManager.GetTranslation("Overseers/#Chief_Military_NoTroops", true, 0, true, false, (GameObject)null, null, true));
+                militaryLines.Add(LocalizationManager.GetTranslation("Overseers/#Chief_Military_NoTroops", true, 0, true, false, null, null, true));
             }
 
-            // At most two lines are shown. The list always has at least the attack line, so
-            // Aggregate never sees an empty list.
-            ____militaryText.text = list.Take(2).Aggregate((string a, string b) => a + "\n" + b);
+            // At most two lines are shown. The militaryLines always has at least the attack line, so
+            // Aggregate never sees an empty militaryLines.
+            ____militaryText.text = militaryLines.Take(2).Aggregate((string a, string b) => a + "\n" + b);
             return false;
         }
 
@@ -1287,8 +1287,8 @@ namespace PANEOverseerFixes
             List<int> source = ____deityMonthsSinceLastFestival.Values.ToList<int>();
             // Negative values mean a god has had no festival. If all are negative, the result is
             // -1; otherwise it is the smallest non-negative month count.
-            bool flag = source.All((int months) => months < 0);
-            __result = flag ? -1 : source.FindAll((int months) => months >= 0).Min<int>();
+            bool noFestivalYet = source.All((int months) => months < 0);
+            __result = noFestivalYet ? -1 : source.FindAll((int months) => months >= 0).Min<int>();
             return false;
         }
 
@@ -1397,26 +1397,26 @@ namespace PANEOverseerFixes
             // A quarter of the population is used as the monthly food use. For example, 2000
             // people give 500, so 1500 food lasts 3 months.
             float supThreshold = PopulationManager.Instance.TotalPopulation * 0.25f;
-            int num = granaries.Count<StorageBuilding>();
-            int num2 = Mathf.FloorToInt(granaries.Sum((StorageBuilding g) => g.CurrentCapacity()));
-            int num3 = 0;
-            int num4 = 0;
+            int granaryCount = granaries.Count<StorageBuilding>();
+            int foodStored = Mathf.FloorToInt(granaries.Sum((StorageBuilding g) => g.CurrentCapacity()));
+            int stockpileFood = 0;
+            int stockedStockpileCount = 0;
             foreach (StorageBuilding storageBuilding in foodStockpiles)
             {
                 // Only the known food types are summed from food stockpiles, and only stockpiles
                 // with some food add to the store count.
-                int num5 = foodTypes.Sum((Good food) => storageBuilding.GetGoodQuantity(food));
-                if (num5 > 0)
+                int stockpileFoodQuantity = foodTypes.Sum((Good food) => storageBuilding.GetGoodQuantity(food));
+                if (stockpileFoodQuantity > 0)
                 {
-                    num4++;
+                    stockedStockpileCount++;
                 }
-                num3 += num5;
+                stockpileFood += stockpileFoodQuantity;
             }
-            num2 += num3;
-            int num6 = num + num4;
-            bool foodOK = num2 > 0;
+            foodStored += stockpileFood;
+            int foodStorageCount = granaryCount + stockedStockpileCount;
+            bool foodOK = foodStored > 0;
             __instance.GetType().GetMethod("set_FoodOK", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(__instance, new object[] { foodOK });
-            if (num2 <= 0)
+            if (foodStored <= 0)
             {
                 overseerStorageLocale = string.Format("<color=#e38a29>{0}</color>", ____foodNothingInStorageLocale);
                 chiefStorageLocale = ____chiefFoodStockSupply1;
@@ -1425,29 +1425,29 @@ namespace PANEOverseerFixes
             {
                 // With no population, the threshold is set to 0.25 to avoid dividing by zero.
                 supThreshold = ((supThreshold != 0f) ? supThreshold : 0.25f);
-                int num7 = Mathf.FloorToInt(num2 / supThreshold);
-                string text = ____foodStorageCountLocale;
-                LocalizationManager.ApplyLocalizationParams(ref text, new Dictionary<string, object>
+                int monthsOfFood = Mathf.FloorToInt(foodStored / supThreshold);
+                string storageCountText = ____foodStorageCountLocale;
+                LocalizationManager.ApplyLocalizationParams(ref storageCountText, new Dictionary<string, object>
                 {
                     {
                         "number",
-                        num6.ToString()
+                        foodStorageCount.ToString()
                     }
                 }, true);
-                // The number is localized and then styled by replacing its text. This also
+                // The number is localized and then styled by replacing its storageCountText. This also
                 // replaces the same digits if they appear elsewhere in the sentence.
-                text = text.Replace(num6.ToString(), TextInfosHelper.FormatWhiteNumbers(num6));
-                string text2 = ____foodStorageDurationLocale;
-                LocalizationManager.ApplyLocalizationParams(ref text2, new Dictionary<string, object>
+                storageCountText = storageCountText.Replace(foodStorageCount.ToString(), TextInfosHelper.FormatWhiteNumbers(foodStorageCount));
+                string storageDurationText = ____foodStorageDurationLocale;
+                LocalizationManager.ApplyLocalizationParams(ref storageDurationText, new Dictionary<string, object>
                 {
                     {
                         "number",
-                        num7.ToString()
+                        monthsOfFood.ToString()
                     }
                 }, true);
-                text2 = text2.Replace(num7.ToString(), TextInfosHelper.FormatWhiteNumbers(num7));
-                overseerStorageLocale = text + " " + text2;
-                switch (num7)
+                storageDurationText = storageDurationText.Replace(monthsOfFood.ToString(), TextInfosHelper.FormatWhiteNumbers(monthsOfFood));
+                overseerStorageLocale = storageCountText + " " + storageDurationText;
+                switch (monthsOfFood)
                 {
                     case 0:
                         chiefStorageLocale = ____chiefFoodStockSupply2;
@@ -1456,7 +1456,7 @@ namespace PANEOverseerFixes
                         chiefStorageLocale = ____chiefFoodStockSupply3;
                         break;
                     default:
-                        chiefStorageLocale = string.Format(____chiefFoodStockSupply4, TextInfosHelper.FormatWhiteNumbers(num7));
+                        chiefStorageLocale = string.Format(____chiefFoodStockSupply4, TextInfosHelper.FormatWhiteNumbers(monthsOfFood));
                         break;
                 }
             }
@@ -1466,20 +1466,20 @@ namespace PANEOverseerFixes
             string overseerProductionLocale = string.Empty;
             // Food supply is the yearly farm output plus the importable food; the shown value
             // divides it by 3.
-            float num8 = MapGameplay.Instance.Level.GetStoredBuildings<Building>(true).Where((Building b) => b is IProduceFood).Cast<IProduceFood>().Sum((IProduceFood p) => p.FoodProductionPerYear) + estimateFoodImportQuantity();
-            bool hasFoodProduction = num8 > 0;
-            __result[0] = string.Format(____foodProductionLocale, TextInfosHelper.FormatWhiteNumbers(Mathf.FloorToInt(num8 / 3f)));
+            float yearlyFoodSupply = MapGameplay.Instance.Level.GetStoredBuildings<Building>(true).Where((Building b) => b is IProduceFood).Cast<IProduceFood>().Sum((IProduceFood p) => p.FoodProductionPerYear) + estimateFoodImportQuantity();
+            bool hasFoodProduction = yearlyFoodSupply > 0;
+            __result[0] = string.Format(____foodProductionLocale, TextInfosHelper.FormatWhiteNumbers(Mathf.FloorToInt(yearlyFoodSupply / 3f)));
             if (refreshComments)
             {
                 // The yearly need is the monthly threshold times 12. For example, 500 times 12
                 // gives 6000, so 4000 supply gives a ratio of 0.67, which falls in the lowest
                 // band.
-                float num9 = supThreshold * 12f;
+                float yearlyFoodNeed = supThreshold * 12f;
                 ____lastFoodComments.Clear();
-                float num10 = num8 / num9;
+                float supplyRatio = yearlyFoodSupply / yearlyFoodNeed;
                 // Ratios from 1.0 to 1.1 use the PX1 comments; values below 1 use the EX bands and
                 // values above 1.1 use the PX bands.
-                if (num10 < 0.75f)
+                if (supplyRatio < 0.75f)
                 {
                     if (!hasFoodProduction)
                     {
@@ -1495,7 +1495,7 @@ namespace PANEOverseerFixes
                     }
                     overseerProductionLocale = "Overseers/#Chief_FoodProduction_Eat_time_2";
                 }
-                else if (num10 < 0.9f)
+                else if (supplyRatio < 0.9f)
                 {
                     if (!hasFoodProduction)
                     {
@@ -1511,7 +1511,7 @@ namespace PANEOverseerFixes
                     }
                     overseerProductionLocale = "Overseers/#Chief_FoodProduction_Eat_time_1_5";
                 }
-                else if (num10 < 1f)
+                else if (supplyRatio < 1f)
                 {
                     if (!hasFoodProduction)
                     {
@@ -1527,7 +1527,7 @@ namespace PANEOverseerFixes
                     }
                     overseerProductionLocale = "Overseers/#Chief_FoodProduction_Eat_time_1";
                 }
-                else if (num10 > 1.5f)
+                else if (supplyRatio > 1.5f)
                 {
                     if (!hasFoodProduction)
                     {
@@ -1543,7 +1543,7 @@ namespace PANEOverseerFixes
                     }
                     overseerProductionLocale = "Overseers/#Chief_FoodProduction_Production_time_2";
                 }
-                else if (num10 > 1.1f)
+                else if (supplyRatio > 1.1f)
                 {
                     if (!hasFoodProduction)
                     {
@@ -1559,7 +1559,7 @@ namespace PANEOverseerFixes
                     }
                     overseerProductionLocale = "Overseers/#Chief_FoodProduction_Production_time_1_5";
                 }
-                else if (num10 >= 1f)
+                else if (supplyRatio >= 1f)
                 {
                     if (!hasFoodProduction)
                     {
@@ -3212,18 +3212,18 @@ namespace PANEOverseerFixes
             ____wharfBuilding = wharf;
             ____activationWrapper.GetComponent<Image>().sprite = ____wharfBuilding.TransportWharf ? ____battleSettings.TransportBkg : ____battleSettings.WarshipBkg;
             string key = "Walkers/#" + (____wharfBuilding.TransportWharf ? "transportship" : "warship");
-            ____shipName.text = LocalizationManager.GetTranslation(key, true, 0, true, false, (GameObject)null, null, true);
+            ____shipName.text = LocalizationManager.GetTranslation(key, true, 0, true, false, null, null, true);
             ____activationWrapper.SetActive(true);
             ____status.gameObject.SetActive(false);
             ____location.gameObject.SetActive(false);
             if (wharf.TransportWharf)
             {
                 // Two transport slots per wharf; the status shows how many companies are aboard.
-                int num = 2 - wharf.CountTransportSlot();
-                string text = (num > 1) ? LocalizationManager.GetTranslation("#Companies", true, 0, true, false, (GameObject)null, null, true) : LocalizationManager.GetTranslation("#Company", true, 0, true, false, (GameObject)null, null, true);
-                ____status.text = num.ToString() + "/2 " + text;
+                int companiesAboard = 2 - wharf.CountTransportSlot();
+                string companyLabel = (companiesAboard > 1) ? LocalizationManager.GetTranslation("#Companies", true, 0, true, false, null, null, true) : LocalizationManager.GetTranslation("#Company", true, 0, true, false, null, null, true);
+                ____status.text = companiesAboard.ToString() + "/2 " + companyLabel;
                 WorldMapCityState worldMapCityState = wharf.TransportShipLocation();
-                ____location.text = ((worldMapCityState != null) ? LocalizationManager.GetTranslation(worldMapCityState.CityTermName, true, 0, true, false, (GameObject)null, null, true) : "");
+                ____location.text = ((worldMapCityState != null) ? LocalizationManager.GetTranslation(worldMapCityState.CityTermName, true, 0, true, false, null, null, true) : "");
                 ____status.gameObject.SetActive(true);
                 ____location.gameObject.SetActive(true);
             }
@@ -3251,13 +3251,13 @@ namespace PANEOverseerFixes
         {
             __instance.GetType().GetMethod("ClearShipsView", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(__instance, new object[] { });
             var wharfBuildings = LevelManager.Instance.CityWharf.Where((WharfBuilding w) => w.RequireWood && w.HasShip);
-            int num = 0;
+            int slotIndex = 0;
             foreach (WharfBuilding wharfBuilding in wharfBuildings)
             {
-                ____shipsOverseers[num].Init(wharfBuilding);
-                num++;
+                ____shipsOverseers[slotIndex].Init(wharfBuilding);
+                slotIndex++;
                 // Stops when the overseer slots are full; further wharves are not shown.
-                if (num >= ____shipsOverseers.Length)
+                if (slotIndex >= ____shipsOverseers.Length)
                 {
                     break;
                 }
@@ -3344,35 +3344,35 @@ namespace PANEOverseerFixes
         [HarmonyPrefix]
         public static bool UpdateCrimeTextPatch(MapGameplay ____mapGameplay, TextMeshProUGUI ____crimeText, TooltipUser ____crimeTooltip)
         {
-            int num = ____mapGameplay.TheftInTheYear;
+            int theftInTheYear = ____mapGameplay.TheftInTheYear;
             int theftThisYear = ____mapGameplay.Level.TheftThisYear;
-            string text = "Overseers/#Chief_Crime_";
+            string crimeKey = "Overseers/#Chief_Crime_";
             // Theft in the year lifts the lowest band to "40" even when the running count is 0.
-            if (num <= 0)
+            if (theftInTheYear <= 0)
             {
-                text += ((theftThisYear > 0) ? "40" : "0");
+                crimeKey += ((theftThisYear > 0) ? "40" : "0");
             }
-            else if (num <= 3)
+            else if (theftInTheYear <= 3)
             {
-                text += "40";
+                crimeKey += "40";
             }
-            else if (num <= 6)
+            else if (theftInTheYear <= 6)
             {
-                text += "60";
+                crimeKey += "60";
             }
             else
             {
-                text += "80";
+                crimeKey += "80";
             }
-            string translation = LocalizationManager.GetTranslation(text, true, 0, true, false, (GameObject)null, null, true);
+            string translation = LocalizationManager.GetTranslation(crimeKey, true, 0, true, false, null, null, true);
             string extraDebenText = "";
             if (theftThisYear > 0)
             {
-                extraDebenText = string.Format(LocalizationManager.GetTranslation("Overseers/#Chief_Crime_StolenDebens", true, 0, true, false, (GameObject)null, null, true), theftThisYear);
+                extraDebenText = string.Format(LocalizationManager.GetTranslation("Overseers/#Chief_Crime_StolenDebens", true, 0, true, false, null, null, true), theftThisYear);
             }
             // Trim removes the trailing newline when there is no stolen amount.
             ____crimeText.text = (translation + "\n" + extraDebenText).Trim();
-            ____crimeTooltip.TooltipLocale = LocalizationManager.GetTranslation(text + "_hover", true, 0, true, false, (GameObject)null, null, true);
+            ____crimeTooltip.TooltipLocale = LocalizationManager.GetTranslation(crimeKey + "_hover", true, 0, true, false, null, null, true);
             return false;
         }
 
@@ -3443,13 +3443,13 @@ namespace PANEOverseerFixes
         {
             TreasuryAdditionalData treasuryAdditionalData = new TreasuryAdditionalData((uint)GlobalAccessor.Level.LastTributeYear);
             // Full years spent in debt. An anniversary is a month whose count is an exact multiple
-            // of 12. For example, 24 months gives num 2, which applies -35; 12 months gives num 1,
+            // of 12. For example, 24 months gives yearsInDebt 2, which applies -35; 12 months gives yearsInDebt 1,
             // which applies -15.
-            int num = (int)treasuryAdditionalData.MonthsInDebt / 12;
+            int yearsInDebt = (int)treasuryAdditionalData.MonthsInDebt / 12;
 
-            bool debtAnniversaryReached = num > 0 && treasuryAdditionalData.MonthsInDebt % 12 == 0;
+            bool debtAnniversaryReached = yearsInDebt > 0 && treasuryAdditionalData.MonthsInDebt % 12 == 0;
             if (debtAnniversaryReached && customConfigs.EnableDebtConsequences)
-                MapGameplay.Instance.KingdomRating -= num == 1 ? 15 : 35;
+                MapGameplay.Instance.KingdomRating -= yearsInDebt == 1 ? 15 : 35;
 
             // The notification is shown on every anniversary, even when debt consequences are
             // disabled and the rating is left unchanged.
@@ -3472,7 +3472,7 @@ namespace PANEOverseerFixes
         private static void ResetMonthsInDebtPatch(LevelMap __instance)
         {
             // Skipped while a save file is being deserialized
-            if (GlobalAccessor.DeserializationStep == false && MapGameplay.Instance.Treasury >= 0)
+            if (!GlobalAccessor.DeserializationStep && MapGameplay.Instance.Treasury >= 0)
             {
                 LevelMap level = GlobalAccessor.Level;
                 TreasuryAdditionalData treasuryAdditionalData = new TreasuryAdditionalData((uint)level.LastTributeYear);
@@ -3556,7 +3556,7 @@ namespace PANEOverseerFixes
                 PoliticalRequestEntry entry = ____entryPerEvent[ev];
                 TextMeshProUGUI titlePart = (TextMeshProUGUI) entry.GetType().GetField("_requestName", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(entry);
                 string reasonStr = ev.Reason.ToString();
-                titlePart.text = LocalizationManager.GetTranslation("Overseers/#Request_" + reasonStr, true, 0, true, false, (GameObject)null, null, true);
+                titlePart.text = LocalizationManager.GetTranslation("Overseers/#Request_" + reasonStr, true, 0, true, false, null, null, true);
             }
 
         }
@@ -3773,15 +3773,15 @@ namespace PANEOverseerFixes
                 UnityEngine.Object.Destroy(child.gameObject);
             }
             UnityEngine.Object.Instantiate(____linePrefab, ____bottomCommentContainer).text = ____publicHealthManager.GetNutritionCondition();
-            string getAdditionalCondition = ____publicHealthManager.GetAdditionalCondition();
-            if (!string.IsNullOrEmpty(getAdditionalCondition))
+            string additionalCondition = ____publicHealthManager.GetAdditionalCondition();
+            if (!string.IsNullOrEmpty(additionalCondition))
             {
                 // One separator and one line are added for each comment line.
-                string[] array = getAdditionalCondition.Trim().Split('\n');
-                for (int i = 0; i < array.Length; i++)
+                string[] conditionLines = additionalCondition.Trim().Split('\n');
+                for (int i = 0; i < conditionLines.Length; i++)
                 {
                     UnityEngine.Object.Instantiate(____separatorPrefab, ____bottomCommentContainer);
-                    UnityEngine.Object.Instantiate(____linePrefab, ____bottomCommentContainer).text = array[i];
+                    UnityEngine.Object.Instantiate(____linePrefab, ____bottomCommentContainer).text = conditionLines[i];
                 }
             }
             return false;
@@ -3799,7 +3799,7 @@ namespace PANEOverseerFixes
         {
             // Exactly 1 month uses the singular text.
             string plurality = remainingMonths == 1 ? "Singular" : "Plural";
-            string timeRemainingLocale = LocalizationManager.GetTranslation("Overseers/#Request_TimeRemaining_" + plurality, true, 0, true, false, (GameObject)null, null, true);
+            string timeRemainingLocale = LocalizationManager.GetTranslation("Overseers/#Request_TimeRemaining_" + plurality, true, 0, true, false, null, null, true);
             ____timingText.text = string.Format(timeRemainingLocale, TextInfosHelper.FormatWhiteNumbers(remainingMonths));
         }
 
@@ -3813,8 +3813,8 @@ namespace PANEOverseerFixes
             TextMeshProUGUI ____timingText)
         {
             ____requestName.text = ev.Reason == EventReason.EgyptianCityAttacked || ev.Reason == EventReason.DistantCityAttacked ?
-                LocalizationManager.GetTranslation("Events/#EgyptianCityAttacked_City_Title", true, 0, true, false, (GameObject)null, null, true) :
-                LocalizationManager.GetTranslation("Events/#DistantBattle_City_Title", true, 0, true, false, (GameObject)null, null, true);
+                LocalizationManager.GetTranslation("Events/#EgyptianCityAttacked_City_Title", true, 0, true, false, null, null, true) :
+                LocalizationManager.GetTranslation("Events/#DistantBattle_City_Title", true, 0, true, false, null, null, true);
             ____requestName.fontSize = 15f;
             ____requestName.fontSizeMin = ____requestName.fontSize;
             ____requestName.fontSizeMax = ____requestName.fontSize;
@@ -3822,12 +3822,12 @@ namespace PANEOverseerFixes
 
             // Throws if the event's related city is not on the map.
             WorldMapCityState worldMapCityState = GlobalAccessor.Level.MapCityStates[ev.RelatedCityId];
-            ____troopRequestLocationText.text = "<color=white><b>" + LocalizationManager.GetTranslation(worldMapCityState.CityTermName, true, 0, true, false, (GameObject)null, null, true) + "</b></color>";
-            string locale = worldMapCityState.TradeFromLand ? LocalizationManager.GetTranslation("Worldmap/#TradeRouteInfoLand", true, 0, true, false, (GameObject)null, null, true) : LocalizationManager.GetTranslation("Worldmap/#TradeRouteInfoWater", true, 0, true, false, (GameObject)null, null, true);
+            ____troopRequestLocationText.text = "<color=white><b>" + LocalizationManager.GetTranslation(worldMapCityState.CityTermName, true, 0, true, false, null, null, true) + "</b></color>";
+            string locale = worldMapCityState.TradeFromLand ? LocalizationManager.GetTranslation("Worldmap/#TradeRouteInfoLand", true, 0, true, false, null, null, true) : LocalizationManager.GetTranslation("Worldmap/#TradeRouteInfoWater", true, 0, true, false, null, null, true);
             int militaryAmount = ev.MilitaryAmount;
             // Up to 45 soldiers counts as Small, up to 90 as Average and above that as Large.
             string opportunity = militaryAmount <= 45 ? "Small" : (militaryAmount <= 90 ? "Average" : "Large");
-            ____troopRequestRouteText.text = string.Format(LocalizationManager.GetTranslation("Overseers/#TroopRequest_" + opportunity, true, 0, true, false, (GameObject)null, null, true), locale, militaryAmount);
+            ____troopRequestRouteText.text = string.Format(LocalizationManager.GetTranslation("Overseers/#TroopRequest_" + opportunity, true, 0, true, false, null, null, true), locale, militaryAmount);
             UpdateRequestTimingTextPatch(____timingText, ev.TimeRemaining);
         }
 
@@ -3904,13 +3904,13 @@ namespace PANEOverseerFixes
                         __instance.GetType().GetMethod("Refresh", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(__instance, new object[] { });
                     };
                     row.TradeRuleSelector.onValueChanged.AddListener(onValueChangedCallBack);
-                    GameObject _quantityPart = (GameObject)row.GetType().GetField("_quantityPart", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(row);
+                    GameObject rowQuantityPart = (GameObject)row.GetType().GetField("_quantityPart", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(row);
                     // Rows without choices keep the game's state; no rule can be read for them.
                     if (row.AvailableChoices != null)
                     {
                         TradeRule rule = row.AvailableChoices[row.TradeRuleSelector.value].Rule;
                         // Quantity controls are shown for any rule except None.
-                        _quantityPart.SetActive(rule != TradeRule.None);
+                        rowQuantityPart.SetActive(rule != TradeRule.None);
                         if (rule == TradeRule.UsePriceGradient || rule == TradeRule.OnlyExchange)
                         {
                             logger.LogInfo($"Refresh: Import or export by overseer for good: {good}");
@@ -3929,9 +3929,9 @@ namespace PANEOverseerFixes
                             row.QuantityPlus.gameObject.SetActive(true);
                         }
 
-                        GoodAvailability _lastRoadState = (GoodAvailability)row.GetType().GetField("_lastRoadState", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(row);
+                        GoodAvailability roadState = (GoodAvailability)row.GetType().GetField("_lastRoadState", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(row);
 
-                        if (_lastRoadState == GoodAvailability.None || _lastRoadState == GoodAvailability.NotAvailable)
+                        if (roadState == GoodAvailability.None || roadState == GoodAvailability.NotAvailable)
                         {
                             row.TradeRuleSelector.gameObject.SetActive(false);
                             row.QuantityInput.interactable = false;
@@ -3939,7 +3939,7 @@ namespace PANEOverseerFixes
                             row.QuantityMinus.gameObject.SetActive(false);
                             row.QuantityPlus.interactable = false;
                             row.QuantityPlus.gameObject.SetActive(false);
-                            _quantityPart.SetActive(false);
+                            rowQuantityPart.SetActive(false);
                         }
                     }
                 }

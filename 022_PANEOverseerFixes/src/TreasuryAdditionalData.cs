@@ -24,18 +24,18 @@ namespace PANEOverseerFixes
         public UInt32 LastKingdomRatingFallCause;
         public UInt32 LastProsperityRatingAdvice;
 
-        private const UInt32 LastYearTributeBitMask = (uint)(0b11111111_11111111);
+        private const UInt32 LastYearTributeBitMask = 0b11111111_11111111;
         /// <summary>
         /// Only bit 16. Bit 17 is neither read nor written, so it always comes back as zero.
         /// </summary>
-        private const UInt32 TributeNotPaidLastYearBitMask = (uint)(0b1_00000000_00000000);
-        private const UInt32 TributeNotPaidTotalYearsBitMask = (uint)(0b11_000000_00000000_00000000_00000000u);
+        private const UInt32 TributeNotPaidLastYearBitMask = 0b1_00000000_00000000;
+        private const UInt32 TributeNotPaidTotalYearsBitMask = 0b11_000000_00000000_00000000_00000000u;
         private const Int32 TributeNotPaidTotalYearsBitShift = 30;
-        private const UInt32 MonthsInDebtBitMask = (uint)(0b111111_00000000_00000000_00000000u);
+        private const UInt32 MonthsInDebtBitMask = 0b111111_00000000_00000000_00000000u;
         private const Int32 MonthsInDebtBitShift = 24;
-        private const UInt32 LastKingdomRatingFallCauseBitMask = (uint)(0b111_00000000_00000000_00000u);
+        private const UInt32 LastKingdomRatingFallCauseBitMask = 0b111_00000000_00000000_00000u;
         private const Int32 LastKingdomRatingFallCauseBitShift = 21;
-        private const UInt32 LastProsperityRatingAdviceBitMask = (uint)(0b111_00_00000000_00000000u);
+        private const UInt32 LastProsperityRatingAdviceBitMask = 0b111_00_00000000_00000000u;
         private const Int32 LastProsperityRatingAdviceBitShift = 18;
 
 
@@ -56,10 +56,10 @@ namespace PANEOverseerFixes
             // Example: a tribute of 500 with MonthsInDebt 2 packs to 500 + (2 << 24) = 33554932.
             return LastYearTribute
                 + (UInt32)(TributeNotPaidLastYear ? (1 << 16) : 0)
-                + (UInt32)(TributeNotPaidTotalYears << TributeNotPaidTotalYearsBitShift)
-                + (UInt32)(MonthsInDebt << MonthsInDebtBitShift)
-                + (UInt32)(LastKingdomRatingFallCause << LastKingdomRatingFallCauseBitShift)
-                + (UInt32)(LastProsperityRatingAdvice << LastProsperityRatingAdviceBitShift);
+                + (TributeNotPaidTotalYears << TributeNotPaidTotalYearsBitShift)
+                + (MonthsInDebt << MonthsInDebtBitShift)
+                + (LastKingdomRatingFallCause << LastKingdomRatingFallCauseBitShift)
+                + (LastProsperityRatingAdvice << LastProsperityRatingAdviceBitShift);
         }
     }
 }
