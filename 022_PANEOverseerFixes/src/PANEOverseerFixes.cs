@@ -17,7 +17,7 @@ using System.Runtime.CompilerServices;
 
 namespace PANEOverseerFixes
 {
-    [BepInPlugin("PANEOverseerFixes", "PANE_OverseerFixes", "0.0.1")]
+    [BepInPlugin(ModGUID, ModName, VersionString)]
     public class PANEOverseerFixes : BaseUnityPlugin
     {
         private const string ModGUID = "PANEOverseerFixes";
@@ -38,7 +38,7 @@ namespace PANEOverseerFixes
         private static int LibraryCoverage = 1200; // Number of people each library can educate. Library can educate people of all ages.
 
         // Allows us access to the House GetActiveCountPriestVisit method.
-        private static MethodInfo GetActiveCountPriestVisitMethod = typeof(House).GetMethod("GetActiveCountPriestVisit", BindingFlags.Instance | BindingFlags.NonPublic);
+        private static MethodInfo getActiveCountPriestVisitMethod = typeof(House).GetMethod("GetActiveCountPriestVisit", BindingFlags.Instance | BindingFlags.NonPublic);
 
         private static CustomConfigs customConfigs;
 
@@ -163,10 +163,10 @@ namespace PANEOverseerFixes
             float jugglerTotalCoverage = instance.GetBuildingData(BuildingType.EntertainmentJuggler)[3];
             float musicianTotalCoverage = instance.GetBuildingData(BuildingType.EntertainmentMusician)[3];
             float dancerTotalCoverage = instance.GetBuildingData(BuildingType.EntertainmentDancer)[3];
-            float senethdTotalCoverage = instance.GetBuildingData(BuildingType.EntertainmentRaSennet)[3];
+            float senetHouseTotalCoverage = instance.GetBuildingData(BuildingType.EntertainmentRaSennet)[3];
             float zooTotalCoverage = instance.GetBuildingData(BuildingType.EntertainmentZoo)[3];
 
-            EntertainmentManager.CoverageKey key = new EntertainmentManager.CoverageKey(jugglerTotalCoverage, musicianTotalCoverage, dancerTotalCoverage, senethdTotalCoverage, zooTotalCoverage);
+            EntertainmentManager.CoverageKey key = new EntertainmentManager.CoverageKey(jugglerTotalCoverage, musicianTotalCoverage, dancerTotalCoverage, senetHouseTotalCoverage, zooTotalCoverage);
             if (____ratingByCoverage.ContainsKey(key))
             {
                 ____cultureRating = ____ratingByCoverage[key];
@@ -254,7 +254,7 @@ namespace PANEOverseerFixes
 
             int activePavilionCount = GetStageBuildingCount(____pavilions, performerType);
 
-            __result = (activePavilionCount) * DancerCoverage;
+            __result = activePavilionCount * DancerCoverage;
 
             return false;
         }
@@ -272,9 +272,9 @@ namespace PANEOverseerFixes
             ref IEnumerable<InteractiveBuilding> ____senethHouses,
             ref IEnumerable<InteractiveBuilding> ____zoos)
         {
-            int activeSenateHouseCount = GetInteractiveBuildingCount(____senethHouses);
+            int activeSenetHouseCount = GetInteractiveBuildingCount(____senethHouses);
 
-            __result = activeSenateHouseCount * SenetHouseCoverage;
+            __result = activeSenetHouseCount * SenetHouseCoverage;
 
             return false;
         }
@@ -1100,7 +1100,7 @@ namespace PANEOverseerFixes
         {
             // Calls a private House method through reflection. The cast fails if its return type
             // is not int.
-            int activePriestVisitCount = (int) GetActiveCountPriestVisitMethod.Invoke(house, new object[] { });
+            int activePriestVisitCount = (int) getActiveCountPriestVisitMethod.Invoke(house, new object[] { });
             result = activePriestVisitCount >= requiredMinCount;
 
             return false;
