@@ -1209,8 +1209,8 @@ namespace PANEOverseerFixes
                 militaryLines.Add(LocalizationManager.GetTranslation("Overseers/#Chief_Military_NoTroops", true, 0, true, false, null, null, true));
             }
 
-            // At most two lines are shown. The militaryLines always has at least the attack line, so
-            // Aggregate never sees an empty militaryLines.
+            // At most two lines are shown. The list always has at least the attack line, so
+            // Aggregate never sees an empty list.
             ____militaryText.text = militaryLines.Take(2).Aggregate((string a, string b) => a + "\n" + b);
             return false;
         }
@@ -1434,7 +1434,7 @@ namespace PANEOverseerFixes
                         foodStorageCount.ToString()
                     }
                 }, true);
-                // The number is localized and then styled by replacing its storageCountText. This also
+                // The number is localized and then styled by replacing its text. This also
                 // replaces the same digits if they appear elsewhere in the sentence.
                 storageCountText = storageCountText.Replace(foodStorageCount.ToString(), TextInfosHelper.FormatWhiteNumbers(foodStorageCount));
                 string storageDurationText = ____foodStorageDurationLocale;
@@ -3443,7 +3443,7 @@ namespace PANEOverseerFixes
         {
             TreasuryAdditionalData treasuryAdditionalData = new TreasuryAdditionalData((uint)GlobalAccessor.Level.LastTributeYear);
             // Full years spent in debt. An anniversary is a month whose count is an exact multiple
-            // of 12. For example, 24 months gives yearsInDebt 2, which applies -35; 12 months gives yearsInDebt 1,
+            // of 12. For example, 24 months gives 2 years, which applies -35; 12 months gives 1 year,
             // which applies -15.
             int yearsInDebt = (int)treasuryAdditionalData.MonthsInDebt / 12;
 
