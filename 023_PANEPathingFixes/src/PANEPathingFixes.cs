@@ -64,45 +64,45 @@ namespace PANEPathingFixes
             {
                 // Half the footprint, rounded down: Size 3 gives 1, Size 4 gives 2, so the start
                 // cell sits that far past the south corner on both axes.
-                int num = ((__instance.Size % 2 == 0) ? __instance.Size / 2 : (__instance.Size - 1) / 2);
-                int x = __instance.SouthCornerCell.x - num;
-                int y = __instance.SouthCornerCell.y - num;
+                int halfSize = ((__instance.Size % 2 == 0) ? __instance.Size / 2 : (__instance.Size - 1) / 2);
+                int x = __instance.SouthCornerCell.x - halfSize;
+                int y = __instance.SouthCornerCell.y - halfSize;
                 CellCoord cellCoordStart = new CellCoord(x, y);
                 // Directions 1 and 7 swap the step lengths of the two probes: there the first
                 // target moves one cell and the second moves Size cells, for other rotations the
                 // reverse.
-                CellCoord target = Isometric.GetTarget(cellCoordStart, (Isometric.Direction)rotation, (rotation == 1 || rotation == 7) ? 1 : __instance.Size);
-                CellCoord target2 = Isometric.GetTarget(__instance.SouthCornerCell, (Isometric.Direction)rotation, (rotation == 1 || rotation == 7) ? __instance.Size : 1);
+                CellCoord firstTarget = Isometric.GetTarget(cellCoordStart, (Isometric.Direction)rotation, (rotation == 1 || rotation == 7) ? 1 : __instance.Size);
+                CellCoord secondTarget = Isometric.GetTarget(__instance.SouthCornerCell, (Isometric.Direction)rotation, (rotation == 1 || rotation == 7) ? __instance.Size : 1);
 
-                Vector3 start = target.ToWorldAStar();
-                Vector3 end = target2.ToWorldAStar();
-                ABPath obj = ABPath.Construct(start, end);
-                obj.nnConstraint.graphMask = GlobalAccessor.DirectionGraph_Water;
+                Vector3 start = firstTarget.ToWorldAStar();
+                Vector3 end = secondTarget.ToWorldAStar();
+                ABPath probePath = ABPath.Construct(start, end);
+                probePath.nnConstraint.graphMask = GlobalAccessor.DirectionGraph_Water;
                 // Only the tag bits in 48 may be crossed by this probe path, together with the
                 // water graph mask above.
-                obj.enabledTags = 48;
-                AstarPath.StartPath(obj);
+                probePath.enabledTags = 48;
+                AstarPath.StartPath(probePath);
 
                 // The dock point is returned synchronously, so the path must be finished before
                 // its nodes are read.
-                obj.BlockUntilCalculated();
-                if (!obj.error && obj.vectorPath.Count > 0)
+                probePath.BlockUntilCalculated();
+                if (!probePath.error && probePath.vectorPath.Count > 0)
                 {
-                    CellCoord cellCoord = ((Vector3)obj.path[0].position).ToCellCoord();
-                    CellCoord cellCoord2 = ((Vector3)obj.path[obj.path.Count - 1].position).ToCellCoord();
+                    CellCoord firstNode = ((Vector3)probePath.path[0].position).ToCellCoord();
+                    CellCoord lastNode = ((Vector3)probePath.path[probePath.path.Count - 1].position).ToCellCoord();
                     // Prefer the exact second target, then the exact first target, otherwise the
                     // first node the search snapped to.
-                    if (cellCoord2 == target2)
-                        __result = target2;
-                    else if (cellCoord == target)
-                        __result = target;
+                    if (lastNode == secondTarget)
+                        __result = secondTarget;
+                    else if (firstNode == firstTarget)
+                        __result = firstTarget;
                     else
-                        __result = cellCoord;
+                        __result = firstNode;
                 }
                 else
                 {
                     // With no usable path the second probe target is used as it stands.
-                    __result = target2;
+                    __result = secondTarget;
                 }
 
                 // Returning false skips the game's own dock point calculation entirely.
@@ -189,7 +189,7 @@ namespace PANEPathingFixes
                 Building building = cell.Building;
                 // A walker standing on a bridge-style ferry landing is never switched to boat
                 // mode, even on water.
-                bool isNotBridge = building == null || (int)building.Type != (int)BuildingType.BridgeWayPassengerFerryLanding;
+                bool isNotBridge = building == null || building.Type != BuildingType.BridgeWayPassengerFerryLanding;
                 bool isWater = cell.IsWater();
                 bool isFerryLandingOnWater = (building != null && building.Type == BuildingType.WayPassengerFerryLanding) && isWater;
                 logger.LogInfo(string.Format("Walker: {0}, isNotBridge: {1}, isWater: {2}, isFerryLandingOnWater: {3}", walker.Type, isNotBridge, isWater, isFerryLandingOnWater));
@@ -297,12 +297,12 @@ namespace PANEPathingFixes
             // adds cells, so each pair is handled once.
             if (!GlobalAccessor.DeserializationStep && __instance.MainFerry)
             {
-                HashSet<CellCoord> hashSet = new HashSet<CellCoord>();
+                HashSet<CellCoord> adjacentWaterCells = new HashSet<CellCoord>();
                 // Water beside both ends is merged, then added to the existing path before the
                 // original method runs on it.
-                hashSet.UnionWith((IEnumerable<CellCoord>)GetAdjacentWaterCells(__instance.OccupiedCoords));
-                hashSet.UnionWith((IEnumerable<CellCoord>)GetAdjacentWaterCells(__instance.ConnectedFerry.OccupiedCoords));
-                __instance.WaterPath.UnionWith((IEnumerable<CellCoord>)hashSet);
+                adjacentWaterCells.UnionWith(GetAdjacentWaterCells(__instance.OccupiedCoords));
+                adjacentWaterCells.UnionWith(GetAdjacentWaterCells(__instance.ConnectedFerry.OccupiedCoords));
+                __instance.WaterPath.UnionWith(adjacentWaterCells);
             }
             // The original UpdateWaterPathOnly still runs afterwards with the enlarged path.
             return true;
