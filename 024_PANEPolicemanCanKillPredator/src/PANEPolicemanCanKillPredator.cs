@@ -27,7 +27,7 @@ namespace PANEPolicemanCanKillPredator
             logger.LogInfo($"Plugin PANE-Policeman-Can-Kill-Predator is loaded!");
 			
 			string configPath = Path.Combine(Application.dataPath, "../ModConfigs.json");
-			bool isPlugin1Enabled = true;
+			bool isEnabled = true;
 
 			// Read settings from file if it exists, otherwise use defaults
 			if (File.Exists(configPath))
@@ -35,13 +35,13 @@ namespace PANEPolicemanCanKillPredator
 				try {
 					JSONNode configJSONFile = JSON.Parse(File.ReadAllText(configPath));
 					// On a parse error the catch keeps the default, so the patch stays enabled.
-					isPlugin1Enabled = configJSONFile["PolicemanCanKillPredator"].AsBool;
+					isEnabled = configJSONFile["PolicemanCanKillPredator"].AsBool;
 				} catch (System.Exception) {
 					logger.LogInfo($"Invalid ModConfigs.json file. Ensure that file format is a valid JSON.");
 				}
 			} 
 			
-			if (isPlugin1Enabled)
+			if (isEnabled)
 			{
 				// Patches are applied only when enabled, so turning it off leaves the game
 				// unchanged.
@@ -52,7 +52,7 @@ namespace PANEPolicemanCanKillPredator
 
 		[HarmonyPatch(typeof(PolicemanBehavior), "CheckOtherWalkersOnCell")]
 		[HarmonyPostfix]
-		private static void PANEPolicemanCanKillPredatorPatch(PolicemanBehavior __instance, ref bool ____attacking)
+		private static void CheckOtherWalkersOnCellPatch(PolicemanBehavior __instance, ref bool ____attacking)
 		{
 			// Reflection for _level property
 			PropertyInfo levelInfo = typeof(WalkerBehavior).GetProperty("_level", BindingFlags.NonPublic | BindingFlags.Instance);
