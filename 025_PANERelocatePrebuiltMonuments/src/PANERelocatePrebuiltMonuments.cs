@@ -17,11 +17,6 @@ public class PANERelocatePrebuiltMonuments : BaseUnityPlugin
 
     private static ManualLogSource logger;
 
-    public PANERelocatePrebuiltMonuments()
-    {
-        // Default constructor
-    }
-
     /// <summary>
     /// Keyed by the level's CityName string; a mission not listed here is left as the game defines
     /// it.
@@ -50,8 +45,6 @@ public class PANERelocatePrebuiltMonuments : BaseUnityPlugin
     [HarmonyPostfix]
     private static void PrebuiltMonumentPatch(Monument __instance, List<IMonumentStep> ____steps, ref int ____currentStepIndex)
     {
-        
-        string cityName = GlobalAccessor.Level.CityName;
         if (isAllowedPrebuiltMonument(__instance.Type))
         {
             // Marks listed monuments as prebuilt so the required-monument count and the finish
@@ -108,7 +101,7 @@ public class PANERelocatePrebuiltMonuments : BaseUnityPlugin
                 // The building bar is read by reflection from a private UIManager field so its
                 // lock icons match the level's building states; before the bar exists only the
                 // states are set, and OnMapReadyCallback sets its icons later.
-                BuildingBar _buildingBar = (BuildingBar) UIManager.Instance.GetType().GetField("_buildingBar", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(UIManager.Instance);
+                BuildingBar buildingBar = (BuildingBar) UIManager.Instance.GetType().GetField("_buildingBar", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(UIManager.Instance);
                 // A type is unlocked only while no stored monument of that type is flagged
                 // prebuilt; once one exists, the type is locked so it cannot be placed a second
                 // time.
@@ -116,12 +109,12 @@ public class PANERelocatePrebuiltMonuments : BaseUnityPlugin
                 {
                     logger.LogInfo($"Unlocking building: {type}");
                     level.BuildingStates[type] = MapBuildingState.Unlocked;
-                    _buildingBar?.SetBuildingLock(type, false);
+                    buildingBar?.SetBuildingLock(type, false);
                 } else
                 {
                     logger.LogInfo($"Locking building: {type}");
                     level.BuildingStates[type] = MapBuildingState.Locked;
-                    _buildingBar?.SetBuildingLock(type, true);
+                    buildingBar?.SetBuildingLock(type, true);
                 }
 
             }
