@@ -39,8 +39,8 @@ namespace PANEScreenAspectFix
             PlayerOptions.GraphicsSection graphics = GlobalAccessor.PlayerOptions.Graphics;
             // The flag is true when nothing changed since the last run (all four cached sizes
             // match), so the early return skips recomputing the rect.
-            bool hasChanged = (____lastAskedWidth == graphics.Width && ____lastAskedHeight == graphics.Height && ____lastScreenWidth == (float)Screen.width && ____lastScreenHeight == (float)Screen.height);
-            if (hasChanged)
+            bool isUnchanged = (____lastAskedWidth == graphics.Width && ____lastAskedHeight == graphics.Height && ____lastScreenWidth == Screen.width && ____lastScreenHeight == Screen.height);
+            if (isUnchanged)
             {
                 // Returning false from a prefix stops the game's own UpdateRect from running.
                 return false;
@@ -49,8 +49,8 @@ namespace PANEScreenAspectFix
             // Caching the sizes before returning keeps later calls a no-op until a size changes.
             ____lastAskedWidth = graphics.Width;
             ____lastAskedHeight = graphics.Height;
-            ____lastScreenWidth = (float)Screen.width;
-            ____lastScreenHeight = (float)Screen.height;
+            ____lastScreenWidth = Screen.width;
+            ____lastScreenHeight = Screen.height;
             // A full-screen viewport rect fills the screen at any aspect instead of letterboxing
             // to one ratio.
             ____cam.rect = new Rect(0f, 0f, 1, 1);
