@@ -39,26 +39,26 @@ namespace PANEShipwrightFixes
             // the original method and leaves TargetWharf as it was.
             if (multiTargetPath.chosenTarget == -1)
                 return false;
-            int num = multiTargetPath.chosenTarget;
+            int targetIndex = multiTargetPath.chosenTarget;
             // If the chosen target was not actually found, fall back to a found target. Returning
             // false when none is found skips selection for this path.
             if (!multiTargetPath.targetsFound[multiTargetPath.chosenTarget])
             {
-                num = -1;
-                int num2 = Enumerable.Count<Cell>(GlobalAccessor.Level.Cells);
+                targetIndex = -1;
+                int fewestTargetPoints = GlobalAccessor.Level.Cells.Count();
                 for (int i = 0; i < multiTargetPath.targetsFound.Length; i++)
                 {
-                    if (multiTargetPath.targetsFound[i] && multiTargetPath.targetPoints.Length < num2)
+                    if (multiTargetPath.targetsFound[i] && multiTargetPath.targetPoints.Length < fewestTargetPoints)
                     {
-                        num2 = multiTargetPath.targetPoints.Length;
-                        num = i;
+                        fewestTargetPoints = multiTargetPath.targetPoints.Length;
+                        targetIndex = i;
                     }
                 }
-                if (num == -1)
+                if (targetIndex == -1)
                     return false;
             }
 
-            CellCoord arg = Enumerable.Last<Vector3>(multiTargetPath.vectorPaths[num]).ToCellCoord();
+            CellCoord pathEnd = multiTargetPath.vectorPaths[targetIndex].Last().ToCellCoord();
             Type type = __instance.GetType();
             // These private members are reached by reflection, so their names must match the
             // game's members exactly, or GetMethod returns null and the call throws.
@@ -98,7 +98,7 @@ namespace PANEShipwrightFixes
             // assumes TargetWharf is set and a Wood stock entry exists.
             if (__instance.TargetWharf.RequireWood)
             {
-                Enumerable.FirstOrDefault(((InteractiveBuilding)__instance).Stocks, (m) => m.Type == Good.Wood).Quantity += __instance.WharshipWoodPrice;
+                __instance.Stocks.FirstOrDefault(m => m.Type == Good.Wood).Quantity += __instance.WharshipWoodPrice;
                 __instance.UpdateStockPile();
             }
         }
@@ -109,7 +109,7 @@ namespace PANEShipwrightFixes
             // This runs before the original output, and returning true still runs it.
             if (__instance.TargetWharf.RequireWood)
             {
-                Enumerable.FirstOrDefault(((InteractiveBuilding)__instance).Stocks, (m) => m.Type == Good.Wood).Quantity -= __instance.WharshipWoodPrice;
+                __instance.Stocks.FirstOrDefault(m => m.Type == Good.Wood).Quantity -= __instance.WharshipWoodPrice;
                 __instance.UpdateStockPile();
             }
             return true;
