@@ -46,11 +46,6 @@ public class PANESoundFixes : BaseUnityPlugin
     
     private static List<MapMusicMode> musicModes;
 
-    public PANESoundFixes()
-    {
-        
-    }
-
     /// <summary>
     /// Config flags and clips are set before Harmony patches, so the patched methods find the
     /// loaded dictionaries and the chosen options from their first call.
@@ -124,7 +119,7 @@ public class PANESoundFixes : BaseUnityPlugin
             var audioClip = backgroundAudioClips[MapGameplay.Instance.Level.Climate].PickOne();
             // About half the time the sound sits on the cursor's cell. Otherwise it is moved up to
             // 100 units either way on x and y.
-            var sfxPosition = Isometric.MouseToCell().ToWorldBuilding() + (Random.Range(0, 2) != 0 ? new Vector3(0, 0, 0) : new Vector3(Random.Range(-100f, 100f), Random.Range(-100f, 100f), 0));
+            var sfxPosition = Isometric.MouseToCell().ToWorldBuilding() + (Random.Range(0, 2) != 0 ? Vector3.zero : new Vector3(Random.Range(-100f, 100f), Random.Range(-100f, 100f), 0));
             __instance.PlaySFX(audioClip, false, true, sfxPosition);
             
             // Time between background sounds
