@@ -12,7 +12,7 @@ using I2.Loc.SimpleJSON;
 
 namespace PANEStorageDeliveryFixes
 {
-	[BepInPlugin("PANEStorageDeliveryFixes", "PANE_StorageDeliveryFixes", "0.0.1")]
+	[BepInPlugin(ModGUID, ModName, VersionString)]
 	public partial class PANEStorageDeliveryFixes : BaseUnityPlugin
 	{
 		// Constants from BepInExPlugin class
@@ -35,10 +35,10 @@ namespace PANEStorageDeliveryFixes
 		private static bool PreventImportOnBroke = true;
 
 		// InteractiveBuilding private methods
-		private static MethodInfo GetSpawnedWalkerCountMethod = typeof(InteractiveBuilding).GetMethod("GetSpawnedWalkerCount", BindingFlags.NonPublic | BindingFlags.Instance);
+		private static MethodInfo getSpawnedWalkerCountMethod = typeof(InteractiveBuilding).GetMethod("GetSpawnedWalkerCount", BindingFlags.NonPublic | BindingFlags.Instance);
 		// GathererBuilding private methods
-		private static MethodInfo CheckWalkerSpawningHuntingMethod = typeof(GathererBuilding).GetMethod("CheckWalkerSpawning_Hunting", BindingFlags.NonPublic | BindingFlags.Instance);
-		private static MethodInfo CheckWalkerSpawningCollectibleMethod = typeof(GathererBuilding).GetMethod("CheckWalkerSpawning_Collectible", BindingFlags.NonPublic | BindingFlags.Instance);
+		private static MethodInfo checkWalkerSpawningHuntingMethod = typeof(GathererBuilding).GetMethod("CheckWalkerSpawning_Hunting", BindingFlags.NonPublic | BindingFlags.Instance);
+		private static MethodInfo checkWalkerSpawningCollectibleMethod = typeof(GathererBuilding).GetMethod("CheckWalkerSpawning_Collectible", BindingFlags.NonPublic | BindingFlags.Instance);
 
 		private void Awake()
 		{

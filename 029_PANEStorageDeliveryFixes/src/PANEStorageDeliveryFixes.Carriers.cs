@@ -69,13 +69,13 @@ namespace PANEStorageDeliveryFixes
 						// Storages are filtered by validity and a free carrier, sorted by
 						// straight-line distance, then checked for road connection, so the
 						// costlier connection test runs last.
-						MethodInfo IsValidCandidateBuildingMethod = type.GetMethod(
+						MethodInfo isValidCandidateBuildingMethod = type.GetMethod(
 							"IsValidCandidateBuilding",
 							BindingFlags.NonPublic | BindingFlags.Instance
 						);
 						// Equivilant to linq lambda expression
 						var sortedValidStorages = storages
-							.Where(s => (bool)IsValidCandidateBuildingMethod.Invoke(__instance, new object[] { s, false }) && s.HasAvailableCarrier(false))
+							.Where(s => (bool)isValidCandidateBuildingMethod.Invoke(__instance, new object[] { s, false }) && s.HasAvailableCarrier(false))
 							.OrderBy(s => Isometric.Distance(coord, s.SpawnPoint))
 							.Where(s => level.AreRoadsConnected(coord, s.SpawnPoint, true))
 							.ToList();
@@ -95,11 +95,11 @@ namespace PANEStorageDeliveryFixes
 							// 150 is sent.
 							var merch = new Merchandise(good, Mathf.Min(storageGoodQty, itemQty), Merchandise.GenerateUniqueId());
 
-							MethodInfo ConsumeRequestMethod = type.GetMethod(
+							MethodInfo consumeRequestMethod = type.GetMethod(
 								"ConsumeRequest",
 								BindingFlags.NonPublic | BindingFlags.Instance
 							);
-							Building nextBuildingToStock = (Building)ConsumeRequestMethod.Invoke(
+							Building nextBuildingToStock = (Building)consumeRequestMethod.Invoke(
 								__instance, 
 								new object[] { item, merch }
 							);

@@ -23,7 +23,7 @@ namespace PANEStorageDeliveryFixes
 			if (____goingToStorage) {
 				// Stores the storage the buyer actually reached, so the original handler uses that
 				// one.
-				____storage = (StorageBuilding)(Building)__instance.DestinationBuilding;
+				____storage = (StorageBuilding)__instance.DestinationBuilding;
 			}
 			return true; // run original
 		}
@@ -106,7 +106,7 @@ namespace PANEStorageDeliveryFixes
 			if (!__instance.HasWorkforceAccess || !__instance.HasSufficientStaff || ____walkerSpawning) {
 				return false;
 			}
-			var spawnedWalkerCount = (int)GetSpawnedWalkerCountMethod.Invoke(__instance, new object[] { });
+			var spawnedWalkerCount = (int)getSpawnedWalkerCountMethod.Invoke(__instance, new object[] { });
 			// Stock plus what walkers in the field may still bring must stay below capacity; e.g.
 			// 80 + 2 * 10 >= 100 stops spawning.
 			if (__instance.Stock.Quantity + spawnedWalkerCount * ____gathererCapacity >= __instance.MaximumCapacity) {
@@ -117,8 +117,8 @@ namespace PANEStorageDeliveryFixes
 			}
 			if (
 				__instance.IsHunter 
-				? (bool)CheckWalkerSpawningHuntingMethod.Invoke(__instance, new object[] {})
-				: (bool)CheckWalkerSpawningCollectibleMethod.Invoke(__instance, new object[] { })
+				? (bool)checkWalkerSpawningHuntingMethod.Invoke(__instance, new object[] {})
+				: (bool)checkWalkerSpawningCollectibleMethod.Invoke(__instance, new object[] { })
 			) {
 				__instance.SpawnWalker();
 			}

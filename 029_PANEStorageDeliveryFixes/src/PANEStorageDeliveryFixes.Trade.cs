@@ -62,7 +62,7 @@ namespace PANEStorageDeliveryFixes
 
 				int cost = GlobalAccessor.Level.GoodImportExportPrice[good].BuyPrice;
 
-				var merch = (Merchandise)tradable.ToMerchandise();
+				var merch = tradable.ToMerchandise();
 
 				float importQty = initialQuantity;
 				GoodData data;
@@ -127,11 +127,11 @@ namespace PANEStorageDeliveryFixes
 			var good = tradable.Good;
 			int initialQuantity = tradable.Quantity;
 
-			var merch = (Merchandise)tradable.ToMerchandise();
+			var merch = tradable.ToMerchandise();
 			// The reservation is released before withdrawing so the reserved goods can be taken.
 			storage.RemoveStockReservation(merch, true);
 			GoodData goodData = GlobalAccessor.Level.GoodData[tradable.Good];
-			float num = GlobalAccessor.Level.GoodImportExportPrice[good].SellPrice * CommerceManager.Instance.RaBlessingExportPriceModifier;
+			float sellPrice = GlobalAccessor.Level.GoodImportExportPrice[good].SellPrice * CommerceManager.Instance.RaBlessingExportPriceModifier;
 			// The withdrawal may return less than asked; only what was returned is counted and
 			// paid for.
 			int exportedQuantity = (int)storage.Withdraw(good, initialQuantity, true).Quantity;
@@ -140,11 +140,11 @@ namespace PANEStorageDeliveryFixes
 				logger.LogInfo($"No goods exported because storage probably rejected withdrawal. Good: {good}. exportQty: {exportedQuantity}, quantity: {initialQuantity}");
 			}
 
-			CommerceManager.CityTradeRoute tradeRouteForCity2 = CommerceManager.Instance.GetTradeRouteForCity(order.OriginCity);
-			if (tradeRouteForCity2.ImportedThisYear.ContainsKey(good))
-				tradeRouteForCity2.ImportedThisYear[good] += exportedQuantity;
+			CommerceManager.CityTradeRoute tradeRouteForCity = CommerceManager.Instance.GetTradeRouteForCity(order.OriginCity);
+			if (tradeRouteForCity.ImportedThisYear.ContainsKey(good))
+				tradeRouteForCity.ImportedThisYear[good] += exportedQuantity;
 			else
-				tradeRouteForCity2.ImportedThisYear.Add(good, exportedQuantity);
+				tradeRouteForCity.ImportedThisYear.Add(good, exportedQuantity);
 			GlobalAccessor.Level.GoodData[good].ThisYearExportedQuantity += exportedQuantity;
 
 			// Determines if still active
@@ -158,7 +158,7 @@ namespace PANEStorageDeliveryFixes
 
 			// Sell price includes the blessing modifier and is in hundredths: 300 and 50 units
 			// give 150.
-			int amt = Mathf.RoundToInt(num * exportedQuantity * 0.01f);
+			int amt = Mathf.RoundToInt(sellPrice * exportedQuantity * 0.01f);
 			MapGameplay inst = MapGameplay.Instance;
 			inst.Level.ThisYearTreasuryData.Exports += amt;
 			inst.Level.GainThisMonth += amt;
