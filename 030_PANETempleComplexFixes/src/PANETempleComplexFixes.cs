@@ -111,7 +111,7 @@ public class PANETempleComplexFixes : BaseUnityPlugin
     )
     {
         // Messages are only replaced when the original method reported valid downgrade conditions.
-        if (__result == true)
+        if (__result)
         {
             // The else-if means a message already rewritten to Devolve_NoMortuary from
             // Evolve_NoMortuary is not turned again into Devolve_NoPhysician in the same call.
