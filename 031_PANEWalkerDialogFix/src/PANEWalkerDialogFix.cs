@@ -35,11 +35,6 @@ namespace PANEWalkerDialogFix
 
         private static List<string> tombRobberDialogs = new List<string> { "Walkers/#robber_e01", "Walkers/#robber_e02" }; 
 
-        public PANEWalkerDialogFix()
-        {
-
-        }
-
         private void Awake()
         {
             logger = Logger;
@@ -135,10 +130,9 @@ namespace PANEWalkerDialogFix
                 allDialogs.Add(prefix + "09");
             }
 
-            var picked = allDialogs.PickOne();
             // Returning false skips the original method, so __result must always be set here; an
             // empty string stands in for a null pick.
-            __result = picked != null ? picked : string.Empty;
+            __result = allDialogs.PickOne() ?? string.Empty;
             return false;
         }
 
@@ -239,7 +233,7 @@ namespace PANEWalkerDialogFix
             if (__instance.Type == BuildingType.School &&
                 GlobalAccessor.GameplaySettings.WalkerPrefabs.TryGetValue(WalkerType.TEACHER, out GameObject newWalkerPrefab))
             {
-                ((InteractiveBuilding)__instance).WalkerPrefab = newWalkerPrefab;
+                __instance.WalkerPrefab = newWalkerPrefab;
             }
         }
 
@@ -268,7 +262,7 @@ namespace PANEWalkerDialogFix
             // teacher's visit counts as the service this slot tracks.
             if (type == WalkerType.TEACHER && __instance.DaySinceWalkerVisited != null)
             {
-                __instance.DaySinceWalkerVisited[(int)(WalkerType.BRIEF_TAX)] = 0;
+                __instance.DaySinceWalkerVisited[(int)WalkerType.BRIEF_TAX] = 0;
             }
         }
 
@@ -283,7 +277,7 @@ namespace PANEWalkerDialogFix
             // month. Example: a GUID hash of -37 with a month of 12 days gives day 1. The hash
             // comes from the GUID, so the day stays fixed for that house.
             if (((int)__instance.CurrentHouseLevel) < 15 || 
-                ((int)TimeManager.Instance.CurrentDay) != (Mathf.Abs(serializationGuid.GetHashCode()) % TimeManager.s_MonthDuration))
+                TimeManager.Instance.CurrentDay != (Mathf.Abs(serializationGuid.GetHashCode()) % TimeManager.s_MonthDuration))
             {
                 return;
             }
@@ -358,12 +352,12 @@ namespace PANEWalkerDialogFix
         private static CellCoord GetScribeSpawnPoint(House house)
         {
             LevelMap level = GlobalAccessor.Level;
-            CellCoord northCornerCell = ((Building)house).NorthCornerCell;
-            int width = ((Building)house).Width;
-            int height = ((Building)house).Height;
+            CellCoord northCornerCell = house.NorthCornerCell;
+            int width = house.Width;
+            int height = house.Height;
             CellCoord target = Isometric.GetTarget(northCornerCell, Isometric.Direction.NORTH_EAST, 1);
             Cell firstCell = level.GetCell(target);
-            if ((object)firstCell != null && firstCell.ContainsAdditionalData<RoadCellData>())
+            if (firstCell != null && firstCell.ContainsAdditionalData<RoadCellData>())
             {
                 return target;
             }
@@ -376,7 +370,7 @@ namespace PANEWalkerDialogFix
                     // last one ended.
                     target = Isometric.GetTarget(target, direction, 1);
                     Cell cell = level.GetCell(target);
-                    if ((object)cell != null && cell.ContainsAdditionalData<RoadCellData>())
+                    if (cell != null && cell.ContainsAdditionalData<RoadCellData>())
                     {
                         return target;
                     }
@@ -385,7 +379,7 @@ namespace PANEWalkerDialogFix
             foreach (StaggeredCellCoord ringCoord in Isometric.GetRingCoordsFromRange(northCornerCell.ToStaggered(), 2))
             {
                 Cell ringCell = level.GetCell(ringCoord);
-                if ((object)ringCell != null && ringCell.ContainsAdditionalData<RoadCellData>())
+                if (ringCell != null && ringCell.ContainsAdditionalData<RoadCellData>())
                 {
                     return ringCoord.ToDiamond();
                 }
@@ -437,7 +431,7 @@ namespace PANEWalkerDialogFix
         /// </summary>
         private static string GetDockWorkerState(DockBuilding dockBuilding) 
         {
-            HashSet<WalkerBehavior> spawnedWalkerHashset = (HashSet<WalkerBehavior>)dockBuilding
+            HashSet<WalkerBehavior> spawnedWalkers = (HashSet<WalkerBehavior>)dockBuilding
             .GetType()
             .GetField("_spawnedWalkers", BindingFlags.NonPublic | BindingFlags.Instance)
             .GetValue(dockBuilding);
@@ -445,17 +439,15 @@ namespace PANEWalkerDialogFix
             int import = 0;
             int export = 0;
 
-            foreach (WalkerBehavior walker in spawnedWalkerHashset)
+            foreach (WalkerBehavior walker in spawnedWalkers)
             {
                 if(walker is CarrierBehavior)
                 {
                     CarrierBehavior carrierBehavior = (CarrierBehavior)walker;
 
-                    var returningField = carrierBehavior.GetType()
+                    bool returning = (bool)carrierBehavior.GetType()
                         .GetField("_returning", BindingFlags.NonPublic | BindingFlags.Instance)
                         .GetValue(carrierBehavior);
-
-                    bool returning = (bool)returningField;
 
                     if (returning) {
                         if(carrierBehavior.Delivery != null && carrierBehavior.Delivery.Quantity > 0)
@@ -569,9 +561,9 @@ namespace PANEWalkerDialogFix
             {
                 foreach (Building building in buildings)
                 {
-                    if ((BuildingType)(((Building)building).Type) == BuildingType.CommonHouse)
+                    if (building.Type == BuildingType.CommonHouse)
                     {
-                        var house = (building as House);
+                        var house = building as House;
                         var houseLevel = (int)house.CurrentHouseLevel;
                         if(____maxTaxCoverageSeen < houseLevel)
                         {
