@@ -498,9 +498,9 @@ namespace PANEWorldMapCityIconsFix
                     foreach (JSONNode monumentPosition in missionBuilding["monuments"].AsArray.Childs)
                     {
                         BuildingType monumentType = (BuildingType)Enum.Parse(typeof(BuildingType), monumentPosition["type"].Value);
-                        var monumentPos1 = monumentPosition["position"];
+                        var positionNode = monumentPosition["position"];
                         Vector3 monumentPos = new Vector3(
-                            monumentPos1["x"].AsFloat, monumentPos1["y"].AsFloat, monumentPos1["z"].AsFloat
+                            positionNode["x"].AsFloat, positionNode["y"].AsFloat, positionNode["z"].AsFloat
                         );
                         monuments.Add((monumentType, monumentPos));
                     }
@@ -614,11 +614,11 @@ namespace PANEWorldMapCityIconsFix
 
         [HarmonyPatch(typeof(CampaignSelector), "MoveTo")]
         [HarmonyPrefix]
-        public static bool MoveTo(ref Vector2 a_position, CampaignMap ____campaignWIdget)
+        public static bool MoveToPatch(ref Vector2 a_position, CampaignMap ____campaignWIdget)
         {
             Vector2 offsetPosition = Vector2.zero;
-            List<CampaignCity> SelectableCities = ____campaignWIdget.Cities.Where(c => c.State == CampaignCity.ECampaignCityStatus.Selectable).ToList();
-            foreach (CampaignCity campaignCity in SelectableCities)
+            List<CampaignCity> selectableCities = ____campaignWIdget.Cities.Where(c => c.State == CampaignCity.ECampaignCityStatus.Selectable).ToList();
+            foreach (CampaignCity campaignCity in selectableCities)
             {
                 if (missionMapPositionOffsets.ContainsKey(campaignCity.MapFileName))
                 {
@@ -960,14 +960,14 @@ namespace PANEWorldMapCityIconsFix
             if (moveMap != Vector2.zero)
             {
                 // Width and Heigth of the field
-                Vector2 FullRectSize = sizeOf(____mapFullRect);
+                Vector2 fullRectSize = sizeOf(____mapFullRect);
                 Vector2 mapContainerRectSize = sizeOf(____mapContainerRect);
 
                 // Half of the overflow of the scaled map beyond the visible container bounds
                 // mapCenter on each axis. Example: a 2000-wide map at scale 1.5 in a 1200-wide
                 // container gives (3000 - 1200) / 2 = 900, so x is clamped to -900..900.
-                Vector2 xRange = new Vector2(-(FullRectSize.x * ____mapScale - mapContainerRectSize.x) / 2, (FullRectSize.x * ____mapScale - mapContainerRectSize.x) / 2);
-                Vector2 yRange = new Vector2(-(FullRectSize.y * ____mapScale - mapContainerRectSize.y) / 2, (FullRectSize.y * ____mapScale - mapContainerRectSize.y) / 2);
+                Vector2 xRange = new Vector2(-(fullRectSize.x * ____mapScale - mapContainerRectSize.x) / 2, (fullRectSize.x * ____mapScale - mapContainerRectSize.x) / 2);
+                Vector2 yRange = new Vector2(-(fullRectSize.y * ____mapScale - mapContainerRectSize.y) / 2, (fullRectSize.y * ____mapScale - mapContainerRectSize.y) / 2);
 
                 // move the map the player scrolled
                 ____mapCenter += new Vector2(-moveMap.x, -moveMap.y);
