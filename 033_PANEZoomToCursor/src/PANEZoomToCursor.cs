@@ -18,7 +18,7 @@ namespace PANEZoomToCursor
             logger = base.Logger;
             logger.LogInfo($"Plugin {modGUID} is loaded!");
 
-            var harmony = Harmony.CreateAndPatchAll(typeof(PANEZoomToCursor));
+            Harmony.CreateAndPatchAll(typeof(PANEZoomToCursor));
             logger.LogInfo($"PANEZoomToCursor applied!");
         }
         
