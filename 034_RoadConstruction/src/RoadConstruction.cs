@@ -12,7 +12,7 @@ using System.Linq;
 
 namespace RoadConstruction
 {
-    [BepInPlugin("ExampleAuthor.RoadConstruction", "!Fix - Road Construction", "1.1.3")]
+    [BepInPlugin(ModGUID, ModName, VersionString)]
     public class RoadConstruction : BaseUnityPlugin
     {
         private const string ModGUID = "ExampleAuthor.RoadConstruction";
@@ -71,13 +71,13 @@ namespace RoadConstruction
                             result = true;
 
                             // check if both neighbours of any pair of adjacent directions are Irrigation ditches
-                            List<(Direction x, Direction y)> items = new List<(Direction x, Direction y)>();
-                            items.Add((Direction.NORTH, Direction.EAST));
-                            items.Add((Direction.EAST, Direction.SOUTH));
-                            items.Add((Direction.SOUTH, Direction.WEST));
-                            items.Add((Direction.WEST, Direction.NORTH));
+                            List<(Direction x, Direction y)> adjacentDirectionPairs = new List<(Direction x, Direction y)>();
+                            adjacentDirectionPairs.Add((Direction.NORTH, Direction.EAST));
+                            adjacentDirectionPairs.Add((Direction.EAST, Direction.SOUTH));
+                            adjacentDirectionPairs.Add((Direction.SOUTH, Direction.WEST));
+                            adjacentDirectionPairs.Add((Direction.WEST, Direction.NORTH));
 
-                            foreach ((Direction x, Direction y) in items)
+                            foreach ((Direction x, Direction y) in adjacentDirectionPairs)
                             {
                                 CellCoord coordDiagonalX = Isometric.GetTarget(cellCoordDiamond, x);
                                 CellCoord coordDiagonalY = Isometric.GetTarget(cellCoordDiamond, y);
@@ -132,13 +132,13 @@ namespace RoadConstruction
                             // Only exactly two diagonal ditches make the cell a valid crossing; a
                             // lone ditch end (zero or one) or a junction (three or four) is
                             // refused, as is any diagonal ditch that already carries a road.
-                            if (result == true && (ditchCounter >= 3 || ditchCounter <= 1))
+                            if (result && (ditchCounter >= 3 || ditchCounter <= 1))
                             {
                                 result = false;
                             }
 
                             //allows to build road over 3 ditches in row
-                            if (result == true && previousNoRoadCoords.Contains(cellCoordDiamond))
+                            if (result && previousNoRoadCoords.Contains(cellCoordDiamond))
                             {
                                 noRoadCoords.Clear();
                                 //when road above ditch, can place road only on middle diagonal and only in case the road is one more road before so its on the straight line
@@ -217,11 +217,11 @@ namespace RoadConstruction
             if (conf_roadBehavior.Value)
             {
                 var currentInstructions = instructions.ToList();
-                FieldInfo vector2yf = typeof(UnityEngine.Vector2).GetField("y", AccessTools.all);
+                FieldInfo vector2YField = typeof(UnityEngine.Vector2).GetField("y", AccessTools.all);
                 // The operand type is compared before Equals so that ldfld instructions whose
                 // operand is not a FieldInfo are skipped; only the first load of Vector2.y is
                 // matched.
-                int index = currentInstructions.FindIndex(instruction => instruction.opcode == OpCodes.Ldfld && instruction.operand?.GetType() == vector2yf?.GetType() && (instruction.operand?.Equals(vector2yf) ?? false));
+                int index = currentInstructions.FindIndex(instruction => instruction.opcode == OpCodes.Ldfld && instruction.operand?.GetType() == vector2YField?.GetType() && (instruction.operand?.Equals(vector2YField) ?? false));
                 if (index != -1)
                 {
                     // The two instructions go right after the load, so the y component is doubled
