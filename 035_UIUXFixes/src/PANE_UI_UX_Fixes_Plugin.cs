@@ -17,7 +17,7 @@ using Debug = UnityEngine.Debug;
 
 namespace UI_UX_Fixes;
 
-[BepInPlugin("PANE_UI_UX_Fixes", "!Fix - UI/UX", "1.0.0")]
+[BepInPlugin(ModGUID, ModName, VersionString)]
 public class PANE_UI_UX_Fixes_Plugin : BaseUnityPlugin
 {
     private const string ModGUID = "PANE_UI_UX_Fixes";
@@ -34,12 +34,12 @@ public class PANE_UI_UX_Fixes_Plugin : BaseUnityPlugin
 
     private void Awake()
     {
-        PANE_UI_UX_Fixes_Plugin.logger = base.Logger;
-        PANE_UI_UX_Fixes_Plugin.logger.LogInfo((object)"Plugin !Fix - UI/UX is loaded!");
-        PANE_UI_UX_Fixes_Plugin.conf_buildingFlags = ((BaseUnityPlugin)this).Config.Bind<bool>("Settings", "Flag orientation", true, "Enabling this setting will fix flag orientation on rotated buildings");
-        PANE_UI_UX_Fixes_Plugin.conf_EncycloSorting = ((BaseUnityPlugin)this).Config.Bind<bool>("Settings", "Guide/Encyclopedia Sorting", true, "Enabling this setting will sort alphabeticaly Guide an Encyclopedia in any language.");
-        Harmony.CreateAndPatchAll(typeof(PANE_UI_UX_Fixes_Plugin), null);
-        PANE_UI_UX_Fixes_Plugin.logger.LogInfo((object)"!Fix - UI/UX applied!");
+        logger = Logger;
+        logger.LogInfo("Plugin !Fix - UI/UX is loaded!");
+        conf_buildingFlags = Config.Bind("Settings", "Flag orientation", true, "Enabling this setting will fix flag orientation on rotated buildings");
+        conf_EncycloSorting = Config.Bind("Settings", "Guide/Encyclopedia Sorting", true, "Enabling this setting will sort alphabeticaly Guide an Encyclopedia in any language.");
+        Harmony.CreateAndPatchAll(typeof(PANE_UI_UX_Fixes_Plugin));
+        logger.LogInfo("!Fix - UI/UX applied!");
     }
 
     [HarmonyPatch(typeof(InteractiveBuilding), "ToggleAnimation")]
@@ -51,7 +51,7 @@ public class PANE_UI_UX_Fixes_Plugin : BaseUnityPlugin
             // Runs only after an animation is switched on, and only for "_Symmetry" animations
             // whose "flag" bone currently has ScaleX exactly -1, meaning the flag is mirrored
             // along with the building.
-            if (PANE_UI_UX_Fixes_Plugin.conf_buildingFlags.Value && isOn && !((UnityEngine.Object)(object)____buildingSpineAnimation == (UnityEngine.Object)null) && ____buildingSpineAnimation.AnimationName.Contains("_Symmetry") && ((SkeletonRenderer)____buildingSpineAnimation).Skeleton != null && ((SkeletonRenderer)____buildingSpineAnimation).Skeleton.FindBone("flag") is Bone bone && bone.ScaleX == -1f)
+            if (conf_buildingFlags.Value && isOn && ____buildingSpineAnimation != null && ____buildingSpineAnimation.AnimationName.Contains("_Symmetry") && ____buildingSpineAnimation.Skeleton != null && ____buildingSpineAnimation.Skeleton.FindBone("flag") is Bone bone && bone.ScaleX == -1f)
             {
                 Spine.AnimationState animationState = ____buildingSpineAnimation.AnimationState;
                 TrackEntry current = animationState.GetCurrent(0);
@@ -79,13 +79,13 @@ public class PANE_UI_UX_Fixes_Plugin : BaseUnityPlugin
                 }
                 else
                 {
-                    PANE_UI_UX_Fixes_Plugin.logger.LogInfo((object)"ScaleTimeline not found in the current animation.");
+                    logger.LogInfo("ScaleTimeline not found in the current animation.");
                 }
             }
         }
         catch (Exception ex)
         {
-            Debug.LogWarning((object)$"Unable to load {MethodBase.GetCurrentMethod().Name}\n{ex}");
+            Debug.LogWarning($"Unable to load {MethodBase.GetCurrentMethod().Name}\n{ex}");
         }
     }
 
@@ -95,7 +95,7 @@ public class PANE_UI_UX_Fixes_Plugin : BaseUnityPlugin
     {
         try
         {
-            if (PANE_UI_UX_Fixes_Plugin.conf_EncycloSorting.Value)
+            if (conf_EncycloSorting.Value)
             {
                 // Only terms ending in "_Title" are kept, ordered by their translation in the
                 // current language rather than by key. Translations are fetched once per term
@@ -113,26 +113,24 @@ public class PANE_UI_UX_Fixes_Plugin : BaseUnityPlugin
                                                  })
                                    orderby pair.LocalizedText
                                    select pair.Term).ToArray();
-                EncyclopediaLink indexLinkTemplate = ____indexLinkTemplate;
                 Transform indexTransform = ____indexTransform;
                 // The list is replaced, not cleared, so every Init call creates a fresh set of
                 // index links in sorted order.
                 ____links = new List<EncyclopediaLink>();
-                string[] array = orderedKeys;
-                foreach (string text in array)
+                foreach (string term in orderedKeys)
                 {
-                    EncyclopediaLink encyclopediaLink = UnityEngine.Object.Instantiate(indexLinkTemplate, indexTransform);
-                    encyclopediaLink.Init(__instance, text);
+                    EncyclopediaLink encyclopediaLink = UnityEngine.Object.Instantiate(____indexLinkTemplate, indexTransform);
+                    encyclopediaLink.Init(__instance, term);
                     ____links.Add(encyclopediaLink);
                 }
                 // Set only after all links exist, so a throw part way through leaves the
                 // encyclopedia marked as not initialized.
                 ____initialized = true;
                 FieldInfo initializedField = typeof(Encylopedia).GetField("_initialized", BindingFlags.Instance | BindingFlags.NonPublic);
-                MethodInfo protectedMethod = typeof(Encylopedia).GetMethod("OnEnable", BindingFlags.Instance | BindingFlags.NonPublic);
+                MethodInfo onEnableMethod = typeof(Encylopedia).GetMethod("OnEnable", BindingFlags.Instance | BindingFlags.NonPublic);
                 // If either private member cannot be found by reflection, the sorted index is
                 // still built but is not rebuilt when the language changes.
-                if (protectedMethod != null && initializedField != null)
+                if (onEnableMethod != null && initializedField != null)
                 {
                     // This handler removes itself before doing anything else, so a language change
                     // rebuilds the index once. The rebuilt Init runs through this prefix again and
@@ -146,12 +144,12 @@ public class PANE_UI_UX_Fixes_Plugin : BaseUnityPlugin
                         // the previous one.
                         foreach (Transform child in indexTransform)
                         {
-                            UnityEngine.Object.Destroy(((Component)child).gameObject);
+                            UnityEngine.Object.Destroy(child.gameObject);
                         }
                         // Resetting _initialized lets OnEnable go through Init again rather than
                         // skip it as already done.
                         initializedField.SetValue(__instance, false);
-                        protectedMethod.Invoke(__instance, null);
+                        onEnableMethod.Invoke(__instance, null);
                     };
                     LocalizationManager.OnLocalizeEvent += onLocalizeHandler;
                 }
