@@ -873,7 +873,7 @@ namespace PANEOverseerFixes
                     {
                         // Accesses the banner graphical asset
                         GameObject bannerGameObject = GameObject.Find(pair.Value + "/Banner/Banner");
-                        Building bulidingScript = prefab.GetComponent<Building>();
+                        Building buildingScript = prefab.GetComponent<Building>();
                         if (bannerGameObject != null)
                         {
                             Image bannerImage = bannerGameObject.GetComponent<Image>();
@@ -898,12 +898,12 @@ namespace PANEOverseerFixes
                                 {
                                     if (pair.Key == BuildingType.EntertainmentEstrade || pair.Key == BuildingType.EntertainmentBandstand || pair.Key == BuildingType.EntertainmentPavillion)
                                     {
-                                        if (bulidingScript != null && bulidingScript.SpriteRendererAllPreview.Count > 0)
+                                        if (buildingScript != null && buildingScript.SpriteRendererAllPreview.Count > 0)
                                         {
                                             int previewSibling = 1;
                                             int skippingGardeningJugglerPavilion = 1;
 
-                                            foreach (SpriteRenderer sr in bulidingScript.SpriteRendererAllPreview)
+                                            foreach (SpriteRenderer sr in buildingScript.SpriteRendererAllPreview)
                                             {
                                                 // This sprite is skipped so that it does not appear
                                                 // in the stage preview.
@@ -931,7 +931,7 @@ namespace PANEOverseerFixes
                                                         newRectTransform.localPosition = new Vector3(0, -20, 0);
                                                     }
 
-                                                    if (bulidingScript.Type == BuildingType.EntertainmentEstrade)
+                                                    if (buildingScript.Type == BuildingType.EntertainmentEstrade)
                                                     {
                                                         if (newImage.sprite.name == "Entertainment_Estrade1x1")
                                                         {
@@ -939,7 +939,7 @@ namespace PANEOverseerFixes
                                                             newRectTransform.localPosition = new Vector3(0, -20, 0);
                                                         }
                                                     }
-                                                    if (bulidingScript.Type == BuildingType.EntertainmentBandstand)
+                                                    if (buildingScript.Type == BuildingType.EntertainmentBandstand)
                                                     {
                                                         if (newImage.sprite.name != "Bandstand_Ground")
                                                         {
@@ -961,7 +961,7 @@ namespace PANEOverseerFixes
                                                             newRectTransform.localPosition = new Vector3(0f, -43f, 0f);
                                                         }
                                                     }
-                                                    if (bulidingScript.Type == BuildingType.EntertainmentPavillion)
+                                                    if (buildingScript.Type == BuildingType.EntertainmentPavillion)
                                                     {
                                                         if (newImage.sprite.name != "Pavillion_Ground")
                                                         {
@@ -1014,31 +1014,31 @@ namespace PANEOverseerFixes
                                     image.sprite = spriteRenderer.sprite;
                                     image.preserveAspect = true;
 
-                                    if (bulidingScript != null && bulidingScript.Width > 1)
+                                    if (buildingScript != null && buildingScript.Width > 1)
                                     {
-                                        rectTransform.localPosition = new Vector3(0f, bulidingScript.Type == BuildingType.HealthEmbalmer ? -40 : -34, 0f);
+                                        rectTransform.localPosition = new Vector3(0f, buildingScript.Type == BuildingType.HealthEmbalmer ? -40 : -34, 0f);
                                         rectTransform.localScale = new Vector3(1.4f, 1.4f, 1f);
                                     }
 
                                     // This runs after the width > 1 case, so buildings of width 3
                                     // or more get -30 while keeping the 1.4 scale, except the
                                     // library.
-                                    if (bulidingScript != null && bulidingScript.Width >= 3)
+                                    if (buildingScript != null && buildingScript.Width >= 3)
                                     {
                                         rectTransform.localPosition = new Vector3(0, -30, 0);
                                         
                                         // Specific position tweaks
-                                        if (bulidingScript.Type == BuildingType.EducationLibrary)
+                                        if (buildingScript.Type == BuildingType.EducationLibrary)
                                         {
                                             rectTransform.localScale = new Vector3(2, 2, 1);
                                             rectTransform.localPosition = new Vector3(0, 0, 0);
                                         }
                                     }
 
-                                    if (bulidingScript != null)
+                                    if (buildingScript != null)
                                     {
                                         // Dynamic positioning for those building types whose graphics would be shallowly placed otherwise.
-                                        if (bulidingScript.Type == BuildingType.EntertainmentZoo || bulidingScript.Type == BuildingType.EntertainmentRaSennet)
+                                        if (buildingScript.Type == BuildingType.EntertainmentZoo || buildingScript.Type == BuildingType.EntertainmentRaSennet)
                                         {
                                             // Subtracting a negative offset moves the image up by
                                             // 5.
@@ -1284,11 +1284,11 @@ namespace PANEOverseerFixes
             ref int __result
             )
         {
-            List<int> source = ____deityMonthsSinceLastFestival.Values.ToList<int>();
+            List<int> monthsSinceFestival = ____deityMonthsSinceLastFestival.Values.ToList();
             // Negative values mean a god has had no festival. If all are negative, the result is
             // -1; otherwise it is the smallest non-negative month count.
-            bool noFestivalYet = source.All((int months) => months < 0);
-            __result = noFestivalYet ? -1 : source.FindAll((int months) => months >= 0).Min<int>();
+            bool noFestivalYet = monthsSinceFestival.All((int months) => months < 0);
+            __result = noFestivalYet ? -1 : monthsSinceFestival.FindAll((int months) => months >= 0).Min();
             return false;
         }
 
@@ -1397,7 +1397,7 @@ namespace PANEOverseerFixes
             // A quarter of the population is used as the monthly food use. For example, 2000
             // people give 500, so 1500 food lasts 3 months.
             float supThreshold = PopulationManager.Instance.TotalPopulation * 0.25f;
-            int granaryCount = granaries.Count<StorageBuilding>();
+            int granaryCount = granaries.Count();
             int foodStored = Mathf.FloorToInt(granaries.Sum((StorageBuilding g) => g.CurrentCapacity()));
             int stockpileFood = 0;
             int stockedStockpileCount = 0;
@@ -1598,9 +1598,9 @@ namespace PANEOverseerFixes
             Dictionary<Good, GoodData> goodData = GlobalAccessor.Level.GoodData;
 
             Dictionary<Good, int> citySuppliedImportableFood = new Dictionary<Good, int>();
-            foreach (Good availalbeFood in foodTypes)
+            foreach (Good availableFood in foodTypes)
             {
-                citySuppliedImportableFood.Add(availalbeFood, 0);
+                citySuppliedImportableFood.Add(availableFood, 0);
             }
 
 
