@@ -357,7 +357,7 @@ namespace PANEWalkerDialogFix
             int height = house.Height;
             CellCoord target = Isometric.GetTarget(northCornerCell, Isometric.Direction.NORTH_EAST, 1);
             Cell firstCell = level.GetCell(target);
-            if (firstCell != null && firstCell.ContainsAdditionalData<RoadCellData>())
+            if (firstCell is not null && firstCell.ContainsAdditionalData<RoadCellData>())
             {
                 return target;
             }
@@ -370,7 +370,7 @@ namespace PANEWalkerDialogFix
                     // last one ended.
                     target = Isometric.GetTarget(target, direction, 1);
                     Cell cell = level.GetCell(target);
-                    if (cell != null && cell.ContainsAdditionalData<RoadCellData>())
+                    if (cell is not null && cell.ContainsAdditionalData<RoadCellData>())
                     {
                         return target;
                     }
@@ -379,7 +379,7 @@ namespace PANEWalkerDialogFix
             foreach (StaggeredCellCoord ringCoord in Isometric.GetRingCoordsFromRange(northCornerCell.ToStaggered(), 2))
             {
                 Cell ringCell = level.GetCell(ringCoord);
-                if (ringCell != null && ringCell.ContainsAdditionalData<RoadCellData>())
+                if (ringCell is not null && ringCell.ContainsAdditionalData<RoadCellData>())
                 {
                     return ringCoord.ToDiamond();
                 }
